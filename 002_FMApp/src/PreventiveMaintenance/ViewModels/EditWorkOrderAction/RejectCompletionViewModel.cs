@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using Common.Caching.Synchronization;
+using Common.Controls.Form;
+using Common.Models;
+using Common.Utilities;
+using FM.Service;
+using FM.PreventiveMaintenance.Caching;
+using FMApp.PreventiveMaintenance.Views;
+namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
+{
+    /// <summary>
+    /// Rejects a reported completion; on save it stores the note and photos and queues a
+    /// RejectCompletion action.
+    /// </summary>
+    public class RejectCompletionViewModel : PMActionViewModel
+    {
+        public RejectCompletionViewModel(WorkOrderMobile workOrder)
+        {
+            WorkOrder = workOrder;
+        }
+
+        private string comment;
+        public string Comment
+        {
+            get => comment;
+            set
+            {
+                // Ordinal comparison means a change of case alone counts as an edit.
+                if (string.Equals(comment, value, StringComparison.Ordinal))
+                    return;
+                comment = value;
+                OnPropertyChanged(nameof(Comment));
+            }
+        }
+
+        private ObservableCollection<PhotoFile> photos = new ObservableCollection<PhotoFile>();
+        public ObservableCollection<PhotoFile> Photos
+        {
+            get => photos;
+            set
+            {
+                // Assigning the same collection instance raises no change event.
+                if (Equals(photos, value))
+                    return;
+                photos = value;
+                OnPropertyChanged(nameof(Photos));
+            }
+        }
+
+        public override List<FormSection> GetFormItems(EditWorkOrderActionPage page)
+        {
+            return new List<FormSection>
+            {
+                new FormSection
+                {
+                    Title = "",
+                    Children = new List<FormEntry>
+                    {
+                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
+                        {
+                            Label = Language.Translate("Note"), MinimumLines = 1
+                        },
+                        new Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos))
+                    }
+                }
+            };
+        }
+
+        protected override void Persist()
+        {
+            // A null note stays null; otherwise surrounding whitespace is stripped.
+            WorkOrder.CompletionMessage = Comment?.Trim();
+            // Overwrites the order's photos with the edited bytes of each picked photo.
+            WorkOrder.Photos = Photos.Select(x => new MobilePhoto
+            {
+                Data = x.EditedImageBytes
+            }).ToList();
+            // Queued before Fire so the send attempt includes this action.
+            var action = new WorkOrderAction(WorkOrder, WorkOrderMobileAction.RejectCompletion);
+            Outbox<WorkOrderAction>.Instance.AddAction(action);
+            Outbox<WorkOrderAction>.Instance.Fire();
+        }
+		
+        /// <summary>
+        /// No required fields for this action.
+        /// </summary>
+        protected override bool IsValid(List<string> missingFields) => true;
+    }
+}
