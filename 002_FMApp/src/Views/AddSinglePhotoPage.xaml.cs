@@ -2,7 +2,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Common.Controls;
 using Common.Models;
 using FMApp.ViewModels;
 

@@ -8,7 +8,6 @@ using FMApp.Common.Service;
 using Xamarin.Forms;
 using FMApp.DependencyServices;
 using Newtonsoft.Json.Linq;
-using Common.Service.Interface;
 using System.Threading.Tasks;
 
 namespace FMApp.Assets.ViewModels

@@ -1,12 +1,7 @@
-using Common.Caching;
 using Common.Caching.Synchronization;
-using Common.Models;
 using Common.Utilities;
 using Common.ViewModels;
-using DaluxSharedNetStandard;
-using FM;
 using FM.Assets.Caching;
-using FM.Common;
 using FM.Common.Caching;
 using FM.Rooms.Caching;
 using FM.Service;
@@ -16,7 +11,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Xamarin.Forms;
-using XamUtilities.Utilities;
 
 namespace FMApp.Assets.ViewModels
 {

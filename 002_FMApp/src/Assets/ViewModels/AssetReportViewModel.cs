@@ -26,7 +26,6 @@ using FM.PreventiveMaintenance.Caching.LinkType;
 using FMApp.PreventiveMaintenance.ViewModels;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using L = FMApp.Resources.Strings;
 using OSTC = FM.Service.ObjectSearchTypeConstants;
 using FM.Common.ViewModels;
 using FM.Common.Caching.LinkType;

@@ -1,5 +1,4 @@
 using Common.ViewModels;
-using FM.Common.Utilities;
 using L=FMApp.Resources.Strings;
 using Xamarin.Forms;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Common.Controls.Form;
 using Common.Utilities;
-using FM.Common.Caching;
 using FM.PreventiveMaintenance.Utilities;
 using FM.Service;
 using FMApp.Assets.ViewModels;

@@ -1,8 +1,4 @@
-using Common.Caching;
 using Common.ViewModels;
-using FM.Common.Caching;
-using FMApp.Common.Caching;
-using FMApp.Common.Views.ReportPages;
 using Common.Utilities;
 
 namespace FMApp.Common.ViewModels

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FM.Service;
 using Common.ViewModels;
 using Common.Utilities;
 using System.Windows.Input;

@@ -2,8 +2,6 @@ using Common.ViewModels;
 using Common.Models;
 using Common.Utilities;
 using FM.Service;
-using Common.Configure;
-using FM.Common.Service;
 using Xamarin.Forms;
 using FM.Common.Helpers;
 

@@ -10,8 +10,6 @@ using FM.Common.Controls;
 using FM.PreventiveMaintenance.Caching;
 using FM.Rooms.Caching;
 using FM.Service;
-using FM.Service.WSUtilities;
-using FMApp.Assets.Controls;
 using FMApp.Assets.Views;
 using FMApp.Common.Controls;
 using FMApp.DependencyServices;

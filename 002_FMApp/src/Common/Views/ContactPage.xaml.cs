@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using FM.Common.EventArguments;
 using FM.Common.ViewModels;
 using FM.Service;
 using Common.Utilities;

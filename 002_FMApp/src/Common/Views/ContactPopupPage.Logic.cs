@@ -1,5 +1,4 @@
 using System;
-using Common.Utilities;
 using Common.ViewModels;
 using FM.Service;
 using Xamarin.Forms;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common.Extensions;
 using Common.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

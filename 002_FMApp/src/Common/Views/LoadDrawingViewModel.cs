@@ -1,9 +1,4 @@
 using Xamarin.Forms;
-using FM.Common.EventArguments;
-using FM.Common.Models;
-using FM.Helpers;
-using FM.Service;
-using FM.Services;
 using Common.ViewModels;
 using Common.Utilities;
 

@@ -1,5 +1,4 @@
 using FM;
-using FM.PluginSDK;
 using FM.Service;
 using FMApp.Common.ViewModels;
 using FMApp.PreventiveMaintenance.ViewModels;

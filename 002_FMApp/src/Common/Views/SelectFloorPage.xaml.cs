@@ -2,7 +2,6 @@ using System;
 using FM.Common.Caching;
 using FM.Service;
 using FMApp.Common.ViewModels;
-using MR.Gestures;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

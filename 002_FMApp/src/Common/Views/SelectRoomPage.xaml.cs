@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Calbedex.Shared.Geometry2D;
 using System.Linq;
 using Common.Utilities;
-using Common.Conditions;
 using Xamarin.Forms.Xaml;
 using FM.Common.Caching;
 using FM.Common.Models;

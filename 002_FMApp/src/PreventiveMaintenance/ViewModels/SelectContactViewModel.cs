@@ -3,9 +3,6 @@ using FM.Service;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Caching;
-using Common.Connectivity;
-using Common.Exceptions;
 using Common.Utilities;
 using FM.Common.Caching;
 

@@ -6,11 +6,9 @@ using FM.Service;
 
 using FMApp.PreventiveMaintenance.ViewModels;
 using FMApp.Common.Controls;
-using FMApp.Common.Base;
 
 using Common.Extensions;
 using Common.Utilities;
-using Common.CustomControls;
 
 namespace FMApp.PreventiveMaintenance.Views
 {

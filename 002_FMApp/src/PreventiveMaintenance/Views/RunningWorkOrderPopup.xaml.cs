@@ -1,9 +1,4 @@
 using System;
-using MR.Gestures;
-using Rg.Plugins.Popup.Animations;
-using Rg.Plugins.Popup.Enums;
-using Rg.Plugins.Popup.Extensions;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup.Pages;
@@ -16,15 +11,9 @@ namespace FMApp.PreventiveMaintenance.Views
 	using global::Common.Extensions;
 	using global::Common.Utilities;
 
-	using FM.Common;
 	using FM.Common.Caching;
 
-	using MR.Gestures;
 
-	using Rg.Plugins.Popup.Animations;
-	using Rg.Plugins.Popup.Enums;
-	using Rg.Plugins.Popup.Extensions;
-	using Rg.Plugins.Popup.Services;
 
 	using Xamarin.Forms;
 	using Xamarin.Forms.Xaml;

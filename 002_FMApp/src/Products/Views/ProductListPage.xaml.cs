@@ -4,7 +4,6 @@ using System;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Common;
 using Common.Utilities;
 using Common.Extensions;
 using FM.Common.Caching;

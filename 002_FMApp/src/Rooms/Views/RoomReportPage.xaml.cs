@@ -1,9 +1,5 @@
 using System;
-using Common.Controls;
 using Common.Extensions;
-using Common.Utilities;
-using FM.Service;
-using FMApp.Assets.Controls;
 using FMApp.Assets.Views;
 using FMApp.Common.ViewModels;
 using FMApp.Common.Views;

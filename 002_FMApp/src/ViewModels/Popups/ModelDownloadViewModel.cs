@@ -2,13 +2,8 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 
-using FM;
-using FM.Config;
 using FM.Service;
-using FM.Extensions;
-using FM.ProjectExtensions;
 
-using Common;
 using Common.BimEngine;
 using Common.ViewModels;
 using BaseFloor = Common.BimEngine.BaseFloor;

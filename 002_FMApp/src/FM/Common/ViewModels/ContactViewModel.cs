@@ -1,9 +1,6 @@
 using Common.Utilities;
 using Common.ViewModels;
-using FM.Common;
-using FM.Common.Helpers;
 using FM.Service;
-using Plugin.Geolocator.Abstractions;
 using System.Collections.Generic;
 using Xamarin.Forms;
 

@@ -6,7 +6,6 @@ using Common.Controls.Form;
 using Common.Controls.Form.Entries;
 using Common.Models;
 using Common.Utilities;
-using Common.ViewModels;
 using Xamarin.Forms;
 using FMApp.PreventiveMaintenance.Views;
 
