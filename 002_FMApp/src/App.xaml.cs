@@ -42,7 +42,7 @@ namespace FMApp
         {
             Analytics.Initialize("UA-00000000-0", "air.com.calbedex.daluxfm", "CalbedexFM", VersionCheck.VersionNumber, "");
             TimeStamp = DateTime.Now;
-            CalbedexUtil.AppRater = new Common.Helpers.FMAppRater();
+            CalbedexUtil.AppRater = new Common.Models.FMAppRater();
             CalbedexUtil.AppRater.AppLaunched();
             CalbedexUtil.ReportErrorFunction = ReportErrorFunction;
             UserData.LoadSettings();

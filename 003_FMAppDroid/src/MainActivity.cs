@@ -337,8 +337,8 @@ namespace FMApp.Droid
 		{
 			get
 			{
-				Common.Models.UserData.LoadSettings();
-				return $"{Common.Models.UserData.CustomerID} - CustomerName: {Common.Models.UserData.DisplayedName}";
+				global::Common.Models.UserData.LoadSettings();
+				return $"{global::Common.Models.UserData.CustomerID} - CustomerName: {global::Common.Models.UserData.DisplayedName}";
 			}
 		}
 
@@ -346,14 +346,14 @@ namespace FMApp.Droid
 		{
 			get
 			{
-				Common.Models.UserData.LoadSettings();
-				return Common.Models.UserData.Email;
+				global::Common.Models.UserData.LoadSettings();
+				return global::Common.Models.UserData.Email;
 			}
 		}
 
 		public override string Description
 		{
-			get { return Common.Utilities.BreadcrumbUtilities.BreadcrumbsString; }
+			get { return global::Common.Utilities.BreadcrumbUtilities.BreadcrumbsString; }
 		}
 
 		public override bool ShouldAutoUploadCrashes()

@@ -1,5 +1,4 @@
 using Common.ViewModels;
-using L=FMApp.Resources.Strings;
 using Xamarin.Forms;
 
 namespace FMApp.Assets.ViewModels

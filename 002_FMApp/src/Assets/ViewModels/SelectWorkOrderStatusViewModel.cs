@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Common.Utilities;
 using Common.ViewModels;
 using FM.Service;
-using L=FMApp.Resources.Strings;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 

@@ -28,7 +28,7 @@ namespace FMApp.Assets.Views
 
             InitializeComponent();
 
-            NavigationPage.SetBackButtonTitle(this, Common.Utilities.Language.Translate("Back", null));
+            NavigationPage.SetBackButtonTitle(this, global::Common.Utilities.Language.Translate("Back", null));
         }
 
         private void SearchTextChanged(object sender, TextChangedEventArgs args)
@@ -63,7 +63,7 @@ namespace FMApp.Assets.Views
             // When the add page raises AddAssetSent, the list is updated in full.
             addAssetPage.AddAssetSent += AssetAdded;
 
-            await Navigation.PushModalAsyncFixed(new Common.Controls.ExtendedNavigationPage(addAssetPage));
+            await Navigation.PushModalAsyncFixed(new global::Common.Controls.ExtendedNavigationPage(addAssetPage));
         }
 
         void AssetAdded(object sender, EventArgs eventArgs)

@@ -120,7 +120,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 						},
                         new TimeDurationFormEntry(this, nameof(MinutesRegistered), null)
                         {
-                            Label = Common.Utilities.L.T("Time spent"),
+                            Label = global::Common.Utilities.L.T("Time spent"),
                             IsRequired = FM.Common.Caching.UserCache.Instance.Settings.TimeRegistrationRequired
                         },
                         new PhotoFormEntry(page, this, nameof(Photos))
@@ -138,7 +138,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			try
 			{
 				var items = await FM.Service.WS.S.GetTimeAccountMobilesAsync();
-				var page = new SelectItemPage(Common.Utilities.L.T("Select time account"), items.Select(t => new ListItem() { Data = t, Name = t.Name }).ToList());
+				var page = new SelectItemPage(global::Common.Utilities.L.T("Select time account"), items.Select(t => new ListItem() { Data = t, Name = t.Name }).ToList());
 				// Both handlers detach ItemSelected from the page, so one selection or cancel ends
 				// this subscription.
 				page.Cancelled += AccountCancelled;
@@ -191,8 +191,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 
 			// The action is queued first and Fire then triggers synchronisation, so the change is
 			// kept even when offline.
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
 		}
 
 		/// <summary>

@@ -76,7 +76,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 					Children = new List<FormEntry>()
 					{
 						new TextMultiLineFormEntry(this, nameof(Comment), "") {Label = Language.Translate("Note"), MinimumLines = 1},
-						new Common.Controls.Form.BoolFormEntry(this, nameof(CommentMarkedInternal), null) { Label = Language.Translate("Note marked internal") },
+						new global::Common.Controls.Form.BoolFormEntry(this, nameof(CommentMarkedInternal), null) { Label = Language.Translate("Note marked internal") },
 						new PhotoFormEntry(page, this, nameof(Photos))
 					}
 				}
@@ -98,8 +98,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			// matters.
 			var action = new FM.PreventiveMaintenance.Caching.WorkOrderAction(WorkOrder, FM.PreventiveMaintenance.Caching.WorkOrderMobileAction.AddCommentWithAttachments);
 
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
 		}
 
 		/// <summary>

@@ -111,7 +111,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 						},
                         new TimeDurationFormEntry(this, nameof(MinutesRegistered), null)
                         {
-                            Label = Common.Utilities.L.T("Time spent"),
+                            Label = global::Common.Utilities.L.T("Time spent"),
                             IsRequired = true
                         },
                         new TextMultiLineFormEntry(this, nameof(Comment), "") {Label = Language.Translate("Description"), MinimumLines = 1}
@@ -125,7 +125,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			try
 			{
 				var items = await FM.Service.WS.S.GetTimeAccountMobilesAsync();
-				var page = new SelectItemPage(Common.Utilities.L.T("Select time account"), items.Select(t => new ListItem() { Data = t, Name = t.Name }).ToList());
+				var page = new SelectItemPage(global::Common.Utilities.L.T("Select time account"), items.Select(t => new ListItem() { Data = t, Name = t.Name }).ToList());
 				page.Cancelled += AccountCancelled;
 				page.ItemSelected += AccountSelected;
 				NavigateToPage(page);
@@ -170,8 +170,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 
 				var action = new FM.PreventiveMaintenance.Caching.WorkOrderAction(WorkOrder, timeConsumption);
 
-				Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
-				Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
+				global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
+				global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
 			}
 		}
 

@@ -125,8 +125,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 
 			var action = new FM.PreventiveMaintenance.Caching.WorkOrderAction(WorkOrder, FM.PreventiveMaintenance.Caching.WorkOrderMobileAction.AssignToUser);
 
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
-			Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.AddAction(action);
+			global::Common.Caching.Synchronization.Outbox<FM.PreventiveMaintenance.Caching.WorkOrderAction>.Instance.Fire();
 		}
 
 		protected override bool IsValid(List<string> missingFields)

@@ -61,11 +61,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                     Title = "",
                     Children = new List<FormEntry>
                     {
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
                         {
                             Label = Language.Translate("Note"), MinimumLines = 1
                         },
-                        new Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos))
+                        new global::Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos))
                     }
                 }
             };

@@ -86,7 +86,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
             }
             // Photos always come last, after the optional reporter field.
             cells.Add(
-                new Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)));
+                new global::Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)));
             return new List<FormSection>()
             {
                 new FormSection

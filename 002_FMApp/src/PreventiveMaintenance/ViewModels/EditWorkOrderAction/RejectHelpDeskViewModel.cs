@@ -60,7 +60,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                     Title = "",
                     Children = new List<FormEntry>
                     {
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(
                             this,
                             nameof(MessageRejectionText),
                             ""
@@ -68,7 +68,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                         {
                             Label = Language.Translate("Rejection message"), MinimumLines = 1
                         },
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(
                             this,
                             nameof(InternalRejectionText),
                             ""

@@ -111,15 +111,15 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                 {
                     cells = new List<FormEntry>
                     {
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(MessageToReporter), "")
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(MessageToReporter), "")
                         {
                             Label = Language.Translate("Message to reporter"), MinimumLines = 1
                         },
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
                         {
                             Label = Language.Translate("Internal note"), MinimumLines = 1
                         },
-                        new Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)),
+                        new global::Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)),
                     };
                 }
                 else
@@ -127,11 +127,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                     // No reporter to address, so only a note and photos are shown.
                     cells = new List<FormEntry>
                     {
-                        new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
+                        new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(Comment), "")
                         {
                             Label = Language.Translate("Note"), MinimumLines = 1
                        },
-                       new Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)),
+                       new global::Common.Controls.Form.Entries.PhotoFormEntry(page, this, nameof(Photos)),
                     };
                 }
             }
@@ -141,7 +141,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                 // keeps for tickets.
                 cells = new List<FormEntry>
                 {
-                    new Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(MessageToReporter), "")
+                    new global::Common.Controls.Form.Entries.TextMultiLineFormEntry(this, nameof(MessageToReporter), "")
                     {
                         Label = Language.Translate("Message to reporter"), MinimumLines = 1
                     },
