@@ -1,5 +1,5 @@
 using Common.AR;
-using Common.BimEngine.Loader;
+using static Common.BimEngine.Loader;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -16,7 +16,7 @@ using FMApp.DependencyServices;
 using FMApp.PreventiveMaintenance.ViewModels;
 using FMApp.PreventiveMaintenance.Views;
 using BIMProxy;
-using Common.BimEngine.Loader;
+using static Common.BimEngine.Loader;
 using Common.DependencyServices;
 using Xamarin.Forms;
 

@@ -6,7 +6,7 @@ using BIMProxy;
 using Calbedex.Shared.Geometry3D;
 using Common;
 using Common.BimEngine;
-using Common.BimEngine.Loader;
+using static Common.BimEngine.Loader;
 using Common.Controls;
 using Common.DependencyServices;
 using Common.Extensions;

@@ -28,7 +28,7 @@ using Common.Utilities;
 using BIMProxy;
 using Common;
 using Common.BimEngine;
-using Common.BimEngine.Loader;
+using static Common.BimEngine.Loader;
 using Common.Caching.Synchronization;
 using Common.Converters;
 using Common.Resources;
