@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Common.Utilities;
+using Common.ViewModels;
+using Newtonsoft.Json;
+using Plugin.Connectivity;
+
+namespace FM.Common.Caching
+{
+    /// <summary>
+    /// Data read from the server and kept as JSON in the signed-in user's data folder, so a start
+    /// without a connection shows what was read last. A cache whose data depends on a parameter
+    /// (a folder, an id, a filter) keeps one file per Key. Update reads the server in the
+    /// background: StatusChanged when Updating changes, then CacheChanged with the new data or
+    /// Failed (LastError) when the read failed or there is no connection.
+    /// </summary>
+    public abstract class Cache<T> : ICache, ICacheStatus where T : class
+    {
+        /// <summary>How long read data counts as fresh for an update that need not always reach the server.</summary>
+        static readonly TimeSpan FreshFor = TimeSpan.FromMinutes(5);
+
+        class Stored
+        {
+            public DateTime? LastUpdated { get; set; }
+            public T Data { get; set; }
+        }
+
+        public event EventHandler CacheChanged;
+        public event EventHandler StatusChanged;
+        public event EventHandler Failed;
+
+        readonly string folder;
+        readonly object sync = new object();
+        T data;
+        string loadedKey;
+        bool stale;
+        Task running;
+        string runningKey;
+
+        protected Cache(string folder)
+        {
+            this.folder = folder;
+        }
+
+        public bool Updating { get; private set; }
+
+        public Exception LastError { get; private set; }
+
+        public DateTime? LastUpdated { get; private set; }
+
+        /// <summary>Whether data is held, read from the server or the data folder.</summary>
+        public bool DataLoaded => Data != null;
+
+        /// <summary>The held data of the current Key; read from the data folder the first time.</summary>
+        protected T Data
+        {
+            get
+            {
+                lock (sync)
+                {
+                    var key = Key;
+                    if (loadedKey != key)
+                    {
+                        var stored = Read(key);
+                        data = stored?.Data;
+                        LastUpdated = stored?.LastUpdated;
+                        loadedKey = key;
+                    }
+                    return data;
+                }
+            }
+        }
+
+        /// <summary>The file name of the cache's data.</summary>
+        protected abstract string Name { get; }
+
+        /// <summary>Tells the stored data of one parameter from another's; "" for a cache with one set of data.</summary>
+        protected virtual string Key => "";
+
+        /// <summary>Reads the data of the current parameters from the server (read them before the first await).</summary>
+        protected abstract Task<T> FetchAsync();
+
+        string PathOf(string key)
+        {
+            var safe = string.Concat(key.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            return Path.Combine(folder, Name + (key == "" ? "" : "_" + safe) + ".json");
+        }
+
+        Stored Read(string key)
+        {
+            var path = PathOf(key);
+            if (!File.Exists(path))
+                return null;
+            try
+            {
+                return JsonConvert.DeserializeObject<Stored>(File.ReadAllText(path));
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>The data stored for another key, without changing the current one.</summary>
+        protected T ReadStored(string key) => key == Key ? Data : Read(key)?.Data;
+
+        /// <summary>Stores data for a key (as read elsewhere, e.g. for offline use); the current key's data is replaced.</summary>
+        protected void Store(string key, T value, DateTime? updated)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(PathOf(key), JsonConvert.SerializeObject(new Stored { LastUpdated = updated, Data = value }));
+            lock (sync)
+            {
+                if (loadedKey == key)
+                {
+                    data = value;
+                    LastUpdated = updated;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the server in the background. loadFromCache first announces the stored data
+        /// (CacheChanged); without alwaysUpdate, fresh data is kept and the server is not asked.
+        /// </summary>
+        public void Update(bool loadFromCache = false, bool alwaysUpdate = true)
+        {
+            UpdateAsync(loadFromCache, alwaysUpdate).ContinueWith(CalbedexUtil.ReportError, TaskContinuationOptions.OnlyOnFaulted);
+        }
+
+        public Task UpdateAsync(bool loadFromCache = false, bool alwaysUpdate = true)
+        {
+            var key = Key;
+            var held = Data;
+            if (loadFromCache && held != null)
+                CacheChanged?.Invoke(this, EventArgs.Empty);
+            TaskCompletionSource<bool> done;
+            lock (sync)
+            {
+                if (running != null && runningKey == key)
+                    return running;
+                if (!alwaysUpdate && !stale && LastUpdated.HasValue && DateTime.Now - LastUpdated.Value < FreshFor && held != null)
+                    return Task.CompletedTask;
+                done = new TaskCompletionSource<bool>();
+                running = done.Task;
+                runningKey = key;
+            }
+            Run(key, done);
+            return done.Task;
+        }
+
+        async void Run(string key, TaskCompletionSource<bool> done)
+        {
+            SetUpdating(true);
+            Exception error = null;
+            try
+            {
+                if (!CrossConnectivity.Current.IsConnected)
+                    throw new InvalidOperationException(L.T("No internet connection"));
+                var value = await FetchAsync();
+                Store(key, value, DateTime.Now);
+                stale = false;
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+            LastError = error;
+            lock (sync)
+                running = null;
+            SetUpdating(false);
+            if (error != null)
+                Failed?.Invoke(this, EventArgs.Empty);
+            else if (key == Key)
+                CacheChanged?.Invoke(this, EventArgs.Empty);
+            done.SetResult(error == null);
+        }
+
+        void SetUpdating(bool updating)
+        {
+            Updating = updating;
+            StatusChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Reads the server again when the data is stale (old, or marked by a sent action);
+        /// raiseChanged announces the held data at once as well.
+        /// </summary>
+        public void Poke(bool raiseChanged = false)
+        {
+            if (raiseChanged && Data != null)
+                CacheChanged?.Invoke(this, EventArgs.Empty);
+            Update(false, false);
+        }
+
+        /// <summary>Marks the data as changed on the server, so the next update that need not always update still reads it.</summary>
+        public void MarkStale()
+        {
+            stale = true;
+        }
+
+        /// <summary>Forgets the held and stored data of every key.</summary>
+        public void Clear()
+        {
+            lock (sync)
+            {
+                data = null;
+                loadedKey = null;
+                LastUpdated = null;
+                if (Directory.Exists(folder))
+                    foreach (var file in Directory.GetFiles(folder, Name + "*.json").Where(f => IsOwnFile(Path.GetFileNameWithoutExtension(f))))
+                        File.Delete(file);
+            }
+        }
+
+        bool IsOwnFile(string fileName) => fileName == Name || fileName.StartsWith(Name + "_", StringComparison.Ordinal);
+    }
+
+    /// <summary>What the user's cache does with every cache it holds.</summary>
+    internal interface ICache
+    {
+        void Clear();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Common.ViewModels
+{
+    public enum SortDirection
+    {
+        Ascending,
+        Descending
+    }
+}

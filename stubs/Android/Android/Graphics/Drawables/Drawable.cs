@@ -1,0 +1,7 @@
+// Stand-in for Android.Graphics.Drawables.Drawable (Android API).
+namespace Android.Graphics.Drawables
+{
+    public abstract class Drawable
+    {
+    }
+}
