@@ -338,7 +338,7 @@ namespace FMApp.Droid
 			get
 			{
 				global::Common.Models.UserData.LoadSettings();
-				return $"{global::Common.Models.UserData.CustomerID} - CustomerName: {global::Common.Models.UserData.DisplayedName}";
+				return $"{(global::Common.Models.UserData.CustomerID)} - CustomerName: {(global::Common.Models.UserData.DisplayedName)}";
 			}
 		}
 

@@ -187,7 +187,7 @@ namespace Common.AR
             {
                 return;
             }
-            var size = view.Width > 0 && view.Height > 0 ? new Size(view.Width, view.Height) : Device.Info?.ScaledScreenSize ?? new Size(1, 1);
+            var size = StandInRenderer.SizeOf(view);
             var node = engine.Pick(camera.EyePos, camera.RayThrough(at.X, at.Y, size.Width, size.Height), out var position);
             picked(node == null ? null : new PickInfo { ID = node.ID, Position = position });
         }

@@ -20,7 +20,7 @@ namespace Common.Controls
         readonly Label textLabel = new Label { FontAttributes = FontAttributes.Bold, TextColor = Color.Black, LineBreakMode = LineBreakMode.TailTruncation };
         readonly Label subTextLabel = new Label { FontSize = 12, TextColor = Color.Gray, LineBreakMode = LineBreakMode.TailTruncation, IsVisible = false };
 
-        /// <summary>The tappable text part; FilterBar adds its clear button beside it.</summary>
+        /// <summary>The two texts; FilterBar adds its clear button beside them.</summary>
         protected readonly StackLayout TextStack;
 
         public FilterButton()
@@ -32,7 +32,7 @@ namespace Common.Controls
             TextStack = new StackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.FillAndExpand, Children = { textLabel, subTextLabel } };
             var tap = new TapGestureRecognizer();
             tap.Tapped += (sender, e) => Execute(TapCommand);
-            TextStack.GestureRecognizers.Add(tap);
+            GestureRecognizers.Add(tap);
             Content = TextStack;
         }
 

@@ -226,6 +226,6 @@ namespace Common.Controls
             RequestRefresh();
         }
 
-        Size ViewSize() => Width > 0 && Height > 0 ? new Size(Width, Height) : Device.Info?.ScaledScreenSize ?? new Size(1, 1);
+        Size ViewSize() => StandInRenderer.SizeOf(this);
     }
 }

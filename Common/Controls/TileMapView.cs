@@ -151,7 +151,7 @@ namespace Common.Controls
         /// <summary>The viewport sized to the view, or to the screen before the view is laid out.</summary>
         protected TileRender Viewport()
         {
-            var size = Width > 0 && Height > 0 ? new Size(Width, Height) : Device.Info?.ScaledScreenSize ?? new Size(1, 1);
+            var size = StandInRenderer.SizeOf(this);
             tileRender.ViewSize = new Double2(size.Width, size.Height) * TileRenderPixelScale();
             return tileRender;
         }

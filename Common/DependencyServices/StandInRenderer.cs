@@ -74,18 +74,20 @@ namespace Common.DependencyServices
                     return;
                 }
             }
-            onDisplay(new Rectangle(0, 0, Size().Width, Size().Height));
+            var size = SizeOf(view);
+            onDisplay(new Rectangle(0, 0, size.Width, size.Height));
         }
 
         /// <summary>A blank white image of the surface's pixel size.</summary>
         public byte[] BackbufferToJpeg()
         {
             var scale = Device.Info?.ScalingFactor ?? 1;
-            return PlaceholderImage.Png((int)Math.Ceiling(Size().Width * scale), (int)Math.Ceiling(Size().Height * scale));
+            var size = SizeOf(view);
+            return PlaceholderImage.Png((int)Math.Ceiling(size.Width * scale), (int)Math.Ceiling(size.Height * scale));
         }
 
-        /// <summary>The view's size, or the screen's before the view has been laid out.</summary>
-        Size Size()
+        /// <summary>A view's size, or the screen's before the view has been laid out.</summary>
+        public static Size SizeOf(VisualElement view)
         {
             return view.Width > 0 && view.Height > 0 ? new Size(view.Width, view.Height) : Device.Info?.ScaledScreenSize ?? new Size(1, 1);
         }

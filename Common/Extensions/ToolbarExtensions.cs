@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Common.Utilities;
 using Xamarin.Forms;
 
@@ -12,6 +13,14 @@ namespace Common.Extensions
         /// <summary>Whether a toolbar item sits at the left of the navigation bar (where a modal page's Cancel goes).</summary>
         public static readonly BindableProperty IsLeftBarButtonProperty =
             BindableProperty.CreateAttached("IsLeftBarButton", typeof(bool), typeof(ToolbarExtensions), false);
+
+        /// <summary>The command run when the page's title in the navigation bar is tapped.</summary>
+        public static readonly BindableProperty ToolbarTitleCommandProperty =
+            BindableProperty.CreateAttached("ToolbarTitleCommand", typeof(ICommand), typeof(ToolbarExtensions), null);
+
+        public static ICommand GetToolbarTitleCommand(BindableObject page) => (ICommand)page.GetValue(ToolbarTitleCommandProperty);
+
+        public static void SetToolbarTitleCommand(this Page page, ICommand command) => page.SetValue(ToolbarTitleCommandProperty, command);
 
         public static string GetBottomBarOrientationiOS(BindableObject page) => (string)page.GetValue(BottomBarOrientationiOSProperty);
 

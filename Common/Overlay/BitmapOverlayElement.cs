@@ -91,7 +91,7 @@ namespace Common.Overlay
                     b.Generator(clip, clipSize, Meshes);
                 }
                 var name = b.Texture?.Name ?? (Meshes.LastOrDefault() as Colored2DMesh)?.Texture?.Name ?? "mesh";
-                yield return $"marker {name} at {ViewPoint(canvas, pixelScale)}";
+                yield return $"marker {name} at {Render.ViewPoint(b.Position, pixelScale)}";
             }
         }
     }

@@ -28,8 +28,5 @@ namespace Common.Overlay
 
         /// <summary>One line per thing the element shows in the viewport, for the text screen.</summary>
         public abstract IEnumerable<string> Describe(double pixelScale);
-
-        /// <summary>A canvas point as whole view units, e.g. "120,340".</summary>
-        protected static string ViewPoint(Double2 canvas, double pixelScale) => $"{(int)(canvas.X / pixelScale)},{(int)(canvas.Y / pixelScale)}";
     }
 }

@@ -50,7 +50,7 @@ namespace Common.Overlay
                 yield break;
             }
             var center = Triangles.Aggregate(default(Double2), (sum, p) => sum + p) / Triangles.Count;
-            yield return $"area #{Color:X8} around {ViewPoint(Render.MapToCanvasSpace(center), pixelScale)}";
+            yield return $"area #{Color:X8} around {Render.ViewPoint(center, pixelScale)}";
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Common.Overlay
         {
             return Render == null
                 ? Enumerable.Empty<string>()
-                : DrawnSigns(pixelScale).Select(s => $"sign \"{s.Text}\" at {ViewPoint(Render.MapToCanvasSpace(s.Origin), pixelScale)}");
+                : DrawnSigns(pixelScale).Select(s => $"sign \"{s.Text}\" at {Render.ViewPoint(s.Origin, pixelScale)}");
         }
 
         IEnumerable<Sign> DrawnSigns(double pixelScale)

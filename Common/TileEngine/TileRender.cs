@@ -55,6 +55,13 @@ namespace TileEngine
             return provider.WorldToMap((canvas - ViewSize / 2) / pixels + provider.MapToWorld(Center));
         }
 
+        /// <summary>Where a map position is on screen, as whole view units, e.g. "120,340".</summary>
+        public string ViewPoint(Double2 map, double pixelScale)
+        {
+            var view = MapToCanvasSpace(map) / pixelScale;
+            return $"{(int)view.X},{(int)view.Y}";
+        }
+
         public void AddOverlayElement(OverlayElementBase element)
         {
             element.Render = this;

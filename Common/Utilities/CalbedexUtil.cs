@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -64,7 +63,7 @@ namespace Common.Utilities
         /// True when every word of the search text occurs (ignoring case) in one of the texts;
         /// an empty search matches everything.
         /// </summary>
-        public static bool ContainsWords(string search, params string[] texts)
+        public static bool ContainsWords(this string search, params string[] texts)
         {
             if (string.IsNullOrWhiteSpace(search))
                 return true;
@@ -90,12 +89,10 @@ namespace Common.Utilities
             return L.T("Updated") + " " + when;
         }
 
-        /// <summary>The text shown instead of data that could not be fetched.</summary>
-        public static string GetErrorText(Exception e)
+        /// <summary>The text shown instead of data that could not be fetched, with the error's message if any.</summary>
+        public static string GetErrorText(this string message)
         {
-            if (e is HttpRequestException || e?.InnerException is HttpRequestException)
-                return L.T("No connection to the server");
-            return L.T("An error occurred");
+            return string.IsNullOrWhiteSpace(message) ? L.T("An error occurred") : L.T("An error occurred") + ": " + message;
         }
 
         /// <summary>An icon from the app's files, or from this library's embedded resources.</summary>

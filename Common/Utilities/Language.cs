@@ -25,15 +25,21 @@ namespace Common.Utilities
     }
 
     /// <summary>
-    /// Short form of Language.Translate: L.T("Save") or "Save".T().
+    /// Short form of Language.Translate: L.T("Save"), or T("Save") with using static.
     /// </summary>
     public static class L
     {
-        public static string T(this string key, string defaultText = null) => Language.Translate(key, defaultText);
+        public static string T(string key, string defaultText = null) => Language.Translate(key, defaultText);
 
         /// <summary>
         /// A text not yet given an English key: shown translated where a language has it, else as written.
         /// </summary>
         public static string UT(string text) => Language.Translate(text);
+    }
+
+    public static class LanguageExtensions
+    {
+        /// <summary>"Save".T() is L.T("Save").</summary>
+        public static string T(this string key, string defaultText = null) => Language.Translate(key, defaultText);
     }
 }

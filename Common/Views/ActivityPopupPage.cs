@@ -1,14 +1,17 @@
 using System;
 using Common.Converters;
 using Common.ViewModels;
+using System.Linq;
 using Rg.Plugins.Popup.Pages;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 
 namespace Common.Views
 {
     /// <summary>
     /// The popup of an ActivityPopupViewModelBase: header, text, spinner, progress bar and button,
-    /// bound to the view model. Showing it starts the work; Closed passes on the view model's.
+    /// bound to the view model. Showing it starts the work; when the view model reports the work
+    /// closed, Closed passes that on and the popup goes.
     /// </summary>
     public class ActivityPopupPage : PopupPage
     {
@@ -49,9 +52,12 @@ namespace Common.Views
             };
         }
 
-        void ViewModel_Closed(object sender, ActivityPopupViewModelBase.ClosedEvent e)
+        /// <summary>The work ended: listeners hear it, then the popup closes unless a listener closed it.</summary>
+        async void ViewModel_Closed(object sender, ActivityPopupViewModelBase.ClosedEvent e)
         {
             Closed?.Invoke(this, e);
+            if (PopupNavigation.Instance.PopupStack.Contains(this))
+                await PopupNavigation.Instance.RemovePageAsync(this);
         }
 
         protected override void OnAppearing()
@@ -63,13 +69,12 @@ namespace Common.Views
             viewModel.Start();
         }
 
-        /// <summary>The back key stops the work and closes the popup as a cancel.</summary>
+        /// <summary>The back key does what the popup's button does; without a button it is ignored.</summary>
         protected override bool OnBackButtonPressed()
         {
-            if (viewModel.IsBusy)
-                viewModel.Stop();
-            Closed?.Invoke(this, ActivityPopupViewModelBase.ClosedEvent.Cancel);
-            return base.OnBackButtonPressed();
+            if (viewModel.IsButtonVisible && viewModel.ButtonCommand?.CanExecute(null) == true)
+                viewModel.ButtonCommand.Execute(null);
+            return true;
         }
     }
 }

@@ -69,13 +69,6 @@ namespace FMServer
                     }).ToList()
                 };
             });
-            Register("GetPlacement", args =>
-            {
-                var floor = State.FloorOfDrawing((int)args[0]) ?? throw new FaultException("UnknownDrawing", "No drawing " + (int)args[0]);
-                var building = State.BuildingOf(floor.BuildingMasterId);
-                var room = State.RoomAt(floor.MasterID, (double)args[1], (double)args[2]);
-                return new PlacementResponse { BuildingMasterID = building.MasterID, BuildingName = building.Name, RoomMasterID = room?.MasterID ?? 0, RoomName = room?.RoomName };
-            });
             Register("GetSignPositionsForFloor", args => SignsOnFloor((int)args[0]));
             Register("GetSignPositionsForGPS", args => SignsWithGPS());
 
@@ -242,13 +235,15 @@ namespace FMServer
             return signs;
         }
 
-        /// <summary>Assets and open work orders that have a GPS position.</summary>
+        /// <summary>Assets, open work orders and tickets that have a GPS position.</summary>
         List<SignPosition> SignsWithGPS()
         {
             var signs = State.Assets.Where(a => !double.IsNaN(a.Latitude))
                 .Select(a => new SignPosition { MasterID = a.MasterID, Name = a.Name, Detail = ClassificationName(a), ObjectType = CalbedexFmObjectTypeEnum.Asset, Color = AssetColor, Latitude = a.Latitude, Longitude = a.Longitude }).ToList();
             signs.AddRange(State.WorkOrders.Where(o => !double.IsNaN(o.Latitude) && IsOpen(o))
                 .Select(o => new SignPosition { MasterID = o.MasterID, Name = o.Name, Detail = o.Status.ToString(), ObjectType = CalbedexFmObjectTypeEnum.Cases, Color = o.EndDate < DateTime.UtcNow ? OverdueColor : OrderColor, Latitude = o.Latitude, Longitude = o.Longitude }));
+            signs.AddRange(State.Tickets.Where(t => t.Latitude.HasValue && t.Longitude.HasValue)
+                .Select(t => new SignPosition { MasterID = t.MasterID, Name = t.Description, Detail = t.HDStatus.ToString(), ObjectType = CalbedexFmObjectTypeEnum.TicketIssue, Color = TicketColor, Latitude = t.Latitude.Value, Longitude = t.Longitude.Value }));
             return signs;
         }
 
@@ -310,7 +305,10 @@ namespace FMServer
             };
         }
 
-        /// <summary>A ready drawing's tile set: {id}/ImageProperties.xml, {id}/MapProperties.xml and blank tiles under {id}/TileGroup0/.</summary>
+        /// <summary>
+        /// A ready drawing's tile set: {id}/ImageProperties.xml, {id}/MapProperties.xml (the drawing coordinates the image
+        /// covers: one unit a pixel) and blank tiles under {id}/TileGroup0/.
+        /// </summary>
         byte[] DrawingFile(string name)
         {
             var parts = name.Split(new[] { '/' }, 2);
@@ -327,7 +325,7 @@ namespace FMServer
                 xml = new XElement("IMAGE_PROPERTIES", new XAttribute("WIDTH", drawing.Width), new XAttribute("HEIGHT", drawing.Height), new XAttribute("NUMTILES", tiles), new XAttribute("NUMIMAGES", 1), new XAttribute("VERSION", "1.8"), new XAttribute("TILESIZE", TileSize));
             }
             else if (file == "MapProperties.xml")
-                xml = new XElement("MapProperties", new XAttribute("Name", drawing.Name), new XAttribute("Width", drawing.Width), new XAttribute("Height", drawing.Height), new XAttribute("MinZoom", 0), new XAttribute("MaxZoom", levels));
+                xml = new XElement("MapProperties", new XAttribute("MinX", 0), new XAttribute("MinY", 0), new XAttribute("MaxX", drawing.Width), new XAttribute("MaxY", drawing.Height));
             else
                 throw new FaultException("NotFound", "No file " + name);
             return Encoding.UTF8.GetBytes(xml.ToString());

@@ -2,7 +2,6 @@
 using System;
 using System.Linq;
 using FM.Service;
-using Newtonsoft.Json.Linq;
 
 namespace FMServer
 {

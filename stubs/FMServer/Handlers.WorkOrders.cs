@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using FM.Service;
-using Newtonsoft.Json.Linq;
 
 namespace FMServer
 {
@@ -196,7 +195,7 @@ namespace FMServer
                     IdentificationField = "HD-" + t.MasterID,
                     Status = t.HDStatus.ToString(),
                     StatusInt = (int)t.HDStatus,
-                    SortDate = State.History.Where(h => IsTicket(h.ObjectType) && h.MasterID == t.MasterID).Select(h => (DateTime?)h.Date).FirstOrDefault(),
+                    SortDate = State.History.Where(h => IsTicket(h.ObjectType) && h.MasterID == t.MasterID).Select(h => h.Date).FirstOrDefault(),
                     Placement = PlaceOf(t.RelatedBuildingMasterID, t.RelatedRoomMasterID),
                     HelpDeskDescription = t.Description,
                     HelpDeskReporter = t.ReporterName,
@@ -277,6 +276,8 @@ namespace FMServer
                     throw new FaultException("Closed", "Work order " + sent.MasterID + " is closed");
                 if (sent.Action == WorkOrderActionEnum.AssignToUser)
                     workOrder.AssignedCompanyUserMasterID = sent.AssignedCompanyUserMasterID;
+                if (sent.Action == WorkOrderActionEnum.RejectResponse)
+                    workOrder.AssignedCompanyMasterID = 0;
             }
             if (statusAfter.TryGetValue(sent.Action, out var status))
                 workOrder.Status = status;

@@ -46,6 +46,7 @@ namespace FM.Tests
             var http = new HttpClient();
             var properties = XElement.Parse(await http.GetStringAsync(ready.URL + "/ImageProperties.xml"));
             Assert.Equal("2048", (string)properties.Attribute("WIDTH"));
+            Assert.Equal("2048", (string)XElement.Parse(await http.GetStringAsync(ready.URL + "/MapProperties.xml")).Attribute("MaxX"));
             Assert.Equal(FMServer.Server.BlankPng(), await http.GetByteArrayAsync(ready.URL + "/TileGroup0/0-0-0.jpg"));
             Assert.Equal(DrawingStatusEnum.DRAWING_STATUS_PROCESSING, processing.Status);
             Assert.Null(processing.URL);

@@ -5,7 +5,7 @@ namespace Common.Controls.Form
     /// <summary>A row with a switch; a tap on the row flips it too.</summary>
     public class BoolFormEntry : FormEntry<bool>
     {
-        public BoolFormEntry()
+        public BoolFormEntry() : base()
         {
         }
 
@@ -18,12 +18,8 @@ namespace Common.Controls.Form
         {
             var toggle = new Switch { BindingContext = this, HorizontalOptions = LayoutOptions.End };
             toggle.SetBinding(Switch.IsToggledProperty, nameof(Value), BindingMode.TwoWay);
+            Cell.Tapped += (sender, e) => Value = !Value;
             return Row(toggle);
-        }
-
-        protected override void OnTapped()
-        {
-            Value = !Value;
         }
 
         public override bool IsEmpty => false;

@@ -76,7 +76,7 @@ namespace Common.Controls.Form
         /// <summary>The label as shown: required rows are marked with an asterisk.</summary>
         public virtual string DisplayLabel => IsRequired ? Label + " *" : Label;
 
-        protected FormEntry()
+        protected FormEntry() : this(null, null)
         {
         }
 
@@ -163,18 +163,13 @@ namespace Common.Controls.Form
                     var viewCell = new ViewCell();
                     cell = viewCell;
                     viewCell.View = CreateView();
-                    viewCell.Tapped += (sender, e) => OnTapped();
                 }
                 return cell;
             }
         }
 
+        /// <summary>The row's views; a row that acts on a tap handles Cell.Tapped here.</summary>
         protected abstract View CreateView();
-
-        /// <summary>What a tap on the row does.</summary>
-        protected virtual void OnTapped()
-        {
-        }
 
         /// <summary>The row's label, bound to DisplayLabel.</summary>
         protected Label CreateLabel()
@@ -193,7 +188,10 @@ namespace Common.Controls.Form
                 Padding = new Thickness(15, 8),
                 Children = { CreateLabel() }
             };
-            editor.HorizontalOptions = LayoutOptions.FillAndExpand;
+            if (editor.HorizontalOptions.Alignment == LayoutAlignment.Fill)
+                editor.HorizontalOptions = LayoutOptions.FillAndExpand;
+            else
+                editor.HorizontalOptions = new LayoutOptions(editor.HorizontalOptions.Alignment, true);
             layout.Children.Add(editor);
             return layout;
         }
@@ -212,7 +210,7 @@ namespace Common.Controls.Form
         /// <summary>Raised with the new value when it changes.</summary>
         public event EventHandler<TValue> ValueChanged;
 
-        protected FormEntry()
+        protected FormEntry() : this(null, null)
         {
         }
 

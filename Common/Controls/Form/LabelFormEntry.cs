@@ -5,7 +5,7 @@ namespace Common.Controls.Form
     /// <summary>A read-only row: the label and the value as text.</summary>
     public class LabelFormEntry : FormEntry<string>
     {
-        public LabelFormEntry()
+        public LabelFormEntry() : base()
         {
         }
 

@@ -32,7 +32,7 @@ namespace Common.Controls.Form
         /// <summary>Marks a row that may be left empty.</summary>
         public bool ShowOptionalText { get; set; }
 
-        public NavigateFormEntry()
+        public NavigateFormEntry() : base()
         {
         }
 
@@ -41,7 +41,7 @@ namespace Common.Controls.Form
         {
         }
 
-        public NavigateFormEntry(string label, string value)
+        public NavigateFormEntry(string label, string value) : base()
         {
             Label = label;
             Value = value;
@@ -92,12 +92,8 @@ namespace Common.Controls.Form
             var accessory = CellExtensions.AccessoryText(CellAccessory);
             if (accessory.Length > 0)
                 layout.Children.Add(new Label { Text = accessory, TextColor = Color.Gray, VerticalTextAlignment = TextAlignment.Center });
+            Cell.Tapped += (sender, e) => Clicked?.Invoke();
             return layout;
-        }
-
-        protected override void OnTapped()
-        {
-            Clicked?.Invoke();
         }
     }
 }

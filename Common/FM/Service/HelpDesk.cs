@@ -36,6 +36,10 @@ namespace FM.Service
         public int FloorMasterID { get; set; }
         public double MapX { get; set; } = double.NaN;
         public double MapY { get; set; } = double.NaN;
+        public int RelatedLotMasterID { get; set; }
+        /// <summary>The GPS position of a ticket registered on the map; none for others.</summary>
+        public double? Latitude { get; set; }
+        public double? Longitude { get; set; }
         public string InternalRejectionText { get; set; }
         public string MessageToReporter { get; set; }
     }

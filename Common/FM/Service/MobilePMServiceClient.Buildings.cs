@@ -25,8 +25,6 @@ namespace FM.Service
         public Task<List<DrawingHierarchyItem>> GetDrawingHierarchyForBuildingAsync(int buildingMasterID) => CallAsync<List<DrawingHierarchyItem>>("GetDrawingHierarchyForBuilding", buildingMasterID);
         public Task<GetRoomPolygonMeshResult> GetRoomPolygonMeshAsync(int drawingMasterID) => CallAsync<GetRoomPolygonMeshResult>("GetRoomPolygonMesh", drawingMasterID);
         public void BeginGetRoomPolygonMesh(int drawingMasterID, Action<Exception, XElement> onError, Action<GetRoomPolygonMeshResult> onResult) => Begin("GetRoomPolygonMesh", new object[] { drawingMasterID }, onError, onResult);
-        /// <summary>The building, room and building part at a point of a drawing.</summary>
-        public Task<PlacementResponse> GetPlacementAsync(int drawingMasterID, double mapX, double mapY) => CallAsync<PlacementResponse>("GetPlacement", drawingMasterID, mapX, mapY);
         public Task<List<SignPosition>> GetSignPositionsForFloorAsync(int floorMasterID) => CallAsync<List<SignPosition>>("GetSignPositionsForFloor", floorMasterID);
         public Task<List<SignPosition>> GetSignPositionsForGPSAsync() => CallAsync<List<SignPosition>>("GetSignPositionsForGPS");
 

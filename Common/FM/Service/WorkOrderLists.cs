@@ -28,7 +28,7 @@ namespace FM.Service
         public int StatusInt { get; set; }
         public int PriorityInt { get; set; }
         public string WorkOrderDate { get; set; }
-        public DateTime? SortDate { get; set; }
+        public DateTime SortDate { get; set; }
         public string Placement { get; set; }
         public string PlacementPrecision { get; set; }
         public string ResponsibleUser { get; set; }

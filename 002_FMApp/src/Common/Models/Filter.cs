@@ -6,7 +6,6 @@ using FM.Service;
 using Common.ViewModels;
 using FM.Common.Caching;
 using FM.PreventiveMaintenance.Utilities;
-using FM.Common.Helpers;
 using System.Linq;
 using System.Globalization;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Common.Extensions;
 using Common.Utilities;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

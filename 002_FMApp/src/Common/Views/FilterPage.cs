@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Common.Controls;
 using Common.Utilities;
-using FM.Common.Helpers;
 using FM.Common.Caching;
 using Common.Controls.Form;
 using FM.Common.Models;

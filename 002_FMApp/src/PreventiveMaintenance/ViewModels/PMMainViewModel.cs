@@ -15,11 +15,9 @@ using FMApp.Assets.Views;
 using FMApp.Common.Views;
 using FMApp.PreventiveMaintenance.Views;
 using Xamarin.Forms;
-using FM.Common.DependencyServices;
 using Common.DependencyServices;
 using FM.Common.Views;
 using FM.Common.Models;
-using CalbedexSharedNetStandard.Remote;
 
 namespace FMApp.PreventiveMaintenance.ViewModels
 {

@@ -7,7 +7,6 @@ using Common.Utilities;
 using Common.ViewModels;
 using Common.Views;
 using FM.Common.Caching;
-using FM.Common.Helpers;
 using FM.Common.Models;
 using FM.Common.Views;
 using FM.PreventiveMaintenance.Caching;

@@ -1,10 +1,7 @@
 using Common.Caching;
 using Common.Caching.Synchronization;
-using Common.Connectivity;
 using Common.Controls;
-using Common.Exceptions;
 using Common.Models;
-using Common.Services;
 using Common.Utilities;
 using Common.ViewModels;
 using FM.Service;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
 using FM.Common.Caching;
-using FM.Common.Utilities;
 using FM.PreventiveMaintenance.Caching;
 using FM.Service;
 using FMApp.Common.Models;
@@ -551,7 +550,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 			foreach (WorkOrderCompactItem item in groupedItems)
 			{
-				double distance = GeoPosition.Distance(
+				double distance = global::Common.Models.GeoPosition.Distance(
 					LocationHelper.SavedPosition.Latitude,
 					LocationHelper.SavedPosition.Longitude,
 					item.Latitude,

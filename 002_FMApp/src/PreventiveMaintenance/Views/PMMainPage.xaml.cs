@@ -5,7 +5,6 @@ using Common.Converters;
 using Common.Extensions;
 using Common.Utilities;
 using FM.Common.Caching;
-using FM.Common.Controls;
 using FM.PreventiveMaintenance.Caching;
 using FMApp.PreventiveMaintenance.ViewModels;
 using FM.Service;
@@ -143,7 +142,7 @@ namespace FMApp.PreventiveMaintenance.Views
             // avoid loading twice; later returns refresh silently.
             if(!justCreated)
             {
-                ViewModel.Update(alert: false);
+                ViewModel.Update();
             }
 
             justCreated = false;

@@ -14,12 +14,8 @@ namespace Common.Controls.Form.Entries
             var button = new Button { BindingContext = this, TextColor = TextColor, BackgroundColor = Color.Transparent };
             button.SetBinding(Button.TextProperty, nameof(Value));
             button.Clicked += (sender, e) => Clicked?.Invoke();
+            Cell.Tapped += (sender, e) => Clicked?.Invoke();
             return new StackLayout { Padding = new Thickness(15, 0), Children = { button } };
-        }
-
-        protected override void OnTapped()
-        {
-            Clicked?.Invoke();
         }
     }
 }

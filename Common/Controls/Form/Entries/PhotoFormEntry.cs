@@ -42,10 +42,11 @@ namespace Common.Controls.Form.Entries
         {
             var count = new Label { BindingContext = this, TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.End };
             count.SetBinding(Xamarin.Forms.Label.TextProperty, nameof(CountText));
+            Cell.Tapped += (sender, e) => ShowChoices();
             return Row(count);
         }
 
-        protected override async void OnTapped()
+        async void ShowChoices()
         {
             var take = T("Take photo");
             var remove = T("Remove last photo");

@@ -153,10 +153,10 @@ namespace FM.Common.Caching
 
         async void Run(string key, TaskCompletionSource<bool> done)
         {
-            SetUpdating(true);
             Exception error = null;
             try
             {
+                SetUpdating(true);
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
                 var value = await FetchAsync();
@@ -170,12 +170,23 @@ namespace FM.Common.Caching
             LastError = error;
             lock (sync)
                 running = null;
-            SetUpdating(false);
-            if (error != null)
-                Failed?.Invoke(this, EventArgs.Empty);
-            else if (key == Key)
-                CacheChanged?.Invoke(this, EventArgs.Empty);
-            done.SetResult(error == null);
+            try
+            {
+                SetUpdating(false);
+                if (error != null)
+                    Failed?.Invoke(this, EventArgs.Empty);
+                else if (key == Key)
+                    CacheChanged?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception e)
+            {
+                // A listener's fault is reported, as every background fault is; the update itself is done.
+                CalbedexUtil.ReportError(e);
+            }
+            finally
+            {
+                done.SetResult(error == null);
+            }
         }
 
         void SetUpdating(bool updating)

@@ -125,6 +125,16 @@ namespace FM.Common.Caching
             }
         }
 
+        /// <summary>The report caches of the assets shown so far.</summary>
+        internal List<AssetReportCache> AssetReports
+        {
+            get
+            {
+                lock (assetReports)
+                    return assetReports.Values.Concat(new[] { AssetReportCache }).ToList();
+            }
+        }
+
         /// <summary>Reads the user's rights from the server and keeps them for the next start.</summary>
         public async Task UpdateSettingsAsync()
         {

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
+using FM.Assets.Caching;
 using FM.Common.Caching;
 using FM.Service;
 using Newtonsoft.Json;
@@ -23,6 +25,13 @@ namespace FM.Measurements.Caching
 
         public override string Description => $"{Data.MeasurementDate:d}: {Data.MeasurementValue}";
 
-        public override Task SendAsync() => WS.S.AddMeasurementAsync(Data);
+        /// <summary>Sends the reading; the reports of the meter's asset are read again.</summary>
+        public override async Task SendAsync()
+        {
+            await WS.S.AddMeasurementAsync(Data);
+            foreach (var report in UserCache.Instance?.AssetReports ?? new List<AssetReportCache>())
+                if (report.Asset?.Meter?.MasterID == Data.MeterMasterID)
+                    await report.UpdateAsync(false, true);
+        }
     }
 }

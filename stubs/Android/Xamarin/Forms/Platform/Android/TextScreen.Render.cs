@@ -20,6 +20,7 @@ namespace Xamarin.Forms.Platform.Android
         readonly Dictionary<Cell, (ListView List, int Group, int Index)> rows = new Dictionary<Cell, (ListView, int, int)>();
         TabbedPage tabbed;
         bool rendered;
+        int openedUrisShown = AndroidPlatformServices.OpenedUris.Count;
 
         /// <summary>The current screen: tabs, title, toolbar items, the numbered views, then any popup and dialog on top.</summary>
         public string Render()
@@ -64,7 +65,11 @@ namespace Xamarin.Forms.Platform.Android
             }
             Walk(popup ?? page, text, 0);
             if (dialogs.Count > 0)
-                text.Append(DescribeDialog(dialogs[dialogs.Count - 1]));
+                text.AppendLine(DescribeDialog(dialogs[dialogs.Count - 1]));
+            // A uri the app opened (Device.OpenUri) went to another app: the screen says so once.
+            lock (AndroidPlatformServices.OpenedUris)
+                for (; openedUrisShown < AndroidPlatformServices.OpenedUris.Count; openedUrisShown++)
+                    text.AppendLine($"(opened {AndroidPlatformServices.OpenedUris[openedUrisShown]})");
             return text.ToString().TrimEnd();
         }
 

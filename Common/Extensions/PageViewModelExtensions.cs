@@ -1,0 +1,34 @@
+using Common.ViewModels;
+using Xamarin.Forms;
+
+namespace Common.Extensions
+{
+    /// <summary>
+    /// Ties a view model to the page that shows it: once the page has left the application for good
+    /// (popped from its navigation or modal stack), the view model is disposed and lets go of the
+    /// shared caches it listens to.
+    /// </summary>
+    public static class PageViewModelExtensions
+    {
+        public static void SetViewModel(this Page page, ViewModelBase viewModel)
+        {
+            var shown = false;
+            page.Appearing += (sender, args) => shown = IsInApplication(page);
+            page.Disappearing += (sender, args) => Device.BeginInvokeOnMainThread(() =>
+            {
+                if (shown && !IsInApplication(page))
+                {
+                    shown = false;
+                    viewModel.DisposeViewModel();
+                }
+            });
+        }
+
+        static bool IsInApplication(Element element)
+        {
+            while (element.Parent != null)
+                element = element.Parent;
+            return element is Application;
+        }
+    }
+}
