@@ -27,8 +27,10 @@ namespace Common.Controls
             var tap = new TapGestureRecognizer();
             tap.Tapped += (sender, e) =>
             {
-                if (IsEnabled && TapCommand?.CanExecute(null) == true)
-                    TapCommand.Execute(null);
+                // The command is given the button's anchor: the middle of its top edge.
+                var anchor = new Point(X + Width / 2, Y);
+                if (IsEnabled && TapCommand?.CanExecute(anchor) == true)
+                    TapCommand.Execute(anchor);
             };
             GestureRecognizers.Add(tap);
         }

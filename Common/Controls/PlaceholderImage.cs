@@ -6,7 +6,7 @@ using System.Text;
 namespace Common.Controls
 {
     /// <summary>A blank (white) PNG of a given size, the photo a camera without a device takes.</summary>
-    internal static class PlaceholderImage
+    public static class PlaceholderImage
     {
         public static byte[] Png(int width, int height)
         {

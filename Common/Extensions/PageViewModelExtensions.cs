@@ -12,6 +12,8 @@ namespace Common.Extensions
     {
         public static void SetViewModel(this Page page, ViewModelBase viewModel)
         {
+            // The page shows the view model: DrawingPage binds its XAML through this call alone.
+            page.BindingContext = viewModel;
             var shown = false;
             page.Appearing += (sender, args) => shown = IsInApplication(page);
             page.Disappearing += (sender, args) => Device.BeginInvokeOnMainThread(() =>

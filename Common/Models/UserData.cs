@@ -17,6 +17,8 @@ namespace Common.Models
         public static string DisplayedName { get; set; }
         /// <summary>The FM server's base URL the user signed in to.</summary>
         public static string EndPoint { get; set; }
+        /// <summary>The session token the server gave at sign-in; a restart signs in with it again.</summary>
+        public static string Session { get; set; }
 
         public static void LoadSettings()
         {
@@ -27,6 +29,9 @@ namespace Common.Models
             CustomerID = s.GetString(Prefix + nameof(CustomerID), null);
             DisplayedName = s.GetString(Prefix + nameof(DisplayedName), null);
             EndPoint = s.GetString(Prefix + nameof(EndPoint), null);
+            Session = s.GetString(Prefix + nameof(Session), null);
+            if (IsLoggedIn)
+                FM.Service.WS.S.Session = Session;
         }
 
         public static void Save()
@@ -38,6 +43,7 @@ namespace Common.Models
             s.SetString(Prefix + nameof(CustomerID), CustomerID);
             s.SetString(Prefix + nameof(DisplayedName), DisplayedName);
             s.SetString(Prefix + nameof(EndPoint), EndPoint);
+            s.SetString(Prefix + nameof(Session), Session);
         }
 
         /// <summary>Forgets the user, here and in the stored settings.</summary>
@@ -49,6 +55,8 @@ namespace Common.Models
             CustomerID = null;
             DisplayedName = null;
             EndPoint = null;
+            Session = null;
+            FM.Service.WS.S.Session = null;
             Save();
         }
     }

@@ -202,7 +202,7 @@ namespace FMServer
                     RelatedBuildingMasterIDs = new List<int> { t.RelatedBuildingMasterID }
                 }).ToList();
             var statuses = folder.Statuses.Any() ? folder.Statuses : Enum.GetValues(typeof(WorkOrderStatusEnum)).Cast<WorkOrderStatusEnum>().Except(closedStatuses).ToList();
-            return State.WorkOrders.Where(w => statuses.Contains(w.Status) && (!folder.OnlyMine || IsMine(w))).Select(w => new WorkOrderCompactItem
+            return State.WorkOrders.Where(w => statuses.Contains(w.Status) && (!folder.OnlyMine || IsMine(w)) && (!folder.Overdue || w.EndDate < DateTime.Now)).Select(w => new WorkOrderCompactItem
             {
                 MasterID = w.MasterID,
                 ObjectType = CalbedexFmObjectTypeEnum.PMWO,

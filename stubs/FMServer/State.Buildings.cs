@@ -98,7 +98,7 @@ namespace FMServer
         public int MasterID { get; set; }
         public string Name { get; set; }
         public string Manufacturer { get; set; }
-        public string Warranty { get; set; }
+        public int Warranty { get; set; }
         public string ClassificationCode { get; set; }
     }
 }

@@ -68,6 +68,8 @@ namespace FMServer
         public List<WorkOrderStatusEnum> Statuses { get; set; } = new List<WorkOrderStatusEnum>();
         public List<HelpDeskStatusEnum> TicketStatuses { get; set; } = new List<HelpDeskStatusEnum>();
         public bool OnlyMine { get; set; }
+        /// <summary>Only the work orders whose deadline has passed.</summary>
+        public bool Overdue { get; set; }
     }
 
     public class HistoryEntry

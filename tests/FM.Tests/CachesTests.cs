@@ -127,6 +127,8 @@ namespace FM.Tests
 
             Assert.Equal(0, outbox.GetAllActionsCount());
             Assert.Equal(WorkOrderStatusEnum.Completed, server.State.WorkOrders.Single(w => w.MasterID == 1002).Status);
+            // The sent action started a new read of the folders; without it the fresh counts are kept.
+            await folders.UpdateAsync(alwaysUpdate: false);
             Assert.Equal(1, folders.GetInboxCount());
         }
 

@@ -99,7 +99,7 @@ namespace FM.Tests
             var closed = await client.GetWorkOrderAsync(1001);
             Assert.False(closed.IsEditable);
             Assert.Equal(30, closed.MinutesRegistered);
-            Assert.Contains(await client.GetWorkOrdersForFolderAsync(6), i => i.MasterID == ticket.MasterID && i.HelpDeskDescription == "Door is stuck");
+            Assert.Contains(await client.GetWorkOrdersForFolderAsync(519), i => i.MasterID == ticket.MasterID && i.HelpDeskDescription == "Door is stuck");
             Assert.Equal(server.State.Tickets.Count(t => t.HDStatus == HelpDeskStatusEnum.Registered), folders.Single(f => f.Name == "New tickets").Count);
         }
     }

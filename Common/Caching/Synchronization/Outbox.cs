@@ -107,7 +107,8 @@ namespace Common.Caching.Synchronization
         public void Fire(bool immediate = false)
         {
             var pass = Task.Run(SendAllAsync);
-            if (immediate)
+            // A handler of a pass's event that fires again cannot wait: the pass waits for it.
+            if (immediate && !raising)
                 pass.Wait();
             else
                 pass.ContinueWith(CalbedexUtil.ReportError, TaskContinuationOptions.OnlyOnFaulted);
@@ -142,20 +143,36 @@ namespace Common.Caching.Synchronization
                         LastError = e;
                         action.LastError = e.Message;
                         store.Update(action.OutboxID, JsonConvert.SerializeObject(action));
-                        Failed?.Invoke(this, action);
-                        Changed?.Invoke(this, action);
+                        Raise(Failed, action);
+                        Raise(Changed, action);
                         continue;
                     }
                     store.Delete(action.OutboxID);
                     lock (actions)
                         actions.Remove(action);
-                    Sent?.Invoke(this, action);
-                    Changed?.Invoke(this, action);
+                    Raise(Sent, action);
+                    Raise(Changed, action);
                 }
             }
             finally
             {
                 sending.Release();
+            }
+        }
+
+        [ThreadStatic]
+        static bool raising;
+
+        void Raise(EventHandler<T> handler, T action)
+        {
+            raising = true;
+            try
+            {
+                handler?.Invoke(this, action);
+            }
+            finally
+            {
+                raising = false;
             }
         }
 

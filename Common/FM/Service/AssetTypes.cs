@@ -91,7 +91,7 @@ namespace FM.Service
     {
         public int MasterID { get; set; }
         public string Name { get; set; }
-        public string Warranty { get; set; }
+        public int Warranty { get; set; }
     }
 
     public class ProductFilter
@@ -104,7 +104,7 @@ namespace FM.Service
         public int MasterID { get; set; }
         public string Title { get; set; }
         public string Detail { get; set; }
-        public string Warranty { get; set; }
+        public int Warranty { get; set; }
     }
 
     public class MeterMobile

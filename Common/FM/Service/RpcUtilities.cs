@@ -59,7 +59,7 @@ namespace FM.Service
             text.Spans.Add(new Span { Text = string.IsNullOrEmpty(info.Name) ? info.ObjectType.ToString() : info.Name, FontAttributes = FontAttributes.Bold });
             if (!string.IsNullOrEmpty(info.BuildingName) && info.ObjectType != CalbedexFmObjectTypeEnum.Building)
                 text.Spans.Add(new Span { Text = "\n" + info.BuildingName });
-            if (!string.IsNullOrEmpty(info.RoomName))
+            if (!string.IsNullOrEmpty(info.RoomName) && info.ObjectType != CalbedexFmObjectTypeEnum.RoomMasterRecord)
                 text.Spans.Add(new Span { Text = "\n" + info.RoomName });
             return text;
         }

@@ -25,7 +25,7 @@ namespace FMApp.Assets.Utilities
     /// Inverse of GetDisplayName. It compares against the translated label, so it only matches text
     /// produced under the same language.
     /// </summary>
-    public static AssetMobileAction DisplayNameToAction(string displayName)
+    public static AssetMobileAction DisplayNameToAction(this string displayName)
     {
       var result = Actions.FirstOrDefault(x => x.Item2 == displayName);
       return result?.Item1 ?? AssetMobileAction.Unknown;

@@ -1,16 +1,12 @@
-using Calbedex.Shared.Xml;
 using FM.Assets.Caching;
 using FM.Common.Caching;
-using FM.Common.Helpers;
 using FM.Rooms.Caching;
 using FM.Service;
-using FMApp.Attachments.Pages;
 using Common.Caching.Synchronization;
 using Common.Models;
 using Common.Utilities;
 using Common.ViewModels;
 using Calbedex.Shared.Geometry2D;
-using Calbedex.Shared.Support;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,7 +14,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
-using FM.Common.Managers;
 
 namespace FMApp.Assets.ViewModels
 {

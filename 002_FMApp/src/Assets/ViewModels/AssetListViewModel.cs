@@ -3,7 +3,6 @@ using Common.Caching.Synchronization;
 using Common.Models;
 using Common.Utilities;
 using Common.ViewModels;
-using DaluxSharedNetStandard;
 using FM;
 using FM.Assets.Caching;
 using FM.Common;
@@ -15,7 +14,6 @@ using System;
 using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
-using XamUtilities.Utilities;
 
 namespace FMApp.Assets.ViewModels
 {

@@ -1,4 +1,3 @@
-using Common.CachePattern;
 using Common.Caching;
 using Common.Caching.Synchronization;
 using Common.Models;
@@ -17,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Xamarin.Forms;
-using XamUtilities.Utilities;
 
 namespace FMApp.Assets.ViewModels
 {
@@ -210,7 +208,7 @@ namespace FMApp.Assets.ViewModels
 		/// Non-positive ids mean "not given": building keeps the current one, room becomes all
 		/// rooms (0).
 		/// </summary>
-		public void UpdatePlacement(int buildingMasterId, int roomMasterId)
+		public void UpdatePlacement(int buildingMasterId = 0, int roomMasterId = 0)
 		{
 			// Only a real building id is stored as last used and saved.
 			if (buildingMasterId > 0)

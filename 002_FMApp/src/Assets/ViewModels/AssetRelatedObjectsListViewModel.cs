@@ -1,10 +1,8 @@
-using Common.CachePattern;
 using Common.Caching;
 using Common.Models;
 using Common.Utilities;
 using Common.ViewModels;
 using FM;
-using FM.Asset.Caching;
 using FM.Common;
 using FM.Common.Caching;
 using FM.Service;
@@ -13,7 +11,6 @@ using FMApp.Common.Views;
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
-using XamUtilities.Utilities;
 
 namespace FMApp.Assets.ViewModels
 {

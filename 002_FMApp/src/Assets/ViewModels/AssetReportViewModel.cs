@@ -4,9 +4,7 @@ using System.Resources;
 using System.Threading.Tasks;
 using Calbedex.Shared.Geometry2D;
 using FM.Assets.Caching;
-using FM.Assets.Caching.LinkType;
 using FM.Common.Caching;
-using FM.Common.Utilities;
 using FM.Common.Views;
 using FM.PreventiveMaintenance.Caching;
 using FM.Service;
@@ -15,20 +13,16 @@ using FMApp.Assets.Views;
 using FMApp.Common.ViewModels;
 using FMApp.Models;
 using FMApp.PreventiveMaintenance.Views;
-using Common.Caching.Report;
 using Common.Caching.Synchronization;
-using Common.Constants;
 using Common.Controls;
 using Common.Extensions;
 using Common.Utilities;
 using Common.ViewModels;
-using FM.PreventiveMaintenance.Caching.LinkType;
 using FMApp.PreventiveMaintenance.ViewModels;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using OSTC = FM.Service.ObjectSearchTypeConstants;
 using FM.Common.ViewModels;
-using FM.Common.Caching.LinkType;
 
 namespace FMApp.Assets.ViewModels
 {

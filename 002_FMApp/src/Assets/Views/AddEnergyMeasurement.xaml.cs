@@ -96,12 +96,12 @@ namespace FMApp.Assets.Views
                 Title = L.T("Reading"),
                 Children = new List<FormEntry>
                 {
-                    readingEntry = new FloatFormEntry(ViewModel, nameof(ViewModel.MeterValue))
+                    (readingEntry = new FloatFormEntry(ViewModel, nameof(ViewModel.MeterValue))
                     {
                             Label = L.T("Reading value"),
                             FocusOnCreate = true,
                             MaxValue = ViewModel.meterMobile.OverflowValue
-                    },
+                    }),
                     new DateFormEntry(ViewModel, nameof(ViewModel.MeasurementDate))
                     {
                         Label = L.T("Date")

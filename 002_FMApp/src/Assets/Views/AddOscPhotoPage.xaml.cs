@@ -1,12 +1,10 @@
 using System;
 using Common.Controls;
-using Common.Controls.FullScreenImage;
 using Common.Extensions;
 using Common.ViewModels;
 using Common.Utilities;
 using Common.Views;
 using FMApp.Assets.ViewModels;
-using FMApp.Common.Utilities;
 using FMApp.DependencyServices;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;

@@ -11,14 +11,10 @@ using Common.DependencyServices;
 using Common.Extensions;
 using FM.Assets.Caching;
 using FM.Common.Caching;
-using FM.Common.Controls;
 using FM.Common.Models;
 using FM.Service;
 using FMApp.Assets.ViewModels;
-using FMApp.Buildings.Scanning;
 using FMApp.Common.ViewModels;
-using FMApp.Maintenance.ViewModels;
-using FMApp.Maintenance.Views;
 using FMApp.Common.Views;
 using Common.Caching;
 using Common.Caching.Synchronization;
@@ -173,9 +169,7 @@ namespace FMApp.Assets.Views
         private void SelectFilterBuilding(object sender = null, TapEventArgs tapEventArgs = null)
         {
             SelectLocationPage page = new SelectLocationPage(new SelectLocationPageSettings(SelectLocationType.SelectBuilding),
-                selectedBuildingMasterId: ViewModel.Filter?.BuildingMasterId ?? 0,
-                onlyAllowOneLevel: false,
-                showAllLabelBuilding: false);
+                selectedId: ViewModel.Filter?.BuildingMasterId ?? 0);
             page.SelectionFinishedHandler += Page_BuildingSelected;
 
             // Set before pushing, because the picker's own OnAppearing cycle brings this page back
@@ -194,7 +188,7 @@ namespace FMApp.Assets.Views
         private void SelectFilterRoom(object sender, TapEventArgs tapEventArgs)
         {
             SelectRoomPage page = new SelectRoomPage(this.ViewModel.Filter.BuildingMasterId,
-                this.ViewModel.Filter.RoomMasterId, showAllLabelRoom: false);
+                this.ViewModel.Filter.RoomMasterId);
             page.RoomSelected += Room_Selected;
             this.Navigation.PushAsyncFixed(page);
         }
@@ -203,7 +197,7 @@ namespace FMApp.Assets.Views
         {
             ((SelectRoomPage) sender).RoomSelected -= Room_Selected;
             // Only the room changes, and the building from the current filter is kept.
-            this.ViewModel.UpdatePlacement(roomMasterID: r.MasterID);
+            this.ViewModel.UpdatePlacement(roomMasterId: r.MasterID);
             Device.BeginInvokeOnMainThread(() => this.Navigation.PopAsyncFixed());
         }
 

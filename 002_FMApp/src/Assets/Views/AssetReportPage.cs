@@ -5,7 +5,6 @@ using Common.Extensions;
 using Common.Utilities;
 using FM.PreventiveMaintenance.Utilities;
 using FM.Service;
-using FMApp.Assets.Controls;
 using FMApp.Assets.Utilities;
 using FMApp.Assets.ViewModels;
 using FMApp.Common.Controls;

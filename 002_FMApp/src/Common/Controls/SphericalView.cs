@@ -288,7 +288,7 @@ namespace FMApp.Common.Controls
                 // even when this one fails.
                 streamLoaded = true;
 
-                var request = (HttpWebRequest)WebRequest.Create("http://192.168.1.1:80/osc/commands/execute");
+                var request = (HttpWebRequest)WebRequest.Create("http://" + SharedOscClient.CameraAddress + "/osc/commands/execute");
                 request.Method = "POST";
                 request.Timeout = 5000;
                 request.ContentType = "application/json; charset = utf-8";

@@ -20,10 +20,15 @@ namespace FMApp.Common.Service
 
         public bool Initialized = false;
 
+        /// <summary>
+        /// The camera's host:port on its Wi-Fi, from the FM_CAMERA setting (127.0.0.1:5082, the stand-in camera, when unset).
+        /// </summary>
+        public static string CameraAddress => Environment.GetEnvironmentVariable("FM_CAMERA") ?? "127.0.0.1:5082";
+
         public async Task<bool> Init()
         {
             Client = new HttpClient();
-            Client.BaseAddress = new Uri(string.Format("http://{0}:{1}/", "192.168.1.1", "80"));
+            Client.BaseAddress = new Uri(string.Format("http://{0}/", CameraAddress));
 
             // Short timeout while probing, so a camera that is not reachable fails fast; it is
             // raised to ten seconds only once setup succeeds.
@@ -70,7 +75,8 @@ namespace FMApp.Common.Service
             // Photo mode is sent with the SessionId from this call or from an earlier one.
             await SetPhotoMode();
 
-            Client.Timeout = TimeSpan.FromMilliseconds(10000);
+            // A started HttpClient keeps its timeout, so the longer one comes with a new client.
+            Client = new HttpClient { BaseAddress = Client.BaseAddress, Timeout = TimeSpan.FromMilliseconds(10000) };
             Initialized = true;
 
             return true;
@@ -128,7 +134,7 @@ namespace FMApp.Common.Service
                 return "error";
         }
 
-        public async Task<object> GetCommandStatus(string commandId)
+        public async Task<dynamic> GetCommandStatus(string commandId)
         {
             var content = new { id = commandId };
             var result = await PerformPostRequest("osc/commands/status", content);
@@ -147,7 +153,7 @@ namespace FMApp.Common.Service
                 return "error";
         }
 
-        public async Task<object> TakePicture()
+        public async Task<dynamic> TakePicture()
         {
 
             return await ExecuteCommand("takePicture", new { sessionId = SessionId });

@@ -2,15 +2,12 @@ using Common.Caching.Synchronization;
 using Common.ViewModels;
 using FM.Common.Caching;
 using FM.Service;
-using FMApp.Common.Caching;
-using FMApp.Common.Converters;
 using FMApp.Common.Helpers;
-using FMApp.Common.Views.BuildingContactPage;
+using static FMApp.Common.Views.BuildingContactPage;
 using FMApp.Models;
 using System;
 using System.Collections.Generic;
 using Common.Utilities;
-using Common.Service;
 using System.Linq;
 
 namespace FMApp.Common.ViewModels

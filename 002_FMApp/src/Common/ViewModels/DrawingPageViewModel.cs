@@ -27,6 +27,7 @@ using Common.DependencyServices;
 using System.IO;
 using Common.Controls;
 using FMApp.DependencyServices;
+using FMApp.Common.Models;
 
 namespace FMApp.Common.ViewModels
 {
@@ -308,7 +309,7 @@ namespace FMApp.Common.ViewModels
                     return false;
                 }
 
-                return _showFilterButton && Mode == Mode.View && !UserCache.Instance.Settings.NoObjectAccess;
+                return _showFilterButton && Mode == Mode.ViewRegistrations && !UserCache.Instance.Settings.NoObjectAccess;
             }
             set
             {
@@ -333,7 +334,7 @@ namespace FMApp.Common.ViewModels
                     return false;
                 }
                 
-                return _showFilterBar && Mode == Mode.View && !UserCache.Instance.Settings.NoObjectAccess;
+                return _showFilterBar && Mode == Mode.ViewRegistrations && !UserCache.Instance.Settings.NoObjectAccess;
             }
             set
             {
@@ -768,7 +769,7 @@ namespace FMApp.Common.ViewModels
 
         public bool CanCreateRegistrations
         {
-            get { return Mode == Mode.View && (UserCache.Instance.Settings.AllowEditBuildingParts || UserCache.Instance.Settings.AllowEditPreventiveMaintenance); }
+            get { return Mode == Mode.ViewRegistrations && (UserCache.Instance.Settings.AllowEditBuildingParts || UserCache.Instance.Settings.AllowEditPreventiveMaintenance); }
         }
         public bool CanShowRegistrations
         {

@@ -45,7 +45,6 @@ namespace FMApp.Common.ViewModels
         public async void Load()
         {
             IsBusy = true;
-            ShowNoData = false;
             if (url != null && (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
             {
                 await new SimpleHttpClient().DownloadStreamAsync(url.HTTPSify(), stream =>

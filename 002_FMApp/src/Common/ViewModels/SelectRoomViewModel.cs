@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using Common.Caching;
-using Common.Controllers;
 using Common.Models;
 using Common.Utilities;
 using Common.Views;

@@ -3,7 +3,6 @@ using Common.Models;
 using Common.Utilities;
 using FM.Service;
 using Xamarin.Forms;
-using FM.Common.Helpers;
 
 namespace FMApp.Common.ViewModels
 {

@@ -6,7 +6,6 @@ using Common.Utilities;
 using Calbedex.Shared.Geometry2D;
 using FM.Assets.Caching;
 using FM.Common.Caching;
-using FM.Common.Controls;
 using FM.PreventiveMaintenance.Caching;
 using FM.Rooms.Caching;
 using FM.Service;

@@ -12,7 +12,6 @@ using Common.DependencyServices;
 using Common.Extensions;
 using Common.Utilities;
 using Common.Views;
-using FM.Common.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -69,7 +69,7 @@ namespace Common.Views
         private void SetDrawings()
         {
             List<FloorItem> floors = UserCache.Instance.FloorCache.GetFloorsForBuilding(SelectedBuilding.MasterID)
-                                              .Select(x => FloorItem.From(x)).OrderByDescending(x => x.FloorNumber)
+                                              .Select(x => FloorItem.From(x, false, false)).OrderByDescending(x => x.FloorNumber)
                                               .ToList();
             DrawingItems = new ObservableCollection<FloorItem>(floors);
         }

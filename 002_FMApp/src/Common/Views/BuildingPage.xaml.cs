@@ -39,7 +39,7 @@ public partial class BuildingPage : ContentPage
 
     private async void AssetsClicked(object sender, EventArgs e)
     {
-        var assetListPage = new Assets.Views.AssetListPage(new FM.Service.AssetFilter { BuildingMasterId = ViewModel.SelectedBuilding.MasterID }, folderId: 0, titleOverride: global::Common.Utilities.L.T("Assets for building"));
+        var assetListPage = new Assets.Views.AssetListPage(new FM.Service.AssetFilter { BuildingMasterId = ViewModel.SelectedBuilding.MasterID }, 0, global::Common.Utilities.L.T("Assets for building"));
         assetListPage.BuildingMasterID = ViewModel.SelectedBuilding.MasterID;
 
         await Navigation.PushAsyncFixed(assetListPage);
@@ -102,7 +102,7 @@ public partial class BuildingPage : ContentPage
 
     private async void EditBuildingClicked(object sender, EventArgs e)
     {
-        var page = new FMApp.Buildings.Views.BuildingReportPage(masterId: ViewModel.SelectedBuilding.MasterID, frm: "");
+        var page = new FMApp.Buildings.Views.BuildingReportPage(masterId: ViewModel.SelectedBuilding.MasterID, title: "");
         await Navigation.PushAsyncFixed(page);
     }
 

@@ -10,7 +10,6 @@ using Calbedex.Shared.Rendering;
 using FM.Service;
 using FMApp.Assets.ViewModels;
 using FMApp.Assets.Views;
-using FMApp.Common.Caching;
 using FMApp.Common.Controls;
 using FMApp.Common.Helpers;
 using FMApp.Common.ViewModels;
@@ -34,7 +33,6 @@ using Common.Converters;
 using Common.Resources;
 using Common.ViewModels;
 using Common.Views;
-using Common.Views.Popups;
 
 using FM.Assets.Caching;
 using FM.Common.Caching;
@@ -372,7 +370,7 @@ namespace FMApp.Common.Views
                         Header = hi.Header,
                         Label = hi.Label,
                         LevelExternalID = hi.LevelExternalID,
-                        Type = hi.Type
+                        Type = (DrawingHierarchyType)hi.Type
                     };
 
                     if (hi.Children != null && hi.Children.Count > 0)
@@ -489,7 +487,7 @@ namespace FMApp.Common.Views
             if (ViewModel.Mode == Common.ViewModels.Mode.ViewLocation || ViewModel.Mode == Common.ViewModels.Mode.ScreenCapture)
             {
                 if (ViewModel.Selection.MapPosition != null &&
-                	ViewModel.Selection.LocationType != LocationType.Unknown &&
+                	ViewModel.Selection.LocationType != LocationType.None &&
                 	ViewModel.Mode != Common.ViewModels.Mode.ScreenCapture)
                 {
                     // The stored click position is used for the spot only with a 3D location.
@@ -509,7 +507,7 @@ namespace FMApp.Common.Views
             else if (ViewModel.Mode == Common.ViewModels.Mode.SelectLocation)
             {
                 if (ViewModel.Selection.MapPosition != null &&
-                	ViewModel.Selection.LocationType != LocationType.Unknown)
+                	ViewModel.Selection.LocationType != LocationType.None)
                 {
                     TileViewShowSpot(ResourceManager.Type.FMLocation);
                 }

@@ -6,8 +6,6 @@ using Xamarin.Forms;
 
 using FMApp.Common.ViewModels;
 using FM.Service;
-using FM.Common.Helpers;
-using FM.Common.Controls;
 using FMApp.Common.Models;
 using Common.Extensions;
 using Common.Utilities;
@@ -15,7 +13,6 @@ using Common.Controls.Form;
 using FM.Common.Caching;
 using static Common.DependencyServices.DependencyServiceFactory;
 using static FM.Service.WS;
-using FM.Common.WebService;
 
 namespace FMApp.Common.Views
 {

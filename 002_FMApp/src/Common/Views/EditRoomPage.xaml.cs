@@ -1,8 +1,6 @@
-using FM.Common.Controls;
 using Common.Controls.Form;
 using Common.Extensions;
 using Common.Utilities;
-using FM.Common.Helpers;
 using FMApp.Common.ViewModels;
 using FM.Service;
 using System;

@@ -11,6 +11,7 @@ using System;
 using System.Linq;
 using System.Xml.Linq;
 using MR.Gestures;
+using Common.Controls;
 using Common.Controls.Form;
 using Common.Controls.Form.Entries;
 using Common.DependencyServices;

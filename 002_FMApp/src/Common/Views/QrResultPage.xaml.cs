@@ -86,7 +86,7 @@ namespace FMApp.Common.Views
                         await Navigation.PushAsyncFixed(new AssetReportPage(info.MasterID, info.Name));
                     break;
                 case QrActionEnum.RegisterHelpdesk:
-                    await Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new RegisterHelpdeskPage(info)));
+                    await Navigation.PushAsyncFixed(new RegisterHelpdeskPage(new RegisterHelpdeskViewModel(info)));
                     break;
                 case QrActionEnum.CreateWorkOrder:
                     var viewModel = new EditWorkOrderViewModel(RpcUtilities.GetEmptyWorkOrder(), WorkOrderMobileAction.Add);

@@ -247,6 +247,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             var cache = UserCache.Instance.WorkOrderFolderCache;
             // The handler removes itself on the first CacheChanged, so each cache is observed for
             // exactly one update.
+            // A step run again before its answer must not listen twice: each answer would count twice.
+            cache.CacheChanged -= WorkOrderFolder_CacheCacheChanged;
             cache.CacheChanged += WorkOrderFolder_CacheCacheChanged;
             cache.Update(false, true);
         }
@@ -269,6 +271,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
             Detail = Language.Translate("Buildings");
             var cache = BuildingCache.Instance;
+            cache.CacheChanged -= BuildingCache_CacheChanged;
             cache.CacheChanged += BuildingCache_CacheChanged;
             cache.Update(false, true);
         }
@@ -289,6 +292,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             Detail = Language.Translate("Organization");
 
             var cache = UserCache.Instance.OrganisationCache;
+            cache.CacheChanged -= OrganisationCache_CacheChanged;
             cache.CacheChanged += OrganisationCache_CacheChanged;
             cache.Update(false, true);
         }
@@ -308,6 +312,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
             Detail = Language.Translate("Layer fields");
             var cache = LayerFieldCache.Instance;
+            cache.CacheChanged -= LayerFieldCacheCacheChanged;
             cache.CacheChanged += LayerFieldCacheCacheChanged;
             cache.Update(false, true);
         }
@@ -336,6 +341,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
                 var cache = UserCache.Instance.WorkOrderListCache;
                 cache.Folder = folder;
+                cache.CacheChanged -= WorkOrderList_CacheCacheChanged;
                 cache.CacheChanged += WorkOrderList_CacheCacheChanged;
                 cache.Update(false, true);
             }

@@ -60,8 +60,8 @@ namespace FMApp.PreventiveMaintenance.Views
 		}
 
 		/// <summary>
-		/// Check in/out is the QR scan that starts or stops the timer on this work order; every
-		/// other action goes to the view model as it is.
+		/// Check in/out is the QR scan that starts or stops the timer on this work order, and editing
+		/// the linked ticket opens the ticket editor; every other action goes to the view model.
 		/// </summary>
 		async void Perform(string viewModelAction)
 		{
@@ -69,6 +69,9 @@ namespace FMApp.PreventiveMaintenance.Views
 			{
 				case WorkOrderMobileAction.CheckInOut:
 					await ScanQr();
+					break;
+				case WorkOrderMobileAction.EditHelpDesk when ReportViewModel.Ticket != null:
+					await Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new FM.Common.Views.EditTicketPage(ReportViewModel.Ticket)));
 					break;
 				default:
 					Action(viewModelAction);

@@ -5,7 +5,6 @@ using Common.Controls.Form;
 using Common.Controls.Form.Entries;
 using Common.Extensions;
 using Common.Utilities;
-using FM.Service;
 using FMApp.PreventiveMaintenance.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -13,17 +12,17 @@ using Xamarin.Forms.Xaml;
 namespace FMApp.PreventiveMaintenance.Views
 {
     /// <summary>
-    /// Registers a helpdesk case on a scanned room, building or asset: topic, description, placement
-    /// and photos. Sending queues the case in the outbox and closes the page.
+    /// Registers a helpdesk case on a room, building or asset: topic, description, placement and
+    /// photos. Sending queues the case in the outbox and goes back.
     /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class RegisterHelpdeskPage : ContentPage
     {
         public RegisterHelpdeskViewModel ViewModel;
 
-        public RegisterHelpdeskPage(HelpdeskObjectInfo objectInfo)
+        public RegisterHelpdeskPage(RegisterHelpdeskViewModel viewModel)
         {
-            ViewModel = new RegisterHelpdeskViewModel(objectInfo);
+            ViewModel = viewModel;
             BindingContext = ViewModel;
             this.SetViewModel(ViewModel);
             ViewModel.SendHandler += ViewModel_SendHandler;
@@ -68,7 +67,7 @@ namespace FMApp.PreventiveMaintenance.Views
 
         void ViewModel_SendHandler(object sender, EventArgs e)
         {
-            Navigation.PopModalAsyncFixed(true);
+            Navigation.PopAsyncFixed(true);
         }
 
         void ViewModel_MissingFieldsHandler(object sender, List<string> missingFields)

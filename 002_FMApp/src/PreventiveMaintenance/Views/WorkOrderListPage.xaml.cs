@@ -24,6 +24,9 @@ namespace FMApp.PreventiveMaintenance.Views
 		readonly WorkOrderListViewModel ViewModel;
 		bool justCreated = true;
 
+		/// <summary>The building the list was opened from; a new work order is placed on it.</summary>
+		public Building Building;
+
 		public WorkOrderListPage(WorkOrderFolder folder, Filter filter = null)
 		{
 			ViewModel = new WorkOrderListViewModel(folder, filter);
@@ -65,7 +68,10 @@ namespace FMApp.PreventiveMaintenance.Views
 
 		void ViewModel_NewWorkOrder(object sender, EventArgs e)
 		{
-			Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(RpcUtilities.GetEmptyWorkOrder(), WorkOrderMobileAction.Insert)));
+			var workOrder = RpcUtilities.GetEmptyWorkOrder();
+			if (Building != null)
+				workOrder.RelatedBuildingMasterID = Building.MasterID;
+			Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(workOrder, WorkOrderMobileAction.Insert)));
 		}
 
 		void ViewModel_FilterClicked(object sender, EventArgs e)

@@ -12,7 +12,6 @@ using FM.Common.Caching;
 using FM.PreventiveMaintenance.Caching;
 using FM.Rooms.Caching;
 using FM.Service;
-using FM.Service.WSUtilities;
 using FMApp.Common.Helpers;
 using FMApp.Common.ViewModels;
 using FMApp.Models;

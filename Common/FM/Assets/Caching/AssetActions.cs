@@ -30,7 +30,7 @@ namespace FM.Assets.Caching
                 return;
             user.AssetListCache.MarkStale();
             user.GetAssetReportCache(Data.MasterID).MarkStale();
-            await user.AssetFolderCache.UpdateAsync(false, true);
+            user.AssetFolderCache.Update(false, true);
         }
     }
 
@@ -56,7 +56,7 @@ namespace FM.Assets.Caching
             await WS.S.AddImageRegistrationAsync(Data);
             var user = UserCache.Instance;
             if (user != null)
-                await user.SignPositionCache.UpdateAsync(false, true);
+                user.SignPositionCache.Update(false, true);
         }
     }
 }

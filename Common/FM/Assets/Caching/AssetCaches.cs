@@ -32,7 +32,11 @@ namespace FM.Assets.Caching
 
         protected override Task<List<AssetFolder>> FetchAsync() => WS.S.GetAssetFoldersAsync(Filter);
 
-        public List<AssetFolder> Folders => Data;
+        /// <summary>The held folders; none (an empty list) before the first answer.</summary>
+        public List<AssetFolder> Folders => Data ?? new List<AssetFolder>();
+
+        /// <summary>The assets of the building by the held folder counts of the building alone; null when none are held.</summary>
+        internal int? CountOfBuilding(int buildingMasterID) => ReadStored(AssetKey.Of(new AssetFilter { BuildingMasterId = buildingMasterID }))?.Sum(f => f.Count);
     }
 
     /// <summary>The assets a filter finds.</summary>
@@ -52,10 +56,15 @@ namespace FM.Assets.Caching
 
         public List<AssetListItem> Assets => Data;
 
-        /// <summary>The number of held assets of the building (all its assets, as listed for the building alone).</summary>
+        /// <summary>
+        /// The number of assets of the building, as last read: the asset folders' counts of the
+        /// building, else the list of the building alone; 0 when neither is held.
+        /// </summary>
         public int GetAmountOfEntriesForBuilding(int buildingMasterID)
         {
-            return ReadStored(AssetKey.Of(new AssetFilter { BuildingMasterId = buildingMasterID }))?.Count ?? 0;
+            return UserCache.Instance?.AssetFolderCache.CountOfBuilding(buildingMasterID)
+                ?? ReadStored(AssetKey.Of(new AssetFilter { BuildingMasterId = buildingMasterID }))?.Count
+                ?? 0;
         }
     }
 

@@ -28,7 +28,7 @@ namespace FM.Common.Caching
             if (user == null)
                 return;
             user.BuildingReportCache.MarkStale();
-            await user.Buildings.UpdateAsync(false, true);
+            user.Buildings.Update(false, true);
         }
     }
 }

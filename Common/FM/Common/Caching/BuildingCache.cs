@@ -86,8 +86,8 @@ namespace FM.Common.Caching
 
         protected override async Task<List<Lot>> FetchAsync()
         {
-            var lots = await WS.S.GetLotsAsync();
-            return lots.Select(l => new Serializer().Deserialize<Lot>(new Serializer().Serialize(l))).ToList();
+            var serializer = new Serializer();
+            return serializer.Deserialize<List<Lot>>(serializer.Serialize(await WS.S.GetLotsAsync()));
         }
 
         List<Lot> Lots => Data ?? new List<Lot>();

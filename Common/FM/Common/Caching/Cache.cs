@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Common.Utilities;
 using Common.ViewModels;
 using Newtonsoft.Json;
 using Plugin.Connectivity;
+using Xamarin.Forms;
 
 namespace FM.Common.Caching
 {
@@ -34,6 +36,7 @@ namespace FM.Common.Caching
         readonly string folder;
         readonly object sync = new object();
         T data;
+        DateTime? lastUpdated;
         string loadedKey;
         bool stale;
         Task running;
@@ -48,7 +51,15 @@ namespace FM.Common.Caching
 
         public Exception LastError { get; private set; }
 
-        public DateTime? LastUpdated { get; private set; }
+        /// <summary>When the held data was read from the server; null when none is held.</summary>
+        public DateTime? LastUpdated
+        {
+            get
+            {
+                lock (sync)
+                    return Data == null ? null : lastUpdated;
+            }
+        }
 
         /// <summary>Whether data is held, read from the server or the data folder.</summary>
         public bool DataLoaded => Data != null;
@@ -65,7 +76,7 @@ namespace FM.Common.Caching
                     {
                         var stored = Read(key);
                         data = stored?.Data;
-                        LastUpdated = stored?.LastUpdated;
+                        lastUpdated = stored?.LastUpdated;
                         loadedKey = key;
                     }
                     return data;
@@ -109,14 +120,14 @@ namespace FM.Common.Caching
         /// <summary>Stores data for a key (as read elsewhere, e.g. for offline use); the current key's data is replaced.</summary>
         protected void Store(string key, T value, DateTime? updated)
         {
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(PathOf(key), JsonConvert.SerializeObject(new Stored { LastUpdated = updated, Data = value }));
             lock (sync)
             {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(PathOf(key), JsonConvert.SerializeObject(new Stored { LastUpdated = updated, Data = value }));
                 if (loadedKey == key)
                 {
                     data = value;
-                    LastUpdated = updated;
+                    lastUpdated = updated;
                 }
             }
         }
@@ -141,7 +152,7 @@ namespace FM.Common.Caching
             {
                 if (running != null && runningKey == key)
                     return running;
-                if (!alwaysUpdate && !stale && LastUpdated.HasValue && DateTime.Now - LastUpdated.Value < FreshFor && held != null)
+                if (!alwaysUpdate && !stale && lastUpdated.HasValue && DateTime.Now - lastUpdated.Value < FreshFor && held != null)
                     return Task.CompletedTask;
                 done = new TaskCompletionSource<bool>();
                 running = done.Task;
@@ -156,7 +167,8 @@ namespace FM.Common.Caching
             Exception error = null;
             try
             {
-                SetUpdating(true);
+                Updating = true;
+                OnMainThread(() => StatusChanged?.Invoke(this, EventArgs.Empty));
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
                 var value = await FetchAsync();
@@ -169,30 +181,43 @@ namespace FM.Common.Caching
             }
             LastError = error;
             lock (sync)
+            {
                 running = null;
-            try
-            {
-                SetUpdating(false);
-                if (error != null)
-                    Failed?.Invoke(this, EventArgs.Empty);
-                else if (key == Key)
-                    CacheChanged?.Invoke(this, EventArgs.Empty);
+                Updating = false;
             }
-            catch (Exception e)
+            OnMainThread(() =>
             {
-                // A listener's fault is reported, as every background fault is; the update itself is done.
-                CalbedexUtil.ReportError(e);
-            }
-            finally
-            {
-                done.SetResult(error == null);
-            }
+                try
+                {
+                    StatusChanged?.Invoke(this, EventArgs.Empty);
+                    if (error != null)
+                        Failed?.Invoke(this, EventArgs.Empty);
+                    else if (key == Key)
+                        CacheChanged?.Invoke(this, EventArgs.Empty);
+                }
+                catch (Exception e)
+                {
+                    // A listener's fault is reported, as every background fault is; the update itself is done.
+                    CalbedexUtil.ReportError(e);
+                }
+                finally
+                {
+                    done.SetResult(error == null);
+                }
+            });
         }
 
-        void SetUpdating(bool updating)
+        /// <summary>
+        /// Screens listen to the events, so an update started off the UI thread (at start, or after
+        /// an outbox sent an action) raises them on the main thread; one started on a thread with
+        /// its own context raises them there.
+        /// </summary>
+        static void OnMainThread(Action action)
         {
-            Updating = updating;
-            StatusChanged?.Invoke(this, EventArgs.Empty);
+            if (SynchronizationContext.Current == null && Device.PlatformServices != null && Device.IsInvokeRequired)
+                Device.BeginInvokeOnMainThread(action);
+            else
+                action();
         }
 
         /// <summary>
@@ -219,7 +244,7 @@ namespace FM.Common.Caching
             {
                 data = null;
                 loadedKey = null;
-                LastUpdated = null;
+                lastUpdated = null;
                 if (Directory.Exists(folder))
                     foreach (var file in Directory.GetFiles(folder, Name + "*.json").Where(f => IsOwnFile(Path.GetFileNameWithoutExtension(f))))
                         File.Delete(file);

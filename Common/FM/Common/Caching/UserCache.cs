@@ -149,6 +149,8 @@ namespace FM.Common.Caching
         {
             try
             {
+                // onFailed never runs inside the call, even when the answer comes at once: App reads this cache after calling.
+                await Task.Yield();
                 await UpdateSettingsAsync();
             }
             catch (Exception e)

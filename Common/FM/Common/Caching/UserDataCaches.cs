@@ -111,7 +111,7 @@ namespace FM.Common.Caching
     /// <summary>The user-defined fields of work orders and assets (equipment).</summary>
     public class LayerFieldCache : Cache<Dictionary<CalbedexFmObjectTypeEnum, List<LayerFieldMobile>>>
     {
-        static readonly CalbedexFmObjectTypeEnum[] objectTypes = { CalbedexFmObjectTypeEnum.WorkOrder, CalbedexFmObjectTypeEnum.Equipment };
+        static readonly CalbedexFmObjectTypeEnum[] objectTypes = { CalbedexFmObjectTypeEnum.WorkOrder, CalbedexFmObjectTypeEnum.Equipment, CalbedexFmObjectTypeEnum.Building, CalbedexFmObjectTypeEnum.Space };
 
         public static LayerFieldCache Instance => UserCache.Instance?.LayerFields;
 

@@ -31,7 +31,7 @@ namespace FM.Measurements.Caching
             await WS.S.AddMeasurementAsync(Data);
             foreach (var report in UserCache.Instance?.AssetReports ?? new List<AssetReportCache>())
                 if (report.Asset?.Meter?.MasterID == Data.MeterMasterID)
-                    await report.UpdateAsync(false, true);
+                    report.Update(false, true);
         }
     }
 }

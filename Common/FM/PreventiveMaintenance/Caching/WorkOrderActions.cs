@@ -77,7 +77,7 @@ namespace FM.PreventiveMaintenance.Caching
                 await WS.S.AddTimeConsumptionAsync(Data.TimeConsumption);
             else
                 await WS.S.SaveWorkOrderAsync(Data.WorkOrderMobile);
-            await WorkOrderCachesAfterSend.RefreshAsync();
+            WorkOrderCachesAfterSend.Refresh();
         }
     }
 
@@ -101,7 +101,7 @@ namespace FM.PreventiveMaintenance.Caching
         public override async Task SendAsync()
         {
             await WS.S.SaveTicketAsync(Data.TicketMobile, Data.Action);
-            await WorkOrderCachesAfterSend.RefreshAsync();
+            WorkOrderCachesAfterSend.Refresh();
         }
     }
 
@@ -129,21 +129,24 @@ namespace FM.PreventiveMaintenance.Caching
         public override async Task SendAsync()
         {
             await WS.S.SaveHelpDeskAsync(Data, Action);
-            await WorkOrderCachesAfterSend.RefreshAsync();
+            WorkOrderCachesAfterSend.Refresh();
         }
     }
 
     static class WorkOrderCachesAfterSend
     {
-        /// <summary>After a sent action: the folder counts are read again, and lists and reports count as stale.</summary>
-        public static async Task RefreshAsync()
+        /// <summary>
+        /// After a sent action: the folder counts are read again (in the background, so the outbox
+        /// never waits on a screen's update), and lists and reports count as stale.
+        /// </summary>
+        public static void Refresh()
         {
             var user = UserCache.Instance;
             if (user == null)
                 return;
             user.WorkOrderListCache.MarkStale();
             user.PMReportCache.MarkStale();
-            await user.WorkOrderFolderCache.UpdateAsync(false, true);
+            user.WorkOrderFolderCache.Update(false, true);
         }
     }
 }

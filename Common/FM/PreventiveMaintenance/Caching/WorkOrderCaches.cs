@@ -17,7 +17,8 @@ namespace FM.PreventiveMaintenance.Caching
 
         protected override Task<List<WorkOrderFolder>> FetchAsync() => WS.S.GetWorkOrderFoldersAsync();
 
-        public List<WorkOrderFolder> Folders => Data;
+        /// <summary>The held folders; none (an empty list) before the first answer.</summary>
+        public List<WorkOrderFolder> Folders => Data ?? new List<WorkOrderFolder>();
 
         /// <summary>The count of the inbox (the first folder that is not a header); null when no folders are held.</summary>
         public int? GetInboxCount() => Folders?.FirstOrDefault(f => !f.IsHeader)?.Count;

@@ -78,7 +78,12 @@ namespace Android.App
         }
 
         // What Android's ActivityThread does: each lifecycle call must reach the base implementation.
-        internal void PerformCreate(Bundle bundle) => Perform(() => OnCreate(bundle), "onCreate");
+        internal void PerformCreate(Bundle bundle)
+        {
+            // A newly created activity's app waits only on its own work.
+            Android.OS.Looper.MainLooper.NewContext();
+            Perform(() => OnCreate(bundle), "onCreate");
+        }
         internal void PerformStart() => Perform(OnStart, "onStart");
         internal void PerformStop() => Perform(OnStop, "onStop");
 

@@ -16,7 +16,8 @@ namespace Android.OS
         readonly Queue<Action> queue = new Queue<Action>();
         readonly Thread thread;
         bool busy;
-        int pendingOperations;
+        /// <summary>The context of the app now on the screen: only its async work counts as pending.</summary>
+        LooperContext context;
 
         Looper()
         {
@@ -90,16 +91,25 @@ namespace Android.OS
                     if (quietSince < 0)
                         quietSince = clock.ElapsedMilliseconds;
                     var quiet = clock.ElapsedMilliseconds - quietSince;
-                    if (quiet >= 30 && pendingOperations == 0 || quiet >= 300 && waitingForUser())
+                    if (quiet >= 30 && context.PendingOperations == 0 || quiet >= 300 && waitingForUser())
                         return;
                     Monitor.Wait(gate, 10);
                 }
             }
         }
 
+        /// <summary>
+        /// Gives the main thread a fresh context for a newly shown app, so async work an earlier app left waiting
+        /// (a dialog nobody will answer) no longer keeps the new one from settling.
+        /// </summary>
+        public void NewContext()
+        {
+            Send(() => SynchronizationContext.SetSynchronizationContext(context = new LooperContext(this)));
+        }
+
         void Loop()
         {
-            SynchronizationContext.SetSynchronizationContext(new LooperContext(this));
+            SynchronizationContext.SetSynchronizationContext(context = new LooperContext(this));
             while (true)
             {
                 Action action;
@@ -135,6 +145,9 @@ namespace Android.OS
         sealed class LooperContext : SynchronizationContext
         {
             readonly Looper looper;
+            int pendingOperations;
+
+            public int PendingOperations => pendingOperations;
 
             public LooperContext(Looper looper)
             {
@@ -145,11 +158,11 @@ namespace Android.OS
 
             public override void Send(SendOrPostCallback d, object state) => looper.Send(() => d(state));
 
-            public override void OperationStarted() => Interlocked.Increment(ref looper.pendingOperations);
+            public override void OperationStarted() => Interlocked.Increment(ref pendingOperations);
 
             public override void OperationCompleted()
             {
-                Interlocked.Decrement(ref looper.pendingOperations);
+                Interlocked.Decrement(ref pendingOperations);
                 lock (looper.gate)
                     Monitor.PulseAll(looper.gate);
             }

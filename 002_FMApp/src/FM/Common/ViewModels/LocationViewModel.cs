@@ -1,14 +1,11 @@
 using Common.Caching;
 using Common.Utilities;
 using Common.ViewModels;
-using Calbedex.Shared.Caching;
 using Calbedex.Shared.Geometry2D;
 using FM.Assets.Caching;
 using FM.Common.Caching;
 using FM.Common.Models;
-using FM.Common.Diagnostics;
-using FM.Common.Helpers;
-using FM.Controls;
+using FMApp.Common.Models;
 using FM.PreventiveMaintenance.Caching;
 using FM.Service;
 using FMApp.Common.Helpers;

@@ -10,7 +10,6 @@ using Calbedex.Shared.Geometry2D;
 using FM.Common.Caching;
 using FM.Common.Models;
 using FM.Common.ViewModels;
-using FM.Controls;
 using FM.PreventiveMaintenance.Caching;
 using FMApp.Assets.Views;
 using FMApp.Common.ViewModels;

@@ -18,7 +18,7 @@ namespace FM.Common.Views
         {
             var viewModel = new BuildingListViewModel(locationContext);
             BindingContext = viewModel;
-            SetBinding(TitleProperty, nameof(ViewModelBase.PageTitle));
+            this.SetBinding(TitleProperty, nameof(ViewModelBase.PageTitle));
             var search = new SearchBar { Placeholder = L.T("Search") };
             search.TextChanged += (s, e) => viewModel.PerformSearch(e.NewTextValue);
             var list = new ListView

@@ -20,6 +20,8 @@ namespace Common.Droid.Utils
             DependencyService.Register<IFileSystem, FileSystem>();
             DependencyService.Register<IAppUtils, AppUtils>();
             DependencyService.Register<ICheckPermissionService, CheckPermissionService>();
+            DependencyService.Register<IPhotoUtil, PhotoUtil>();
+            DependencyService.Register<FMApp.DependencyServices.NetworkClient, NetworkClientService>();
         }
     }
 }

@@ -1,0 +1,387 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Common.Caching.Synchronization;
+using Common.Droid.Utils;
+using FM.Common.Caching;
+using FM.PreventiveMaintenance.Caching;
+using FM.Service;
+using FMApp.PreventiveMaintenance.Views;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace FM.Tests
+{
+    /// <summary>The work-order pages (list, report, action forms, pickers, outbox), driven on the text screen against FMServer in-process.</summary>
+    [Collection("WS")]
+    public class WorkOrderPagesTests : IDisposable
+    {
+        const string Email = "anna@example.com";
+        readonly FMServer.Server server = FMServer.Server.Start(0);
+        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
+        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Work orders" });
+        readonly TextScreen screen;
+
+        public WorkOrderPagesTests()
+        {
+            Forms.Init(null, null);
+            CommonUtils.CommonInit(null, null);
+            WS.EndPoint = server.Url;
+            WS.S.LoginAsync(Email, "anna123").Wait();
+            UserCache.SetUser(Email, customerID);
+            UserCache.Instance.UpdateSettingsAsync().Wait();
+            UserCache.Instance.Initialize().Wait();
+            // App sets the rater that report pages count openings with.
+            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
+            screen = new TextScreen(new Application { MainPage = navigation });
+        }
+
+        public void Dispose()
+        {
+            CrossConnectivity.SetConnected(true);
+            // Closing the pages lets their view models leave the shared caches and outboxes.
+            while (navigation.Navigation.ModalStack.Count > 0)
+                navigation.Navigation.PopModalAsync(false);
+            navigation.PopToRootAsync(false);
+            if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Count > 0)
+                Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(false);
+            screen.Execute("show");
+            var folder = UserCache.Instance?.Folder;
+            UserCache.LogOut();
+            server.Stop();
+            if (folder != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        string Show(Page page)
+        {
+            navigation.PushAsync(page);
+            return screen.Execute("show");
+        }
+
+        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
+        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
+
+        void WaitFor(Func<bool> condition, string what)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (condition())
+                    return;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(what + "\n" + screen.Execute("show"));
+        }
+
+        /// <summary>Whether the object's history on the server holds the line.</summary>
+        bool Logged(int masterID, string line) => server.State.History.ToList().Any(h => h.MasterID == masterID && h.Lines.Contains(line));
+
+        // Job W22: a note from the Comment form reaches the work order's history.
+        [Fact]
+        public void CommentFormSendsTheNote()
+        {
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.Comment, WS.S.GetWorkOrderAsync(1001).Result));
+            shown = screen.Execute("type " + N(shown, "editor") + " Washer ordered");
+            screen.Execute("tool 1");
+
+            WaitFor(() => Logged(1001, "Washer ordered"), "The note did not reach the server");
+        }
+
+        // Jobs W3, W2: a status change made offline waits in the outbox page and leaves it when a pull sends it.
+        [Fact]
+        public void OfflineStopWaitsInTheOutboxUntilAPullSendsIt()
+        {
+            screen.Execute("offline");
+            var stop = new EditWorkOrderActionPage(WorkOrderMobileAction.Stop, WS.S.GetWorkOrderAsync(1001).Result);
+            Assert.False(stop.PushToNavigation);
+
+            var shown = Show(new PMOutboxPage());
+            Assert.Contains("Leaking tap", shown);
+            screen.Execute("online");
+            shown = screen.Execute("refresh");
+
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1001).Status == WorkOrderStatusEnum.Stopped, "The stop was not sent");
+            WaitFor(() => screen.Execute("show").Contains("The outbox is empty"), "The outbox page still lists the action");
+        }
+
+        // Job W32: assigning needs an employee; the form lists it as missing and sends nothing.
+        [Fact]
+        public void AssigningWithoutAnEmployeeIsRefused()
+        {
+            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.AssignToUser, WS.S.GetWorkOrderAsync(1005).Result));
+            var shown = screen.Execute("tool 1");
+
+            Assert.Contains("Missing fields", shown);
+            Assert.Contains("Employee", shown);
+            screen.Execute("answer OK");
+            Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());
+        }
+
+        // Job W10: with a service agreement the executor picker offers only its company, and a tap reports it.
+        [Fact]
+        public void ExecutorPickerKeepsToTheServiceAgreement()
+        {
+            var page = new SelectOrganizationPage(OrganisationObjectType.ExternalExecutor, 0, 11, 601, 1);
+            object chosen = null;
+            page.ItemSelected += (sender, item) => chosen = item;
+            var shown = Show(page);
+
+            Assert.DoesNotContain("City Electric", shown);
+            screen.Execute("tap " + N(shown, "Nordic Pipes"));
+            Assert.Equal(301, Assert.IsType<RPC_Company>(chosen).MasterID);
+        }
+
+        // Job W12: a weekly repetition on chosen days gets the server's description and is reported on save.
+        [Fact]
+        public void WeeklyRepetitionOnChosenDaysIsDescribedAndSaved()
+        {
+            var page = new FMApp.Common.Views.SelectRepetitionPage(null);
+            string description = null;
+            PreventivePlanMobile plan = null;
+            page.RepetitionTextChangedHandler += (sender, text) => description = text;
+            page.RepetitionSelected += (sender, selected) => plan = selected;
+            var shown = Show(page);
+
+            shown = screen.Execute("pick " + N(shown, "picker") + " Weekly");
+            shown = screen.Execute("tap " + N(shown, "[Select days]"));
+            screen.Execute("tap " + N(shown, "Monday"));
+            shown = screen.Execute("tap " + N(screen.Execute("show"), "Thursday"));
+            shown = screen.Execute("tool 1");
+            Assert.Contains("Monday, Thursday", shown);
+            screen.Execute("tool 1");
+
+            WaitFor(() => !string.IsNullOrEmpty(description), "No description came back");
+            Assert.Equal(PlanIntervalMobileTypeEnum.Week, plan.IntervalType);
+            Assert.Equal("1,4", plan.Weekdays);
+        }
+
+        /// <summary>The number of the list row whose cell shows the text.</summary>
+        static string Row(string shown, string text) => Regex.Match(shown, @"(\d+)\. row\n\s*\d+\. """ + Regex.Escape(text)).Groups[1].Value;
+
+        // Jobs W4, W16, W18, W19: a folder lists its work orders under deadline headers; a tapped one opens its
+        // report, whose reply button offers the actions, and Start reaches the server.
+        [Fact]
+        public void FolderListOpensTheReportAndStartsTheWorkOrder()
+        {
+            var shown = Show(new WorkOrderListPage(new WorkOrderFolder { FolderID = 538, Name = "All open", ObjectType = CalbedexFmObjectTypeEnum.WorkOrder }));
+            WaitFor(() => (shown = screen.Execute("show")).Contains("Leaking tap"), "The folder shows no work orders");
+
+            shown = screen.Execute("tap " + Row(shown, "Leaking tap"));
+            WaitFor(() => (shown = screen.Execute("show")).Contains("== Work order WO-1001 ==") && shown.Contains("ReplyFab"), "The report did not load");
+            shown = screen.Execute("tap " + N(shown, "ReplyFab"));
+            shown = screen.Execute("tap " + N(shown, "Start"));
+
+            Assert.Contains("The work order has been started.", shown);
+            screen.Execute("answer OK");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1001).Status == WorkOrderStatusEnum.Started, "The start did not reach the server");
+        }
+
+        WorkOrderListPage Folder(int folderID, string name, CalbedexFmObjectTypeEnum type, string waitFor)
+        {
+            var page = new WorkOrderListPage(new WorkOrderFolder { FolderID = folderID, Name = name, ObjectType = type });
+            Show(page);
+            WaitFor(() => screen.Execute("show").Contains(waitFor), "The folder does not show " + waitFor);
+            return page;
+        }
+
+        string Report(string row, string title)
+        {
+            screen.Execute("tap " + Row(screen.Execute("show"), row));
+            var shown = "";
+            WaitFor(() => (shown = screen.Execute("show")).Contains("== " + title + " ==") && shown.Contains("ReplyFab"), "The report did not load");
+            return shown;
+        }
+
+        /// <summary>Opens the report and its reply button's actions.</summary>
+        string OpenReport(string row, string title) => screen.Execute("tap " + N(Report(row, title), "ReplyFab"));
+
+        // Jobs W5, W6: a search and a filter narrow the list; the filter bar counts the rows and clears the filter.
+        [Fact]
+        public void SearchAndFilterNarrowTheListUntilCleared()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = screen.Execute("type 1 pump");
+            Assert.DoesNotContain("Leaking tap", shown);
+            Assert.Contains("Repair pump", shown);
+            screen.Execute("type 1 ");
+
+            shown = screen.Execute("tool 1");
+            screen.Execute("type " + N(shown, "Enter search") + " ventilation");
+            shown = screen.Execute("tap " + N(shown, "[Apply]"));
+            Assert.Contains("Check ventilation", shown);
+            Assert.DoesNotContain("Leaking tap", shown);
+            Assert.Contains("[Clear filter]", shown);
+
+            shown = screen.Execute("tap " + N(shown, "[Clear filter]"));
+            Assert.Contains("Leaking tap", shown);
+            Assert.DoesNotContain("[Clear filter]", shown);
+        }
+
+        // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
+        // rejection reaches the server.
+        [Fact]
+        public void TicketReportRejectsTheTicket()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            var shown = OpenReport("Water and drains", "Ticket HD-1101");
+            shown = screen.Execute("tap " + N(shown, "Reject help desk"));
+            shown = screen.Execute("type " + N(shown, "editor") + " Not our building");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.Tickets.First(t => t.MasterID == 1101).HDStatus == HelpDeskStatusEnum.Rejected, "The ticket was not rejected");
+        }
+
+        // Job W38c: a tapped contact e-mail line on a report offers to mail that contact.
+        [Fact]
+        public void ContactLineOfTheReportOffersTheContact()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            var shown = Report("Water and drains", "Ticket HD-1101");
+            shown = screen.Execute("tap " + N(shown, "dorte@example.com"));
+            shown = screen.Execute("tap " + N(shown, "[Send mail]"));
+
+            Assert.Contains("(opened mailto:dorte@example.com)", shown);
+        }
+
+        // Job W17: Edit on a report opens the work order in the editor.
+        [Fact]
+        public void EditOnTheReportOpensTheEditor()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            Report("Leaking tap", "Work order WO-1001");
+
+            var shown = screen.Execute("tool 1");
+            Assert.Contains("== Edit work order ==", shown);
+            Assert.Contains("Leaking tap", shown);
+        }
+
+        // Job W38b: Check in out scans the building's QR code to start the timer; the timer bar's stop scans
+        // again, and the registered minutes reach the server.
+        [Fact]
+        public void CheckInAndStopFromTheTimerBarRegistersTime()
+        {
+            Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity = new global::Common.Droid.Controls.ExtentedFormsAppCompatActivity();
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = OpenReport("Leaking tap", "Work order WO-1001");
+            // The camera question comes once; a grant from an earlier start is kept.
+            if (screen.Execute("tap " + N(shown, "Check in out")).Contains("[Allow]"))
+                screen.Execute("answer Allow");
+            shown = screen.Execute("scan Building:1:1");
+            Assert.Contains("You have checked in", shown);
+            shown = screen.Execute("tap " + N(shown, "Close"));
+
+            shown = screen.Execute("tap " + N(shown, "Scan to stop time"));
+            shown = screen.Execute("scan Building:1:1");
+            Assert.Contains("You have checked out", shown);
+            screen.Execute("tap " + N(shown, "Register time"));
+
+            Assert.Equal(-1, UserCache.Instance.Config.CurrentWorkOrderMasterID);
+            WaitFor(() => !screen.Execute("show").Contains("Scan to stop time"), "The timer bar stays");
+        }
+    }
+}
+
+namespace FM.Tests
+{
+    /// <summary>The work-order tab from the start: the app launched through MainActivity on the stand-in host, signed in against FMServer.</summary>
+    [Collection("WS")]
+    public class WorkOrderStartTests : IDisposable
+    {
+        readonly FMServer.Server server = FMServer.Server.Start(0);
+        readonly FMServer.VersionProxy proxy;
+        FormsAppCompatActivity activity;
+        readonly TextScreen screen;
+
+        public WorkOrderStartTests()
+        {
+            proxy = FMServer.VersionProxy.Start(0, server.State);
+            System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy(proxy.Url) { BypassProxyOnLocal = true };
+            // The first launch registers the platform services a stored login is cleared with; the test starts logged out.
+            Launch().Execute("show");
+            global::Common.Models.UserData.LogOut();
+            screen = Launch();
+            screen.Execute("type 1 anna@example.com");
+            screen.Execute("type 2 anna123");
+            screen.Execute("type 3 " + server.Url);
+            screen.Execute("tap 4");
+        }
+
+        public void Dispose()
+        {
+            var folder = UserCache.Instance?.Folder;
+            AndroidHost.Host.Stop(activity);
+            UserCache.LogOut();
+            global::Common.Models.UserData.LogOut();
+            proxy.Stop();
+            server.Stop();
+            if (folder != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        TextScreen Launch()
+        {
+            if (activity != null)
+                AndroidHost.Host.Stop(activity);
+            UserCache.LogOut();
+            WS.S.Session = null;
+            WS.EndPoint = null;
+            activity = AndroidHost.Host.Launch();
+            return activity.Screen;
+        }
+
+        string WaitFor(string text)
+        {
+            var shown = screen.Execute("show");
+            for (var i = 0; i < 100 && !shown.Contains(text); i++)
+            {
+                Thread.Sleep(100);
+                shown = screen.Execute("show");
+            }
+            Assert.Contains(text, shown);
+            return shown;
+        }
+
+        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
+
+        // Jobs W1, W4, W16, W2: the tab's folders open their list, a listed work order opens its report, and an
+        // action sent from it refreshes the tab (which sends the outbox again) without blocking the app.
+        [Fact]
+        public void FolderOfTheTabListsItsWorkOrdersAndOpensOne()
+        {
+            var shown = WaitFor("All open");
+            screen.Execute("tap " + N(shown, "All open"));
+            shown = WaitFor("Check ventilation");
+            Assert.Contains("== All open ==", shown);
+
+            screen.Execute("tap " + Regex.Match(shown, @"(\d+)\. row\n\s*\d+\. ""Check ventilation").Groups[1].Value);
+            shown = WaitFor("ReplyFab");
+            shown = screen.Execute("tap " + N(shown, "ReplyFab"));
+            shown = screen.Execute("tap " + N(shown, "Stop"));
+            Assert.Contains("Action executed", shown);
+            screen.Execute("answer OK");
+
+            for (var i = 0; i < 100 && server.State.WorkOrders.Single(w => w.MasterID == 1003).Status != WorkOrderStatusEnum.Stopped; i++)
+                Thread.Sleep(100);
+            Assert.Equal(WorkOrderStatusEnum.Stopped, server.State.WorkOrders.Single(w => w.MasterID == 1003).Status);
+            WaitFor("== Work order WO-1003 ==");
+        }
+
+        // Job W8: the tab's add button opens a new work order, which is not saved without its title.
+        [Fact]
+        public void NewWorkOrderFromTheTabNeedsATitle()
+        {
+            var shown = WaitFor("ComposeFAB");
+            screen.Execute("tap " + N(shown, "ComposeFAB"));
+            WaitFor("== New work order ==");
+
+            shown = screen.Execute("tool 1");
+            Assert.Contains("Missing fields", shown);
+            Assert.Contains("Work order title", shown);
+            screen.Execute("answer OK");
+        }
+    }
+}
