@@ -1,0 +1,240 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Common.Droid.Utils;
+using Common.Models;
+using Common.Utilities;
+using FM.Common.Caching;
+using FM.Service;
+using FMApp.Assets.Views;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace FM.Tests
+{
+    /// <summary>Asset jobs A2, A3, A7, A12 on the text screen against FMServer in-process.</summary>
+    [Collection("WS")]
+    public class AssetJobsTests : IDisposable
+    {
+        const string Email = "anna@example.com";
+        readonly FMServer.Server server = FMServer.Server.Start(0);
+        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
+        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Assets" });
+        readonly TextScreen screen;
+
+        public AssetJobsTests()
+        {
+            Forms.Init(null, null);
+            CommonUtils.CommonInit(null, null);
+            CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
+            WS.EndPoint = server.Url;
+            WS.S.LoginAsync(Email, "anna123").Wait();
+            UserCache.SetUser(Email, customerID);
+            UserCache.Instance.UpdateSettingsAsync().Wait();
+            UserCache.Instance.Initialize().Wait();
+            screen = new TextScreen(new Application { MainPage = navigation });
+        }
+
+        public void Dispose()
+        {
+            CrossConnectivity.SetConnected(true);
+            UserData.CustomerID = null;
+            var folder = UserCache.Instance?.Folder;
+            UserCache.LogOut();
+            server.Stop();
+            if (folder != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        string Show(Page page)
+        {
+            Device.BeginInvokeOnMainThread(() => navigation.PushAsync(page));
+            WaitFor(() => navigation.CurrentPage == page, "The page was not shown");
+            return screen.Execute("show");
+        }
+
+        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
+
+        void WaitFor(Func<bool> condition, string what)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (condition())
+                    return;
+                Thread.Sleep(300);
+            }
+            throw new TimeoutException(what + "\n" + screen.Execute("show"));
+        }
+
+        void ShowAssetsOfMainOffice()
+        {
+            UserCache.Instance.Config.LastUsedBuildingMasterID = 1;
+            Show(new AssetMainPage());
+            WaitFor(() => screen.Execute("show").Contains("Pumps"), "The asset folders are not listed");
+        }
+
+        // Job A2: a building picked in the building filter lists that building's asset folders and is kept.
+        [Fact]
+        public void BuildingFilterListsThePickedBuildingsAssets()
+        {
+            ShowAssetsOfMainOffice();
+            screen.Execute("tap " + N(screen.Execute("show"), "AssetFilterRow"));
+            WaitFor(() => screen.Execute("show").Contains("View as list"), "The building picker did not open");
+            screen.Execute("tool 1");
+            WaitFor(() => screen.Execute("show").Contains("row Warehouse"), "The buildings are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Warehouse"));
+
+            WaitFor(() => screen.Execute("show").Contains("Ventilation units"), "The Warehouse's assets are not listed");
+            var shown = screen.Execute("show");
+            Assert.Contains("Dock Road 7, 8200 Aarhus", shown);
+            Assert.DoesNotContain("Pumps", shown);
+            Assert.Equal(2, UserCache.Instance.Config.LastUsedBuildingMasterID);
+            Assert.Equal(2, server.State.AssetOf(203).RelatedBuildingMasterID);
+        }
+
+        // Job A3: a room picked in the room filter narrows the folders to that room's assets.
+        [Fact]
+        public void RoomFilterNarrowsTheFoldersToTheRoom()
+        {
+            UserData.CustomerID = customerID;
+            ShowAssetsOfMainOffice();
+            screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. AssetFilterRow[^\n]*\n[^\n]*""Room""").Groups[1].Value);
+            screen.Execute("tap " + N(screen.Execute("show"), "Ground floor"));
+            WaitFor(() => screen.Execute("show").Contains("1.02 Kitchen"), "The rooms are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "1.02 Kitchen"));
+
+            WaitFor(() => screen.Execute("show").Contains("Energy meters"), "The room's assets are not listed");
+            Assert.DoesNotContain("Pumps", screen.Execute("show"));
+            Assert.Equal(22, server.State.AssetOf(202).RelatedRoomMasterID);
+        }
+
+        // Job A12: a work order added from an asset's report is placed on the asset and reaches the server.
+        [Fact]
+        public void WorkOrderFromTheAssetReportReachesTheServer()
+        {
+            Show(new AssetReportPage(201, "Pump P-01"));
+            WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The asset report did not load");
+            var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
+            screen.Execute("tap " + N(shown, "Add work order"));
+            WaitFor(() => screen.Execute("show").Contains("Pump P-01 (Pumps)"), "The work order form did not open on the asset");
+            screen.Execute("type " + N(screen.Execute("show"), "entry (Work order title)") + " Check pump seal");
+            screen.Execute("type " + N(screen.Execute("show"), "entry (Duration)") + " 2");
+            screen.Execute("tap " + N(screen.Execute("show"), "\"Section\""));
+            WaitFor(() => screen.Execute("show").Contains("row Operations"), "The sections are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Operations"));
+            WaitFor(() => screen.Execute("show").Contains("Responsible"), "The section list did not close");
+            screen.Execute("pick " + N(screen.Execute("show"), "date ") + " " + DateTime.Today.AddDays(7).ToString("yyyy-MM-dd"));
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Check pump seal"), "The work order was not sent");
+            var order = server.State.WorkOrders.Single(w => w.Name == "Check pump seal");
+            Assert.Equal(201, order.RelatedBuildingPartMasterID);
+            Assert.Equal(21, order.RelatedRoomMasterID);
+        }
+
+        // Job A7: an asset added from the Assets tab's button, with a classification and a discipline, reaches the server.
+        [Fact]
+        public void NewAssetFromTheAssetsTabReachesTheServer()
+        {
+            ShowAssetsOfMainOffice();
+            screen.Execute("tap " + N(screen.Execute("show"), "[image ComposeFAB.png]"));
+            WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The asset form did not open");
+            screen.Execute("type " + N(screen.Execute("show"), "entry (Asset name)") + " Pump P-02");
+            screen.Execute("tap " + N(screen.Execute("show"), "Classification *"));
+            WaitFor(() => screen.Execute("show").Contains("row Technical installations"), "The classifications are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Technical installations"));
+            WaitFor(() => screen.Execute("show").Contains("row Pumps"), "The classification tree did not open");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Pumps"));
+            WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The classification list did not close");
+            screen.Execute("tap " + N(screen.Execute("show"), "Disciplines *"));
+            WaitFor(() => screen.Execute("show").Contains("Plumbing"), "The disciplines are not listed");
+            screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"""Plumbing""\n\s*(\d+)\. switch").Groups[1].Value);
+            screen.Execute("tool 1");
+            WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The discipline list did not close");
+            screen.Execute("type " + N(screen.Execute("show"), "entry (Serial number *)") + " SN-2002");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.Assets.Any(a => a.Name == "Pump P-02"), "The asset was not sent");
+            var asset = server.State.Assets.Single(a => a.Name == "Pump P-02");
+            Assert.Equal(72, asset.ClassificationMasterID);
+            Assert.Equal(1, asset.RelatedBuildingMasterID);
+        }
+    }
+
+    /// <summary>Job M6 on the app started through MainActivity on the stand-in host.</summary>
+    [Collection("WS")]
+    public class AssetJobsLogOutTests : IDisposable
+    {
+        readonly FMServer.Server server = FMServer.Server.Start(0);
+        readonly FMServer.VersionProxy proxy;
+        FormsAppCompatActivity activity;
+
+        public AssetJobsLogOutTests()
+        {
+            // As StartTests: the version file goes to the stand-in; a first start registers the platform services.
+            proxy = FMServer.VersionProxy.Start(0, server.State);
+            System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy(proxy.Url) { BypassProxyOnLocal = true };
+            Launch().Execute("show");
+            UserData.LogOut();
+        }
+
+        TextScreen Launch()
+        {
+            if (activity != null)
+                AndroidHost.Host.Stop(activity);
+            UserCache.LogOut();
+            WS.S.Session = null;
+            WS.EndPoint = null;
+            activity = AndroidHost.Host.Launch();
+            return activity.Screen;
+        }
+
+        public void Dispose()
+        {
+            if (activity != null)
+                AndroidHost.Host.Stop(activity);
+            UserCache.LogOut();
+            UserData.LogOut();
+            proxy.Stop();
+            server.Stop();
+            var folder = Path.Combine(global::Common.DependencyServices.DependencyServiceFactory.FileSystem.RootFolderPath, "Users", "7_anna@example.com");
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        static string WaitFor(TextScreen screen, string text)
+        {
+            var shown = screen.Execute("show");
+            for (var i = 0; i < 100 && !shown.Contains(text); i++)
+            {
+                Thread.Sleep(100);
+                shown = screen.Execute("show");
+            }
+            Assert.Contains(text, shown);
+            return shown;
+        }
+
+        // Job M6: "Log out" on the More tab forgets the login and returns to the login page.
+        [Fact]
+        public void LogOutFromTheMoreTabReturnsToTheLoginPage()
+        {
+            var screen = Launch();
+            WaitFor(screen, "== Log in ==");
+            screen.Execute("type 1 anna@example.com");
+            screen.Execute("type 2 anna123");
+            screen.Execute("type 3 " + server.Url);
+            screen.Execute("tap 4");
+            WaitFor(screen, "4 More");
+            var shown = screen.Execute("tab 4");
+            shown = screen.Execute("tap " + Regex.Match(shown, @"(\d+)\. [^\n]*Log out").Groups[1].Value);
+
+            WaitFor(screen, "== Log in ==");
+            Assert.False(UserData.IsLoggedIn);
+            Assert.Null(UserCache.Instance);
+        }
+    }
+}

@@ -1,0 +1,261 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Common.Caching.Synchronization;
+using Common.Droid.Utils;
+using FM.Common.Caching;
+using FM.PreventiveMaintenance.Caching;
+using FM.Service;
+using FMApp.PreventiveMaintenance.Views;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace FM.Tests
+{
+    /// <summary>Further work-order and ticket jobs, driven on the text screen against FMServer in-process.</summary>
+    [Collection("WS")]
+    public class WorkOrderJobsTests : IDisposable
+    {
+        const string Email = "anna@example.com";
+        readonly FMServer.Server server = FMServer.Server.Start(0);
+        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
+        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Work orders" });
+        readonly TextScreen screen;
+
+        public WorkOrderJobsTests()
+        {
+            Forms.Init(null, null);
+            CommonUtils.CommonInit(null, null);
+            WS.EndPoint = server.Url;
+            WS.S.LoginAsync(Email, "anna123").Wait();
+            UserCache.SetUser(Email, customerID);
+            UserCache.Instance.UpdateSettingsAsync().Wait();
+            UserCache.Instance.Initialize().Wait();
+            // App sets the rater that report pages count openings with.
+            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
+            screen = new TextScreen(new Application { MainPage = navigation });
+        }
+
+        public void Dispose()
+        {
+            CrossConnectivity.SetConnected(true);
+            // Closing the pages lets their view models leave the shared caches and outboxes.
+            while (navigation.Navigation.ModalStack.Count > 0)
+                navigation.Navigation.PopModalAsync(false);
+            navigation.PopToRootAsync(false);
+            if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Count > 0)
+                Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(false);
+            screen.Execute("show");
+            var folder = UserCache.Instance?.Folder;
+            UserCache.LogOut();
+            server.Stop();
+            if (folder != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        string Show(Page page)
+        {
+            navigation.PushAsync(page);
+            return screen.Execute("show");
+        }
+
+        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
+        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
+
+        void WaitFor(Func<bool> condition, string what)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (condition())
+                    return;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(what + "\n" + screen.Execute("show"));
+        }
+
+        /// <summary>Whether the object's history on the server holds the line.</summary>
+        bool Logged(int masterID, string line) => server.State.History.ToList().Any(h => h.MasterID == masterID && h.Lines.Contains(line));
+
+        /// <summary>The number of the list row whose cell shows the text.</summary>
+        static string Row(string shown, string text) => Regex.Match(shown, @"(\d+)\. row\n\s*\d+\. """ + Regex.Escape(text)).Groups[1].Value;
+
+        WorkOrderListPage Folder(int folderID, string name, CalbedexFmObjectTypeEnum type, string waitFor)
+        {
+            var page = new WorkOrderListPage(new WorkOrderFolder { FolderID = folderID, Name = name, ObjectType = type });
+            Show(page);
+            WaitFor(() => screen.Execute("show").Contains(waitFor), "The folder does not show " + waitFor);
+            return page;
+        }
+
+        string Report(string row, string title)
+        {
+            screen.Execute("tap " + Row(screen.Execute("show"), row));
+            var shown = "";
+            WaitFor(() => (shown = screen.Execute("show")).Contains("== " + title + " ==") && shown.Contains("ReplyFab"), "The report did not load");
+            return shown;
+        }
+
+        /// <summary>Opens the report and its reply button's actions.</summary>
+        string OpenReport(string row, string title) => screen.Execute("tap " + N(Report(row, title), "ReplyFab"));
+
+
+        string OpenAction(string row, string title, string action)
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, row);
+            var shown = OpenReport(row, title);
+            return screen.Execute("tap " + N(shown, action));
+        }
+
+        // Job W20: Order on a started work order needs no form; the server then holds it ordered.
+        [Fact]
+        public void OrderFromTheReportOrdersTheWorkOrder()
+        {
+            var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Order");
+
+            Assert.Contains("The work order has been ordered.", shown);
+            screen.Execute("answer OK");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1002).Status == WorkOrderStatusEnum.ORDERED, "The order did not reach the server");
+        }
+
+        // Job W21: Cancel on a done work order needs no form; the server then holds it cancelled.
+        [Fact]
+        public void CancelFromTheReportCancelsTheOrder()
+        {
+            server.State.WorkOrders.First(w => w.MasterID == 1002).Status = WorkOrderStatusEnum.Done;
+            var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Cancel");
+
+            Assert.Contains("The order has been cancelled.", shown);
+            screen.Execute("answer OK");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1002).Status == WorkOrderStatusEnum.Cancelled, "The cancel did not reach the server");
+        }
+
+        // Job H10: a message to the reporter of a ticket is sent with the ticket and reaches its history.
+        [Fact]
+        public void MessageToTheReporterReachesTheTicket()
+        {
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter, null, WS.S.GetTicketAsync(1101).Result));
+            screen.Execute("type " + N(shown, "editor") + " We are on our way");
+            screen.Execute("tool 1");
+
+            WaitFor(() => Logged(1101, "We are on our way"), "The message did not reach the server");
+        }
+
+        // Job H11: reopening a ticket keeps only the message to the reporter and sends the ticket's rejection.
+        [Fact]
+        public void ReopenTicketSendsTheMessageAsARejection()
+        {
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.Reopen, null, WS.S.GetTicketAsync(1102).Result));
+            Assert.Contains("Message to reporter", shown);
+            screen.Execute("type " + N(shown, "editor") + " Opened again");
+            screen.Execute("tool 1");
+
+            WaitFor(() => Logged(1102, "Opened again"), "The message did not reach the server");
+            Assert.Equal(HelpDeskStatusEnum.Rejected, server.State.Tickets.First(t => t.MasterID == 1102).HDStatus);
+        }
+
+        /// <summary>Fills the fields a new work order needs: section (whose one user becomes responsible), deadline, duration.</summary>
+        void Allocate()
+        {
+            var shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Section""").Groups[1].Value);
+            shown = screen.Execute("tap " + N(shown, "Operations"));
+            screen.Execute("pick " + N(shown, "date ") + " " + DateTime.Today.AddDays(7).ToString("yyyy-MM-dd"));
+            shown = screen.Execute("type " + N(screen.Execute("show"), "entry (Duration)") + " 2");
+        }
+
+        // Job W13: the status of a new work order is picked from the action sheet and shown in its section.
+        [Fact]
+        public void StatusOfANewWorkOrderIsPicked()
+        {
+            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            shown = screen.Execute("tap " + N(shown, "Status"));
+            Assert.Contains("** choose: Status **", shown);
+            shown = screen.Execute("answer Planned");
+            Assert.Matches(@"\. ""Status""\n\s*\d+\. ""Planned""", shown);
+            screen.Execute("type " + N(shown, "Work order title") + " Service boiler");
+            Allocate();
+            shown = screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Service boiler" && w.Status == WorkOrderStatusEnum.PLANNED), "The planned work order did not reach the server");
+        }
+
+        // Job H7: StartHelpDesk turns the ticket into a new work order, which the server links to the ticket.
+        [Fact]
+        public void TicketBecomesAWorkOrder()
+        {
+            var shown = Show(new EditWorkOrderPage(WS.S.GetTicketAsync(1101).Result));
+            Allocate();
+            shown = screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.RelatedHelpDeskMasterIDs?.Contains(1101) == true), "No work order for the ticket reached the server");
+        }
+
+        // Job W14: saving a new work order with an external executor asks whether to order it; Order sends it ordered.
+        [Fact]
+        public void SavingWithAnExecutorOrdersItAtOnce()
+        {
+            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            screen.Execute("type " + N(shown, "Work order title") + " Clear drain");
+            Allocate();
+            shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""External responsible").Groups[1].Value);
+            shown = screen.Execute("tap " + N(shown, "Nordic Pipes"));
+            shown = screen.Execute("tool 1");
+            Assert.Contains("Should order work order?", shown);
+            shown = screen.Execute("answer Order");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Clear drain" && w.Status == WorkOrderStatusEnum.ORDERED), "The ordered work order did not reach the server");
+        }
+
+        // Job W11: an expected cost with its account and project is saved with the new work order.
+        [Fact]
+        public void EconomyIsSavedWithTheWorkOrder()
+        {
+            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            screen.Execute("type " + N(shown, "Work order title") + " New gutters");
+            Allocate();
+            screen.Execute("type " + N(screen.Execute("show"), "entry (Expected cost)") + " 500");
+            shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Account").Groups[1].Value);
+            screen.Execute("tap " + N(shown, "Maintenance"));
+            shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Project""").Groups[1].Value);
+            shown = screen.Execute("tap " + N(shown, "Roof renovation"));
+            Assert.Contains("Maintenance", shown);
+            Assert.Contains("Roof renovation", shown);
+            shown = screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "New gutters" && w.ExpectedCost == 500 && w.AssignedAccountMasterID == 401 && w.AssignedProjectMasterID == 501), "The economy did not reach the server");
+        }
+
+        // Job W9: a building chosen for the placement is shown and saved with the new work order.
+        [Fact]
+        public void BuildingPlacementIsSaved()
+        {
+            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            screen.Execute("type " + N(shown, "Work order title") + " Fix door");
+            Allocate();
+            shown = screen.Execute("tap " + N(screen.Execute("show"), "Place on building"));
+            shown = screen.Execute("tap " + N(screen.Execute("tool 1"), "Main Office"));
+            Assert.Matches(@"\. ""Building""\n\s*\d+\. ""Main Office""", shown);
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Fix door" && w.RelatedBuildingMasterID == 1), "The placement did not reach the server");
+        }
+
+        // Job W15: a new work order saved as corrected opens the close form; sending it closes the order.
+        [Fact]
+        public void CorrectedNewWorkOrderIsClosedAtOnce()
+        {
+            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile { Status = WorkOrderStatusEnum.WorkMalfunctionCorrected }));
+            screen.Execute("type " + N(shown, "Work order title") + " Fixed light");
+            Allocate();
+            shown = screen.Execute("tool 1");
+            Assert.Contains("== Create work order and close as placed ==", shown);
+            screen.Execute("type " + N(shown, "editor") + " Replaced the bulb");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Fixed light" && w.Status == WorkOrderStatusEnum.Completed && Logged(w.MasterID, "Replaced the bulb")), "The closed work order did not reach the server");
+        }
+    }
+}
