@@ -16,60 +16,9 @@ using Xunit;
 
 namespace FM.Tests
 {
-    /// <summary>Asset jobs A2, A3, A7, A12 on the text screen against FMServer in-process.</summary>
-    [Collection("WS")]
-    public class AssetJobsTests : IDisposable
+    /// <summary>Asset jobs A2, A3, A7, A12, on the same setup.</summary>
+    public partial class AssetPagesTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Assets" });
-        readonly TextScreen screen;
-
-        public AssetJobsTests()
-        {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            screen = new TextScreen(new Application { MainPage = navigation });
-        }
-
-        public void Dispose()
-        {
-            CrossConnectivity.SetConnected(true);
-            UserData.CustomerID = null;
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
-        }
-
-        string Show(Page page)
-        {
-            Device.BeginInvokeOnMainThread(() => navigation.PushAsync(page));
-            WaitFor(() => navigation.CurrentPage == page, "The page was not shown");
-            return screen.Execute("show");
-        }
-
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
-
-        void WaitFor(Func<bool> condition, string what)
-        {
-            for (var i = 0; i < 100; i++)
-            {
-                if (condition())
-                    return;
-                Thread.Sleep(300);
-            }
-            throw new TimeoutException(what + "\n" + screen.Execute("show"));
-        }
-
         void ShowAssetsOfMainOffice()
         {
             UserCache.Instance.Config.LastUsedBuildingMasterID = 1;

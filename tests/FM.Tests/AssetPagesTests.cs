@@ -19,7 +19,7 @@ namespace FM.Tests
 {
     /// <summary>The asset pages (outbox, related work orders, the 360-degree camera) and the More tab's offline pages, driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public class AssetPagesTests : IDisposable
+    public partial class AssetPagesTests : IDisposable
     {
         const string Email = "anna@example.com";
         readonly FMServer.Server server = FMServer.Server.Start(0);
@@ -43,6 +43,7 @@ namespace FM.Tests
         public void Dispose()
         {
             CrossConnectivity.SetConnected(true);
+            global::Common.Models.UserData.CustomerID = null;
             var folder = UserCache.Instance?.Folder;
             UserCache.LogOut();
             server.Stop();

@@ -16,93 +16,9 @@ using Xunit;
 
 namespace FM.Tests
 {
-    /// <summary>Further work-order and ticket jobs, driven on the text screen against FMServer in-process.</summary>
-    [Collection("WS")]
-    public class WorkOrderJobsTests : IDisposable
+    /// <summary>Further work-order and ticket jobs, on the same setup.</summary>
+    public partial class WorkOrderPagesTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Work orders" });
-        readonly TextScreen screen;
-
-        public WorkOrderJobsTests()
-        {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            // App sets the rater that report pages count openings with.
-            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
-            screen = new TextScreen(new Application { MainPage = navigation });
-        }
-
-        public void Dispose()
-        {
-            CrossConnectivity.SetConnected(true);
-            // Closing the pages lets their view models leave the shared caches and outboxes.
-            while (navigation.Navigation.ModalStack.Count > 0)
-                navigation.Navigation.PopModalAsync(false);
-            navigation.PopToRootAsync(false);
-            if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Count > 0)
-                Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(false);
-            screen.Execute("show");
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
-        }
-
-        string Show(Page page)
-        {
-            navigation.PushAsync(page);
-            return screen.Execute("show");
-        }
-
-        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
-
-        void WaitFor(Func<bool> condition, string what)
-        {
-            for (var i = 0; i < 100; i++)
-            {
-                if (condition())
-                    return;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException(what + "\n" + screen.Execute("show"));
-        }
-
-        /// <summary>Whether the object's history on the server holds the line.</summary>
-        bool Logged(int masterID, string line) => server.State.History.ToList().Any(h => h.MasterID == masterID && h.Lines.Contains(line));
-
-        /// <summary>The number of the list row whose cell shows the text.</summary>
-        static string Row(string shown, string text) => Regex.Match(shown, @"(\d+)\. row\n\s*\d+\. """ + Regex.Escape(text)).Groups[1].Value;
-
-        WorkOrderListPage Folder(int folderID, string name, CalbedexFmObjectTypeEnum type, string waitFor)
-        {
-            var page = new WorkOrderListPage(new WorkOrderFolder { FolderID = folderID, Name = name, ObjectType = type });
-            Show(page);
-            WaitFor(() => screen.Execute("show").Contains(waitFor), "The folder does not show " + waitFor);
-            return page;
-        }
-
-        string Report(string row, string title)
-        {
-            screen.Execute("tap " + Row(screen.Execute("show"), row));
-            var shown = "";
-            WaitFor(() => (shown = screen.Execute("show")).Contains("== " + title + " ==") && shown.Contains("ReplyFab"), "The report did not load");
-            return shown;
-        }
-
-        /// <summary>Opens the report and its reply button's actions.</summary>
-        string OpenReport(string row, string title) => screen.Execute("tap " + N(Report(row, title), "ReplyFab"));
-
-
         string OpenAction(string row, string title, string action)
         {
             Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, row);

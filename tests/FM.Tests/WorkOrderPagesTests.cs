@@ -18,7 +18,7 @@ namespace FM.Tests
 {
     /// <summary>The work-order pages (list, report, action forms, pickers, outbox), driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public class WorkOrderPagesTests : IDisposable
+    public partial class WorkOrderPagesTests : IDisposable
     {
         const string Email = "anna@example.com";
         readonly FMServer.Server server = FMServer.Server.Start(0);
