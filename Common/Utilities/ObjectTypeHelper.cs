@@ -10,13 +10,8 @@ namespace Common.Utilities
             switch (type)
             {
                 case CalbedexFmObjectTypeEnum.WorkOrder:
-                case CalbedexFmObjectTypeEnum.PMWO:
-                case CalbedexFmObjectTypeEnum.ServiceOrder:
-                case CalbedexFmObjectTypeEnum.Cases:
                     return L.T("Work orders");
                 case CalbedexFmObjectTypeEnum.HelpDesk:
-                case CalbedexFmObjectTypeEnum.Ticket:
-                case CalbedexFmObjectTypeEnum.TicketIssue:
                     return L.T("Tickets");
                 case CalbedexFmObjectTypeEnum.Asset:
                 case CalbedexFmObjectTypeEnum.Equipment:

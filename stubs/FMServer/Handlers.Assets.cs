@@ -191,7 +191,12 @@ namespace FMServer
             return Decorated(sent);
         }
 
-        static ViewReportLine Line(string key, string value, ReportLineTypeEnum type = ReportLineTypeEnum.Label) => new ViewReportLine { Key = key, Value = value ?? "", LineType = type };
+        /// <summary>A report line; a line of another type than Label is a link, followed by its link value or object IDs.</summary>
+        static ViewReportLine Line(string key, string value, ReportLineTypeEnum type = ReportLineTypeEnum.Label, string linkValue = null, List<int> masterIDs = null) =>
+            new ViewReportLine { Key = key, Value = value ?? "", LineType = type, IsLink = type != ReportLineTypeEnum.Label, LinkValue = linkValue, MasterIds = masterIDs };
+
+        /// <summary>A map point as a Location line links it: "latitude;longitude".</summary>
+        static string MapPoint(double latitude, double longitude) => FormattableString.Invariant($"{latitude};{longitude}");
 
         /// <summary>A report of one header of lines, and one of the object's layer fields that have a value.</summary>
         ViewReport ObjectReport(string id, string title, string kind, IEnumerable<ViewReportLine> lines, List<LayerDataMobile> layerData)
@@ -211,7 +216,7 @@ namespace FMServer
                 Line("Classification", ClassificationOf(asset.ClassificationMasterID) is ClassificationMobile c ? c.Code + " " + c.Name : ""),
                 Line("Disciplines", string.Join(", ", State.Disciplines.Where(d => asset.DisciplineMasterIDs?.Contains(d.MasterID) == true).Select(d => d.Name))),
                 Line("Product", asset.Product?.Name),
-                Line("Placement", PlacementText(asset), ReportLineTypeEnum.Location)
+                double.IsNaN(asset.Latitude) ? Line("Placement", PlacementText(asset)) : Line("Placement", PlacementText(asset), ReportLineTypeEnum.Location, MapPoint(asset.Latitude, asset.Longitude))
             };
             if (asset.Meter != null)
                 lines.Add(Line("Latest reading", asset.Meter.LatestMeasurementValue?.ToString(CultureInfo.InvariantCulture), ReportLineTypeEnum.Measurement));

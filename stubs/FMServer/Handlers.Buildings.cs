@@ -36,8 +36,8 @@ namespace FMServer
                 var building = State.BuildingOf((int)args[0]);
                 return ObjectReport(building.MasterID.ToString(), building.Name, "Building", new[]
                 {
-                    Line("Address", building.Address, ReportLineTypeEnum.Location), Line("Estate", building.EstateName),
-                    Line("Assets", State.Assets.Count(a => a.RelatedBuildingMasterID == building.MasterID).ToString(), ReportLineTypeEnum.Asset)
+                    Line("Address", building.Address), Line("Estate", building.EstateName),
+                    Line("Assets", State.Assets.Count(a => a.RelatedBuildingMasterID == building.MasterID).ToString())
                 }, building.LayerData);
             });
             Register("GetRoomReport", args =>
@@ -45,7 +45,7 @@ namespace FMServer
                 var room = RoomMobileOf(State.RoomOf((int)args[0]));
                 return ObjectReport(room.RoomNumber, room.RoomName, "Room", new[]
                 {
-                    Line("Building", State.BuildingOf(room.BuildingMasterId).Name, ReportLineTypeEnum.Location), Line("Floor", room.FloorText),
+                    Line("Building", State.BuildingOf(room.BuildingMasterId).Name), Line("Floor", room.FloorText),
                     Line("Area", room.AreaText), Line("Category", room.CategoryText)
                 }, room.LayerData);
             });

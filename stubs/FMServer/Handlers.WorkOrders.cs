@@ -133,6 +133,8 @@ namespace FMServer
                 else
                 {
                     ticket.Description = sent.Description ?? ticket.Description;
+                    if (sent.Action == WorkOrderActionEnum.Finish)
+                        ticket.HDStatus = HelpDeskStatusEnum.Finished;
                 }
                 lines.Add(sent.MessageToReporter);
                 AddHistory(CalbedexFmObjectTypeEnum.HelpDesk, ticket.MasterID, action.ToString(), lines, 0);
@@ -234,6 +236,7 @@ namespace FMServer
         {
             var settings = SettingsOf(CurrentUser);
             workOrder.MinutesRegistered = MinutesOf(workOrder);
+            workOrder.RelatedHelpDeskMasterIDs ??= new List<int>();
             workOrder.IsEditable = !closedStatuses.Contains(workOrder.Status) && (settings.AllowEditPreventiveMaintenance || settings.IsExternal && IsMine(workOrder));
             workOrder.HelpdeskInfos = State.Tickets.Where(t => workOrder.RelatedHelpDeskMasterIDs?.Contains(t.MasterID) == true)
                 .Select(t => State.HelpdeskObjects.FirstOrDefault(o => o.MasterID == (t.RelatedBuildingPartMasterID > 0 ? t.RelatedBuildingPartMasterID : t.RelatedRoomMasterID > 0 ? t.RelatedRoomMasterID : t.RelatedBuildingMasterID)))
@@ -278,6 +281,8 @@ namespace FMServer
                     workOrder.AssignedCompanyUserMasterID = sent.AssignedCompanyUserMasterID;
                 if (sent.Action == WorkOrderActionEnum.RejectResponse)
                     workOrder.AssignedCompanyMasterID = 0;
+                if (sent.Action == WorkOrderActionEnum.ExternalApproveOrder)
+                    workOrder.ExecutionDate = sent.ExecutionDate;
             }
             if (statusAfter.TryGetValue(sent.Action, out var status))
                 workOrder.Status = status;
@@ -361,6 +366,8 @@ namespace FMServer
                 header.ReportColumnA.Add(Line("Deadline", w.EndDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
                 header.ReportColumnA.Add(Line("Description", w.Description));
                 header.ReportColumnB.Add(Line("Placement", PlaceOf(w.RelatedBuildingMasterID, w.RelatedRoomMasterID)));
+                if (State.Assets.FirstOrDefault(a => a.MasterID == w.RelatedBuildingPartMasterID) is AssetMobile asset)
+                    header.ReportColumnB.Add(new ViewReportLine { Key = "Asset", Value = asset.Name, LineType = ReportLineTypeEnum.Asset, IsLink = true, MasterIds = new List<int> { asset.MasterID } });
                 header.ReportColumnB.Add(Line("Responsible", State.Organisation.SectionUsers.FirstOrDefault(u => u.MasterID == w.AssignedUserMasterID)?.Name));
                 header.ReportColumnB.Add(Line("Time registered", MinutesOf(w) + " min"));
                 report.Placement = PlacementOf(w.RelatedBuildingMasterID, w.FloorMasterID, w.DrawingMasterID, w.MapX, w.MapY);

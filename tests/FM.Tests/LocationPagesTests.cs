@@ -22,7 +22,7 @@ namespace FM.Tests
 {
     /// <summary>The Locations tab, the building pages and the location picker, driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public class LocationPagesTests : IDisposable
+    public partial class LocationPagesTests : IDisposable
     {
         const string Email = "anna@example.com";
         readonly FMServer.Server server = FMServer.Server.Start(0);

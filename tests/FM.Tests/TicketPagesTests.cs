@@ -190,7 +190,7 @@ namespace FM.Tests
             var viewModel = new PDFViewerViewModel(url, url);
             var shown = Show(() => new PDFViewerPage(viewModel));
 
-            Assert.Contains("report-PMWO-1001.pdf", shown);
+            Assert.Contains("report-WorkOrder-1001.pdf", shown);
             Assert.Matches(@"""\d+([.,]\d)? [kM]?B""", shown);
             Assert.True(File.Exists(viewModel.FilePath));
 

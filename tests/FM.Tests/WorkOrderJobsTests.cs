@@ -73,6 +73,126 @@ namespace FM.Tests
             Assert.Equal(HelpDeskStatusEnum.Rejected, server.State.Tickets.First(t => t.MasterID == 1102).HDStatus);
         }
 
+        // Jobs W25-W31, W33-W35, W36 (reject, completed, to dispatcher): each action form sends its text with its
+        // action, and the server moves the work order on (messages leave its status as it was).
+        [Theory]
+        [InlineData(WorkOrderMobileAction.RegisterPartialProgress, 1002, WorkOrderStatusEnum.Done)]
+        [InlineData(WorkOrderMobileAction.EmployeeCompletionAcceptedByDispatcher, 1003, WorkOrderStatusEnum.Completed)]
+        [InlineData(WorkOrderMobileAction.RejectCompletion, 1003, WorkOrderStatusEnum.Started)]
+        [InlineData(WorkOrderMobileAction.Approve, 1003, WorkOrderStatusEnum.Approved)]
+        [InlineData(WorkOrderMobileAction.Reject, 1003, WorkOrderStatusEnum.Started)]
+        [InlineData(WorkOrderMobileAction.RejectAndClose, 1001, WorkOrderStatusEnum.Cancelled)]
+        [InlineData(WorkOrderMobileAction.Reopen, 1004, WorkOrderStatusEnum.Registered)]
+        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, 1001, WorkOrderStatusEnum.Registered)]
+        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToExternal, 1005, WorkOrderStatusEnum.ORDERED)]
+        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter, 1001, WorkOrderStatusEnum.Registered)]
+        [InlineData(WorkOrderMobileAction.RejectResponse, 1005, WorkOrderStatusEnum.Registered)]
+        [InlineData(WorkOrderMobileAction.ItemIsCompletedExternal, 1005, WorkOrderStatusEnum.Done)]
+        [InlineData(WorkOrderMobileAction.SendToDispatcher, 1005, WorkOrderStatusEnum.Done)]
+        public void ActionFormSendsItsTextAndMovesTheWorkOrder(WorkOrderMobileAction action, int masterID, WorkOrderStatusEnum status)
+        {
+            var shown = Show(new EditWorkOrderActionPage(action, WS.S.GetWorkOrderAsync(masterID).Result));
+            screen.Execute("type " + N(shown, "editor") + " Form text");
+            screen.Execute("tool 1");
+
+            WaitFor(() => Logged(masterID, "Form text"), "The text did not reach the server");
+            Assert.Equal(status, server.State.WorkOrders.First(w => w.MasterID == masterID).Status);
+        }
+
+        // Job W33: a message to the customer is required; an empty one is not sent.
+        [Fact]
+        public void EmptyMessageIsNotSent()
+        {
+            screen.Execute("offline");
+            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, WS.S.GetWorkOrderAsync(1001).Result));
+            screen.Execute("tool 1");
+
+            Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());
+        }
+
+        // Jobs W24, W23's rule: with time registration required, "Time spent" is named until entered; then the order is closed with the time.
+        [Fact]
+        public void CompleteAndCloseNeedsTheTimeSpentWhenRequired()
+        {
+            UserCache.Instance.Settings.TimeRegistrationRequired = true;
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.CompleteAndClose, WS.S.GetWorkOrderAsync(1002).Result));
+            shown = screen.Execute("tool 1");
+            Assert.Contains("Time spent", shown.Substring(shown.IndexOf("** alert: Missing fields **")));
+            screen.Execute("answer OK");
+
+            screen.Execute("type " + N(shown, "entry (Time spent") + " 45");
+            screen.Execute("tool 1");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1002).Status == WorkOrderStatusEnum.Completed, "The close did not reach the server");
+            Assert.Contains(server.State.TimeConsumptions.ToList(), t => t.WorkOrderMasterID == 1002 && t.Amount == 45);
+        }
+
+        // Job W36 (approve): an external approval needs an execution date; with one the order is accepted for that date.
+        [Fact]
+        public void ExternalApprovalNeedsAnExecutionDate()
+        {
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.ExternalApproveOrder, WS.S.GetWorkOrderAsync(1005).Result));
+            Assert.Contains("Execution date", screen.Execute("tool 1").Split("** alert: Missing fields **")[1]);
+            screen.Execute("answer OK");
+
+            var date = DateTime.Today.AddDays(5);
+            screen.Execute("pick " + Regex.Match(shown, @"(\d+)\. date ").Groups[1].Value + " " + date.ToString("yyyy-MM-dd"));
+            screen.Execute("tool 1");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1005).Status == WorkOrderStatusEnum.Accepted, "The approval did not reach the server");
+            Assert.Equal(date, server.State.WorkOrders.First(w => w.MasterID == 1005).ExecutionDate.Date);
+        }
+
+        // Job W37: a completion form of a work order made from a ticket offers "Send ticket", which registers a
+        // case on the ticket's building.
+        [Fact]
+        public void CompletionFormSendsATicketFromItsFooter()
+        {
+            server.State.WorkOrders.First(w => w.MasterID == 1002).RelatedHelpDeskMasterIDs = new System.Collections.Generic.List<int> { 1101 };
+            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.RegisterPartialProgress, WS.S.GetWorkOrderAsync(1002).Result));
+            shown = screen.Execute("tap " + N(shown, "[Send ticket]"));
+            shown = screen.Execute("tap " + N(shown, "Topic"));
+            shown = screen.Execute("answer Water and drains");
+            screen.Execute("type " + N(shown, "editor") + " Drain blocked again");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.Tickets.ToList().Any(t => t.Description == "Drain blocked again" && t.RelatedBuildingMasterID == 1), "The ticket did not reach the server");
+        }
+
+        // Job W38 (download): the report's Download asks for the internal or external report and shows the downloaded file.
+        [Fact]
+        public void DownloadShowsTheChosenReport()
+        {
+            var shown = OpenAction("Leaking tap", "Work order WO-1001", "Download");
+            Assert.Contains("For external", shown);
+            screen.Execute("answer For internal");
+
+            WaitFor(() => screen.Execute("show").Contains("report-WorkOrder-1001-internal.pdf"), "The internal report was not shown");
+        }
+
+        // Job W38 (report links): the work order's asset line opens the asset's report, whose placement line opens the map at the asset.
+        [Fact]
+        public void ReportLinksLeadToTheAssetAndItsPlaceOnTheMap()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Repair pump");
+            var shown = Report("Repair pump", "Work order WO-1005");
+            screen.Execute("tap " + N(shown, "\"Pump P-01\""));
+            WaitFor(() => (shown = screen.Execute("show")).Contains("== Pump P-01 ==") && shown.Contains("Placement"), "The asset's report did not open");
+
+            screen.Execute("tap " + N(shown, "Main Office"));
+            WaitFor(() => (shown = screen.Execute("show")).Contains("selected point"), "The map did not open at the asset");
+        }
+
+        // Job H9: Finish on a stopped ticket needs no form and finishes the ticket on the server.
+        [Fact]
+        public void FinishFromTheReportFinishesTheTicket()
+        {
+            Folder(7, "Tickets in progress", CalbedexFmObjectTypeEnum.Ticket, "Indoor climate");
+            var shown = screen.Execute("tap " + N(OpenReport("Indoor climate", "Ticket HD-1102"), "Finish"));
+
+            Assert.Contains("Action executed", shown);
+            screen.Execute("answer OK");
+            WaitFor(() => server.State.Tickets.First(t => t.MasterID == 1102).HDStatus == HelpDeskStatusEnum.Finished, "The ticket was not finished");
+        }
+
         /// <summary>Fills the fields a new work order needs: section (whose one user becomes responsible), deadline, duration.</summary>
         void Allocate()
         {

@@ -59,10 +59,15 @@ namespace FM.Service
         Never, Week, Month, Year
     }
 
+    /// <summary>
+    /// The kinds of objects. Work orders and tickets go by several names (the list's, the report's, the map's and
+    /// the floor plan's), which stand for the same kind.
+    /// </summary>
     public enum CalbedexFmObjectTypeEnum
     {
-        None, Building, Lot, BuildingPart, Asset, Equipment, RoomMasterRecord, Space, WorkOrder, PMWO, ServiceOrder,
-        HelpDesk, Ticket, TicketIssue, Cases, Report, QualityInspection, Sign
+        None, Building, Lot, BuildingPart, Asset, Equipment, RoomMasterRecord, Space,
+        WorkOrder, PMWO = WorkOrder, ServiceOrder = WorkOrder, Cases = WorkOrder,
+        HelpDesk, Ticket = HelpDesk, TicketIssue = HelpDesk, QualityInspection = HelpDesk, Report, Sign
     }
 
     public enum QrActionEnum

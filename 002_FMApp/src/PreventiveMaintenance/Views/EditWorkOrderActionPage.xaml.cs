@@ -36,6 +36,8 @@ namespace FMApp.PreventiveMaintenance.Views
 			}
 
 			ViewModel.Action = action;
+			// The "Send ticket" footer is offered only when one of the help-desk objects has topics.
+			ViewModel.HasAvailableTopics = ViewModel.HelpDeskObjects.Exists(x => x.AvailableTopicMasterIds?.Count > 0);
 			this.SetViewModel(ViewModel);
 			BindingContext = ViewModel;
 			ViewModel.SendHandler += ViewModel_SendHandler;
