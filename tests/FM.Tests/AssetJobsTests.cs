@@ -85,6 +85,35 @@ namespace FM.Tests
             Assert.Equal(21, order.RelatedRoomMasterID);
         }
 
+        // Job A10: a meter's classification adds the meter fields; the unit and the building are picked from their lists.
+        [Fact]
+        public void MeterUnitAndBuildingArePickedForANewAsset()
+        {
+            var asset = RpcUtilities.GetNewAsset();
+            asset.RelatedBuildingMasterID = 1;
+            Show(new AddAssetPage(asset, true));
+            screen.Execute("tap " + N(screen.Execute("show"), "Classification *"));
+            WaitFor(() => screen.Execute("show").Contains("row Technical installations"), "The classifications are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Technical installations"));
+            WaitFor(() => screen.Execute("show").Contains("row Energy meters"), "The classification tree did not open");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Energy meters"));
+            WaitFor(() => screen.Execute("show").Contains("Unit *"), "The meter fields did not appear");
+
+            screen.Execute("tap " + N(screen.Execute("show"), "Unit *"));
+            screen.Execute("tap " + N(screen.Execute("show"), "row Kilowatt hours"));
+            WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The unit list did not close");
+            screen.Execute("tap " + N(screen.Execute("show"), "\"Building\""));
+            WaitFor(() => screen.Execute("show").Contains("View as list"), "The building picker did not open");
+            screen.Execute("tool 1");
+            WaitFor(() => screen.Execute("show").Contains("row Warehouse"), "The buildings are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Warehouse"));
+
+            WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The building picker did not close");
+            var shown = screen.Execute("show");
+            Assert.Matches(@"""Unit \*""\n\s*\d+\. ""Kilowatt hours", shown);
+            Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
+        }
+
         // Job A7: an asset added from the Assets tab's button, with a classification and a discipline, reaches the server.
         [Fact]
         public void NewAssetFromTheAssetsTabReachesTheServer()
@@ -167,9 +196,8 @@ namespace FM.Tests
             return shown;
         }
 
-        // Job M6: "Log out" on the More tab forgets the login and returns to the login page.
-        [Fact]
-        public void LogOutFromTheMoreTabReturnsToTheLoginPage()
+        /// <summary>Signs Anna in from the login page and opens the More tab.</summary>
+        TextScreen MoreTab()
         {
             var screen = Launch();
             WaitFor(screen, "== Log in ==");
@@ -178,12 +206,35 @@ namespace FM.Tests
             screen.Execute("type 3 " + server.Url);
             screen.Execute("tap 4");
             WaitFor(screen, "4 More");
-            var shown = screen.Execute("tab 4");
+            screen.Execute("tab 4");
+            return screen;
+        }
+
+        // Jobs M3, M6: the More tab tells who is logged in; "Log out" forgets the login and returns to the login page.
+        [Fact]
+        public void LogOutFromTheMoreTabReturnsToTheLoginPage()
+        {
+            var screen = MoreTab();
+            var shown = WaitFor(screen, "You are logged in as Anna Berg on 7 (anna@example.com)");
             shown = screen.Execute("tap " + Regex.Match(shown, @"(\d+)\. [^\n]*Log out").Groups[1].Value);
 
             WaitFor(screen, "== Log in ==");
             Assert.False(UserData.IsLoggedIn);
             Assert.Null(UserCache.Instance);
+        }
+    
+        // Job M7: a long press on the More tab's footer sends the outbox databases to the server.
+        [Fact]
+        public void LongPressOnTheFooterSendsTheOutboxFiles()
+        {
+            var screen = MoreTab();
+            var shown = WaitFor(screen, "You are logged in as");
+            shown = screen.Execute("hold " + Regex.Match(shown, @"(\d+)\. [^\n]*\(hold\)").Groups[1].Value + " 0 10000");
+            Assert.Contains("Outbox files will now be sent", shown);
+            screen.Execute("answer OK");
+
+            WaitFor(screen, "Outbox files successfully sent");
+            Assert.Contains("anna@example.com/Outbox.db3", server.State.BackupFiles.Keys);
         }
     }
 }

@@ -199,9 +199,8 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "► Ground floor"));
             Assert.Contains("== Select drawing ==", WaitFor("Select drawing"));
             shown = screen.Execute("type " + N(shown, "search") + " First floor plan");
-            var rows = Regex.Matches(shown, @"(\d+)\. row").Select(m => m.Groups[1].Value).ToList();
-            Assert.Equal(3, rows.Count);
-            shown = screen.Execute("tap " + rows.Last());
+            Assert.Equal(3, Regex.Matches(shown, @"\d+\. row").Count);
+            shown = screen.Execute("tap " + N(shown, "row First floor plan"));
 
             Assert.Contains("► First floor", WaitFor("► First floor"));
         }

@@ -25,6 +25,8 @@ namespace Xamarin.Forms.Platform.Android
 
         static bool HasGestureHandlers(Element element) => element is IGestureAwareElement gestures && gestures.HandlesTap;
 
+        static bool Holdable(Element element) => element is IGestureAwareElement gestures && gestures.HandlesLongPress;
+
         static bool TapGestures(Element element, Point? at)
         {
             if (element is PopupPage popup)
@@ -37,6 +39,16 @@ namespace Xamarin.Forms.Platform.Android
             var view = (VisualElement)element;
             gestures.RaiseTap(at ?? new Point(System.Math.Max(0, view.Width / 2), System.Math.Max(0, view.Height / 2)));
             return true;
+        }
+
+        // A long press reaches a gesture view that takes one, at the point or else the view's middle.
+        static string HoldOn(Element element, Point? at)
+        {
+            if (!Holdable(element))
+                return "";
+            var view = (VisualElement)element;
+            ((IGestureAwareElement)element).RaiseLongPress(at ?? new Point(System.Math.Max(0, view.Width / 2), System.Math.Max(0, view.Height / 2)));
+            return null;
         }
 
         // Raises a library view's event as its renderer would: through the method the renderer calls (named,

@@ -164,6 +164,10 @@ namespace Xamarin.Forms.Platform.Android
                     return $"row {entryCell.Label}: \"{entryCell.Text}\" ({entryCell.Placeholder})";
                 case TextCell textCell:
                     return "row " + textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " | " + textCell.Detail);
+                case ViewCell viewCell when viewCell.View == null:
+                    // A cell its renderer draws shows its item's title and detail.
+                    var item = viewCell.BindingContext;
+                    return "row " + string.Join(" | ", new[] { "Title", "Detail" }.Select(name => item?.GetType().GetProperty(name)?.GetValue(item) as string).Where(t => !string.IsNullOrEmpty(t)));
                 default:
                     return "row";
             }
@@ -206,7 +210,7 @@ namespace Xamarin.Forms.Platform.Android
                 case Layout _:
                 case BoxView _:
                 case ContentPage _:
-                    return Tappable(element) ? element.GetType().Name + TapMark(element) : null;
+                    return Tappable(element) || Holdable(element) ? element.GetType().Name + TapMark(element) : null;
                 case View view when view.GetType().Assembly != typeof(View).Assembly:
                     // A library view drawn by its own renderer, e.g. a scanner preview or a map.
                     return $"<{view.GetType().Name}>" + TapMark(view);
@@ -215,7 +219,7 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
-        static string TapMark(Element element) => Tappable(element) ? " (tap)" : "";
+        static string TapMark(Element element) => Tappable(element) ? " (tap)" : Holdable(element) ? " (hold)" : "";
 
         static bool Tappable(Element element) =>
             element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HasGestureHandlers(element);
@@ -253,8 +257,8 @@ namespace Xamarin.Forms.Platform.Android
 
         static string OneLine(string text) => (text ?? "").Replace("\r", "").Replace("\n", " / ");
 
-        // A tap goes to the view, or else to the nearest enclosing view or row that takes taps.
-        string Tap(string arguments)
+        // A tap (or a long press, hold) goes to the view, or else to the nearest enclosing view or row that takes it.
+        string Tap(string arguments, bool hold = false)
         {
             var parts = arguments.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var index = Number(parts.FirstOrDefault(), views.Count);
@@ -265,11 +269,11 @@ namespace Xamarin.Forms.Platform.Android
                 at = new Point(x, y);
             for (var element = views[index]; element != null && !(element is Page); element = element.Parent)
             {
-                var result = TapOn(element, at);
+                var result = hold ? HoldOn(element, at) : TapOn(element, at);
                 if (result != "")
                     return result;
             }
-            return $"nothing happens on a tap at {parts[0]}";
+            return $"nothing happens on a {(hold ? "long press" : "tap")} at {parts[0]}";
         }
 
         // null: the tap was taken; "": this element does not take taps; otherwise a message.

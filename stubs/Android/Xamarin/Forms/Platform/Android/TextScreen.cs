@@ -177,6 +177,8 @@ namespace Xamarin.Forms.Platform.Android
                     return Tool(rest);
                 case "tap":
                     return Tap(rest);
+                case "hold":
+                    return Tap(rest, true);
                 case "type":
                     return Type(rest);
                 case "pick":
@@ -189,7 +191,7 @@ namespace Xamarin.Forms.Platform.Android
                 case "online":
                     return SetConnected(verb == "online");
                 default:
-                    return $"unknown command '{verb}': tap N [X Y], type N TEXT, pick N ITEM, tab N, tool N, back, answer TEXT, refresh, scan TEXT, offline, online, show, quit";
+                    return $"unknown command '{verb}': tap N [X Y], hold N [X Y], type N TEXT, pick N ITEM, tab N, tool N, back, answer TEXT, refresh, scan TEXT, offline, online, show, quit";
             }
         }
 
