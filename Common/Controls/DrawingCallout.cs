@@ -55,7 +55,8 @@ namespace Common.Controls
                     }
                 }
             };
-            Update();
+            // The title opens its object's information unless a page says there is none.
+            ShowInfoButton = true;
         }
 
         public event EventHandler<DrawingCalloutItem> ItemSelected;

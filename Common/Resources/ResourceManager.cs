@@ -17,8 +17,10 @@ namespace Common.Resources
             ZsHotspot,
             Arrow,
             DefaultMarker,
-            FMLocation,
-            Point3DSelector
+            // The chosen location is shown with the location indicator, and the 3D view's place with the camera,
+            // which turns with the 3D view.
+            FMLocation = LocationIndicator,
+            Point3DSelector = Camera
         }
 
         public static string ResourceName(Type type) => "Common.Resources." + type + ".png";

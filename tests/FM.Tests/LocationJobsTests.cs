@@ -73,6 +73,28 @@ namespace FM.Tests
             return screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
         }
 
+        // Job L21: the 3D view's callout of a tapped element opens the element's information and its asset's report.
+        [Fact]
+        public void ThreeDCalloutOpensTheElementAndItsAsset()
+        {
+            Show(() => new BuildingPage(BuildingCache.Instance.GetBuilding(1)));
+            screen.Execute("tap " + N(WaitFor("Ground floor"), "Ground floor"));
+            WaitFor("ThreeD.png");
+            // 3D opens where the floor plan was tapped, here just in front of the pump.
+            var map = Descendants(navigation.CurrentPage).OfType<RoomDrawingTileMapView>().First();
+            var point = map.MapToCanvasSpace(new Double2(300, 340)) / map.TileRenderPixelScale();
+            screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
+            screen.Execute("tap " + N(screen.Execute($"tap 1 {point.X:0} {point.Y:0}"), "ThreeD.png"));
+            screen.Execute("answer Download");
+            screen.Execute("tap " + N(WaitFor("2 of 2 elements"), "ThreeDView"));
+
+            screen.Execute("tap " + N(WaitFor("assetBtn"), "\"Pump P-01\""));
+            Assert.Matches(@"""Name""\n\s*\d+\. ""Pump P-01""", WaitFor("BIM element"));
+            screen.Execute("back");
+            screen.Execute("tap " + N(WaitFor("assetBtn"), "assetBtn"));
+            Assert.Contains("[1] Edit", WaitFor("== Pump P-01 ==\ntools"));
+        }
+
         static IEnumerable<Element> Descendants(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
 

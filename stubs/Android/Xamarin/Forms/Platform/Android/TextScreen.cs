@@ -118,6 +118,8 @@ namespace Xamarin.Forms.Platform.Android
             // A page gets its renderer when shown: from then on its alerts reach the screen.
             foreach (var page in chain.Concat(PopupStack))
                 page.IsPlatformEnabled = true;
+            LayOut(chain.LastOrDefault());
+            LayOut(PopupStack.LastOrDefault());
             if (chain.SequenceEqual(shownPages))
                 return false;
             for (var i = shownPages.Count - 1; i >= 0; i--)
@@ -128,6 +130,20 @@ namespace Xamarin.Forms.Platform.Android
             foreach (var page in chain.Where(p => !old.Contains(p)))
                 page.SendAppearing();
             return true;
+        }
+
+        // The shown page fills the screen: its views get their renderers and the page is laid out, as the platform does.
+        static void LayOut(Page page)
+        {
+            if (page == null)
+                return;
+            foreach (var view in page.Descendants().OfType<VisualElement>())
+                view.IsPlatformEnabled = true;
+            var screen = new Rectangle(Point.Zero, Device.Info.ScaledScreenSize);
+            if (page.Bounds != screen)
+                page.Layout(screen);
+            else
+                page.ForceLayout();
         }
 
         // The shown page and the tabbed, navigation and flyout pages around it, outermost first.
