@@ -181,6 +181,30 @@ namespace FM.Tests
             WaitFor(() => (shown = screen.Execute("show")).Contains("selected point"), "The map did not open at the asset");
         }
 
+        // Job W38 (attachments): a photo of a report entry opens the gallery, and Close returns to the report.
+        [Fact]
+        public void ReportPhotoOpensTheGallery()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Replace light tubes");
+            var shown = screen.Execute("tap " + N(Report("Replace light tubes", "Work order WO-1002"), "photo-1002"));
+            Assert.Contains("\"1 / 1\"", shown);
+
+            Assert.Contains("== Work order WO-1002 ==", screen.Execute("tap " + N(shown, "[Close]")));
+        }
+
+        // Job H9 (edit): Edit help desk opens the ticket's form with its topic, and the changed description reaches the server.
+        [Fact]
+        public void EditFromTheReportChangesTheTicket()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            var shown = screen.Execute("tap " + N(OpenReport("Water and drains", "Ticket HD-1101"), "Edit help desk"));
+            Assert.Matches(@"""Topic \*""\n\s*\d+\. ""Water and drains""", shown);
+            screen.Execute("type " + N(shown, "editor") + " Water on the floor by the back door.");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.Tickets.First(t => t.MasterID == 1101).Description == "Water on the floor by the back door.", "The edit did not reach the server");
+        }
+
         // Job H9: Finish on a stopped ticket needs no form and finishes the ticket on the server.
         [Fact]
         public void FinishFromTheReportFinishesTheTicket()
@@ -199,7 +223,9 @@ namespace FM.Tests
             var shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Section""").Groups[1].Value);
             shown = screen.Execute("tap " + N(shown, "Operations"));
             screen.Execute("pick " + N(shown, "date ") + " " + DateTime.Today.AddDays(7).ToString("yyyy-MM-dd"));
-            shown = screen.Execute("type " + N(screen.Execute("show"), "entry (Duration)") + " 2");
+            // The form may still change while the section's users arrive, so the duration is typed until it shows.
+            for (var i = 0; i < 5 && !screen.Execute("show").Contains("entry (Duration): \"2\""); i++)
+                screen.Execute("type " + N(screen.Execute("show"), "entry (Duration)") + " 2");
         }
 
         // Job W13: the status of a new work order is picked from the action sheet and shown in its section.

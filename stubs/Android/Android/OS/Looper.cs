@@ -13,7 +13,8 @@ namespace Android.OS
         static readonly Lazy<Looper> main = new Lazy<Looper>(() => new Looper());
 
         readonly object gate = new object();
-        readonly Queue<Action> queue = new Queue<Action>();
+        // Each item remembers the app (context) that posted it.
+        readonly Queue<(Action Action, LooperContext Owner)> queue = new Queue<(Action, LooperContext)>();
         readonly Thread thread;
         bool busy;
         /// <summary>The context of the app now on the screen: only its async work counts as pending.</summary>
@@ -40,7 +41,7 @@ namespace Android.OS
         {
             lock (gate)
             {
-                queue.Enqueue(action);
+                queue.Enqueue((action, context));
                 Monitor.PulseAll(gate);
             }
         }
@@ -112,7 +113,7 @@ namespace Android.OS
             SynchronizationContext.SetSynchronizationContext(context = new LooperContext(this));
             while (true)
             {
-                Action action;
+                (Action Action, LooperContext Owner) item;
                 lock (gate)
                 {
                     busy = false;
@@ -121,14 +122,14 @@ namespace Android.OS
                         Monitor.PulseAll(gate);
                         Monitor.Wait(gate);
                     }
-                    action = queue.Dequeue();
+                    item = queue.Dequeue();
                     busy = true;
                 }
-                Run(action);
+                Run(item.Action, item.Owner);
             }
         }
 
-        void Run(Action action)
+        void Run(Action action, LooperContext owner = null)
         {
             try
             {
@@ -136,6 +137,9 @@ namespace Android.OS
             }
             catch (Exception e)
             {
+                // Work left behind by an app no longer shown ends nothing: that app is gone.
+                if (owner != null && owner != context)
+                    return;
                 // An exception escaping main-thread work ends the app, as on a device.
                 crash = (e as System.Reflection.TargetInvocationException)?.InnerException ?? e;
                 AndroidEnvironment.RaiseUnhandled(crash);

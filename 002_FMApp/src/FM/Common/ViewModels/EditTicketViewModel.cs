@@ -15,7 +15,7 @@ using Xamarin.Forms;
 namespace FM.Common.ViewModels
 {
     /// <summary>
-    /// A new ticket on a building, a map position, a floor-plan position or an asset. Topic and
+    /// A new ticket on a building, a map position, a floor-plan position or an asset, or a registered ticket to edit. Topic and
     /// description are required; sending queues the ticket in the outbox as a TicketAction (Save),
     /// so it reaches the server when there is a connection.
     /// </summary>
@@ -47,8 +47,10 @@ namespace FM.Common.ViewModels
         {
             Ticket = ticket;
             Placement = placement;
-            PageTitle = L.T("New ticket");
+            // A registered ticket is edited with the topic it has.
+            PageTitle = L.T(ticket.MasterID > 0 ? "Edit ticket" : "New ticket");
             AvailableTopics = TopicCache.Instance?.GetTopics(objectInfo) ?? new List<TopicMobile>();
+            topic = AvailableTopics.FirstOrDefault(t => t.MasterId == ticket.TopicMasterId);
             SendCommand = new Command(Send);
         }
 
