@@ -85,6 +85,16 @@ namespace FM.Tests
             Assert.Equal(21, order.RelatedRoomMasterID);
         }
 
+        /// <summary>Picks one of the technical installations' classifications in the asset form.</summary>
+        void Classify(string name)
+        {
+            screen.Execute("tap " + N(screen.Execute("show"), "Classification *"));
+            WaitFor(() => screen.Execute("show").Contains("row Technical installations"), "The classifications are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "row Technical installations"));
+            WaitFor(() => screen.Execute("show").Contains("row " + name), "The classification tree did not open");
+            screen.Execute("tap " + N(screen.Execute("show"), "row " + name));
+        }
+
         // Job A10: a meter's classification adds the meter fields; the unit and the building are picked from their lists.
         [Fact]
         public void MeterUnitAndBuildingArePickedForANewAsset()
@@ -92,11 +102,7 @@ namespace FM.Tests
             var asset = RpcUtilities.GetNewAsset();
             asset.RelatedBuildingMasterID = 1;
             Show(new AddAssetPage(asset, true));
-            screen.Execute("tap " + N(screen.Execute("show"), "Classification *"));
-            WaitFor(() => screen.Execute("show").Contains("row Technical installations"), "The classifications are not listed");
-            screen.Execute("tap " + N(screen.Execute("show"), "row Technical installations"));
-            WaitFor(() => screen.Execute("show").Contains("row Energy meters"), "The classification tree did not open");
-            screen.Execute("tap " + N(screen.Execute("show"), "row Energy meters"));
+            Classify("Energy meters");
             WaitFor(() => screen.Execute("show").Contains("Unit *"), "The meter fields did not appear");
 
             screen.Execute("tap " + N(screen.Execute("show"), "Unit *"));
@@ -122,11 +128,7 @@ namespace FM.Tests
             screen.Execute("tap " + N(screen.Execute("show"), "[image ComposeFAB.png]"));
             WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The asset form did not open");
             screen.Execute("type " + N(screen.Execute("show"), "entry (Asset name)") + " Pump P-02");
-            screen.Execute("tap " + N(screen.Execute("show"), "Classification *"));
-            WaitFor(() => screen.Execute("show").Contains("row Technical installations"), "The classifications are not listed");
-            screen.Execute("tap " + N(screen.Execute("show"), "row Technical installations"));
-            WaitFor(() => screen.Execute("show").Contains("row Pumps"), "The classification tree did not open");
-            screen.Execute("tap " + N(screen.Execute("show"), "row Pumps"));
+            Classify("Pumps");
             WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The classification list did not close");
             screen.Execute("tap " + N(screen.Execute("show"), "Disciplines *"));
             WaitFor(() => screen.Execute("show").Contains("Plumbing"), "The disciplines are not listed");

@@ -1,54 +1,24 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Common.Caching.Synchronization;
-using Common.Droid.Utils;
 using Common.Utilities;
 using FM.Assets.Caching;
 using FM.Common.Caching;
 using FM.Service;
 using FMApp.Assets.Views;
-using Plugin.Connectivity;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace FM.Tests
 {
     /// <summary>The asset pages (outbox, related work orders, the 360-degree camera) and the More tab's offline pages, driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public partial class AssetPagesTests : IDisposable
+    public partial class AssetPagesTests : SignedInPageTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Assets" });
-        readonly TextScreen screen;
-
-        public AssetPagesTests()
+        public AssetPagesTests() : base("Assets")
         {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            screen = new TextScreen(new Application { MainPage = navigation });
-        }
-
-        public void Dispose()
-        {
-            CrossConnectivity.SetConnected(true);
-            global::Common.Models.UserData.CustomerID = null;
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
         }
 
         string Show(Page page)
@@ -58,8 +28,6 @@ namespace FM.Tests
             WaitFor(() => navigation.CurrentPage == page, "The page was not shown");
             return screen.Execute("show");
         }
-
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
 
         void WaitFor(Func<bool> condition, string what)
         {

@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Common.Droid.Utils;
 using FM.Common.Caching;
 using FM.Common.Models;
 using FM.Common.Views;
@@ -13,46 +11,19 @@ using FMApp.Common.Views;
 using FMApp.PreventiveMaintenance.ViewModels;
 using FMApp.PreventiveMaintenance.Views;
 using FMApp.Rooms.Views;
-using Plugin.Connectivity;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace FM.Tests
 {
     /// <summary>The Locations tab, the building pages and the location picker, driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public partial class LocationPagesTests : IDisposable
+    public partial class LocationPagesTests : SignedInPageTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Start" });
-        readonly TextScreen screen;
-
-        public LocationPagesTests()
+        public LocationPagesTests() : base("Start")
         {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            // What App and the login page set up for a signed-in user.
-            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
+            // What the login page sets up for a signed-in user.
             global::Common.Models.UserData.CustomerID = customerID;
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            screen = new TextScreen(new Application { MainPage = navigation });
-        }
-
-        public void Dispose()
-        {
-            CrossConnectivity.SetConnected(true);
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
         }
 
         string Show(Func<Page> create)
@@ -60,9 +31,6 @@ namespace FM.Tests
             Device.BeginInvokeOnMainThread(() => navigation.PushAsync(create()));
             return screen.Execute("show");
         }
-
-        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
 
         /// <summary>The screen once it shows the text (answers from the server arrive in the background).</summary>
         string WaitFor(string text)

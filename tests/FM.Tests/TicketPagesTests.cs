@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Calbedex.Shared.Geometry2D;
 using Common.Controls;
-using Common.Droid.Utils;
 using FM.Common.Caching;
 using FM.Common.Models;
 using FM.Common.ViewModels;
@@ -14,43 +13,17 @@ using FM.Common.Views;
 using FM.Service;
 using FMApp.Common.ViewModels;
 using FMApp.Common.Views;
-using Plugin.Connectivity;
 using Xamarin.Forms;
-using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace FM.Tests
 {
     /// <summary>The ticket, helpdesk, QR result and report-file pages, driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public class TicketPagesTests : IDisposable
+    public class TicketPagesTests : SignedInPageTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Work orders" });
-        readonly TextScreen screen;
-
-        public TicketPagesTests()
+        public TicketPagesTests() : base("Work orders")
         {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            screen = new TextScreen(new Application { MainPage = navigation });
-        }
-
-        public void Dispose()
-        {
-            CrossConnectivity.SetConnected(true);
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
         }
 
         /// <summary>Opens the page on the main thread as its callers do: pushed, or modal in a navigation page of its own.</summary>
@@ -65,9 +38,6 @@ namespace FM.Tests
             });
             return screen.Execute("show");
         }
-
-        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
 
         TicketMobile WaitForTicket(string description)
         {

@@ -18,31 +18,14 @@ namespace FM.Tests
 {
     /// <summary>The work-order pages (list, report, action forms, pickers, outbox), driven on the text screen against FMServer in-process.</summary>
     [Collection("WS")]
-    public partial class WorkOrderPagesTests : IDisposable
+    public partial class WorkOrderPagesTests : SignedInPageTests
     {
-        const string Email = "anna@example.com";
-        readonly FMServer.Server server = FMServer.Server.Start(0);
-        readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
-        readonly NavigationPage navigation = new NavigationPage(new ContentPage { Title = "Work orders" });
-        readonly TextScreen screen;
-
-        public WorkOrderPagesTests()
+        public WorkOrderPagesTests() : base("Work orders")
         {
-            Forms.Init(null, null);
-            CommonUtils.CommonInit(null, null);
-            WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
-            UserCache.Instance.UpdateSettingsAsync().Wait();
-            UserCache.Instance.Initialize().Wait();
-            // App sets the rater that report pages count openings with.
-            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
-            screen = new TextScreen(new Application { MainPage = navigation });
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            CrossConnectivity.SetConnected(true);
             // Closing the pages lets their view models leave the shared caches and outboxes.
             while (navigation.Navigation.ModalStack.Count > 0)
                 navigation.Navigation.PopModalAsync(false);
@@ -50,11 +33,7 @@ namespace FM.Tests
             if (Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Count > 0)
                 Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAllAsync(false);
             screen.Execute("show");
-            var folder = UserCache.Instance?.Folder;
-            UserCache.LogOut();
-            server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            base.Dispose();
         }
 
         string Show(Page page)
@@ -62,9 +41,6 @@ namespace FM.Tests
             navigation.PushAsync(page);
             return screen.Execute("show");
         }
-
-        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
-        static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
 
         void WaitFor(Func<bool> condition, string what)
         {

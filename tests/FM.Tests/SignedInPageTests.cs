@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using Common.Droid.Utils;
+using FM.Common.Caching;
+using FM.Service;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+
+namespace FM.Tests
+{
+    /// <summary>What the page tests share: Anna signed in against FMServer in-process, and a text screen showing a navigation page.</summary>
+    public abstract class SignedInPageTests : IDisposable
+    {
+        protected const string Email = "anna@example.com";
+        protected readonly FMServer.Server server = FMServer.Server.Start(0);
+        protected readonly string customerID = "test-" + Guid.NewGuid().ToString("N");
+        protected readonly NavigationPage navigation;
+        protected readonly TextScreen screen;
+
+        protected SignedInPageTests(string firstPageTitle)
+        {
+            navigation = new NavigationPage(new ContentPage { Title = firstPageTitle });
+            Forms.Init(null, null);
+            CommonUtils.CommonInit(null, null);
+            // App sets the rater that report pages count openings with.
+            global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
+            WS.EndPoint = server.Url;
+            WS.S.LoginAsync(Email, "anna123").Wait();
+            UserCache.SetUser(Email, customerID);
+            UserCache.Instance.UpdateSettingsAsync().Wait();
+            UserCache.Instance.Initialize().Wait();
+            screen = new TextScreen(new Application { MainPage = navigation });
+        }
+
+        public virtual void Dispose()
+        {
+            CrossConnectivity.SetConnected(true);
+            global::Common.Models.UserData.CustomerID = null;
+            var folder = UserCache.Instance?.Folder;
+            UserCache.LogOut();
+            server.Stop();
+            if (folder != null && Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        /// <summary>The number the screen gives the first view whose line holds the text.</summary>
+        protected static string N(string shown, string text) => Regex.Match(shown, @"(\d+)\. [^\n]*" + Regex.Escape(text)).Groups[1].Value;
+    }
+}
