@@ -168,7 +168,18 @@ namespace FM.Common.Caching
             try
             {
                 Updating = true;
-                OnMainThread(() => StatusChanged?.Invoke(this, EventArgs.Empty));
+                OnMainThread(() =>
+                {
+                    try
+                    {
+                        StatusChanged?.Invoke(this, EventArgs.Empty);
+                    }
+                    catch (Exception e)
+                    {
+                        // As below: a listener's fault is reported.
+                        CalbedexUtil.ReportError(e);
+                    }
+                });
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
                 var value = await FetchAsync();
