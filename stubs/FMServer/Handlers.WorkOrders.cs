@@ -238,7 +238,7 @@ namespace FMServer
             workOrder.MinutesRegistered = MinutesOf(workOrder);
             workOrder.RelatedHelpDeskMasterIDs ??= new List<int>();
             workOrder.IsEditable = !closedStatuses.Contains(workOrder.Status) && (settings.AllowEditPreventiveMaintenance || settings.IsExternal && IsMine(workOrder));
-            workOrder.HelpdeskInfos = State.Tickets.Where(t => workOrder.RelatedHelpDeskMasterIDs?.Contains(t.MasterID) == true)
+            workOrder.HelpdeskInfos = State.Tickets.Where(t => workOrder.RelatedHelpDeskMasterIDs.Contains(t.MasterID))
                 .Select(t => State.HelpdeskObjects.FirstOrDefault(o => o.MasterID == (t.RelatedBuildingPartMasterID > 0 ? t.RelatedBuildingPartMasterID : t.RelatedRoomMasterID > 0 ? t.RelatedRoomMasterID : t.RelatedBuildingMasterID)))
                 .Where(o => o != null).ToList();
             return workOrder;
@@ -352,7 +352,7 @@ namespace FMServer
                 header.ReportColumnA.Add(Line("Status", t.HDStatus.ToString()));
                 header.ReportColumnA.Add(Line("Description", t.Description));
                 header.ReportColumnB.Add(Line("Placement", PlaceOf(t.RelatedBuildingMasterID, t.RelatedRoomMasterID)));
-                header.ReportColumnB.Add(new ViewReportLine { Key = "Reporter", Value = t.ReporterEmail, LineType = ReportLineTypeEnum.Email, IsLink = true, LinkValue = t.ReporterEmail });
+                header.ReportColumnB.Add(Line("Reporter", t.ReporterEmail, ReportLineTypeEnum.Email, t.ReporterEmail));
                 report.Placement = PlacementOf(t.RelatedBuildingMasterID, t.FloorMasterID, t.DrawingMasterID, t.MapX, t.MapY);
             }
             else
@@ -367,7 +367,7 @@ namespace FMServer
                 header.ReportColumnA.Add(Line("Description", w.Description));
                 header.ReportColumnB.Add(Line("Placement", PlaceOf(w.RelatedBuildingMasterID, w.RelatedRoomMasterID)));
                 if (State.Assets.FirstOrDefault(a => a.MasterID == w.RelatedBuildingPartMasterID) is AssetMobile asset)
-                    header.ReportColumnB.Add(new ViewReportLine { Key = "Asset", Value = asset.Name, LineType = ReportLineTypeEnum.Asset, IsLink = true, MasterIds = new List<int> { asset.MasterID } });
+                    header.ReportColumnB.Add(Line("Asset", asset.Name, ReportLineTypeEnum.Asset, masterIDs: new List<int> { asset.MasterID }));
                 header.ReportColumnB.Add(Line("Responsible", State.Organisation.SectionUsers.FirstOrDefault(u => u.MasterID == w.AssignedUserMasterID)?.Name));
                 header.ReportColumnB.Add(Line("Time registered", MinutesOf(w) + " min"));
                 report.Placement = PlacementOf(w.RelatedBuildingMasterID, w.FloorMasterID, w.DrawingMasterID, w.MapX, w.MapY);
@@ -387,11 +387,6 @@ namespace FMServer
                     }).ToList()
                 });
             return report;
-        }
-
-        static ViewReportLine Line(string key, string value)
-        {
-            return new ViewReportLine { Key = key, Value = value, LineType = ReportLineTypeEnum.Label };
         }
 
         static ViewReportPlacement PlacementOf(int buildingMasterID, int floorMasterID, int drawingMasterID, double x, double y)
