@@ -168,18 +168,7 @@ namespace FM.Common.Caching
             try
             {
                 Updating = true;
-                OnMainThread(() =>
-                {
-                    try
-                    {
-                        StatusChanged?.Invoke(this, EventArgs.Empty);
-                    }
-                    catch (Exception e)
-                    {
-                        // As below: a listener's fault is reported.
-                        CalbedexUtil.ReportError(e);
-                    }
-                });
+                OnMainThread(() => Reporting(() => StatusChanged?.Invoke(this, EventArgs.Empty)));
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
                 var value = await FetchAsync();
@@ -198,24 +187,29 @@ namespace FM.Common.Caching
             }
             OnMainThread(() =>
             {
-                try
+                Reporting(() =>
                 {
                     StatusChanged?.Invoke(this, EventArgs.Empty);
                     if (error != null)
                         Failed?.Invoke(this, EventArgs.Empty);
                     else if (key == Key)
                         CacheChanged?.Invoke(this, EventArgs.Empty);
-                }
-                catch (Exception e)
-                {
-                    // A listener's fault is reported, as every background fault is; the update itself is done.
-                    CalbedexUtil.ReportError(e);
-                }
-                finally
-                {
-                    done.SetResult(error == null);
-                }
+                });
+                done.SetResult(error == null);
             });
+        }
+
+        /// <summary>Tells the listeners; a listener's fault is reported, as every background fault is, and the update goes on.</summary>
+        static void Reporting(Action tell)
+        {
+            try
+            {
+                tell();
+            }
+            catch (Exception e)
+            {
+                CalbedexUtil.ReportError(e);
+            }
         }
 
         /// <summary>
