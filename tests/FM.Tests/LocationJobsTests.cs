@@ -66,9 +66,14 @@ namespace FM.Tests
             screen.Execute("tap " + N(shown, "Tickets"));
             screen.Execute("tap " + N(screen.Execute("show"), "[Apply]"));
             WaitFor("1 results");
-            // The first tap on a room fetches the rooms; the next one opens the callout.
+            return TapFloorPlan(200, 150);
+        }
+
+        /// <summary>Taps the floor plan where it shows the drawing position: the first tap on a room fetches the rooms, the next one opens the callout.</summary>
+        string TapFloorPlan(double x, double y)
+        {
             var map = Descendants(navigation.CurrentPage).OfType<RoomDrawingTileMapView>().First();
-            var point = map.MapToCanvasSpace(new Double2(200, 150)) / map.TileRenderPixelScale();
+            var point = map.MapToCanvasSpace(new Double2(x, y)) / map.TileRenderPixelScale();
             screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
             return screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
         }
@@ -81,10 +86,7 @@ namespace FM.Tests
             screen.Execute("tap " + N(WaitFor("Ground floor"), "Ground floor"));
             WaitFor("ThreeD.png");
             // 3D opens where the floor plan was tapped, here just in front of the pump.
-            var map = Descendants(navigation.CurrentPage).OfType<RoomDrawingTileMapView>().First();
-            var point = map.MapToCanvasSpace(new Double2(300, 340)) / map.TileRenderPixelScale();
-            screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
-            screen.Execute("tap " + N(screen.Execute($"tap 1 {point.X:0} {point.Y:0}"), "ThreeD.png"));
+            screen.Execute("tap " + N(TapFloorPlan(300, 340), "ThreeD.png"));
             screen.Execute("answer Download");
             screen.Execute("tap " + N(WaitFor("2 of 2 elements"), "ThreeDView"));
 
@@ -139,12 +141,6 @@ namespace FM.Tests
             shown = screen.Execute("answer Indoor climate");
             screen.Execute("type " + N(shown, "editor") + " " + description);
             screen.Execute("tool 1");
-        }
-
-        FM.Service.TicketMobile WaitForTicket(string description)
-        {
-            WaitUntil(() => server.State.Tickets.ToList().Any(t => t.Description == description));
-            return server.State.Tickets.First(t => t.Description == description);
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Common.Droid.Utils;
 using FM.Common.Caching;
 using FM.Service;
@@ -43,6 +45,19 @@ namespace FM.Tests
             server.Stop();
             if (folder != null && Directory.Exists(folder))
                 Directory.Delete(folder, true);
+        }
+
+        /// <summary>The ticket with the description, once it has reached the server.</summary>
+        protected TicketMobile WaitForTicket(string description)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                var ticket = server.State.Tickets.ToList().FirstOrDefault(t => t.Description == description);
+                if (ticket != null)
+                    return ticket;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The ticket did not reach the server: " + description);
         }
 
         /// <summary>The number the screen gives the first view whose line holds the text.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Calbedex.Shared.Geometry2D;
 using Common.Controls;
@@ -37,18 +36,6 @@ namespace FM.Tests
                     navigation.PushAsync(create());
             });
             return screen.Execute("show");
-        }
-
-        TicketMobile WaitForTicket(string description)
-        {
-            for (var i = 0; i < 100; i++)
-            {
-                var ticket = server.State.Tickets.FirstOrDefault(t => t.Description == description);
-                if (ticket != null)
-                    return ticket;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("The ticket did not reach the server: " + description);
         }
 
         // Jobs Q4, Q5, H6: a scanned room shows the server's actions; "Register helpdesk" queues a case on the room.
