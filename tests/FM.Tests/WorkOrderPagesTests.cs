@@ -175,6 +175,19 @@ namespace FM.Tests
         /// <summary>Opens the report and its reply button's actions.</summary>
         string OpenReport(string row, string title) => screen.Execute("tap " + N(Report(row, title), "ReplyFab"));
 
+        // Jobs W16, M4: offline, a report read before opens with its held data, and a pull leaves it as it was.
+        [Fact]
+        public void ReportReadBeforeOpensOffline()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            Report("Leaking tap", "Work order WO-1001");
+            screen.Execute("back");
+            screen.Execute("offline");
+
+            Report("Leaking tap", "Work order WO-1001");
+            Assert.Contains("Leaking tap", screen.Execute("refresh"));
+        }
+
         // Jobs W5, W6: a search and a filter narrow the list; the filter bar counts the rows and clears the filter.
         [Fact]
         public void SearchAndFilterNarrowTheListUntilCleared()

@@ -168,6 +168,8 @@ namespace FM.Common.Caching
             try
             {
                 Updating = true;
+                // The listeners are told only after Update has returned, even when the update fails at once.
+                await Task.Yield();
                 OnMainThread(() => Reporting(() => StatusChanged?.Invoke(this, EventArgs.Empty)));
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
