@@ -79,6 +79,18 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("The outbox is empty"), "The outbox page still lists the change");
         }
 
+        // Job M4 offline: every step of the download hears its cache's update end, so the download ends in its failure alert.
+        [Fact]
+        public void PreparingWorkOrdersOfflineEndsInTheFailureAlert()
+        {
+            var shown = Show(NewMorePage());
+            screen.Execute("offline");
+            screen.Execute("tap " + N(shown, "Fetch PM for offline use"));
+            screen.Execute("answer Download");
+
+            WaitFor(() => screen.Execute("show").Contains("The download failed. Check the connection and try again."), "The download did not end");
+        }
+
         // Job M5: the rooms of a ticked estate are fetched and kept for offline use.
         [Fact]
         public void FetchingRoomsOfAnEstateKeepsThemOffline()

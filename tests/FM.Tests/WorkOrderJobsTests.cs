@@ -103,8 +103,9 @@ namespace FM.Tests
         [Fact]
         public void EmptyMessageIsNotSent()
         {
+            var workOrder = WS.S.GetWorkOrderAsync(1001).Result;
             screen.Execute("offline");
-            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, WS.S.GetWorkOrderAsync(1001).Result));
+            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, workOrder));
             screen.Execute("tool 1");
 
             Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());

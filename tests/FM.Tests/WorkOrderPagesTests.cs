@@ -71,8 +71,9 @@ namespace FM.Tests
         [Fact]
         public void OfflineStopWaitsInTheOutboxUntilAPullSendsIt()
         {
+            var workOrder = WS.S.GetWorkOrderAsync(1001).Result;
             screen.Execute("offline");
-            var stop = new EditWorkOrderActionPage(WorkOrderMobileAction.Stop, WS.S.GetWorkOrderAsync(1001).Result);
+            var stop = new EditWorkOrderActionPage(WorkOrderMobileAction.Stop, workOrder);
             Assert.False(stop.PushToNavigation);
 
             var shown = Show(new PMOutboxPage());

@@ -3,7 +3,9 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Common.Utilities;
 using Newtonsoft.Json;
+using Plugin.Connectivity;
 
 namespace FM.Service
 {
@@ -21,6 +23,9 @@ namespace FM.Service
 
         protected internal async Task<T> CallAsync<T>(string operation, params object[] args)
         {
+            // Without a connection the device reaches no server.
+            if (!CrossConnectivity.Current.IsConnected)
+                throw new InvalidOperationException(L.T("No internet connection"));
             var url = (WS.EndPoint ?? "").TrimEnd('/') + "/mobile/" + operation;
             // A lone null argument arrives as a null array.
             var body = JsonConvert.SerializeObject(args ?? new object[] { null }, jsonSettings);

@@ -54,7 +54,7 @@ namespace FM.Assets.Caching
 
         protected override Task<List<AssetListItem>> FetchAsync() => WS.S.GetAssetListAsync(Filter);
 
-        public List<AssetListItem> Assets => Data;
+        public List<AssetListItem> Assets => Data ?? new List<AssetListItem>();
 
         /// <summary>
         /// The number of assets of the building, as last read: the asset folders' counts of the
@@ -100,6 +100,8 @@ namespace FM.Assets.Caching
         }
 
         public AssetMobile Asset => Data?.Asset;
+
+        protected override bool Announces => Report != null;
 
         public ViewReport Report => Data?.Report;
     }

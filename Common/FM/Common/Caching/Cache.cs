@@ -15,8 +15,8 @@ namespace FM.Common.Caching
     /// Data read from the server and kept as JSON in the signed-in user's data folder, so a start
     /// without a connection shows what was read last. A cache whose data depends on a parameter
     /// (a folder, an id, a filter) keeps one file per Key. Update reads the server in the
-    /// background: StatusChanged when Updating changes, then CacheChanged with the new data or
-    /// Failed (LastError) when the read failed or there is no connection.
+    /// background: StatusChanged when Updating changes, then Failed (LastError) when the read failed or
+    /// there is no connection, and CacheChanged with what the update brought.
     /// </summary>
     public abstract class Cache<T> : ICache, ICacheStatus where T : class
     {
@@ -84,6 +84,9 @@ namespace FM.Common.Caching
             }
         }
 
+        /// <summary>Whether the listeners find what they read in the held data; a report cache tells them only when it holds the report.</summary>
+        protected virtual bool Announces => true;
+
         /// <summary>The file name of the cache's data.</summary>
         protected abstract string Name { get; }
 
@@ -145,7 +148,7 @@ namespace FM.Common.Caching
         {
             var key = Key;
             var held = Data;
-            if (loadFromCache && held != null)
+            if (loadFromCache && held != null && Announces)
                 CacheChanged?.Invoke(this, EventArgs.Empty);
             TaskCompletionSource<bool> done;
             lock (sync)
@@ -194,7 +197,8 @@ namespace FM.Common.Caching
                     StatusChanged?.Invoke(this, EventArgs.Empty);
                     if (error != null)
                         Failed?.Invoke(this, EventArgs.Empty);
-                    else if (key == Key)
+                    // A finished update is announced whatever it brought, once the listeners find what they read.
+                    if (key == Key && (error == null || Announces))
                         CacheChanged?.Invoke(this, EventArgs.Empty);
                 });
                 done.SetResult(error == null);
@@ -233,7 +237,7 @@ namespace FM.Common.Caching
         /// </summary>
         public void Poke(bool raiseChanged = false)
         {
-            if (raiseChanged && Data != null)
+            if (raiseChanged && Data != null && Announces)
                 CacheChanged?.Invoke(this, EventArgs.Empty);
             Update(false, false);
         }

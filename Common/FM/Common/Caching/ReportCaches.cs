@@ -35,6 +35,8 @@ namespace FM.Common.Caching
 
         public Building Building => Data?.Building ?? buildings.GetBuilding(MasterID);
 
+        protected override bool Announces => Report != null;
+
         public ViewReport Report => Data?.Report;
     }
 
@@ -74,6 +76,6 @@ namespace FM.Common.Caching
 
         protected override Task<List<ProductListItem>> FetchAsync() => WS.S.GetProductsAsync(Filter);
 
-        public List<ProductListItem> Products => Data;
+        public List<ProductListItem> Products => Data ?? new List<ProductListItem>();
     }
 }

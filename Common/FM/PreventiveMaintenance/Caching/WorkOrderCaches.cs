@@ -53,7 +53,7 @@ namespace FM.PreventiveMaintenance.Caching
 
         protected override Task<List<WorkOrderCompactItem>> FetchAsync() => WS.S.GetWorkOrdersForFolderAsync(Folder.FolderID);
 
-        public List<WorkOrderCompactItem> WorkOrders => Data;
+        public List<WorkOrderCompactItem> WorkOrders => Data ?? new List<WorkOrderCompactItem>();
 
         /// <summary>The held items of a folder that are of the type and placed on the building.</summary>
         public List<WorkOrderCompactItem> GetEntriesForFolder(int folderID, CalbedexFmObjectTypeEnum objectType, int buildingMasterID)
@@ -94,6 +94,8 @@ namespace FM.PreventiveMaintenance.Caching
                 result.WorkOrderMobile = await WS.S.GetWorkOrderAsync(result.MasterID);
             return result;
         }
+
+        protected override bool Announces => Report != null;
 
         public ViewReport Report => Data?.Report;
 
