@@ -197,6 +197,16 @@ namespace FM.Tests
             Assert.DoesNotContain("[Clear filter]", shown);
         }
 
+        // Job W4: a folder with nothing in it says so instead of showing a blank list.
+        [Fact]
+        public void EmptyFolderSaysItHasNoWorkOrders()
+        {
+            Folder(536, "Overdue", CalbedexFmObjectTypeEnum.WorkOrder, "== Overdue ==");
+            WaitFor(() => !UserCache.Instance.WorkOrderListCache.Updating, "The folder is still updating");
+
+            Assert.Contains("No work orders", screen.Execute("show"));
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]
