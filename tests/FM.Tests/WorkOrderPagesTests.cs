@@ -207,6 +207,17 @@ namespace FM.Tests
             Assert.Contains("No work orders", screen.Execute("show"));
         }
 
+        // Job W6: the filter's status choice offers the statuses of the folder's type.
+        [Fact]
+        public void FilterStatusChoiceOffersTheFolderTypesStatuses()
+        {
+            Show(new WorkOrderListPage(UserCache.Instance.WorkOrderFolderCache.Folders.First(f => f.FolderID == 538)));
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "Status filter"));
+
+            Assert.Contains("Cancelled", shown);
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]

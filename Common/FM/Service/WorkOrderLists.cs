@@ -15,6 +15,8 @@ namespace FM.Service
         public uint IconColor { get; set; }
         public bool AvailableForOffline { get; set; }
         public WorkOrderFolderSortDirectionEnum SortDirection { get; set; }
+        /// <summary>What the folder lists, as the filter page's status choice reads it.</summary>
+        public ViewContentTypeEnum FolderType { get; set; }
     }
 
     /// <summary>One row of a folder's list: a work order or a ticket.</summary>

@@ -76,7 +76,7 @@ namespace FMApp.PreventiveMaintenance.Views
 
 		void ViewModel_FilterClicked(object sender, EventArgs e)
 		{
-			var page = new FilterPage(ViewModel.FmFilter, FilterType.WorkOrderFilter);
+			var page = new FilterPage(ViewModel.FmFilter, FilterType.WorkOrderFilter, ViewModel.Folder.FolderType);
 			page.FilterSelected += FilterSelected;
 			Navigation.PushAsyncFixed(page);
 		}
