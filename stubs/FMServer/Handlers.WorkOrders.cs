@@ -201,7 +201,8 @@ namespace FMServer
                     Placement = PlaceOf(t.RelatedBuildingMasterID, t.RelatedRoomMasterID),
                     HelpDeskDescription = t.Description,
                     HelpDeskReporter = t.ReporterName,
-                    RelatedBuildingMasterIDs = new List<int> { t.RelatedBuildingMasterID }
+                    RelatedBuildingMasterIDs = new List<int> { t.RelatedBuildingMasterID },
+                    RelatedEstateMasterIDs = EstatesOf(t.RelatedBuildingMasterID)
                 }).ToList();
             var statuses = folder.Statuses.Any() ? folder.Statuses : Enum.GetValues(typeof(WorkOrderStatusEnum)).Cast<WorkOrderStatusEnum>().Except(closedStatuses).ToList();
             return State.WorkOrders.Where(w => statuses.Contains(w.Status) && (!folder.OnlyMine || IsMine(w)) && (!folder.Overdue || w.EndDate < DateTime.Now)).Select(w => new WorkOrderCompactItem
@@ -219,9 +220,16 @@ namespace FMServer
                 ResponsibleUser = State.Organisation.SectionUsers.FirstOrDefault(u => u.MasterID == w.AssignedUserMasterID)?.Name,
                 ResponsibleCompany = State.Organisation.ExternalExecutors.FirstOrDefault(c => c.MasterID == w.AssignedCompanyMasterID)?.Name,
                 RelatedBuildingMasterIDs = new List<int> { w.RelatedBuildingMasterID },
+                RelatedEstateMasterIDs = EstatesOf(w.RelatedBuildingMasterID),
                 Latitude = w.Latitude,
                 Longitude = w.Longitude
             }).ToList();
+        }
+
+        /// <summary>The estate of the building (none when the item is on no known building).</summary>
+        List<int> EstatesOf(int buildingMasterID)
+        {
+            return State.Buildings.Where(b => b.MasterID == buildingMasterID).Select(b => b.EstateMasterID).ToList();
         }
 
         string PlaceOf(int buildingMasterID, int roomMasterID)

@@ -218,6 +218,19 @@ namespace FM.Tests
             Assert.Contains("Cancelled", shown);
         }
 
+        // Job W6: sorted by estate, the work orders stand under their building's estate.
+        [Fact]
+        public void EstateSortingGroupsUnderTheEstates()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "\"Estate\""));
+            shown = screen.Execute("tap " + N(shown, "[Apply]"));
+
+            Assert.Contains("row Harbour Estate", shown);
+            Assert.Contains("row North Estate", shown);
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]
