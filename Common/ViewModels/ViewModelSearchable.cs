@@ -100,7 +100,27 @@ namespace Common.ViewModels
         public void UpdateSort()
         {
             var included = ungroupedItems.Where(item => IncludeItem(SearchString, item) && (filter == null || filter.IncludeItem(item)));
-            SearchedItems = new ObservableCollection<T>(Order(included));
+            SearchedItems = new ObservableCollection<T>(OrderInGroups(included));
+        }
+
+        /// <summary>Orders the rows of each group under its header (IGroupHeader); the groups keep their order.</summary>
+        IEnumerable<T> OrderInGroups(IEnumerable<T> items)
+        {
+            var group = new List<T>();
+            foreach (var item in items)
+            {
+                if (!(item is IGroupHeader header && header.IsGroupHeader))
+                {
+                    group.Add(item);
+                    continue;
+                }
+                foreach (var row in Order(group))
+                    yield return row;
+                group.Clear();
+                yield return item;
+            }
+            foreach (var row in Order(group))
+                yield return row;
         }
 
         IEnumerable<T> Order(IEnumerable<T> items)
@@ -147,5 +167,11 @@ namespace Common.ViewModels
         protected virtual int GetOrderByInteger(T item) => 0;
 
         protected virtual DateTime? GetOrderByDate(T item) => null;
+    }
+
+    /// <summary>A row that heads a group in a grouped list: the rows after it, up to the next header, are its group.</summary>
+    public interface IGroupHeader
+    {
+        bool IsGroupHeader { get; }
     }
 }

@@ -231,6 +231,19 @@ namespace FM.Tests
             Assert.Contains("row North Estate", shown);
         }
 
+        // Job W6: sorted by the closest building, each work order stays under its building's header.
+        [Fact]
+        public void ClosestSortingKeepsRowsUnderTheirHeader()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "Closest (GPS)"));
+            shown = screen.Execute("tap " + N(shown, "[Apply]"));
+
+            Assert.Contains("\n2. row Main Office\n", shown);
+            Assert.True(shown.IndexOf("row Warehouse") > shown.IndexOf("Repair pump"), shown);
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]

@@ -20,8 +20,11 @@ namespace FM.Service
     }
 
     /// <summary>One row of a folder's list: a work order or a ticket.</summary>
-    public class WorkOrderCompactItem
+    public class WorkOrderCompactItem : global::Common.ViewModels.IGroupHeader
     {
+        /// <summary>A group's header row carries no work order.</summary>
+        bool global::Common.ViewModels.IGroupHeader.IsGroupHeader => MasterID == 0;
+
         public int MasterID { get; set; }
         public CalbedexFmObjectTypeEnum ObjectType { get; set; }
         public string Title { get; set; }
