@@ -244,6 +244,19 @@ namespace FM.Tests
             Assert.True(shown.IndexOf("row Warehouse") > shown.IndexOf("Repair pump"), shown);
         }
 
+        // Job W7: a reversed order stays reversed when the list is opened again.
+        [Fact]
+        public void ReversedOrderIsKeptWhenTheListIsOpenedAgain()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            screen.Execute("tool 2");
+            screen.Execute("back");
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+
+            var shown = screen.Execute("show");
+            Assert.True(shown.IndexOf("row Future") < shown.IndexOf("row Next month") && shown.IndexOf("Repair pump") < shown.IndexOf("Leaking tap"), shown);
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]

@@ -201,6 +201,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			if (UserCache.Instance.Config.ReverseSortOrder)
 			{
 				OrderDirection = NegateSortOrder(OrderDirection);
+				FmFilter.SortDirection = OrderDirection;
 			}
 
 			Cache.CacheChanged += Cache_CacheChanged;
