@@ -104,6 +104,18 @@ namespace FM.Tests
             Assert.DoesNotContain("[Add work order]", shown);
         }
 
+        // Job L10: the building's work orders open filtered on the building, and the filter bar counts the rows shown.
+        [Fact]
+        public void BuildingWorkOrdersCountTheRowsShown()
+        {
+            Show(() => new BuildingPage(BuildingCache.Instance.GetBuilding(1)));
+            screen.Execute("tap " + N(WaitFor("FLOORS"), "\"Work orders\""));
+
+            var shown = WaitFor("Repair pump");
+            Assert.Contains("Leaking tap", shown);
+            Assert.Contains("\"3 results\"", shown);
+        }
+
         // Jobs L12, L13: the building report's Edit saves the layer fields; a required field left empty is named.
         [Fact]
         public void EditBuildingSavesLayerFieldsAndNamesMissingOnes()

@@ -666,12 +666,12 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			}
 
 
+			SetCollectionFromList(flattened);
+
 			if (SearchedItems != null && SearchedItems is ObservableCollection<WorkOrderCompactItem>)
 			{
 				FilterSubText = (SearchedItems as ObservableCollection<WorkOrderCompactItem>).Count + " " + T("Results").ToLower();
 			}
-
-			SetCollectionFromList(flattened);
 
 			// Clears the busy and pull-to-refresh indicators only after the new collection is set.
 			IsBusy = false;
