@@ -283,6 +283,17 @@ namespace FM.Tests
             Assert.Contains("(opened mailto:dorte@example.com)", shown);
         }
 
+        // Job W38c: a ticket with contacts has Contact on its report, which lists them.
+        [Fact]
+        public void ContactButtonOfTheTicketListsItsContacts()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            Report("Water and drains", "Ticket HD-1101");
+            WaitFor(() => screen.Execute("show").Contains("[2] Contact"), "The report has no Contact button");
+
+            Assert.Contains("== Contact ==", screen.Execute("tool 2"));
+        }
+
         // Job W17: Edit on a report opens the work order in the editor.
         [Fact]
         public void EditOnTheReportOpensTheEditor()

@@ -31,11 +31,18 @@ namespace FMApp.PreventiveMaintenance.Views
 			ReportViewModel.ContactLineClicked += ViewModel_ContactLineClicked;
 			ReportViewModel.QrStopClicked += ViewModel_QrStopClicked;
 			ReportViewModel.RefreshToolbar += ViewModel_RefreshToolbar;
+			// The report's rebuild resets the toolbar too, so Contact is put back after it.
+			ReportViewModel.ReportReady += (sender, report) => ViewModel_RefreshToolbar(sender, EventArgs.Empty);
 		}
 
 		void ViewModel_RefreshToolbar(object sender, EventArgs e)
 		{
-			Device.BeginInvokeOnMainThread(() => ResetToolbar());
+			Device.BeginInvokeOnMainThread(() =>
+			{
+				ResetToolbar();
+				if (ViewModel.IsContactIncluded)
+					ToolbarItems.Add(ContactButton);
+			});
 		}
 
 		public override async void ViewModel_ReplyClicked(object sender, EventArgs e)
