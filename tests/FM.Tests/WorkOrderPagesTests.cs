@@ -211,6 +211,66 @@ namespace FM.Tests
             Assert.DoesNotContain("[Clear filter]", shown);
         }
 
+        // Job W4: a folder with nothing in it says so instead of showing a blank list.
+        [Fact]
+        public void EmptyFolderSaysItHasNoWorkOrders()
+        {
+            Folder(536, "Overdue", CalbedexFmObjectTypeEnum.WorkOrder, "== Overdue ==");
+            WaitFor(() => !UserCache.Instance.WorkOrderListCache.Updating, "The folder is still updating");
+
+            Assert.Contains("No work orders", screen.Execute("show"));
+        }
+
+        // Job W6: the filter's status choice offers the statuses of the folder's type.
+        [Fact]
+        public void FilterStatusChoiceOffersTheFolderTypesStatuses()
+        {
+            Show(new WorkOrderListPage(UserCache.Instance.WorkOrderFolderCache.Folders.First(f => f.FolderID == 538)));
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "Status filter"));
+
+            Assert.Contains("Cancelled", shown);
+        }
+
+        // Job W6: sorted by estate, the work orders stand under their building's estate.
+        [Fact]
+        public void EstateSortingGroupsUnderTheEstates()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "\"Estate\""));
+            shown = screen.Execute("tap " + N(shown, "[Apply]"));
+
+            Assert.Contains("row Harbour Estate", shown);
+            Assert.Contains("row North Estate", shown);
+        }
+
+        // Job W6: sorted by the closest building, each work order stays under its building's header.
+        [Fact]
+        public void ClosestSortingKeepsRowsUnderTheirHeader()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            var shown = screen.Execute("tool 1");
+            shown = screen.Execute("tap " + N(shown, "Closest (GPS)"));
+            shown = screen.Execute("tap " + N(shown, "[Apply]"));
+
+            Assert.Contains("\n2. row Main Office\n", shown);
+            Assert.True(shown.IndexOf("row Warehouse") > shown.IndexOf("Repair pump"), shown);
+        }
+
+        // Job W7: a reversed order stays reversed when the list is opened again.
+        [Fact]
+        public void ReversedOrderIsKeptWhenTheListIsOpenedAgain()
+        {
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+            screen.Execute("tool 2");
+            screen.Execute("back");
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
+
+            var shown = screen.Execute("show");
+            Assert.True(shown.IndexOf("row Future") < shown.IndexOf("row Next month") && shown.IndexOf("Repair pump") < shown.IndexOf("Leaking tap"), shown);
+        }
+
         // Jobs H1, H2, H8: a ticket folder opens the ticket's report; Reject helpdesk opens its form and the
         // rejection reaches the server.
         [Fact]
@@ -235,6 +295,17 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "[Send mail]"));
 
             Assert.Contains("(opened mailto:dorte@example.com)", shown);
+        }
+
+        // Job W38c: a ticket with contacts has Contact on its report, which lists them.
+        [Fact]
+        public void ContactButtonOfTheTicketListsItsContacts()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            Report("Water and drains", "Ticket HD-1101");
+            WaitFor(() => screen.Execute("show").Contains("[2] Contact"), "The report has no Contact button");
+
+            Assert.Contains("== Contact ==", screen.Execute("tool 2"));
         }
 
         // Job W17: Edit on a report opens the work order in the editor.

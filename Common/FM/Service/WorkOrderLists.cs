@@ -15,11 +15,16 @@ namespace FM.Service
         public uint IconColor { get; set; }
         public bool AvailableForOffline { get; set; }
         public WorkOrderFolderSortDirectionEnum SortDirection { get; set; }
+        /// <summary>What the folder lists, as the filter page's status choice reads it.</summary>
+        public ViewContentTypeEnum FolderType { get; set; }
     }
 
     /// <summary>One row of a folder's list: a work order or a ticket.</summary>
-    public class WorkOrderCompactItem
+    public class WorkOrderCompactItem : global::Common.ViewModels.IGroupHeader
     {
+        /// <summary>A group's header row carries no work order.</summary>
+        bool global::Common.ViewModels.IGroupHeader.IsGroupHeader => MasterID == 0;
+
         public int MasterID { get; set; }
         public CalbedexFmObjectTypeEnum ObjectType { get; set; }
         public string Title { get; set; }
