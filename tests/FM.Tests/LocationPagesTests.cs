@@ -72,6 +72,20 @@ namespace FM.Tests
             Assert.DoesNotContain("Pump P-01", shown);
         }
 
+        // Job L4: Back from the filter page keeps the filter, and the filter button opens the page again.
+        [Fact]
+        public void BackFromTheSignFilterKeepsItAndTheButtonOpensItAgain()
+        {
+            var shown = Show(() => new LocationPage());
+            shown = screen.Execute("tap " + N(WaitFor("results"), "FilterButton"));
+            screen.Execute("tap " + N(shown, "Assets"));
+            shown = screen.Execute("back");
+            Assert.DoesNotContain("[Apply]", shown);
+
+            shown = screen.Execute("tap " + N(shown, "FilterButton"));
+            Assert.Contains("[Apply]", shown);
+        }
+
         // Jobs L5, L9: the building list opens the chosen building, which becomes the last used one.
         [Fact]
         public void ListModeOpensTheChosenBuilding()

@@ -22,10 +22,12 @@ namespace FMApp.Common.Views
 
         public event EventHandler<SignFilter> SignFilterSelected;
         readonly SignFilterMainViewModel ViewModel;
+        readonly SignFilter Unchanged;
         readonly FormView FormView = new FormView { Intent = TableIntent.Form, HasUnevenRows = true };
 
         public SignFilterMainPage(SignFilter signFilter)
         {
+            Unchanged = signFilter;
             // The page edits a copy, so leaving it without Apply keeps the caller's filter.
             ViewModel = new SignFilterMainViewModel(new SignFilter
             {
@@ -61,6 +63,13 @@ namespace FMApp.Common.Views
             buttons.Children.Add(reset, 1, 0);
             Content = new StackLayout { Spacing = 0, Children = { FormView, buttons } };
             SetItems();
+        }
+
+        /// <summary>Back ends the page as a selection of the caller's unchanged filter, so the caller closes it.</summary>
+        protected override bool OnBackButtonPressed()
+        {
+            SignFilterSelected?.Invoke(this, Unchanged);
+            return true;
         }
 
         void SetItems()
