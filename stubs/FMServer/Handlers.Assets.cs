@@ -53,8 +53,10 @@ namespace FMServer
             Register("GetProducts", args =>
             {
                 var code = args[0].ToObject<ProductFilter>()?.ClassificationCode ?? "";
+                // The detail names the product's classification as "Code Name", which is what the app's product search starts with.
+                string ClassificationOfCode(string c) => State.Classifications.Where(x => x.Code == c).Select(x => x.Code + " " + x.Name).FirstOrDefault();
                 return State.Products.Where(p => (p.ClassificationCode ?? "").StartsWith(code)).OrderBy(p => p.Name)
-                    .Select(p => new ProductListItem { MasterID = p.MasterID, Title = p.Name, Detail = p.Manufacturer, Warranty = p.Warranty }).ToList();
+                    .Select(p => new ProductListItem { MasterID = p.MasterID, Title = p.Name, Detail = p.Manufacturer + ", " + ClassificationOfCode(p.ClassificationCode), Warranty = p.Warranty }).ToList();
             });
             Register("AddMeasurement", args =>
             {

@@ -120,6 +120,19 @@ namespace FM.Tests
             Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
         }
 
+        // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps") and lists that classification's products.
+        [Fact]
+        public void ProductPickerOfANewAssetListsTheClassificationsProducts()
+        {
+            Show(new AddAssetPage(RpcUtilities.GetNewAsset(), true));
+            Classify("Pumps");
+            WaitFor(() => screen.Execute("show").Contains("Product name"), "The product field did not appear");
+            screen.Execute("tap " + N(screen.Execute("show"), "Product name"));
+
+            WaitFor(() => screen.Execute("show").Contains("Circulation pump CP-40"), "The pumps are not listed");
+            Assert.DoesNotContain("Air handling unit", screen.Execute("show"));
+        }
+
         // Job A7: an asset added from the Assets tab's button, with a classification and a discipline, reaches the server.
         [Fact]
         public void NewAssetFromTheAssetsTabReachesTheServer()
