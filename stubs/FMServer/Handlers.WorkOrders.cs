@@ -133,6 +133,7 @@ namespace FMServer
                 else
                 {
                     ticket.Description = sent.Description ?? ticket.Description;
+                    ticket.TopicMasterId = sent.TopicMasterId;
                     if (sent.Action == WorkOrderActionEnum.Finish)
                         ticket.HDStatus = HelpDeskStatusEnum.Finished;
                 }

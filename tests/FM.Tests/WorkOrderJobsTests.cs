@@ -205,6 +205,19 @@ namespace FM.Tests
             WaitFor(() => server.State.Tickets.First(t => t.MasterID == 1101).Description == "Water on the floor by the back door.", "The edit did not reach the server");
         }
 
+        // Job H9 (edit): a topic changed in the ticket's form reaches the server.
+        [Fact]
+        public void EditFromTheReportChangesTheTicketsTopic()
+        {
+            Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
+            var shown = screen.Execute("tap " + N(OpenReport("Water and drains", "Ticket HD-1101"), "Edit help desk"));
+            screen.Execute("tap " + N(shown, "Topic *"));
+            screen.Execute("answer Indoor climate");
+            screen.Execute("tool 1");
+
+            WaitFor(() => server.State.Tickets.First(t => t.MasterID == 1101).TopicMasterId == 903, "The topic did not reach the server");
+        }
+
         // Job H9: Finish on a stopped ticket needs no form and finishes the ticket on the server.
         [Fact]
         public void FinishFromTheReportFinishesTheTicket()
