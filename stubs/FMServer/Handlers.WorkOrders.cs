@@ -10,7 +10,7 @@ namespace FMServer
 {
     public partial class Server
     {
-        static readonly WorkOrderStatusEnum[] closedStatuses = { WorkOrderStatusEnum.Completed, WorkOrderStatusEnum.Cancelled, WorkOrderStatusEnum.WorkMalfunctionCorrected, WorkOrderStatusEnum.WorkMalfunctionNotCorrected };
+        static readonly WorkOrderStatusEnum[] closedStatuses = { WorkOrderStatusEnum.Completed, WorkOrderStatusEnum.Cancelled, WorkOrderStatusEnum.WorkMalfunctionCorrected };
 
         /// <summary>The status each work-order action leads to; actions not named here leave the status as it is.</summary>
         static readonly Dictionary<WorkOrderActionEnum, WorkOrderStatusEnum> statusAfter = new Dictionary<WorkOrderActionEnum, WorkOrderStatusEnum>
@@ -94,6 +94,7 @@ namespace FMServer
                 var consumption = args[0].ToObject<TimeConsumptionMobile>();
                 var workOrder = WorkOrderOf(consumption.WorkOrderMasterID);
                 AddTime(workOrder, consumption.Amount, consumption.TimeAccountMasterID, consumption.Description);
+                AddHistory(CalbedexFmObjectTypeEnum.PMWO, workOrder.MasterID, "TimeConsumption: " + consumption.Amount + " min", new List<string> { consumption.TimeAccountName, consumption.Description }, 0);
                 return true;
             });
             Register("SaveHelpDesk", args =>
@@ -125,7 +126,10 @@ namespace FMServer
                 }
                 var ticket = TicketOf(sent.MasterID);
                 var lines = new List<string>();
-                if (action == TicketMobileAction.RejectHelpDesk)
+                // A reopened ticket is sent as a rejection whose Action is Reopen: it is registered again.
+                if (sent.Action == WorkOrderActionEnum.Reopen)
+                    ticket.HDStatus = HelpDeskStatusEnum.Registered;
+                else if (action == TicketMobileAction.RejectHelpDesk)
                 {
                     ticket.HDStatus = HelpDeskStatusEnum.Rejected;
                     lines.Add(sent.InternalRejectionText);
@@ -137,7 +141,7 @@ namespace FMServer
                         ticket.HDStatus = HelpDeskStatusEnum.Finished;
                 }
                 lines.Add(sent.MessageToReporter);
-                AddHistory(CalbedexFmObjectTypeEnum.HelpDesk, ticket.MasterID, action.ToString(), lines, 0);
+                AddHistory(CalbedexFmObjectTypeEnum.HelpDesk, ticket.MasterID, (sent.Action == WorkOrderActionEnum.None ? action.ToString() : sent.Action.ToString()) + ": " + ticket.HDStatus, lines, 0);
                 return Visible(ticket);
             });
 
@@ -231,13 +235,16 @@ namespace FMServer
             return string.Join(", ", names);
         }
 
-        /// <summary>The object as the signed-in user sees it: editable while open and the user holds the edit right.</summary>
+        /// <summary>
+        /// The object as the signed-in user sees it: editable while the user holds the edit right, and, closed, only to
+        /// staff, who may reopen it.
+        /// </summary>
         WorkOrderMobile Visible(WorkOrderMobile workOrder)
         {
             var settings = SettingsOf(CurrentUser);
             workOrder.MinutesRegistered = MinutesOf(workOrder);
             workOrder.RelatedHelpDeskMasterIDs ??= new List<int>();
-            workOrder.IsEditable = !closedStatuses.Contains(workOrder.Status) && (settings.AllowEditPreventiveMaintenance || settings.IsExternal && IsMine(workOrder));
+            workOrder.IsEditable = (!closedStatuses.Contains(workOrder.Status) || !settings.IsExternal) && (settings.AllowEditPreventiveMaintenance || settings.IsExternal && IsMine(workOrder));
             workOrder.HelpdeskInfos = State.Tickets.Where(t => workOrder.RelatedHelpDeskMasterIDs.Contains(t.MasterID))
                 .Select(t => State.HelpdeskObjects.FirstOrDefault(o => o.MasterID == (t.RelatedBuildingPartMasterID > 0 ? t.RelatedBuildingPartMasterID : t.RelatedRoomMasterID > 0 ? t.RelatedRoomMasterID : t.RelatedBuildingMasterID)))
                 .Where(o => o != null).ToList();
@@ -247,7 +254,7 @@ namespace FMServer
         TicketMobile Visible(TicketMobile ticket)
         {
             var settings = SettingsOf(CurrentUser);
-            ticket.IsEditable = (ticket.HDStatus == HelpDeskStatusEnum.Registered || ticket.HDStatus == HelpDeskStatusEnum.Stopped)
+            ticket.IsEditable = ticket.HDStatus != HelpDeskStatusEnum.Started
                 && (settings.AllowEditHelpDesk || settings.AllowEditPreventiveMaintenance);
             return ticket;
         }

@@ -97,7 +97,7 @@ namespace FM.Tests
             Assert.DoesNotContain(await client.GetWorkOrdersForFolderAsync(2), i => i.MasterID == 1001);
             Assert.Contains(await client.GetWorkOrdersForFolderAsync(4), i => i.MasterID == 1001);
             var closed = await client.GetWorkOrderAsync(1001);
-            Assert.False(closed.IsEditable);
+            Assert.True(closed.IsEditable);
             Assert.Equal(30, closed.MinutesRegistered);
             Assert.Contains(await client.GetWorkOrdersForFolderAsync(519), i => i.MasterID == ticket.MasterID && i.HelpDeskDescription == "Door is stuck");
             Assert.Equal(server.State.Tickets.Count(t => t.HDStatus == HelpDeskStatusEnum.Registered), folders.Single(f => f.Name == "New tickets").Count);
