@@ -48,7 +48,9 @@ namespace Common.Utilities
 
         /// <summary>
         /// An external executor's actions: an order sent to them is accepted or declined; once
-        /// accepted it is reported completed or handed back to the dispatcher.
+        /// accepted it is reported completed or handed back to the dispatcher, given to one of
+        /// their employees, whose completion goes to their dispatcher, or the customer is sent a
+        /// message; a completion sent to the dispatcher is accepted or rejected.
         /// </summary>
         public static List<WorkOrderMobileAction> GetExternalActions(WorkOrderMobile workOrder)
         {
@@ -64,7 +66,9 @@ namespace Common.Utilities
                 case WorkOrderStatusEnum.IN_PROGRESS:
                 case WorkOrderStatusEnum.Standby:
                 case WorkOrderStatusEnum.Paused:
-                    return new List<WorkOrderMobileAction> { WorkOrderMobileAction.ItemIsCompletedExternal, WorkOrderMobileAction.SendToDispatcher };
+                    return new List<WorkOrderMobileAction> { WorkOrderMobileAction.ItemIsCompletedExternal, WorkOrderMobileAction.SendToDispatcher, WorkOrderMobileAction.AssignToUser, WorkOrderMobileAction.RegisterPartialProgress, WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer };
+                case WorkOrderStatusEnum.Done:
+                    return new List<WorkOrderMobileAction> { WorkOrderMobileAction.EmployeeCompletionAcceptedByDispatcher, WorkOrderMobileAction.RejectCompletion };
                 default:
                     return new List<WorkOrderMobileAction>();
             }

@@ -53,9 +53,14 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                                     actions.Add(WorkOrderMobileAction.RejectHelpDesk);
                                     actions.Add(WorkOrderMobileAction.StartHelpDesk);
                                     actions.Add(WorkOrderMobileAction.EditHelpDesk);
+                                    actions.Add(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter);
                                     break;
                                 case HelpDeskStatusEnum.Stopped:
                                     actions.Add(WorkOrderMobileAction.Finish);
+                                    break;
+                                case HelpDeskStatusEnum.Finished:
+                                case HelpDeskStatusEnum.Rejected:
+                                    actions.Add(WorkOrderMobileAction.Reopen);
                                     break;
                             }
                         }
@@ -80,6 +85,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                                         actions.Add(WorkOrderMobileAction.Start);
                                         actions.Add(WorkOrderMobileAction.Comment);
                                         actions.Add(WorkOrderMobileAction.Ready);
+                                        actions.Add(WorkOrderMobileAction.RejectAndClose);
                                         break;
                                     case WorkOrderStatusEnum.Ready:
                                         actions.Add(WorkOrderMobileAction.Comment);
@@ -102,6 +108,14 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                                         actions.Add(WorkOrderMobileAction.Stop);
                                         actions.Add(WorkOrderMobileAction.Order);
                                         actions.Add(WorkOrderMobileAction.Ready);
+                                        actions.Add(WorkOrderMobileAction.TimeConsumption);
+                                        actions.Add(WorkOrderMobileAction.Complete);
+                                        if (hasAssignedCompanyId) {
+                                            actions.Add(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToExternal);
+                                        }
+                                        if (WorkOrder.RelatedHelpDeskMasterIDs?.Count > 0) {
+                                            actions.Add(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter);
+                                        }
                                         break;
                                     case WorkOrderStatusEnum.Done:
                                     case WorkOrderStatusEnum.ApprovedWithComment:
@@ -121,6 +135,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                                         }
                                         actions.Add(WorkOrderMobileAction.Reject);
                                         actions.Add(WorkOrderMobileAction.Approve);
+                                        break;
+                                    case WorkOrderStatusEnum.Completed:
+                                    case WorkOrderStatusEnum.Cancelled:
+                                    case WorkOrderStatusEnum.WorkMalfunctionCorrected:
+                                        actions.Add(WorkOrderMobileAction.Reopen);
                                         break;
                                     default:
                                         break;

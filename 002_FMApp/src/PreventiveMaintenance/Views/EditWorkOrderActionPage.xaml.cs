@@ -64,6 +64,8 @@ namespace FMApp.PreventiveMaintenance.Views
 					return new AcceptCompletionViewModel(workOrder);
 				case WorkOrderMobileAction.AssignToUser:
 					return new AssignToEmployeeViewModel(workOrder);
+				case WorkOrderMobileAction.TimeConsumption:
+					return new AddTimeConsumptionViewModel(workOrder);
 				case WorkOrderMobileAction.Complete:
 				case WorkOrderMobileAction.CompleteAndClose:
 				case WorkOrderMobileAction.CreateWorkOrderAndCloseAsPlaced:

@@ -47,6 +47,7 @@ namespace FM.PreventiveMaintenance.Caching
         SavePreventiveMaintenanceSendMessageToCustomer,
         SavePreventiveMaintenanceSendMessageToExternal,
         SavePreventiveMaintenanceSendMessageToReporter,
-        SendWorkOrderToWarrantyOrInsuranceCompany
+        SendWorkOrderToWarrantyOrInsuranceCompany,
+        TimeConsumption
     }
 }
