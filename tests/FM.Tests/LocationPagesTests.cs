@@ -127,7 +127,7 @@ namespace FM.Tests
 
             var shown = WaitFor("Repair pump");
             Assert.Contains("Leaking tap", shown);
-            Assert.Contains("\"3 results\"", shown);
+            Assert.Contains("\"6 results\"", shown);
         }
 
         // Jobs L12, L13: the building report's Edit saves the layer fields; a required field left empty is named.
