@@ -283,15 +283,18 @@ namespace FM.Tests
             Assert.Contains("(opened mailto:dorte@example.com)", shown);
         }
 
-        // Job W38c: a ticket with contacts has Contact on its report, which lists them.
+        // Job W38c: a ticket with contacts has Contact on its report; a listed contact offers to mail them.
         [Fact]
-        public void ContactButtonOfTheTicketListsItsContacts()
+        public void ContactButtonOfTheTicketOffersItsContacts()
         {
             Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
             Report("Water and drains", "Ticket HD-1101");
             WaitFor(() => screen.Execute("show").Contains("[2] Contact"), "The report has no Contact button");
+            var shown = screen.Execute("tool 2");
+            Assert.Contains("== Contact ==", shown);
+            shown = screen.Execute("tap " + N(shown, "ContactPersonView"));
 
-            Assert.Contains("== Contact ==", screen.Execute("tool 2"));
+            Assert.Contains("(opened mailto:dorte@example.com)", screen.Execute("tap " + N(shown, "[Send mail]")));
         }
 
         // Job W17: Edit on a report opens the work order in the editor.

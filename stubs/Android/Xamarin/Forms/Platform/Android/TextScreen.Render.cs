@@ -92,8 +92,9 @@ namespace Xamarin.Forms.Platform.Android
                 text.Append(' ', depth * 2).Append(views.Count).Append(". ").AppendLine(OneLine(line));
                 depth++;
             }
-            // A view drawn by its own renderer (a map, a 3D view) may say what it draws: its public Describe().
-            if (element.GetType().GetMethod("Describe", System.Type.EmptyTypes)?.Invoke(element, null) is IEnumerable<string> drawn)
+            // A view drawn by its own renderer (a map, a 3D view) may say what it draws: its public Describe(), or its head renderer's.
+            var drawer = RendererOf(element) ?? element;
+            if (drawer.GetType().GetMethod("Describe", System.Type.EmptyTypes)?.Invoke(drawer, null) is IEnumerable<string> drawn)
                 foreach (var drawnLine in drawn)
                     text.Append(' ', depth * 2).AppendLine("~ " + OneLine(drawnLine));
             if (element is ListView list)
@@ -222,7 +223,30 @@ namespace Xamarin.Forms.Platform.Android
         static string TapMark(Element element) => Tappable(element) ? " (tap)" : Holdable(element) ? " (hold)" : "";
 
         static bool Tappable(Element element) =>
-            element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HasGestureHandlers(element);
+            element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HasGestureHandlers(element) || RendererTap(element) != null;
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Element, object> renderers = new System.Runtime.CompilerServices.ConditionalWeakTable<Element, object>();
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, Type> rendererTypes = new System.Collections.Concurrent.ConcurrentDictionary<Type, Type>();
+
+        // The renderer an app's head exports for a view of the app ([assembly: ExportRenderer]), made once for the view.
+        static object RendererOf(Element element)
+        {
+            if (!(element is View) || element.GetType().Assembly == typeof(View).Assembly)
+                return null;
+            var type = rendererTypes.GetOrAdd(element.GetType(), viewType => AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(assembly => assembly.GetCustomAttributesData())
+                .Where(data => data.AttributeType == typeof(ExportRendererAttribute) && (Type)data.ConstructorArguments[0].Value == viewType)
+                .Select(data => (Type)data.ConstructorArguments[1].Value).FirstOrDefault());
+            return type == null ? null : renderers.GetValue(element, view => Activator.CreateInstance(type, view));
+        }
+
+        // The renderer's Tap(), when it takes taps on its view.
+        static Action RendererTap(Element element)
+        {
+            var renderer = RendererOf(element);
+            var tap = renderer?.GetType().GetMethod("Tap", System.Type.EmptyTypes);
+            return tap == null ? null : () => tap.Invoke(renderer, null);
+        }
 
         static string SourceName(ImageSource source)
         {
@@ -310,6 +334,11 @@ namespace Xamarin.Forms.Platform.Android
             }
             if (TapGestures(element, at))
                 return null;
+            if (RendererTap(element) is Action rendererTap)
+            {
+                rendererTap();
+                return null;
+            }
             if (element is View view)
             {
                 var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
