@@ -43,18 +43,20 @@ namespace FM.Tests
         // The More tab's page is internal to the app; the tab bar creates it, here it is made the same way.
         static Page NewMorePage() => (Page)Activator.CreateInstance(typeof(FMApp.Common.Views.RoomOfflinePage).Assembly.GetType("FMApp.Common.Views.MorePage"), true);
 
-        // Job A13: the asset report's action sheet lists the upcoming work orders, and a row opens its report.
-        [Fact]
-        public void UpcomingWorkOrdersOfAnAssetOpenTheirReport()
+        // Job A13: the asset report's action sheet lists the upcoming work orders and the history, and a row opens its report.
+        [Theory]
+        [InlineData("Show upcoming work orders", "Repair pump", "WO-1005")]
+        [InlineData("Show work order history", "Service pump", "WO-1010")]
+        public void RelatedWorkOrdersOfAnAssetOpenTheirReport(string list, string row, string report)
         {
             Show(new AssetReportPage(201, "Pump P-01"));
             WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The asset report did not load");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
-            shown = screen.Execute("tap " + N(shown, "Show upcoming work orders"));
-            WaitFor(() => screen.Execute("show").Contains("Repair pump"), "The upcoming work order is not listed");
+            shown = screen.Execute("tap " + N(shown, list));
+            WaitFor(() => screen.Execute("show").Contains(row), "The work order is not listed");
 
-            shown = screen.Execute("tap " + N(screen.Execute("show"), "Repair pump"));
-            WaitFor(() => screen.Execute("show").Contains("WO-1005"), "The work order report did not open");
+            shown = screen.Execute("tap " + N(screen.Execute("show"), row));
+            WaitFor(() => screen.Execute("show").Contains(report), "The work order report did not open");
         }
 
         // Job A14: an asset change made offline waits in the asset outbox (opened from the Assets tab) until a pull sends it.

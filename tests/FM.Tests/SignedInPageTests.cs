@@ -29,11 +29,17 @@ namespace FM.Tests
             // App sets the rater that report pages count openings with.
             global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
             WS.EndPoint = server.Url;
-            WS.S.LoginAsync(Email, "anna123").Wait();
-            UserCache.SetUser(Email, customerID);
+            SignIn(Email, "anna123");
+            screen = new TextScreen(new Application { MainPage = navigation });
+        }
+
+        /// <summary>Signs the user in with their caches (another user, e.g. the external executor, replaces Anna).</summary>
+        protected void SignIn(string email, string password)
+        {
+            WS.S.LoginAsync(email, password).Wait();
+            UserCache.SetUser(email, customerID);
             UserCache.Instance.UpdateSettingsAsync().Wait();
             UserCache.Instance.Initialize().Wait();
-            screen = new TextScreen(new Application { MainPage = navigation });
         }
 
         public virtual void Dispose()

@@ -41,57 +41,50 @@ namespace FM.Tests
         [Fact]
         public void CancelFromTheReportCancelsTheOrder()
         {
-            server.State.WorkOrders.First(w => w.MasterID == 1002).Status = WorkOrderStatusEnum.Done;
-            var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Cancel");
+            var shown = OpenAction("Clean gutters", "Work order WO-1006", "Cancel");
 
             Assert.Contains("The order has been cancelled.", shown);
             screen.Execute("answer OK");
-            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1002).Status == WorkOrderStatusEnum.Cancelled, "The cancel did not reach the server");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1006).Status == WorkOrderStatusEnum.Cancelled, "The cancel did not reach the server");
         }
 
-        // Job H10: a message to the reporter of a ticket is sent with the ticket and reaches its history.
-        [Fact]
-        public void MessageToTheReporterReachesTheTicket()
+        // Jobs H10, H11: a message to a new ticket's reporter reaches its history; a finished ticket's Reopen sends
+        // only the message to the reporter and registers the ticket again.
+        [Theory]
+        [InlineData(519, "Water and drains", 1101, "message to reporter", HelpDeskStatusEnum.Registered)]
+        [InlineData(8, "Light and power", 1104, "Reopen", HelpDeskStatusEnum.Registered)]
+        public void TicketActionSendsTheMessageToTheReporter(int folderID, string row, int masterID, string action, HelpDeskStatusEnum status)
         {
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter, null, WS.S.GetTicketAsync(1101).Result));
+            Folder(folderID, "", CalbedexFmObjectTypeEnum.Ticket, row);
+            var shown = screen.Execute("tap " + N(OpenReport(row, "Ticket HD-" + masterID), action));
+            Assert.Contains("Message to reporter", shown);
             screen.Execute("type " + N(shown, "editor") + " We are on our way");
             screen.Execute("tool 1");
 
-            WaitFor(() => Logged(1101, "We are on our way"), "The message did not reach the server");
+            WaitFor(() => Logged(masterID, "We are on our way"), "The message did not reach the server");
+            Assert.Equal(status, server.State.Tickets.First(t => t.MasterID == masterID).HDStatus);
         }
 
-        // Job H11: reopening a ticket keeps only the message to the reporter and sends the ticket's rejection.
-        [Fact]
-        public void ReopenTicketSendsTheMessageAsARejection()
-        {
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.Reopen, null, WS.S.GetTicketAsync(1102).Result));
-            Assert.Contains("Message to reporter", shown);
-            screen.Execute("type " + N(shown, "editor") + " Opened again");
-            screen.Execute("tool 1");
-
-            WaitFor(() => Logged(1102, "Opened again"), "The message did not reach the server");
-            Assert.Equal(HelpDeskStatusEnum.Rejected, server.State.Tickets.First(t => t.MasterID == 1102).HDStatus);
-        }
-
-        // Jobs W25-W31, W33-W35, W36 (reject, completed, to dispatcher): each action form sends its text with its
-        // action, and the server moves the work order on (messages leave its status as it was).
+        // Jobs W25-W31, W33-W35, W36 (reject, completed, to dispatcher): each form, chosen on the report by Anna or
+        // (folder 512) by the external executor, sends its text with its action, and the server moves the work order
+        // on (messages leave its status as it was).
         [Theory]
-        [InlineData(WorkOrderMobileAction.RegisterPartialProgress, 1002, WorkOrderStatusEnum.Done)]
-        [InlineData(WorkOrderMobileAction.EmployeeCompletionAcceptedByDispatcher, 1003, WorkOrderStatusEnum.Completed)]
-        [InlineData(WorkOrderMobileAction.RejectCompletion, 1003, WorkOrderStatusEnum.Started)]
-        [InlineData(WorkOrderMobileAction.Approve, 1003, WorkOrderStatusEnum.Approved)]
-        [InlineData(WorkOrderMobileAction.Reject, 1003, WorkOrderStatusEnum.Started)]
-        [InlineData(WorkOrderMobileAction.RejectAndClose, 1001, WorkOrderStatusEnum.Cancelled)]
-        [InlineData(WorkOrderMobileAction.Reopen, 1004, WorkOrderStatusEnum.Registered)]
-        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, 1001, WorkOrderStatusEnum.Registered)]
-        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToExternal, 1005, WorkOrderStatusEnum.ORDERED)]
-        [InlineData(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToReporter, 1001, WorkOrderStatusEnum.Registered)]
-        [InlineData(WorkOrderMobileAction.RejectResponse, 1005, WorkOrderStatusEnum.Registered)]
-        [InlineData(WorkOrderMobileAction.ItemIsCompletedExternal, 1005, WorkOrderStatusEnum.Done)]
-        [InlineData(WorkOrderMobileAction.SendToDispatcher, 1005, WorkOrderStatusEnum.Done)]
-        public void ActionFormSendsItsTextAndMovesTheWorkOrder(WorkOrderMobileAction action, int masterID, WorkOrderStatusEnum status)
+        [InlineData(538, "Repair door lock", 1007, "Approve", WorkOrderStatusEnum.Approved)]
+        [InlineData(538, "Repair door lock", 1007, "Reject", WorkOrderStatusEnum.Started)]
+        [InlineData(538, "Leaking tap", 1001, "Reject and close", WorkOrderStatusEnum.Cancelled)]
+        [InlineData(4, "Paint fence", 1004, "Reopen", WorkOrderStatusEnum.Registered)]
+        [InlineData(538, "Unblock drain", 1009, "message to external", WorkOrderStatusEnum.Started)]
+        [InlineData(538, "Unblock drain", 1009, "message to reporter", WorkOrderStatusEnum.Started)]
+        [InlineData(512, "Unblock drain", 1009, "Register partial progress", WorkOrderStatusEnum.Done)]
+        [InlineData(512, "Clean gutters", 1006, "Employee completion accepted", WorkOrderStatusEnum.Completed)]
+        [InlineData(512, "Clean gutters", 1006, "Reject completion", WorkOrderStatusEnum.Started)]
+        [InlineData(512, "Unblock drain", 1009, "message to customer", WorkOrderStatusEnum.Started)]
+        [InlineData(512, "Repair pump", 1005, "Reject response", WorkOrderStatusEnum.Registered)]
+        [InlineData(512, "Unblock drain", 1009, "Item is completed external", WorkOrderStatusEnum.Done)]
+        [InlineData(512, "Unblock drain", 1009, "Send to dispatcher", WorkOrderStatusEnum.Done)]
+        public void ActionFormSendsItsTextAndMovesTheWorkOrder(int folderID, string row, int masterID, string action, WorkOrderStatusEnum status)
         {
-            var shown = Show(new EditWorkOrderActionPage(action, WS.S.GetWorkOrderAsync(masterID).Result));
+            var shown = ExternalOrAnnasAction(folderID, row, masterID, action);
             screen.Execute("type " + N(shown, "editor") + " Form text");
             screen.Execute("tool 1");
 
@@ -99,25 +92,49 @@ namespace FM.Tests
             Assert.Equal(status, server.State.WorkOrders.First(w => w.MasterID == masterID).Status);
         }
 
-        // Job W33: a message to the customer is required; an empty one is not sent.
+        /// <summary>The action's form, chosen on the work order's report in the folder; folder 512 is the external executor's.</summary>
+        string ExternalOrAnnasAction(int folderID, string row, int masterID, string action)
+        {
+            if (folderID == 512)
+                SignIn("carl@pipes.example.com", "carl123");
+            Folder(folderID, "", CalbedexFmObjectTypeEnum.WorkOrder, row);
+            return screen.Execute("tap " + N(OpenReport(row, "Work order WO-" + masterID), action));
+        }
+
+        // Job W33: a message to the customer is required; an empty one is not sent and the form stays.
         [Fact]
         public void EmptyMessageIsNotSent()
         {
-            screen.Execute("offline");
-            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.SavePreventiveMaintenanceSendMessageToCustomer, WS.S.GetWorkOrderAsync(1001).Result));
-            screen.Execute("tool 1");
+            ExternalOrAnnasAction(512, "Unblock drain", 1009, "message to customer");
 
+            Assert.Contains("== Save preventive maintenance send message to customer ==", screen.Execute("tool 1"));
             Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());
         }
 
-        // Jobs W24, W23's rule: with time registration required, "Time spent" is named until entered; then the order is closed with the time.
+        // Job W23: time registered on a started work order reaches it with its time account.
         [Fact]
-        public void CompleteAndCloseNeedsTheTimeSpentWhenRequired()
+        public void TimeConsumptionReachesTheWorkOrder()
+        {
+            var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Time consumption");
+            screen.Execute("tap " + N(shown, "Time account"));
+            WaitFor(() => (shown = screen.Execute("show")).Contains("Overtime"), "The time accounts are not offered");
+            shown = screen.Execute("tap " + N(shown, "Overtime"));
+            screen.Execute("type " + N(shown, "entry (Time spent") + " 45");
+            screen.Execute("tool 1");
+
+            WaitFor(() => Logged(1002, "Overtime"), "The time did not reach the server");
+            Assert.Contains(server.State.TimeConsumptions.ToList(), t => t.WorkOrderMasterID == 1002 && t.Amount == 45 && t.TimeAccountMasterID == 802);
+        }
+
+        // Jobs W24, W23's rule: with time registration required, Complete names "Time spent" until entered; then the
+        // order is closed with the time.
+        [Fact]
+        public void CompleteNeedsTheTimeSpentWhenRequired()
         {
             UserCache.Instance.Settings.TimeRegistrationRequired = true;
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.CompleteAndClose, WS.S.GetWorkOrderAsync(1002).Result));
-            shown = screen.Execute("tool 1");
-            Assert.Contains("Time spent", shown.Substring(shown.IndexOf("** alert: Missing fields **")));
+            var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Complete");
+            var alert = screen.Execute("tool 1");
+            Assert.Contains("Time spent", alert.Substring(alert.IndexOf("** alert: Missing fields **")));
             screen.Execute("answer OK");
 
             screen.Execute("type " + N(shown, "entry (Time spent") + " 45");
@@ -141,13 +158,12 @@ namespace FM.Tests
             Assert.Equal(date, server.State.WorkOrders.First(w => w.MasterID == 1005).ExecutionDate.Date);
         }
 
-        // Job W37: a completion form of a work order made from a ticket offers "Send ticket", which registers a
+        // Job W37: the completion form of a work order made from a ticket offers "Send ticket", which registers a
         // case on the ticket's building.
         [Fact]
         public void CompletionFormSendsATicketFromItsFooter()
         {
-            server.State.WorkOrders.First(w => w.MasterID == 1002).RelatedHelpDeskMasterIDs = new System.Collections.Generic.List<int> { 1101 };
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.RegisterPartialProgress, WS.S.GetWorkOrderAsync(1002).Result));
+            var shown = OpenAction("Unblock drain", "Work order WO-1009", "Complete");
             shown = screen.Execute("tap " + N(shown, "[Send ticket]"));
             shown = screen.Execute("tap " + N(shown, "Topic"));
             shown = screen.Execute("answer Water and drains");
@@ -305,19 +321,20 @@ namespace FM.Tests
             WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Fix door" && w.RelatedBuildingMasterID == 1), "The placement did not reach the server");
         }
 
-        // Job W15: a new work order saved as corrected opens the close form; sending it closes the order.
+        // Job W15: saving a work order whose malfunction was not corrected opens the close form from the report's
+        // editor; sending it closes the order.
         [Fact]
-        public void CorrectedNewWorkOrderIsClosedAtOnce()
+        public void NotCorrectedWorkOrderIsClosedFromTheEditor()
         {
-            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile { Status = WorkOrderStatusEnum.WorkMalfunctionCorrected }));
-            screen.Execute("type " + N(shown, "Work order title") + " Fixed light");
-            Allocate();
-            shown = screen.Execute("tool 1");
-            Assert.Contains("== Create work order and close as placed ==", shown);
-            screen.Execute("type " + N(shown, "editor") + " Replaced the bulb");
+            Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Broken window");
+            Report("Broken window", "Work order WO-1008");
+            screen.Execute("tool 1");
+            var shown = screen.Execute("tool 1");
+            Assert.Contains("== Create work order and close as not placed ==", shown);
+            screen.Execute("type " + N(shown, "editor") + " Pane replaced");
             screen.Execute("tool 1");
 
-            WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Fixed light" && w.Status == WorkOrderStatusEnum.Completed && Logged(w.MasterID, "Replaced the bulb")), "The closed work order did not reach the server");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1008).Status == WorkOrderStatusEnum.Completed && Logged(1008, "Pane replaced"), "The close did not reach the server");
         }
     }
 }

@@ -84,17 +84,18 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("The outbox is empty"), "The outbox page still lists the action");
         }
 
-        // Job W32: assigning needs an employee; the form lists it as missing and sends nothing.
+        // Job W32: the external executor assigns the work order to an employee, who is named as missing until picked.
         [Fact]
-        public void AssigningWithoutAnEmployeeIsRefused()
+        public void ExternalExecutorAssignsAnEmployee()
         {
-            Show(new EditWorkOrderActionPage(WorkOrderMobileAction.AssignToUser, WS.S.GetWorkOrderAsync(1005).Result));
-            var shown = screen.Execute("tool 1");
-
-            Assert.Contains("Missing fields", shown);
-            Assert.Contains("Employee", shown);
+            var shown = ExternalOrAnnasAction(512, "Unblock drain", 1009, "Assign to user");
+            var alert = screen.Execute("tool 1");
+            Assert.Contains("Employee", alert.Substring(alert.IndexOf("** alert: Missing fields **")));
             screen.Execute("answer OK");
-            Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());
+
+            screen.Execute("tap " + N(screen.Execute("tap " + N(shown, "Employee")), "Erik Sand"));
+            screen.Execute("tool 1");
+            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1009).AssignedCompanyUserMasterID == 312, "The assignment did not reach the server");
         }
 
         // Job W10: with a service agreement the executor picker offers only its company, and a tap reports it.
