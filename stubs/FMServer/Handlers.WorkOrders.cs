@@ -10,6 +10,7 @@ namespace FMServer
 {
     public partial class Server
     {
+        // A work order whose malfunction was not corrected is still open: saving it in the editor closes it.
         static readonly WorkOrderStatusEnum[] closedStatuses = { WorkOrderStatusEnum.Completed, WorkOrderStatusEnum.Cancelled, WorkOrderStatusEnum.WorkMalfunctionCorrected };
 
         /// <summary>The status each work-order action leads to; actions not named here leave the status as it is.</summary>
@@ -254,7 +255,7 @@ namespace FMServer
         TicketMobile Visible(TicketMobile ticket)
         {
             var settings = SettingsOf(CurrentUser);
-            ticket.IsEditable = ticket.HDStatus != HelpDeskStatusEnum.Started
+            ticket.IsEditable = new[] { HelpDeskStatusEnum.Registered, HelpDeskStatusEnum.Stopped, HelpDeskStatusEnum.Finished, HelpDeskStatusEnum.Rejected }.Contains(ticket.HDStatus)
                 && (settings.AllowEditHelpDesk || settings.AllowEditPreventiveMaintenance);
             return ticket;
         }
