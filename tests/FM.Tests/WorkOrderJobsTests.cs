@@ -147,7 +147,8 @@ namespace FM.Tests
         [Fact]
         public void ExternalApprovalNeedsAnExecutionDate()
         {
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.ExternalApproveOrder, WS.S.GetWorkOrderAsync(1005).Result));
+            var workOrder = WS.S.GetWorkOrderAsync(1005).Result;
+            var shown = Show(() => new EditWorkOrderActionPage(WorkOrderMobileAction.ExternalApproveOrder, workOrder));
             Assert.Contains("Execution date", screen.Execute("tool 1").Split("** alert: Missing fields **")[1]);
             screen.Execute("answer OK");
 
@@ -261,7 +262,7 @@ namespace FM.Tests
         [Fact]
         public void StatusOfANewWorkOrderIsPicked()
         {
-            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            var shown = Show(() => new EditWorkOrderPage(new WorkOrderMobile()));
             shown = screen.Execute("tap " + N(shown, "Status"));
             Assert.Contains("** choose: Status **", shown);
             shown = screen.Execute("answer Planned");
@@ -277,7 +278,8 @@ namespace FM.Tests
         [Fact]
         public void TicketBecomesAWorkOrder()
         {
-            var shown = Show(new EditWorkOrderPage(WS.S.GetTicketAsync(1101).Result));
+            var ticket = WS.S.GetTicketAsync(1101).Result;
+            var shown = Show(() => new EditWorkOrderPage(ticket));
             Allocate();
             shown = screen.Execute("tool 1");
 
@@ -288,7 +290,7 @@ namespace FM.Tests
         [Fact]
         public void SavingWithAnExecutorOrdersItAtOnce()
         {
-            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            var shown = Show(() => new EditWorkOrderPage(new WorkOrderMobile()));
             screen.Execute("type " + N(shown, "Work order title") + " Clear drain");
             Allocate();
             shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""External responsible").Groups[1].Value);
@@ -304,7 +306,7 @@ namespace FM.Tests
         [Fact]
         public void EconomyIsSavedWithTheWorkOrder()
         {
-            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            var shown = Show(() => new EditWorkOrderPage(new WorkOrderMobile()));
             screen.Execute("type " + N(shown, "Work order title") + " New gutters");
             Allocate();
             screen.Execute("type " + N(screen.Execute("show"), "entry (Expected cost)") + " 500");
@@ -323,7 +325,7 @@ namespace FM.Tests
         [Fact]
         public void BuildingPlacementIsSaved()
         {
-            var shown = Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            var shown = Show(() => new EditWorkOrderPage(new WorkOrderMobile()));
             screen.Execute("type " + N(shown, "Work order title") + " Fix door");
             Allocate();
             shown = screen.Execute("tap " + N(screen.Execute("show"), "Place on building"));

@@ -36,9 +36,9 @@ namespace FM.Tests
             base.Dispose();
         }
 
-        string Show(Page page)
+        string Show(Func<Page> create)
         {
-            navigation.PushAsync(page);
+            Device.BeginInvokeOnMainThread(() => navigation.PushAsync(create()));
             return screen.Execute("show");
         }
 
@@ -60,7 +60,8 @@ namespace FM.Tests
         [Fact]
         public void CommentFormSendsTheNote()
         {
-            var shown = Show(new EditWorkOrderActionPage(WorkOrderMobileAction.Comment, WS.S.GetWorkOrderAsync(1001).Result));
+            var workOrder = WS.S.GetWorkOrderAsync(1001).Result;
+            var shown = Show(() => new EditWorkOrderActionPage(WorkOrderMobileAction.Comment, workOrder));
             shown = screen.Execute("type " + N(shown, "editor") + " Washer ordered");
             screen.Execute("tool 1");
 
@@ -76,7 +77,7 @@ namespace FM.Tests
             var stop = new EditWorkOrderActionPage(WorkOrderMobileAction.Stop, workOrder);
             Assert.False(stop.PushToNavigation);
 
-            var shown = Show(new PMOutboxPage());
+            var shown = Show(() => new PMOutboxPage());
             Assert.Contains("Leaking tap", shown);
             screen.Execute("online");
             shown = screen.Execute("refresh");
@@ -106,7 +107,7 @@ namespace FM.Tests
             var page = new SelectOrganizationPage(OrganisationObjectType.ExternalExecutor, 0, 11, 601, 1);
             object chosen = null;
             page.ItemSelected += (sender, item) => chosen = item;
-            var shown = Show(page);
+            var shown = Show(() => page);
 
             Assert.DoesNotContain("City Electric", shown);
             screen.Execute("tap " + N(shown, "Nordic Pipes"));
@@ -122,7 +123,7 @@ namespace FM.Tests
             PreventivePlanMobile plan = null;
             page.RepetitionTextChangedHandler += (sender, text) => description = text;
             page.RepetitionSelected += (sender, selected) => plan = selected;
-            var shown = Show(page);
+            var shown = Show(() => page);
 
             shown = screen.Execute("pick " + N(shown, "picker") + " Weekly");
             shown = screen.Execute("tap " + N(shown, "[Select days]"));
@@ -145,7 +146,7 @@ namespace FM.Tests
         [Fact]
         public void FolderListOpensTheReportAndStartsTheWorkOrder()
         {
-            var shown = Show(new WorkOrderListPage(new WorkOrderFolder { FolderID = 538, Name = "All open", ObjectType = CalbedexFmObjectTypeEnum.WorkOrder }));
+            var shown = Show(() => new WorkOrderListPage(new WorkOrderFolder { FolderID = 538, Name = "All open", ObjectType = CalbedexFmObjectTypeEnum.WorkOrder }));
             WaitFor(() => (shown = screen.Execute("show")).Contains("Leaking tap"), "The folder shows no work orders");
 
             shown = screen.Execute("tap " + Row(shown, "Leaking tap"));
@@ -161,7 +162,7 @@ namespace FM.Tests
         WorkOrderListPage Folder(int folderID, string name, CalbedexFmObjectTypeEnum type, string waitFor)
         {
             var page = new WorkOrderListPage(new WorkOrderFolder { FolderID = folderID, Name = name, ObjectType = type });
-            Show(page);
+            Show(() => page);
             WaitFor(() => screen.Execute("show").Contains(waitFor), "The folder does not show " + waitFor);
             return page;
         }
@@ -226,7 +227,7 @@ namespace FM.Tests
         [Fact]
         public void FilterStatusChoiceOffersTheFolderTypesStatuses()
         {
-            Show(new WorkOrderListPage(UserCache.Instance.WorkOrderFolderCache.Folders.First(f => f.FolderID == 538)));
+            Show(() => new WorkOrderListPage(UserCache.Instance.WorkOrderFolderCache.Folders.First(f => f.FolderID == 538)));
             var shown = screen.Execute("tool 1");
             shown = screen.Execute("tap " + N(shown, "Status filter"));
 
