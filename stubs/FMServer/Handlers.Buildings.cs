@@ -282,14 +282,12 @@ namespace FMServer
         {
             var floors = State.Floors.Where(f => State.Buildings.Any(b => b.MasterID == f.BuildingMasterId && b.BIM_BuildingBaseID == bimBuilding.BaseID)).OrderBy(f => f.BIMLevelHeight ?? 0).ToList();
             string Coords(IEnumerable<double> values) => string.Join(" ", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
+            // The outlines are in drawing units: the floor drawing's mapping carries them to the model, as ModelOf places the elements.
+            var m = floors.SelectMany(f => State.Drawings.Where(d => f.DrawingMasterIds.Contains(d.MasterID))).Select(d => d.Mapping).FirstOrDefault(x => x != null);
+            BIMProxy.ViewUVTransformationVec3 Vec(FM.Service.ViewUVTransformationVec3 v) => new BIMProxy.ViewUVTransformationVec3 { X = v.X, Y = v.Y, Z = v.Z };
             return new ResponseRoom
             {
-                Room2Site = new BIMProxy.ViewUVTransformation
-                {
-                    Origin = new BIMProxy.ViewUVTransformationVec3(),
-                    UVec = new BIMProxy.ViewUVTransformationVec3 { X = 1 },
-                    VVec = new BIMProxy.ViewUVTransformationVec3 { Z = 1 }
-                },
+                Room2Site = m == null ? null : new BIMProxy.ViewUVTransformation { Origin = Vec(m.Origin), UVec = Vec(m.UVec), VVec = Vec(m.VVec) },
                 Rooms = State.Rooms.Where(r => floors.Any(f => f.MasterID == r.FloorMasterID)).Select(r =>
                 {
                     var index = floors.FindIndex(f => f.MasterID == r.FloorMasterID);

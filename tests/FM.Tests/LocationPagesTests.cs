@@ -204,6 +204,23 @@ namespace FM.Tests
             Assert.Contains("3D:", shown);
         }
 
+        // Job L22: augmented reality started from the 3D view opened in room 1.01 finds the user in that room.
+        [Fact]
+        public void AugmentedRealityFindsTheRoomTheUserStandsIn()
+        {
+            Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity = new global::Common.Droid.Controls.ExtentedFormsAppCompatActivity();
+            Show(() => new BuildingPage(BuildingCache.Instance.GetBuilding(1)));
+            screen.Execute("tap " + N(WaitFor("Ground floor"), "Ground floor"));
+            WaitFor("ThreeD.png");
+            screen.Execute("tap " + N(TapFloorPlan(300, 300), "ThreeD.png"));
+            screen.Execute("answer Download");
+            var shown = screen.Execute("tap " + N(WaitFor("AugmentedReality.png"), "AugmentedReality.png"));
+            screen.Execute("tap " + N(shown, "[Continue]"));
+
+            // Found in the room, the session starts aligning the model.
+            Assert.Contains("Move and rotate the model with your fingers", screen.Execute("answer Allow"));
+        }
+
         // Job L22: augmented reality is explained before it starts; Cancel leaves the 3D view as it was.
         [Fact]
         public void AugmentedRealityIsExplainedFirst()
