@@ -28,6 +28,8 @@ namespace Common.Views
             footer = new Label { IsVisible = false, Margin = new Thickness(15, 10), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), TextColor = Color.Gray, HorizontalTextAlignment = TextAlignment.Center };
             MainStackLayout = new MR.Gestures.StackLayout { Spacing = 0, Children = { Table, footer } };
             Content = MainStackLayout;
+            // The title is the view model's, as the other pages bind it.
+            this.SetBinding(TitleProperty, nameof(ViewModels.ViewModelBase.PageTitle));
             // Subclasses override OnAppearing without calling the base, so the first build hangs on
             // the Appearing event instead.
             Appearing += (sender, e) =>

@@ -249,6 +249,13 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");
         }
 
+        // The More tab's page shows its view model's title.
+        [Fact]
+        public void MorePageShowsItsTitle()
+        {
+            Assert.Contains("== More ==", Show(NewMorePage()));
+        }
+
         // Jobs M1, M2: Help opens the support site, About tells the app version.
         [Fact]
         public void HelpOpensTheSupportSiteAndAboutTellsTheVersion()
