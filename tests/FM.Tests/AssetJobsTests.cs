@@ -106,7 +106,7 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("Unit *"), "The meter fields did not appear");
 
             screen.Execute("tap " + N(screen.Execute("show"), "Unit *"));
-            screen.Execute("tap " + N(screen.Execute("show"), "row Kilowatt hours"));
+            screen.Execute("tap " + N(screen.Execute("show"), "row kWh"));
             WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The unit list did not close");
             screen.Execute("tap " + N(screen.Execute("show"), "\"Building\""));
             WaitFor(() => screen.Execute("show").Contains("View as list"), "The building picker did not open");
@@ -116,7 +116,7 @@ namespace FM.Tests
 
             WaitFor(() => screen.Execute("show").Contains("== Create asset =="), "The building picker did not close");
             var shown = screen.Execute("show");
-            Assert.Matches(@"""Unit \*""\n\s*\d+\. ""Kilowatt hours", shown);
+            Assert.Matches(@"""Unit \*""\n\s*\d+\. ""kWh""", shown);
             Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
         }
 

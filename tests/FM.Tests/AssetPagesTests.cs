@@ -101,7 +101,7 @@ namespace FM.Tests
         public void PreparingWorkOrdersForOfflineKeepsTheirReports()
         {
             var shown = Show(NewMorePage());
-            screen.Execute("tap " + N(shown, "Fetch PM for offline use"));
+            Assert.Contains("The download can take a while", screen.Execute("tap " + N(shown, "Fetch PM for offline use")));
             screen.Execute("answer Download");
             WaitFor(() => screen.Execute("show").Contains("The work orders are now available offline."), "The download did not complete");
             shown = screen.Execute("answer OK");

@@ -26,6 +26,8 @@ namespace FM.Tests
             navigation = new NavigationPage(new ContentPage { Title = firstPageTitle });
             Forms.Init(null, null);
             CommonUtils.CommonInit(null, null);
+            // App loads its texts at the start.
+            FMApp.Common.Helpers.LanguageUtilities.LoadLanguage();
             // App sets the rater that report pages count openings with.
             global::Common.Utilities.CalbedexUtil.AppRater = new FMApp.Common.Models.FMAppRater();
             WS.EndPoint = server.Url;

@@ -278,7 +278,7 @@ namespace FM.Tests
             shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""External responsible").Groups[1].Value);
             shown = screen.Execute("tap " + N(shown, "Nordic Pipes"));
             shown = screen.Execute("tool 1");
-            Assert.Contains("Should order work order?", shown);
+            Assert.Contains("Order the work order?", shown);
             shown = screen.Execute("answer Order");
 
             WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Clear drain" && w.Status == WorkOrderStatusEnum.ORDERED), "The ordered work order did not reach the server");
