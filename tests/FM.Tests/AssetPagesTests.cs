@@ -117,7 +117,7 @@ namespace FM.Tests
         public void PreparingWorkOrdersForOfflineKeepsTheirReports()
         {
             var shown = Show(NewMorePage);
-            screen.Execute("tap " + N(shown, "Fetch PM for offline use"));
+            Assert.Contains("The download can take a while", screen.Execute("tap " + N(shown, "Fetch PM for offline use")));
             screen.Execute("answer Download");
             WaitFor(() => screen.Execute("show").Contains("The work orders are now available offline."), "The download did not complete");
             shown = screen.Execute("answer OK");
@@ -263,6 +263,13 @@ namespace FM.Tests
             screen.Execute("tap " + N(shown, "CameraShutter"));
 
             WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");
+        }
+
+        // The More tab's page shows its view model's title.
+        [Fact]
+        public void MorePageShowsItsTitle()
+        {
+            Assert.Contains("== More ==", Show(NewMorePage()));
         }
 
         // Jobs M1, M2: Help opens the support site, About tells the app version.
