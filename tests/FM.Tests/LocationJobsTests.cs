@@ -111,6 +111,18 @@ namespace FM.Tests
             Assert.Contains("== Ticket HD-1102 ==", WaitFor("== Ticket HD-1102 =="));
         }
 
+        // Jobs L17, L19: the room title of the floor plan's callout opens the room's report with its Edit (EditRoomSavesLayerFields saves it).
+        [Fact]
+        public void CalloutRoomTitleOpensTheRoomReport()
+        {
+            var shown = TicketCalloutOnTheFloorPlan();
+            screen.Execute("tap " + N(shown, "\"1.01\" (tap)"));
+
+            var report = WaitFor("Linoleum");
+            Assert.Contains("== Room information ==", report);
+            Assert.Contains("[1] Edit", report);
+        }
+
         // Jobs H4, L18: Create on the floor plan registers a ticket at the tapped position, in the room and on the floor.
         [Fact]
         public void TicketCreatedOnTheFloorPlanIsPlacedThere()

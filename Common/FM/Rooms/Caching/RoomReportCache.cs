@@ -35,6 +35,9 @@ namespace FM.Rooms.Caching
 
         RoomData Held => Data ?? new RoomData();
 
+        /// <summary>The rooms are announced while no room's report is shown; a room's report only when it is held.</summary>
+        protected override bool Announces => MasterID <= 0 || Report != null;
+
         /// <summary>Reads the rooms of the placement's building and the shown room with its report, into the held rooms.</summary>
         protected override async Task<RoomData> FetchAsync()
         {
