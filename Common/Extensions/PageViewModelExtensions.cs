@@ -1,4 +1,6 @@
+using System;
 using Common.ViewModels;
+using FM.Common.Caching;
 using Xamarin.Forms;
 
 namespace Common.Extensions
@@ -15,14 +17,26 @@ namespace Common.Extensions
             // The page shows the view model: DrawingPage binds its XAML through this call alone.
             page.BindingContext = viewModel;
             var shown = false;
-            page.Appearing += (sender, args) => shown = IsInApplication(page);
+            EventHandler loggingOut = null;
+            void Dispose()
+            {
+                shown = false;
+                UserCache.LoggingOut -= loggingOut;
+                viewModel.DisposeViewModel();
+            }
+            // A logout drops the user's caches before the page leaves: the view model lets go of them first.
+            loggingOut = (sender, args) => Dispose();
+            page.Appearing += (sender, args) =>
+            {
+                shown = IsInApplication(page);
+                UserCache.LoggingOut -= loggingOut;
+                if (shown)
+                    UserCache.LoggingOut += loggingOut;
+            };
             page.Disappearing += (sender, args) => Device.BeginInvokeOnMainThread(() =>
             {
                 if (shown && !IsInApplication(page))
-                {
-                    shown = false;
-                    viewModel.DisposeViewModel();
-                }
+                    Dispose();
             });
         }
 

@@ -360,6 +360,20 @@ namespace FM.Tests
             WaitFor("== Work order WO-1003 ==");
         }
 
+        // The version check: "Log out" on the new-version alert over the Work orders tab ends on the login screen.
+        [Fact]
+        public void LogOutOnTheNewVersionAlertEndsOnTheLoginScreen()
+        {
+            WaitFor("All open");
+            server.State.MinimumVersions["android"] = "99.0.0";
+            // The app comes back to the front, as Android resumes it, and checks the version again.
+            Device.BeginInvokeOnMainThread(() => Application.Current.SendResume());
+            WaitFor("[Log out]");
+
+            screen.Execute("answer Log out");
+            Assert.Contains("== Log in ==", WaitFor("== Log in =="));
+        }
+
         // Job W8: the tab's add button opens a new work order, which is not saved without its title.
         [Fact]
         public void NewWorkOrderFromTheTabNeedsATitle()

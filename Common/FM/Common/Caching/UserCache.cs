@@ -36,9 +36,13 @@ namespace FM.Common.Caching
             Instance = new UserCache(email, customerID);
         }
 
+        /// <summary>Raised before a logout drops the user's caches, so the shown screens let go of them first.</summary>
+        public static event EventHandler LoggingOut;
+
         /// <summary>Drops the user's caches from memory; the stored data stays for the next sign-in.</summary>
         public static void LogOut()
         {
+            LoggingOut?.Invoke(null, EventArgs.Empty);
             Instance = null;
         }
 
