@@ -21,7 +21,8 @@ namespace Common.ViewModels
         SortType orderBy;
         SortDirection orderDirection;
 
-        public string SearchString { get; private set; } = "";
+        /// <summary>The search typed; null while none is typed (also once it is cleared).</summary>
+        public string SearchString { get; private set; }
 
         /// <summary>All items, before search and filter; changes to the collection redo the search.</summary>
         public ObservableCollection<T> UngroupedItems => ungroupedItems;
@@ -92,7 +93,7 @@ namespace Common.ViewModels
 
         public void PerformSearch(string searchString)
         {
-            SearchString = searchString ?? "";
+            SearchString = string.IsNullOrEmpty(searchString) ? null : searchString;
             UpdateSort();
         }
 

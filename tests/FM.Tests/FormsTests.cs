@@ -25,7 +25,8 @@ namespace FM.Tests
 
         class RowList : ViewModelSearchable<Row>
         {
-            protected override bool IncludeItem(string searchString, Row item) => item.Name.Contains(searchString);
+            // No search typed is a null search, as the app's lists read it.
+            protected override bool IncludeItem(string searchString, Row item) => searchString == null || item.Name.Contains(searchString);
             protected override string GetOrderByString(Row item) => item.Name;
             protected override int GetOrderByInteger(Row item) => item.Floor;
             protected override DateTime? GetOrderByDate(Row item) => item.Changed;

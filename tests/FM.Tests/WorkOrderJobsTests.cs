@@ -306,6 +306,24 @@ namespace FM.Tests
             WaitFor(() => server.State.WorkOrders.Any(w => w.Name == "Fix door" && w.RelatedBuildingMasterID == 1), "The placement did not reach the server");
         }
 
+        // Job W10: with a section, an external executor and a building, the Contact picker lists the team members, the building's contact persons and the reporters.
+        [Fact]
+        public void ContactPickerListsTeamMembersContactPersonsAndReporters()
+        {
+            Show(new EditWorkOrderPage(new WorkOrderMobile()));
+            Allocate();
+            var shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""External responsible").Groups[1].Value);
+            screen.Execute("tap " + N(shown, "Nordic Pipes"));
+            screen.Execute("tap " + N(screen.Execute("show"), "Place on building"));
+            screen.Execute("tap " + N(screen.Execute("tool 1"), "Main Office"));
+
+            shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Contact").Groups[1].Value);
+            Assert.Contains("row Anna Berg", shown);
+            Assert.Contains("row Dorte Krog | Main Office", screen.Execute("pick " + N(shown, "picker") + " Contact persons"));
+            // A new work order has no reporters yet.
+            Assert.DoesNotContain(" row ", screen.Execute("pick " + N(shown, "picker") + " Reporters"));
+        }
+
         // Job W15: a new work order saved as corrected opens the close form; sending it closes the order.
         [Fact]
         public void CorrectedNewWorkOrderIsClosedAtOnce()
