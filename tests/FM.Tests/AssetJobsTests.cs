@@ -22,7 +22,7 @@ namespace FM.Tests
         void ShowAssetsOfMainOffice()
         {
             UserCache.Instance.Config.LastUsedBuildingMasterID = 1;
-            Show(new AssetMainPage());
+            Show(() => new AssetMainPage());
             WaitFor(() => screen.Execute("show").Contains("Pumps"), "The asset folders are not listed");
         }
 
@@ -65,7 +65,7 @@ namespace FM.Tests
         [Fact]
         public void WorkOrderFromTheAssetReportReachesTheServer()
         {
-            Show(new AssetReportPage(201, "Pump P-01"));
+            Show(() => new AssetReportPage(201, "Pump P-01"));
             WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The asset report did not load");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
             screen.Execute("tap " + N(shown, "Add work order"));
@@ -101,7 +101,7 @@ namespace FM.Tests
         {
             var asset = RpcUtilities.GetNewAsset();
             asset.RelatedBuildingMasterID = 1;
-            Show(new AddAssetPage(asset, true));
+            Show(() => new AddAssetPage(asset, true));
             Classify("Energy meters");
             WaitFor(() => screen.Execute("show").Contains("Unit *"), "The meter fields did not appear");
 

@@ -21,11 +21,12 @@ namespace FM.Tests
         {
         }
 
-        string Show(Page page)
+        string Show(Func<Page> create)
         {
-            // Pushed on the main thread, as a tap would, so the navigation does not race the screen.
-            Device.BeginInvokeOnMainThread(() => navigation.PushAsync(page));
-            WaitFor(() => navigation.CurrentPage == page, "The page was not shown");
+            // Made and pushed on the main thread, as a tap would, so neither the page's first answers nor the navigation race the screen.
+            Page page = null;
+            Device.BeginInvokeOnMainThread(() => navigation.PushAsync(page = create()));
+            WaitFor(() => page != null && navigation.CurrentPage == page, "The page was not shown");
             return screen.Execute("show");
         }
 
@@ -47,7 +48,7 @@ namespace FM.Tests
         [Fact]
         public void UpcomingWorkOrdersOfAnAssetOpenTheirReport()
         {
-            Show(new AssetReportPage(201, "Pump P-01"));
+            Show(() => new AssetReportPage(201, "Pump P-01"));
             WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The asset report did not load");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
             shown = screen.Execute("tap " + N(shown, "Show upcoming work orders"));
@@ -68,7 +69,7 @@ namespace FM.Tests
             Outbox<AssetAction>.Instance.AddAction(new AssetAction(asset));
             Outbox<AssetAction>.Instance.Fire(false);
 
-            Show(new AssetMainPage());
+            Show(() => new AssetMainPage());
             WaitFor(() => screen.Execute("show").Contains("Outbox"), "The Assets tab did not show");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "\"Outbox\""));
             Assert.Contains("Ventilation unit V-01b", shown);
@@ -83,7 +84,7 @@ namespace FM.Tests
         [Fact]
         public void PreparingWorkOrdersOfflineEndsInTheFailureAlert()
         {
-            var shown = Show(NewMorePage());
+            var shown = Show(NewMorePage);
             screen.Execute("offline");
             screen.Execute("tap " + N(shown, "Fetch PM for offline use"));
             screen.Execute("answer Download");
@@ -97,7 +98,7 @@ namespace FM.Tests
         {
             var rooms = FM.Rooms.Caching.RoomReportCache.Instance;
             Assert.Null(rooms.GetRoom(21));
-            var shown = Show(NewMorePage());
+            var shown = Show(NewMorePage);
             screen.Execute("tap " + N(shown, "Fetch rooms for offline use"));
             WaitFor(() => screen.Execute("show").Contains("Harbour Estate: off"), "The estates are not listed");
             screen.Execute("tap " + N(screen.Execute("show"), "Harbour Estate"));
@@ -112,7 +113,7 @@ namespace FM.Tests
         [Fact]
         public void PreparingWorkOrdersForOfflineKeepsTheirReports()
         {
-            var shown = Show(NewMorePage());
+            var shown = Show(NewMorePage);
             screen.Execute("tap " + N(shown, "Fetch PM for offline use"));
             screen.Execute("answer Download");
             WaitFor(() => screen.Execute("show").Contains("The work orders are now available offline."), "The download did not complete");
@@ -133,7 +134,7 @@ namespace FM.Tests
             Environment.SetEnvironmentVariable("FM_CAMERA", new Uri(camera.Url).Authority);
             try
             {
-                var shown = Show(new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
+                var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
                 screen.Execute("tap " + N(shown, "Take 360 photo"));
                 WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open");
                 screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
@@ -164,7 +165,7 @@ namespace FM.Tests
             Environment.SetEnvironmentVariable("FM_CAMERA", new Uri(camera.Url).Authority);
             try
             {
-                var shown = Show(new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
+                var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
                 screen.Execute("tap " + N(shown, "Take 360 photo"));
                 WaitFor(() => screen.Execute("show").Contains("Could not connect"), "No alert");
                 shown = screen.Execute("answer Go to WiFi-settings");
@@ -182,7 +183,7 @@ namespace FM.Tests
         public void AssetTabFolderListAndReport()
         {
             UserCache.Instance.Config.LastUsedBuildingMasterID = 1;
-            Show(new AssetMainPage());
+            Show(() => new AssetMainPage());
             WaitFor(() => screen.Execute("show").Contains("Pumps"), "The asset folders are not listed");
             var shown = screen.Execute("show");
             Assert.Contains("Main Office", shown);
@@ -201,7 +202,7 @@ namespace FM.Tests
         [Fact]
         public void ReadingFromTheMeterReportReachesTheServer()
         {
-            Show(new AssetReportPage(202, "Main electricity meter"));
+            Show(() => new AssetReportPage(202, "Main electricity meter"));
             WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The meter report did not load");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
             shown = screen.Execute("tap " + N(shown, "Add reading"));
@@ -216,7 +217,7 @@ namespace FM.Tests
         [Fact]
         public void EditedAssetWithAPickedProductReachesTheServer()
         {
-            Show(new AssetReportPage(201, "Pump P-01"));
+            Show(() => new AssetReportPage(201, "Pump P-01"));
             WaitFor(() => screen.Execute("show").Contains("SN-1001"), "The asset report did not load");
             screen.Execute("tool 1");
             WaitFor(() => screen.Execute("show").Contains("Product name"), "The editor did not open");
@@ -238,7 +239,7 @@ namespace FM.Tests
         [Fact]
         public void DeletedAssetLeavesTheServer()
         {
-            Show(new AssetReportPage(203, "Ventilation unit V-01"));
+            Show(() => new AssetReportPage(203, "Ventilation unit V-01"));
             WaitFor(() => screen.Execute("show").Contains("Edit"), "The asset report did not load");
             screen.Execute("tool 1");
             WaitFor(() => screen.Execute("show").Contains("Delete"), "The editor did not open");
@@ -253,7 +254,7 @@ namespace FM.Tests
         [Fact]
         public void FlatPhotoFromTheCameraPageFillsTheRegistration()
         {
-            var shown = Show(new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
+            var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
             Assert.DoesNotContain("Trash", shown);
             shown = screen.Execute("tap " + N(shown, "Take photo"));
             screen.Execute("tap " + N(shown, "CameraShutter"));
@@ -265,7 +266,7 @@ namespace FM.Tests
         [Fact]
         public void HelpOpensTheSupportSiteAndAboutTellsTheVersion()
         {
-            var shown = Show(NewMorePage());
+            var shown = Show(NewMorePage);
             Assert.Contains("(opened http://support.example/fm-manualer/)", screen.Execute("tap " + N(shown, "Help")));
             Assert.Contains("App version: " + VersionCheck.AppVersion, screen.Execute("tap " + N(shown, "About")));
             screen.Execute("answer OK");
