@@ -269,7 +269,7 @@ namespace FM.Tests
         [Fact]
         public void MorePageShowsItsTitle()
         {
-            Assert.Contains("== More ==", Show(NewMorePage()));
+            Assert.Contains("== More ==", Show(NewMorePage));
         }
 
         // Jobs M1, M2: Help opens the support site, About tells the app version.
