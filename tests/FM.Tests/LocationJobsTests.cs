@@ -75,6 +75,8 @@ namespace FM.Tests
             var map = Descendants(navigation.CurrentPage).OfType<RoomDrawingTileMapView>().First();
             var point = map.MapToCanvasSpace(new Double2(x, y)) / map.TileRenderPixelScale();
             screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
+            // The screen may settle while the rooms are still read behind the popup: the next tap waits until they are.
+            WaitUntil(() => !screen.Execute("show").Contains("-- popup background --"));
             return screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
         }
 
