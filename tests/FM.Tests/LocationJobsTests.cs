@@ -6,6 +6,7 @@ using FM.Common.Caching;
 using FM.Common.Views;
 using FMApp.Common.Controls;
 using FMApp.Common.Views;
+using FMApp.Rooms.Views;
 using Xamarin.Forms;
 using Xunit;
 
@@ -78,6 +79,20 @@ namespace FM.Tests
             // The screen may settle while the rooms are still read behind the popup: the next tap waits until they are.
             WaitUntil(() => !screen.Execute("show").Contains("-- popup background --"));
             return screen.Execute($"tap 1 {point.X:0} {point.Y:0}");
+        }
+
+        // Jobs L17, L18 offline: a room report opened before (its room's id stays in the room cache) no longer keeps the popup of a tap on a room not yet read up for good.
+        [Fact]
+        public void RoomPopupClosesOfflineAfterARoomReport()
+        {
+            Show(() => new BuildingPage(BuildingCache.Instance.GetBuilding(1)));
+            screen.Execute("tap " + N(WaitFor("Ground floor"), "Ground floor"));
+            WaitFor("ThreeD.png");
+            screen.Execute("offline");
+            Show(() => new RoomReportPage(21, ""));
+            screen.Execute("back");
+
+            Assert.DoesNotContain("Could not find room", TapFloorPlan(200, 150));
         }
 
         // Job L21: the 3D view's callout of a tapped element opens the element's information and its asset's report.

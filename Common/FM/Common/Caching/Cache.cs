@@ -197,9 +197,12 @@ namespace FM.Common.Caching
                     StatusChanged?.Invoke(this, EventArgs.Empty);
                     if (error != null)
                         Failed?.Invoke(this, EventArgs.Empty);
-                    // A finished update is announced whatever it brought, once the listeners find what they read.
-                    if (key == Key && (error == null || Announces))
-                        CacheChanged?.Invoke(this, EventArgs.Empty);
+                    // A finished update is announced whatever it brought, once the listeners find what they read;
+                    // a failed one always to a listener that does not hear Failed (e.g. a popup waiting for the rooms).
+                    if (key == Key)
+                        foreach (EventHandler listener in CacheChanged?.GetInvocationList() ?? new Delegate[0])
+                            if (error == null || Announces || Failed?.GetInvocationList().Any(f => f.Target == listener.Target) != true)
+                                listener(this, EventArgs.Empty);
                 });
                 done.SetResult(error == null);
             });
