@@ -132,6 +132,44 @@ namespace FM.Tests
             Assert.Equal(1, folders.GetInboxCount());
         }
 
+        /// <summary>A cache whose read takes the source's value at its start and answers when the test opens the gate.</summary>
+        class GatedCache : Cache<string>
+        {
+            public string Source = "before the action";
+            public readonly TaskCompletionSource<bool> Gate = new TaskCompletionSource<bool>(), Started = new TaskCompletionSource<bool>();
+
+            public GatedCache() : base(Path.Combine(Path.GetTempPath(), "gated-" + Guid.NewGuid().ToString("N"))) { }
+
+            public string Held => Data;
+
+            protected override string Name => "gated";
+
+            protected override async Task<string> FetchAsync()
+            {
+                var value = Source;
+                Started.TrySetResult(true);
+                await Gate.Task;
+                return value;
+            }
+        }
+
+        // A refresh asked for while an older read is under way (a report read again after its action was sent) reads
+        // the server once more, so it shows what the older read missed.
+        [Fact]
+        public async Task AnUpdateAskedForDuringAReadReadsTheServerAgain()
+        {
+            var cache = new GatedCache();
+            cache.UpdateAsync();
+            await cache.Started.Task;
+            cache.Source = "after the action";
+
+            var refresh = cache.UpdateAsync();
+            cache.Gate.SetResult(true);
+            await refresh;
+
+            Assert.Equal("after the action", cache.Held);
+        }
+
         [Fact]
         public void AQueuedWorkOrderAsksForItsActionOrKeepsTheFormsAndIsACopy()
         {

@@ -39,6 +39,7 @@ namespace FM.Common.Caching
         DateTime? lastUpdated;
         string loadedKey;
         bool stale;
+        bool again;
         Task running;
         string runningKey;
 
@@ -154,7 +155,11 @@ namespace FM.Common.Caching
             lock (sync)
             {
                 if (running != null && runningKey == key)
+                {
+                    // The update under way may have read the server before what this caller asks to see: it reads once more.
+                    again |= alwaysUpdate;
                     return running;
+                }
                 if (!alwaysUpdate && !stale && lastUpdated.HasValue && DateTime.Now - lastUpdated.Value < FreshFor && held != null)
                     return Task.CompletedTask;
                 done = new TaskCompletionSource<bool>();
@@ -176,7 +181,10 @@ namespace FM.Common.Caching
                 OnMainThread(() => Reporting(() => StatusChanged?.Invoke(this, EventArgs.Empty)));
                 if (!CrossConnectivity.Current.IsConnected)
                     throw new InvalidOperationException(L.T("No internet connection"));
-                var value = await FetchAsync();
+                T value;
+                do
+                    value = await FetchAsync();
+                while (ReadAgain());
                 Store(key, value, DateTime.Now);
                 stale = false;
             }
@@ -206,6 +214,16 @@ namespace FM.Common.Caching
                 });
                 done.SetResult(error == null);
             });
+        }
+
+        bool ReadAgain()
+        {
+            lock (sync)
+            {
+                var read = again;
+                again = false;
+                return read;
+            }
         }
 
         /// <summary>Tells the listeners; a listener's fault is reported, as every background fault is, and the update goes on.</summary>
