@@ -59,8 +59,9 @@ namespace Common.Controls
 
         protected override bool OnBackButtonPressed()
         {
-            Closed?.Invoke(this, EventArgs.Empty);
-            return Closed != null || base.OnBackButtonPressed();
+            var closed = Closed;
+            closed?.Invoke(this, EventArgs.Empty);
+            return closed != null || base.OnBackButtonPressed();
         }
 
         void Show(int position)

@@ -269,7 +269,7 @@ namespace FMServer
             return ticket;
         }
 
-        /// <summary>Applies a sent work order: a new one is registered, an edit takes the sent fields, and the action moves the status.</summary>
+        /// <summary>Applies a sent work order: a new one is registered, an edit (also an order whose malfunction was not corrected, closed from its editor) takes the sent fields, and the action moves the status.</summary>
         WorkOrderMobile SaveWorkOrder(WorkOrderMobile sent)
         {
             var workOrder = sent;
@@ -282,7 +282,7 @@ namespace FMServer
                 foreach (var ticket in State.Tickets.Where(t => sent.RelatedHelpDeskMasterIDs?.Contains(t.MasterID) == true))
                     ticket.HDStatus = HelpDeskStatusEnum.Started;
             }
-            else if (editActions.Contains(sent.Action))
+            else if (editActions.Contains(sent.Action) || sent.Action == WorkOrderActionEnum.CompleteAndClose && WorkOrderOf(sent.MasterID).Status == WorkOrderStatusEnum.WorkMalfunctionNotCorrected)
             {
                 var index = State.WorkOrders.IndexOf(WorkOrderOf(sent.MasterID));
                 if (sent.Status == WorkOrderStatusEnum.None)
@@ -385,7 +385,8 @@ namespace FMServer
                 header.ReportColumnB.Add(Line("Placement", PlaceOf(w.RelatedBuildingMasterID, w.RelatedRoomMasterID)));
                 if (State.Assets.FirstOrDefault(a => a.MasterID == w.RelatedBuildingPartMasterID) is AssetMobile asset)
                     header.ReportColumnB.Add(Line("Asset", asset.Name, ReportLineTypeEnum.Asset, masterIDs: new List<int> { asset.MasterID }));
-                header.ReportColumnB.Add(Line("Responsible", State.Organisation.SectionUsers.FirstOrDefault(u => u.MasterID == w.AssignedUserMasterID)?.Name));
+                header.ReportColumnB.Add(Line("Responsible", State.CompanyUsers.FirstOrDefault(u => u.MasterID == w.AssignedCompanyUserMasterID)?.Name
+                    ?? State.Organisation.SectionUsers.FirstOrDefault(u => u.MasterID == w.AssignedUserMasterID)?.Name));
                 header.ReportColumnB.Add(Line("Time registered", MinutesOf(w) + " min"));
                 report.Placement = PlacementOf(w.RelatedBuildingMasterID, w.FloorMasterID, w.DrawingMasterID, w.MapX, w.MapY);
             }

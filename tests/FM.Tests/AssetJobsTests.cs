@@ -120,17 +120,26 @@ namespace FM.Tests
             Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
         }
 
-        // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps") and lists that classification's products.
+        // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps"); opened offline
+        // with nothing held it offers Update, which lists that classification's products, and offline they stay listed.
         [Fact]
         public void ProductPickerOfANewAssetListsTheClassificationsProducts()
         {
             Show(() => new AddAssetPage(RpcUtilities.GetNewAsset(), true));
             Classify("Pumps");
             WaitFor(() => screen.Execute("show").Contains("Product name"), "The product field did not appear");
+            screen.Execute("offline");
             screen.Execute("tap " + N(screen.Execute("show"), "Product name"));
+            WaitFor(() => screen.Execute("show").Contains("[Update]"), "The empty picker offers no Update");
+            screen.Execute("online");
+            screen.Execute("tap " + N(screen.Execute("show"), "[Update]"));
 
             WaitFor(() => screen.Execute("show").Contains("Circulation pump CP-40"), "The pumps are not listed");
             Assert.DoesNotContain("Air handling unit", screen.Execute("show"));
+            screen.Execute("back");
+            screen.Execute("offline");
+            screen.Execute("tap " + N(screen.Execute("show"), "Product name"));
+            WaitFor(() => screen.Execute("show").Contains("Circulation pump CP-40"), "The pumps read before are not listed offline");
         }
 
         // Job A7: an asset added from the Assets tab's button, with a classification and a discipline, reaches the server.

@@ -65,6 +65,20 @@ namespace FM.Tests
             Assert.Equal(status, server.State.Tickets.First(t => t.MasterID == masterID).HDStatus);
         }
 
+        // Job H11: a folder whose last item an action moves out shows its empty list.
+        [Fact]
+        public void FolderEmptiesWhenItsLastItemLeaves()
+        {
+            Folder(8, "", CalbedexFmObjectTypeEnum.Ticket, "Light and power");
+            var shown = screen.Execute("tap " + N(OpenReport("Light and power", "Ticket HD-1104"), "Reopen"));
+            screen.Execute("type " + N(shown, "editor") + " Not fixed");
+            screen.Execute("tool 1");
+            WaitFor(() => Logged(1104, "Not fixed"), "The reopening did not reach the server");
+
+            screen.Execute("back");
+            WaitFor(() => !screen.Execute("refresh").Contains("Light and power"), "The list keeps the reopened ticket");
+        }
+
         // Jobs W25-W31, W33-W35, W36 (reject, completed, to dispatcher): each form, chosen on the report by Anna or
         // (folder 512) by the external executor, sends its text with its action, and the server moves the work order
         // on (messages leave its status as it was).
@@ -198,7 +212,7 @@ namespace FM.Tests
             WaitFor(() => (shown = screen.Execute("show")).Contains("selected point"), "The map did not open at the asset");
         }
 
-        // Job W38 (attachments): a photo of a report entry opens the gallery, and Close returns to the report.
+        // Job W38 (attachments): a photo of a report entry opens the gallery, and Back returns to the report.
         [Fact]
         public void ReportPhotoOpensTheGallery()
         {
@@ -206,7 +220,7 @@ namespace FM.Tests
             var shown = screen.Execute("tap " + N(Report("Replace light tubes", "Work order WO-1002"), "photo-1002"));
             Assert.Contains("\"1 / 1\"", shown);
 
-            Assert.Contains("== Work order WO-1002 ==", screen.Execute("tap " + N(shown, "[Close]")));
+            Assert.Contains("== Work order WO-1002 ==", screen.Execute("back"));
         }
 
         // Job H9 (edit): Edit help desk opens the ticket's form with its topic, and the changed description reaches the server.
@@ -355,19 +369,20 @@ namespace FM.Tests
         }
 
         // Job W15: saving a work order whose malfunction was not corrected opens the close form from the report's
-        // editor; sending it closes the order.
+        // editor; sending it closes the order with the editor's changes.
         [Fact]
         public void NotCorrectedWorkOrderIsClosedFromTheEditor()
         {
             Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Broken window");
             Report("Broken window", "Work order WO-1008");
-            screen.Execute("tool 1");
+            screen.Execute("type " + N(screen.Execute("tool 1"), "entry (Work order title)") + " Broken window, hall");
             var shown = screen.Execute("tool 1");
             Assert.Contains("== Create work order and close as not placed ==", shown);
             screen.Execute("type " + N(shown, "editor") + " Pane replaced");
             screen.Execute("tool 1");
 
             WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1008).Status == WorkOrderStatusEnum.Completed && Logged(1008, "Pane replaced"), "The close did not reach the server");
+            Assert.Equal("Broken window, hall", server.State.WorkOrders.First(w => w.MasterID == 1008).Name);
         }
     }
 }

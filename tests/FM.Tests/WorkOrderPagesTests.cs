@@ -86,7 +86,8 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("The outbox is empty"), "The outbox page still lists the action");
         }
 
-        // Job W32: the external executor assigns the work order to an employee, who is named as missing until picked.
+        // Job W32: the external executor assigns the work order to an employee, who is named as missing until picked
+        // and then as the report's responsible.
         [Fact]
         public void ExternalExecutorAssignsAnEmployee()
         {
@@ -97,7 +98,7 @@ namespace FM.Tests
 
             screen.Execute("tap " + N(screen.Execute("tap " + N(shown, "Employee")), "Erik Sand"));
             screen.Execute("tool 1");
-            WaitFor(() => server.State.WorkOrders.First(w => w.MasterID == 1009).AssignedCompanyUserMasterID == 312, "The assignment did not reach the server");
+            WaitFor(() => screen.Execute("show").Contains("\"Erik Sand\""), "The report does not name the assigned employee");
         }
 
         // Job W10: with a service agreement the executor picker offers only its company, and a tap reports it.

@@ -310,13 +310,6 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			int tWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, sunday);
 			int tMonthNumber = DateTime.Today.Month;
 
-			// An empty or missing list returns before FlattenAndSetCollection, so the shown
-			// collection and busy flags are left as they were.
-			if (Cache.WorkOrders == null || Cache.WorkOrders.Count == 0)
-			{
-				return;
-			}
-
 			// Items are added in ascending date order, so each bucket is already ascending and
 			// only needs reversing for descending.
 			foreach (WorkOrderCompactItem item in Cache.WorkOrders.OrderBy(f => f.SortDate))

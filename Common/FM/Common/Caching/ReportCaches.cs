@@ -76,6 +76,8 @@ namespace FM.Common.Caching
 
         protected override Task<List<ProductListItem>> FetchAsync() => WS.S.GetProductsAsync(Filter);
 
+        protected override bool Announces => Data != null;
+
         public List<ProductListItem> Products => Data ?? new List<ProductListItem>();
     }
 }
