@@ -49,11 +49,11 @@ namespace FM.Tests
         }
 
         // Jobs H10, H11: a message to a new ticket's reporter reaches its history; a finished ticket's Reopen sends
-        // only the message to the reporter and registers the ticket again.
+        // only the message to the reporter and registers the ticket again, which leaves its folder's list empty.
         [Theory]
-        [InlineData(519, "Water and drains", 1101, "message to reporter", HelpDeskStatusEnum.Registered)]
-        [InlineData(8, "Light and power", 1104, "Reopen", HelpDeskStatusEnum.Registered)]
-        public void TicketActionSendsTheMessageToTheReporter(int folderID, string row, int masterID, string action, HelpDeskStatusEnum status)
+        [InlineData(519, "Water and drains", 1101, "message to reporter", HelpDeskStatusEnum.Registered, true)]
+        [InlineData(8, "Light and power", 1104, "Reopen", HelpDeskStatusEnum.Registered, false)]
+        public void TicketActionSendsTheMessageToTheReporter(int folderID, string row, int masterID, string action, HelpDeskStatusEnum status, bool staysListed)
         {
             Folder(folderID, "", CalbedexFmObjectTypeEnum.Ticket, row);
             var shown = screen.Execute("tap " + N(OpenReport(row, "Ticket HD-" + masterID), action));
@@ -63,20 +63,8 @@ namespace FM.Tests
 
             WaitFor(() => Logged(masterID, "We are on our way"), "The message did not reach the server");
             Assert.Equal(status, server.State.Tickets.First(t => t.MasterID == masterID).HDStatus);
-        }
-
-        // Job H11: a folder whose last item an action moves out shows its empty list.
-        [Fact]
-        public void FolderEmptiesWhenItsLastItemLeaves()
-        {
-            Folder(8, "", CalbedexFmObjectTypeEnum.Ticket, "Light and power");
-            var shown = screen.Execute("tap " + N(OpenReport("Light and power", "Ticket HD-1104"), "Reopen"));
-            screen.Execute("type " + N(shown, "editor") + " Not fixed");
-            screen.Execute("tool 1");
-            WaitFor(() => Logged(1104, "Not fixed"), "The reopening did not reach the server");
-
             screen.Execute("back");
-            WaitFor(() => !screen.Execute("refresh").Contains("Light and power"), "The list keeps the reopened ticket");
+            WaitFor(() => screen.Execute("refresh").Contains(row) == staysListed, "The folder's list does not follow the ticket");
         }
 
         // Jobs W25-W31, W33-W35, W36 (reject, completed, to dispatcher): each form, chosen on the report by Anna or
