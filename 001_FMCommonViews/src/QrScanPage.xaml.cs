@@ -103,10 +103,13 @@ namespace FM.Common.Views
             }
             else
             {
-                // Reset so the next frame can be tried again after an invalid code; the alert does
-                // not stop scanning.
-                HasScanned = false;
-                DisplayAlert("Invalid QR-code".T(), "Scan a valid QR-code".T(), "OK".T());
+                // Reset once the alert is closed, so the next frame can be tried again after an
+                // invalid code.
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await DisplayAlert("Invalid QR-code".T(), "Scan a valid QR-code".T(), "OK".T());
+                    HasScanned = false;
+                });
             }
         }
 

@@ -27,7 +27,9 @@ namespace FM.Tests
             Assert.Contains("Invalid QR-code", shown);
             Assert.Empty(scanned);
 
-            screen.Execute("answer OK");
+            // The frames read while the alert is open raise no second alert.
+            screen.Execute("scan hello");
+            Assert.DoesNotContain("Invalid QR-code", screen.Execute("answer OK"));
             shown = screen.Execute("scan Asset:201:1:P-01");
             Assert.Equal(201, scanned.Single().MasterID);
             Assert.Contains("== Work orders ==", shown);
