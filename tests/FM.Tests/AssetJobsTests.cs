@@ -45,7 +45,7 @@ namespace FM.Tests
             Assert.Equal(2, server.State.AssetOf(203).RelatedBuildingMasterID);
         }
 
-        // Job A3: a room picked in the room filter narrows the folders to that room's assets.
+        // Job A3: a room picked in the room filter narrows the folders to that room's assets; the filter opens again on that room's floor.
         [Fact]
         public void RoomFilterNarrowsTheFoldersToTheRoom()
         {
@@ -59,6 +59,11 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("Energy meters"), "The room's assets are not listed");
             Assert.DoesNotContain("Pumps", screen.Execute("show"));
             Assert.Equal(22, server.State.AssetOf(202).RelatedRoomMasterID);
+
+            UserCache.Instance.Config.LastUsedFloorMasterID = 12;
+            screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. AssetFilterRow[^\n]*\n[^\n]*""Room""").Groups[1].Value);
+            WaitFor(() => screen.Execute("show").Contains("1.02 Kitchen"), "The chosen room's floor is not listed");
+            Assert.DoesNotContain("2.01 Meeting room", screen.Execute("show"));
         }
 
         // Job A12: a work order added from an asset's report is placed on the asset and reaches the server.

@@ -95,14 +95,18 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("The download failed. Check the connection and try again."), "The download did not end");
         }
 
-        // Job M5: the rooms of a ticked estate are fetched and kept for offline use.
+        // Job M5: the rooms of a ticked estate are fetched and kept for offline use; estates that failed to load load on a pull.
         [Fact]
         public void FetchingRoomsOfAnEstateKeepsThemOffline()
         {
             var rooms = FM.Rooms.Caching.RoomReportCache.Instance;
             Assert.Null(rooms.GetRoom(21));
             var shown = Show(NewMorePage);
+            screen.Execute("offline");
             screen.Execute("tap " + N(shown, "Fetch rooms for offline use"));
+            WaitFor(() => screen.Execute("show").Contains("No data"), "The failed update is not shown");
+            screen.Execute("online");
+            screen.Execute("refresh");
             WaitFor(() => screen.Execute("show").Contains("Harbour Estate: off"), "The estates are not listed");
             screen.Execute("tap " + N(screen.Execute("show"), "Harbour Estate"));
             screen.Execute("tool 2");

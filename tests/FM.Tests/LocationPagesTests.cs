@@ -51,12 +51,13 @@ namespace FM.Tests
             Assert.True(condition());
         }
 
-        // Jobs L1, L4: the map's signs follow the filter: one object type, and words matched ignoring case.
+        // Jobs L1, L4: the map shows the buildings and the lots; its signs follow the filter: one object type, and words matched ignoring case.
         [Fact]
         public void FilterShowsTheChosenRegistrationsOnTheMap()
         {
             var shown = Show(() => new LocationPage());
             Assert.Contains("0 results", WaitFor("results"));
+            Assert.Contains("cluster of 4", WaitFor("cluster of 4"));
 
             shown = screen.Execute("tap " + N(shown, "FilterButton"));
             shown = screen.Execute("tap " + N(shown, "Assets"));
@@ -100,7 +101,7 @@ namespace FM.Tests
             Assert.Equal(2, UserCache.Instance.Config.LastUsedBuildingMasterID);
         }
 
-        // Job L11: a building's contact persons and suppliers, one list at a time.
+        // Job L11: a building's contact persons and suppliers, one list at a time; the search skips a supplier without company or description.
         [Fact]
         public void BuildingContactsListContactPersonsAndSuppliers()
         {
@@ -114,8 +115,13 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "[Suppliers]"));
 
             Assert.Contains("Erik Sand", shown);
+            Assert.Contains("Frida Lund", shown);
             Assert.DoesNotContain("Dorte Krog", shown);
             Assert.DoesNotContain("[Add work order]", shown);
+
+            shown = screen.Execute("type " + N(shown, "search") + " erik");
+            Assert.Contains("Erik Sand", shown);
+            Assert.DoesNotContain("Frida Lund", shown);
         }
 
         // Job L10: the building's work orders open filtered on the building, and the filter bar counts the rows shown.

@@ -223,7 +223,7 @@ namespace FMApp.Common.ViewModels
         /// <summary>
         /// An item or search string that is null matches. The search string is compared as given
         /// against the lower-cased fields, so it must already be lower case to match; a null field
-        /// in an item throws here.
+        /// does not match.
         /// </summary>
         protected override bool IncludeItem(string searchString, ExtendedMobileContactPerson item)
         {
@@ -231,19 +231,19 @@ namespace FMApp.Common.ViewModels
             {
                 return true;
             }
-            if (item.Company.ToLower().Contains(searchString))
+            if (item.Company?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }
-            if (item.Name.ToLower().Contains(searchString))
+            if (item.Name?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }
-            if (item.Description.ToLower().Contains(searchString))
+            if (item.Description?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }
-            if (item.PhoneNumber.ToLower().Contains(searchString))
+            if (item.PhoneNumber?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }

@@ -55,9 +55,9 @@ namespace FMApp.Common.ViewModels
             IsBusy = true;
             WS.S.BeginGetEstatesForRooms((ex, xml) =>
             {
-                // IsBusy is not reset on failure, so later Update calls return early until a
-                // success.
                 UpdateFailed = true;
+                IsBusy = false;
+                UpdateBusy();
             }, x =>
             {
                 Estates = x;

@@ -161,9 +161,9 @@ namespace FMApp.Common.ViewModels
 						Cache.CacheChanged += CacheChanged;
 						Cache.StatusChanged += CacheChanged;
 						Cache.Failed += CacheFailed;
-						// The placement uses the last used floor rather than the floor chosen just
-						// above, and Update(true) asks the cache to load from what it has stored.
-						Cache.UpdatePlacement(buildingMasterId, UserCache.Instance.Config.LastUsedFloorMasterID);
+						// The placement uses the floor chosen just above (else the last used floor),
+						// and Update(true) asks the cache to load from what it has stored.
+						Cache.UpdatePlacement(buildingMasterId, Floor?.MasterID ?? UserCache.Instance.Config.LastUsedFloorMasterID);
 						Cache.Update(true);
 						SelectedRoomMasterID = selectedRoomMaster;
 						// A position at (0, 0) counts as no position, so a caller can pass the

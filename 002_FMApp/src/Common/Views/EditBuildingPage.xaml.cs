@@ -71,7 +71,7 @@ namespace FMApp.Common.Views
 			// The field master IDs are kept in the same order as the building's layer data.
 			ViewModel.LayerfieldMasterIds = ViewModel.Building.LayerData.Select(l => l.LayerFieldMasterID).ToList();
 			FormViewHelper = new LayerFieldFormViewHelper(ViewModel.Building.LayerData, Navigation);
-			SetupUI();
+			Device.BeginInvokeOnMainThread(SetupUI);
 			UpdateToolbarButtons();
 		}
 

@@ -339,6 +339,7 @@ namespace FM.Common.ViewModels
             {
                 case SelectLocationType.BuildingOrLot:
                     entries.AddRange(BuildingCache.Instance.GetMapEntries(this.LocationContext));
+                    entries.AddRange(LotCache.Instance.GetMapEntries(this.LocationContext));
                     break;
                 case SelectLocationType.Building:
                     entries.AddRange(BuildingCache.Instance.GetMapEntries(this.LocationContext));
