@@ -116,6 +116,22 @@ namespace FM.Tests
             Assert.NotNull(rooms.GetRoom(21));
         }
 
+        // Job M5: a page of rooms that fails to load ends the download with its failure.
+        [Fact]
+        public void FetchingRoomsEndsInTheFailureWhenAPageFails()
+        {
+            var shown = Show(NewMorePage);
+            screen.Execute("tap " + N(shown, "Fetch rooms for offline use"));
+            WaitFor(() => screen.Execute("show").Contains("Harbour Estate: off"), "The estates are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "Harbour Estate"));
+            screen.Execute("offline");
+            screen.Execute("tool 2");
+
+            WaitFor(() => screen.Execute("show").Contains("Download failed"), "The download did not end");
+            screen.Execute("tap " + N(screen.Execute("show"), "[Cancel]"));
+            WaitFor(() => !screen.Execute("show").Contains("Download failed"), "The popup did not close");
+        }
+
         // Job M4: after the offline download the reports of the offline folders' work orders are kept.
         [Fact]
         public void PreparingWorkOrdersForOfflineKeepsTheirReports()

@@ -125,7 +125,10 @@ namespace FMApp.Common.ViewModels
                         {
                             line.LinkValue = "http://" + line.LinkValue;
                         }
-                        Device.OpenUri(new Uri(line.LinkValue));
+                        if (Uri.TryCreate(line.LinkValue, UriKind.Absolute, out var uri))
+                        {
+                            Device.OpenUri(uri);
+                        }
                     }
                     break;
             }

@@ -48,11 +48,12 @@ namespace FMApp.Common.ViewModels
 
         private void LoadEstate(int id, int pageNumber = 0)
         {
-            // Failures are ignored; a failed page stops the chain, so the popup stays busy until
-            // it is cancelled.
+            // A failed page stops the chain and ends the popup with the failure text.
             WS.S.BeginGetRoomResponseForPlacement(id, 0, 0, pageNumber, (e, x) =>
             {
-                return;
+                IsBusy = false;
+                ShowProgress = false;
+                Label = L.T("Download failed");
             }, (RoomsResponse response) =>
             {
                 RoomsReceived(response, id);

@@ -80,7 +80,7 @@ namespace FMApp.Common.Views
 			ViewModel.LayerfieldMasterIds = result.LayerData.Select(l => l.LayerFieldMasterID).ToList();
 
 			FormViewHelper = new LayerFieldFormViewHelper(result.LayerData, Navigation);
-			SetupUI();
+			Device.BeginInvokeOnMainThread(SetupUI);
 			UpdateToolbarButtons();
 		}
 

@@ -110,8 +110,8 @@ namespace FMApp.Rooms.ViewModels
                     if (!String.IsNullOrWhiteSpace(line.LinkValue))
                     {
                         if (!line.LinkValue.StartsWith("http")) { line.LinkValue = "http://" + line.LinkValue; }
-                        // new Uri throws on a string that is still not a valid absolute URI.
-                        Device.OpenUri(new Uri(line.LinkValue));
+                        // A string that is still not a valid absolute URI opens nothing.
+                        if (Uri.TryCreate(line.LinkValue, UriKind.Absolute, out var uri)) { Device.OpenUri(uri); }
                     }
                     break;
                 default:
