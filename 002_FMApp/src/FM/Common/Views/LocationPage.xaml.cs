@@ -177,11 +177,9 @@ namespace FM.Common.Views {
             filterClicked = false;
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
                 signFilter = e;
-                // The new filter is assigned on the main thread, but UpdateRegistrations below
-                // runs at once, so it may still read the previous filter.
                 Navigation.PopModalAsyncFixed(true);
+                UpdateRegistrations();
             });
-            UpdateRegistrations();
         }
 
         /// <summary>
