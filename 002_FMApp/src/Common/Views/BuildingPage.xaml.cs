@@ -145,10 +145,10 @@ public partial class BuildingPage : ContentPage
         // Only the list whose card is visible needs its selection cleared: DrawingListFull sits in
         // the HasPMAccess card and DrawingList in the other one. Clearing it lets the same floor
         // be tapped again.
-        if (ViewModel.HasPMAccess && DrawingList != null)
-            DrawingList.SelectedItem = null;
-        else
-        if (DrawingListFull != null)
+        if (ViewModel.HasPMAccess && DrawingListFull != null)
             DrawingListFull.SelectedItem = null;
+        else
+        if (DrawingList != null)
+            DrawingList.SelectedItem = null;
     }
 }
