@@ -95,14 +95,18 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("The download failed. Check the connection and try again."), "The download did not end");
         }
 
-        // Job M5: the rooms of a ticked estate are fetched and kept for offline use.
+        // Job M5: the rooms of a ticked estate are fetched and kept for offline use; estates that failed to load load on a pull.
         [Fact]
         public void FetchingRoomsOfAnEstateKeepsThemOffline()
         {
             var rooms = FM.Rooms.Caching.RoomReportCache.Instance;
             Assert.Null(rooms.GetRoom(21));
             var shown = Show(NewMorePage);
+            screen.Execute("offline");
             screen.Execute("tap " + N(shown, "Fetch rooms for offline use"));
+            WaitFor(() => screen.Execute("show").Contains("No data"), "The failed update is not shown");
+            screen.Execute("online");
+            screen.Execute("refresh");
             WaitFor(() => screen.Execute("show").Contains("Harbour Estate: off"), "The estates are not listed");
             screen.Execute("tap " + N(screen.Execute("show"), "Harbour Estate"));
             screen.Execute("tool 2");
@@ -110,6 +114,22 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains("now available offline"), "The download did not finish");
             screen.Execute("tap " + N(screen.Execute("show"), "[OK]"));
             Assert.NotNull(rooms.GetRoom(21));
+        }
+
+        // Job M5: a page of rooms that fails to load ends the download with its failure.
+        [Fact]
+        public void FetchingRoomsEndsInTheFailureWhenAPageFails()
+        {
+            var shown = Show(NewMorePage);
+            screen.Execute("tap " + N(shown, "Fetch rooms for offline use"));
+            WaitFor(() => screen.Execute("show").Contains("Harbour Estate: off"), "The estates are not listed");
+            screen.Execute("tap " + N(screen.Execute("show"), "Harbour Estate"));
+            screen.Execute("offline");
+            screen.Execute("tool 2");
+
+            WaitFor(() => screen.Execute("show").Contains("Download failed"), "The download did not end");
+            screen.Execute("tap " + N(screen.Execute("show"), "[Cancel]"));
+            WaitFor(() => !screen.Execute("show").Contains("Download failed"), "The popup did not close");
         }
 
         // Job M4: after the offline download the reports of the offline folders' work orders are kept.
