@@ -316,7 +316,10 @@ namespace FMApp.Common.ViewModels
                         }
                         else
                         {
-                            Device.OpenUri(new Uri(line.LinkValue));
+                            if (Uri.TryCreate(line.LinkValue, UriKind.Absolute, out var uri))
+                            {
+                                Device.OpenUri(uri);
+                            }
                             urlClicked = false;
                         }
                     }
