@@ -61,6 +61,18 @@ namespace FM.Tests
             WaitFor(() => screen.Execute("show").Contains(report), "The work order report did not open");
         }
 
+        // Job A13 offline: with nothing read before, the list tells that the update failed, not that there are no work orders.
+        [Fact]
+        public void RelatedWorkOrdersReadOfflineTellTheFailure()
+        {
+            var asset = WS.S.GetAssetAsync(201).Result;
+            screen.Execute("offline");
+            Show(() => new AssetRelatedObjectsListPage(asset, AssetRelatedObjectsListType.History));
+
+            WaitFor(() => screen.Execute("show").Contains("No data"), "The failure is not shown");
+            Assert.DoesNotContain("No work orders", screen.Execute("show"));
+        }
+
         // Job A14: an asset change made offline waits in the asset outbox (opened from the Assets tab) until a pull sends it.
         [Fact]
         public void OfflineAssetChangeWaitsInTheOutboxUntilAPullSendsIt()
@@ -211,9 +223,11 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "Add reading"));
             WaitFor(() => screen.Execute("show").Contains("entry (Reading value)"), "The reading form did not open");
             screen.Execute("type " + N(screen.Execute("show"), "entry (Reading value)") + " 12500");
+            screen.Execute("pick " + N(screen.Execute("show"), "time ") + " 07:15");
             screen.Execute("tool 1");
 
             WaitFor(() => server.State.Measurements.Any(m => m.MeasurementValue == 12500), "The reading was not sent");
+            Assert.Equal(new TimeSpan(7, 15, 0), server.State.Measurements.Single(m => m.MeasurementValue == 12500).MeasurementDate.TimeOfDay);
         }
 
         // Jobs A8, P1: editing an asset, with a product picked from the product list, reaches the server.

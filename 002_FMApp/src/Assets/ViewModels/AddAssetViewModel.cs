@@ -428,7 +428,6 @@ namespace FMApp.Assets.ViewModels
             {
                 if (string.Equals(LotName, value, StringComparison.Ordinal))
                     return;
-                LotName = value;
                 OnPropertyChanged(nameof(LotName));
             }
         }

@@ -108,7 +108,7 @@ namespace FMApp.Assets.ViewModels
             get => _MeasurementDate.Date;
             set
             {
-                if (Equals(_MeasurementDate, value))
+                if (Equals(_MeasurementDate, value.Date + _MeasurementTime))
                     return;
 
                 // Rebuilds the stored value as the picked day plus the current time, e.g. 3 May

@@ -143,7 +143,7 @@ namespace FMApp.Assets.ViewModels
 		void UpdateStatus()
 		{
 			var status = "No work orders";
-			UpdateNoDataWithDefaultBehaviour(null, status);
+			UpdateNoDataWithDefaultBehaviour(Cache, status, "", true);
 		}
 	}
 }

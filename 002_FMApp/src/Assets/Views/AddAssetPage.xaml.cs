@@ -36,10 +36,8 @@ namespace FMApp.Assets.Views
         public event EventHandler AddAssetSent;
 
 
-        public AddAssetPage(AssetMobile asset, bool isNewAsset = false)
+        public AddAssetPage(AssetMobile asset, bool isNewAsset = false, ViewReport report = null)
         {
-            // report is still null at this point because this constructor runs before the chaining
-            // constructor assigns the field, so the view model always receives null here.
             ViewModel = new AddAssetViewModel(asset, isNewAsset, report);
             BindingContext = ViewModel;
             ViewModel.SendHandler += Send_Clicked;
@@ -61,7 +59,7 @@ namespace FMApp.Assets.Views
             });
         }
 
-        public AddAssetPage(AssetMobile asset, ViewReport report = null) : this(asset, false)
+        public AddAssetPage(AssetMobile asset, ViewReport report = null) : this(asset, false, report)
         {
             this.report = report;
         }
