@@ -314,6 +314,20 @@ namespace FM.Tests
             Assert.Contains("(opened mailto:dorte@example.com)", screen.Execute("tap " + N(shown, "[Send mail]")));
         }
 
+        // The contact card keeps a phone number written in groups or with its country code, and dials it.
+        [Fact]
+        public void ContactCardKeepsThePhoneNumberWithItsCountryCode()
+        {
+            var shown = Show(() => new FMApp.Common.Views.ContactPage(new System.Collections.Generic.List<MobileContactPerson>
+            {
+                new MobileContactPerson { Name = "Dorte Krog", PhoneNumber = "+45 30 00 00 01" },
+                new MobileContactPerson { Name = "Erik Sand", PhoneNumber = "004530000002" }
+            }));
+            Assert.Contains("\"004530000002\"", shown);
+
+            Assert.Contains("(opened tel:+45 30 00 00 01)", screen.Execute("tap " + N(shown, "+45 30 00 00 01")));
+        }
+
         // Job W17: Edit on a report opens the work order in the editor.
         [Fact]
         public void EditOnTheReportOpensTheEditor()

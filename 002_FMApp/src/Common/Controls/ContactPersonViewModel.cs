@@ -100,7 +100,7 @@ namespace FMApp.Common.Controls
         /// Filled only by ComplexParsePhonenumber during construction; only its first entry is
         /// used.
         /// </summary>
-        public List<int> PhoneNumbers = new List<int>();
+        public List<string> PhoneNumbers = new List<string>();
 
         
         private Command _phoneClicked;
@@ -140,13 +140,13 @@ namespace FMApp.Common.Controls
 
         /// <summary>
         /// contactPerson must not be null. Its PhoneNumber is overwritten in place when it is not a
-        /// plain Int32. For example, "12 34" becomes "12", and null or unparsable text becomes "".
-        /// A value that already parses as an Int32 is left as it is.
+        /// single number, spaces aside. For example, "12 34 / 56" becomes "12 34", and null or
+        /// unparsable text becomes "". A single number such as "+45 12 34" is left as it is.
         /// </summary>
         public ContactPersonViewModel(MobileContactPerson contactPerson)
         {
-            int num;
-            if (!Int32.TryParse(contactPerson.PhoneNumber, out num))
+            long num;
+            if (!Int64.TryParse(contactPerson.PhoneNumber?.Replace(" ", ""), out num))
             {
                 ComplexParsePhonenumber(contactPerson.PhoneNumber);
                 if (PhoneNumbers.Count() > 0)
@@ -181,9 +181,9 @@ namespace FMApp.Common.Controls
         }
 
         /// <summary>
-        /// The text is split on '/' if it contains one, otherwise on spaces. Parts that do not
-        /// parse as Int32 are skipped. For example, "12/34 56" yields only 12, because "34 56"
-        /// fails to parse.
+        /// The text is split on '/' if it contains one, otherwise on spaces. Parts that are not a
+        /// number, spaces aside, are skipped; the others are kept as written. For example,
+        /// "12/34 56/ab" yields "12" and "34 56".
         /// </summary>
         private void ComplexParsePhonenumber(string phoneNumber)
         {
@@ -197,11 +197,11 @@ namespace FMApp.Common.Controls
                 var firstSplit = phoneNumber.Split('/');
                 foreach (var number in firstSplit)
                 {
-                    int num;
+                    long num;
                     string n = number.Trim();
-                    if (Int32.TryParse(n, out num))
+                    if (Int64.TryParse(n.Replace(" ", ""), out num))
                     {
-                        PhoneNumbers.Add(num);
+                        PhoneNumbers.Add(n);
                     }
                 }
             }
@@ -210,11 +210,11 @@ namespace FMApp.Common.Controls
                 var firstSplit = phoneNumber.Split(' ');
                 foreach (var number in firstSplit)
                 {
-                    int num;
+                    long num;
                     string n = number.Trim();
-                    if (Int32.TryParse(n, out num))
+                    if (Int64.TryParse(n, out num))
                     {
-                        PhoneNumbers.Add(num);
+                        PhoneNumbers.Add(n);
                     }
                 }
             }
