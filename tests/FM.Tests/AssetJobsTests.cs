@@ -120,6 +120,19 @@ namespace FM.Tests
             Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
         }
 
+        // Job A10: the form opens for a classification with a warranty but no products, and for an asset with
+        // disciplines before the asset hierarchy is read.
+        [Fact]
+        public void FormOpensForAWarrantyWithoutProductsAndBeforeTheHierarchy()
+        {
+            var asset = RpcUtilities.GetNewAsset();
+            asset.ClassificationMasterID = 76;
+            Assert.Contains("# Warranty", Show(() => new AddAssetPage(asset, true)));
+            UserCache.Instance.AssetHierarchyCache.Clear();
+            asset.DisciplineMasterIDs.Add(62);
+            Assert.Contains("Disciplines *", Show(() => new AddAssetPage(asset, true)));
+        }
+
         // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps"); opened offline
         // with nothing held it offers Update, which lists that classification's products, and offline they stay listed.
         [Fact]

@@ -192,7 +192,7 @@ namespace FMApp.Assets.ViewModels
 
                 var result = "";
                 var separator = "";
-                foreach (var d in Disciplines)
+                foreach (var d in Disciplines ?? new List<DisciplineMobile>())
                 {
                     result += separator + d.Name;
                     separator = "; ";

@@ -495,9 +495,9 @@ namespace FMApp.Assets.Views
 
             if (ViewModel.Classification?.ShowWarranty ?? false)
             {
-                // Index 3 assumes at least three sections sit before it; with only the first and
-                // placement sections present, List.Insert throws ArgumentOutOfRangeException.
-                newItems.Insert(3, newSection);
+                // Index 3 is below the product section; with only the first and placement sections
+                // present, the section is added after them.
+                newItems.Insert(Math.Min(3, newItems.Count), newSection);
             }
 
             EditView.UpdateItems(newItems);
