@@ -133,6 +133,20 @@ namespace FM.Tests
             Assert.Contains("Disciplines *", Show(() => new AddAssetPage(asset, true)));
         }
 
+        // Job A10: a map position set or cleared marks the asset's placement as changed.
+        [Fact]
+        public void MapPositionSetOrClearedChangesThePlacement()
+        {
+            var asset = RpcUtilities.GetNewAsset();
+            var viewModel = new FMApp.Assets.ViewModels.AddAssetViewModel(asset, true);
+            viewModel.MapPosition = new Calbedex.Shared.Geometry2D.Double2(56.15, 10.21);
+            Assert.True(viewModel.Asset.PlacementChanged);
+            viewModel = new FMApp.Assets.ViewModels.AddAssetViewModel(viewModel.Asset, false);
+            viewModel.Asset.PlacementChanged = false;
+            viewModel.MapPosition = null;
+            Assert.True(viewModel.Asset.PlacementChanged);
+        }
+
         // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps"); opened offline
         // with nothing held it offers Update, which lists that classification's products, and offline they stay listed.
         [Fact]

@@ -355,9 +355,9 @@ namespace FMApp.Assets.ViewModels
                     // This goes through the Position setter so MapX and MapY are zeroed and the UI
                     // is notified.
                     Position = null;
+                    Asset.PlacementChanged = (Asset.Latitude != value.Value.X && Asset.Latitude != value.Value.Y) || Asset.PlacementChanged;
                     Asset.Latitude = value.Value.X;
                     Asset.Longitude = value.Value.Y;
-                    Asset.PlacementChanged = (Asset.Latitude != value.Value.X && Asset.Latitude != value.Value.Y) || Asset.PlacementChanged;
                 }
                 else
                 {
@@ -366,9 +366,9 @@ namespace FMApp.Assets.ViewModels
                     UserCache.Instance.Config.LastWorkOrderPlacedOnPosition = false;
                     UserCache.Instance.Config.LastWorkOrderPosition = new Double2(0, 0);
                     UserCache.Instance.Config.Save();
+                    Asset.PlacementChanged = (Asset.Latitude != 0 && Asset.Latitude != 0) || Asset.PlacementChanged;
                     Asset.Latitude = 0;
                     Asset.Longitude = 0;
-                    Asset.PlacementChanged = (Asset.Latitude != 0 && Asset.Latitude != 0) || Asset.PlacementChanged;
                 }
 
                 OnPropertyChanged(nameof(LotName));
