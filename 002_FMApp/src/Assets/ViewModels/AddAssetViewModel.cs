@@ -401,7 +401,7 @@ namespace FMApp.Assets.ViewModels
                 // A lot ID of 0 means no lot. Any lot change marks the placement as changed.
                 Asset.RelatedLotMasterID = value?.MasterID ?? 0;
                 Asset.PlacementChanged = true;
-                OnPropertyChanged(LotName);
+                OnPropertyChanged(nameof(LotName));
             }
         }
 

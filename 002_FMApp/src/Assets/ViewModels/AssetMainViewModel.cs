@@ -183,6 +183,7 @@ namespace FMApp.Assets.ViewModels
 			Cache.CacheChanged -= AssetFolderCache_CacheChanged;
 			Cache.StatusChanged -= AssetFolderCache_CacheChanged;
 			Cache.Failed -= CacheFailed;
+			Outbox.Changed -= OutboxChanged;
 		}
 		#region Overridables
 		public void Initialize()
@@ -227,9 +228,8 @@ namespace FMApp.Assets.ViewModels
 			FilterRoomMasterId = roomMasterId2;
 			if (String.IsNullOrEmpty(FilterBuildingName))
 			{
-				// Uses the argument, which may be 0 when the current building was kept; then the
-				// lookup may find nothing.
-				var building = BuildingCache.Instance.GetBuilding(buildingMasterId);
+				// Uses the resolved id, so a kept current building (argument 0) is looked up as well.
+				var building = BuildingCache.Instance.GetBuilding(buildingMasterId2);
 				if (building != null)
 				{
 					FilterBuildingName = building.Name;

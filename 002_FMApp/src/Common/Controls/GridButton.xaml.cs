@@ -12,17 +12,17 @@ namespace FMApp.Common.Controls {
     public static readonly BindableProperty ButtonCommandProperty = BindableProperty.Create(
       nameof(ButtonCommand),
       typeof(ICommand),
-      typeof(BottomSheetButton));
+      typeof(GridButton));
 
     public static readonly BindableProperty LabelProperty = BindableProperty.Create(
       nameof(Label),
       typeof(string),
-      typeof(BottomSheetButton));
+      typeof(GridButton));
 
     public static readonly BindableProperty AmountProperty = BindableProperty.Create(
       nameof(Amount),
       typeof(string),
-      typeof(BottomSheetButton));
+      typeof(GridButton));
 
     public event EventHandler ButtonClicked;
 

@@ -26,7 +26,7 @@ namespace FMApp.Products.Views
         public ProductListPage(ProductFilter filter)
         {
             ViewModel = new ProductListViewModel(filter);
-            BindingContext = ViewModel;
+            this.SetViewModel(ViewModel);
             ViewModel.Update(true);
             InitializeComponent();
             NavigationPage.SetBackButtonTitle(this, Language.Translate("Back"));
@@ -35,7 +35,7 @@ namespace FMApp.Products.Views
         public ProductListPage(ProductFilter filter, string classificationName)
         {
             ViewModel = new ProductListViewModel(filter);
-            BindingContext = ViewModel;
+            this.SetViewModel(ViewModel);
             ViewModel.Update(true);
             InitializeComponent();
             NavigationPage.SetBackButtonTitle(this, Language.Translate("Back"));
