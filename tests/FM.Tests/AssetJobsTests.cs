@@ -125,6 +125,33 @@ namespace FM.Tests
             Assert.Matches(@"""Building""\n\s*\d+\. ""Warehouse", shown);
         }
 
+        // Job A10: the form opens for a classification with a warranty but no products, and for an asset with
+        // disciplines before the asset hierarchy is read.
+        [Fact]
+        public void FormOpensForAWarrantyWithoutProductsAndBeforeTheHierarchy()
+        {
+            var asset = RpcUtilities.GetNewAsset();
+            asset.ClassificationMasterID = 76;
+            Assert.Contains("# Warranty", Show(() => new AddAssetPage(asset, true)));
+            UserCache.Instance.AssetHierarchyCache.Clear();
+            asset.DisciplineMasterIDs.Add(62);
+            Assert.Contains("Disciplines *", Show(() => new AddAssetPage(asset, true)));
+        }
+
+        // Job A10: a map position set or cleared marks the asset's placement as changed.
+        [Fact]
+        public void MapPositionSetOrClearedChangesThePlacement()
+        {
+            var asset = RpcUtilities.GetNewAsset();
+            var viewModel = new FMApp.Assets.ViewModels.AddAssetViewModel(asset, true);
+            viewModel.MapPosition = new Calbedex.Shared.Geometry2D.Double2(56.15, 10.21);
+            Assert.True(viewModel.Asset.PlacementChanged);
+            viewModel = new FMApp.Assets.ViewModels.AddAssetViewModel(viewModel.Asset, false);
+            viewModel.Asset.PlacementChanged = false;
+            viewModel.MapPosition = null;
+            Assert.True(viewModel.Asset.PlacementChanged);
+        }
+
         // Job P2: the product picker of a new asset starts searching for its classification ("31 Pumps"); opened offline
         // with nothing held it offers Update, which lists that classification's products, and offline they stay listed.
         [Fact]

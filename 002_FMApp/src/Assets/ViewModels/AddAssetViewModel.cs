@@ -192,7 +192,7 @@ namespace FMApp.Assets.ViewModels
 
                 var result = "";
                 var separator = "";
-                foreach (var d in Disciplines)
+                foreach (var d in Disciplines ?? new List<DisciplineMobile>())
                 {
                     result += separator + d.Name;
                     separator = "; ";
@@ -355,9 +355,9 @@ namespace FMApp.Assets.ViewModels
                     // This goes through the Position setter so MapX and MapY are zeroed and the UI
                     // is notified.
                     Position = null;
+                    Asset.PlacementChanged = (Asset.Latitude != value.Value.X && Asset.Latitude != value.Value.Y) || Asset.PlacementChanged;
                     Asset.Latitude = value.Value.X;
                     Asset.Longitude = value.Value.Y;
-                    Asset.PlacementChanged = (Asset.Latitude != value.Value.X && Asset.Latitude != value.Value.Y) || Asset.PlacementChanged;
                 }
                 else
                 {
@@ -366,9 +366,9 @@ namespace FMApp.Assets.ViewModels
                     UserCache.Instance.Config.LastWorkOrderPlacedOnPosition = false;
                     UserCache.Instance.Config.LastWorkOrderPosition = new Double2(0, 0);
                     UserCache.Instance.Config.Save();
+                    Asset.PlacementChanged = (Asset.Latitude != 0 && Asset.Latitude != 0) || Asset.PlacementChanged;
                     Asset.Latitude = 0;
                     Asset.Longitude = 0;
-                    Asset.PlacementChanged = (Asset.Latitude != 0 && Asset.Latitude != 0) || Asset.PlacementChanged;
                 }
 
                 OnPropertyChanged(nameof(LotName));
@@ -401,7 +401,7 @@ namespace FMApp.Assets.ViewModels
                 // A lot ID of 0 means no lot. Any lot change marks the placement as changed.
                 Asset.RelatedLotMasterID = value?.MasterID ?? 0;
                 Asset.PlacementChanged = true;
-                OnPropertyChanged(LotName);
+                OnPropertyChanged(nameof(LotName));
             }
         }
 
@@ -428,7 +428,6 @@ namespace FMApp.Assets.ViewModels
             {
                 if (string.Equals(LotName, value, StringComparison.Ordinal))
                     return;
-                LotName = value;
                 OnPropertyChanged(nameof(LotName));
             }
         }

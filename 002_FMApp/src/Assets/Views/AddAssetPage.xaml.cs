@@ -36,10 +36,8 @@ namespace FMApp.Assets.Views
         public event EventHandler AddAssetSent;
 
 
-        public AddAssetPage(AssetMobile asset, bool isNewAsset = false)
+        public AddAssetPage(AssetMobile asset, bool isNewAsset = false, ViewReport report = null)
         {
-            // report is still null at this point because this constructor runs before the chaining
-            // constructor assigns the field, so the view model always receives null here.
             ViewModel = new AddAssetViewModel(asset, isNewAsset, report);
             BindingContext = ViewModel;
             ViewModel.SendHandler += Send_Clicked;
@@ -61,7 +59,7 @@ namespace FMApp.Assets.Views
             });
         }
 
-        public AddAssetPage(AssetMobile asset, ViewReport report = null) : this(asset, false)
+        public AddAssetPage(AssetMobile asset, ViewReport report = null) : this(asset, false, report)
         {
             this.report = report;
         }
@@ -497,9 +495,9 @@ namespace FMApp.Assets.Views
 
             if (ViewModel.Classification?.ShowWarranty ?? false)
             {
-                // Index 3 assumes at least three sections sit before it; with only the first and
-                // placement sections present, List.Insert throws ArgumentOutOfRangeException.
-                newItems.Insert(3, newSection);
+                // Index 3 is below the product section; with only the first and placement sections
+                // present, the section is added after them.
+                newItems.Insert(Math.Min(3, newItems.Count), newSection);
             }
 
             EditView.UpdateItems(newItems);
