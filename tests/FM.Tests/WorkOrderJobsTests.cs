@@ -118,6 +118,10 @@ namespace FM.Tests
         public void TimeConsumptionReachesTheWorkOrder()
         {
             var shown = OpenAction("Replace light tubes", "Work order WO-1002", "Time consumption");
+            // The time spent is required, though the setting does not ask for time registration.
+            var alert = screen.Execute("tool 1");
+            Assert.Contains("Time spent", alert.Substring(alert.IndexOf("** alert: Missing fields **")));
+            screen.Execute("answer OK");
             screen.Execute("tap " + N(shown, "Time account"));
             WaitFor(() => (shown = screen.Execute("show")).Contains("Overtime"), "The time accounts are not offered");
             shown = screen.Execute("tap " + N(shown, "Overtime"));

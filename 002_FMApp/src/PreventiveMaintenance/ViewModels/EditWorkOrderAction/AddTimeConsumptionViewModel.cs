@@ -177,11 +177,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 
 		protected override bool IsValid(List<string> missingFields)
 		{
-			// If time registration is required and user didn't input any time -> missing field
-			if (MinutesRegistered <= 0 && FM.Common.Caching.UserCache.Instance.Settings.TimeRegistrationRequired)
+			// If user didn't input any time -> missing field
+			if (MinutesRegistered <= 0)
 				missingFields.Add(Language.Translate("Time spent"));
 
-			return true;
+			return missingFields.Count == 0;
 		}
 	}
 }
