@@ -350,6 +350,9 @@ namespace FM.Tests
             Allocate();
             var shown = screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""External responsible").Groups[1].Value);
             screen.Execute("tap " + N(shown, "Nordic Pipes"));
+            // Without a building the picker opens all the same.
+            Assert.Contains("== Contact ==", screen.Execute("tap " + Regex.Match(screen.Execute("show"), @"(\d+)\. row\n\s*\d+\. ""Contact").Groups[1].Value));
+            screen.Execute("back");
             screen.Execute("tap " + N(screen.Execute("show"), "Place on building"));
             screen.Execute("tap " + N(screen.Execute("tool 1"), "Main Office"));
 
@@ -358,6 +361,11 @@ namespace FM.Tests
             Assert.Contains("row Dorte Krog | Main Office", screen.Execute("pick " + N(shown, "picker") + " Contact persons"));
             // A new work order has no reporters yet.
             Assert.DoesNotContain(" row ", screen.Execute("pick " + N(shown, "picker") + " Reporters"));
+            // A search matches whatever the case of its letters.
+            screen.Execute("pick " + N(shown, "picker") + " Contact persons");
+            Assert.Contains("row Dorte Krog", screen.Execute("type " + N(shown, "search") + " Dorte"));
+            screen.Execute("pick " + N(shown, "picker") + " Team members");
+            Assert.Contains("row Anna Berg", screen.Execute("type " + N(shown, "search") + " Anna"));
         }
 
         // Job W15: saving a work order whose malfunction was not corrected opens the close form from the report's

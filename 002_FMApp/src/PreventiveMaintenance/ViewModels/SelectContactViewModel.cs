@@ -314,9 +314,10 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             }
 
             // An item matches if its company, name, description or phone number contains the
-            // search text. Each field is lowercased before the comparison, but the search text is
-            // not, so search text with capital letters finds nothing here.
-            if ((item.Company.ToLower().Contains(searchString)))
+            // search text. The fields and the search text are lowercased before the comparison; a
+            // company, description or phone number that is not set matches nothing.
+            searchString = searchString.ToLower();
+            if ((item.Company?.ToLower().Contains(searchString) == true))
             {
                 return true;
             }
@@ -326,12 +327,12 @@ namespace FMApp.PreventiveMaintenance.ViewModels
                 return true;
             }
 
-            if ((item.Description.ToLower().Contains(searchString)))
+            if ((item.Description?.ToLower().Contains(searchString) == true))
             {
                 return true;
             }
 
-            if ((item.PhoneNumber.ToLower().Contains(searchString)))
+            if ((item.PhoneNumber?.ToLower().Contains(searchString) == true))
             {
                 return true;
             }

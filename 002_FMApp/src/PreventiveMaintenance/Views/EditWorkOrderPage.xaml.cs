@@ -802,7 +802,7 @@ namespace FMApp.PreventiveMaintenance.Views
 						PhoneNumber = u.PhoneNumber
 					})).ToList();
 
-			var extendedMobileContacts = UserCache.Instance.ContactPersonCache.GetContactPersonsForBuilding(ViewModel.Building.RelatedContactPersonMasterIDs);
+			var extendedMobileContacts = UserCache.Instance.ContactPersonCache.GetContactPersonsForBuilding(ViewModel.Building?.RelatedContactPersonMasterIDs);
 			// Only contacts of type WORKORDER already on the order are preselected. A null list
 			// gives an empty selection.
 			var extendedMobileContactsSelected = ViewModel.WorkOrder.ContactPersons?.Where(u => u.ContactType == ContactTypeEnum.WORKORDER).Select(c => new ExtendedMobileContactPerson(c))?.ToList() ?? new List<ExtendedMobileContactPerson>();
