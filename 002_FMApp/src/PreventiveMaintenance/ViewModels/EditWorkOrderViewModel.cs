@@ -718,7 +718,6 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             {
                 if (string.Equals(LotName,value,StringComparison.Ordinal))
                     return;
-                LotName = value;
                 OnPropertyChanged();
             }
         }
@@ -1289,14 +1288,14 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 
         /// <summary>
-        /// Applies a placement chosen in the picker. The model IDs are written before Building is
-        /// set, so the Building setter clears the room but keeps the new asset ID.
+        /// Applies a placement chosen in the picker. The asset ID is written before Building is set
+        /// and the building ID after, so the Building setter clears the room but keeps the new asset ID.
         /// </summary>
         public void SetPlacement(PlacementResponse placement)
         {
-            WorkOrder.RelatedBuildingMasterID = placement.BuildingMasterID;
             WorkOrder.RelatedBuildingPartMasterID = placement.BuildingPartMasterID;
             Building = BuildingCache.Instance.GetBuilding(placement.BuildingMasterID);
+            WorkOrder.RelatedBuildingMasterID = placement.BuildingMasterID;
             AssetName = placement.BuildingPartName;
             BIMElementName = placement.BIMElementName;
             WorkOrder.RelatedBIMElementID = placement.BIMElementID;
