@@ -451,17 +451,21 @@ namespace FM.Tests
             Assert.Contains("== Log in ==", WaitFor("== Log in =="));
         }
 
-        // Job W8: the tab's add button opens a new work order, which is not saved without its title.
+        // Job W8: the tab's add button opens a new work order, which is not saved without its title; with a cost but
+        // no building it is not asked for a project, which only a building's order needs.
         [Fact]
         public void NewWorkOrderFromTheTabNeedsATitle()
         {
             var shown = WaitFor("ComposeFAB");
             screen.Execute("tap " + N(shown, "ComposeFAB"));
-            WaitFor("== New work order ==");
+            shown = WaitFor("== New work order ==");
+            UserCache.Instance.Settings.UseProjectForBudgetAndInvoice = UserCache.Instance.Settings.UseProjectForAllWorkorders = true;
+            screen.Execute("type " + N(shown, "entry (Expected cost)") + " 500");
 
             shown = screen.Execute("tool 1");
             Assert.Contains("Missing fields", shown);
             Assert.Contains("Work order title", shown);
+            Assert.DoesNotContain("Project", shown.Substring(shown.IndexOf("Missing fields")));
             screen.Execute("answer OK");
         }
     }

@@ -1258,7 +1258,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
             if (WorkOrder.AssignedProjectMasterID <= 0 &&
                 WorkOrder.ExpectedCost > 0 &&
-                UserCache.Instance.OrganisationCache.Projects.Count > 0 &&
+                ShowProject &&
                 UserCache.Instance.Settings.UseProjectForAllWorkorders)
                 missingFields.Add(L.T("Project"));
 
