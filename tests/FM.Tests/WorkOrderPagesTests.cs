@@ -246,6 +246,13 @@ namespace FM.Tests
 
             Assert.Contains("row Harbour Estate", shown);
             Assert.Contains("row North Estate", shown);
+
+            // An estate gone from the estate cache still groups its work orders.
+            server.State.Estates.RemoveAll(e => e.MasterID == 2);
+            UserCache.Instance.EstateCache.UpdateAsync().Wait();
+            shown = screen.Execute("tap " + N(screen.Execute("tool 1"), "[Apply]"));
+            Assert.DoesNotContain("row North Estate", shown);
+            Assert.Contains("Check ventilation", shown);
         }
 
         // Job W6: sorted by the closest building, each work order stays under its building's header.

@@ -608,10 +608,10 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 						{
 							WorkOrderItemGroup group = new WorkOrderItemGroup();
 
-							// Indexes the dictionary directly, so an estate ID missing from the
-							// estate cache throws KeyNotFoundException.
-							MobileEstate estate = estates[estateMasterId];
-							group.Name = estate.Name;
+							// An estate ID missing from the estate cache gives a group named
+							// "Deleted".
+							estates.TryGetValue(estateMasterId, out MobileEstate estate);
+							group.Name = estate?.Name ?? T("Deleted");
 
 							group.Add(item);
 							groupedItems.Add(estateMasterId, group);
