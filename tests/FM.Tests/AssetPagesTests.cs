@@ -51,6 +51,7 @@ namespace FM.Tests
         [InlineData("Show work order history", "Service pump", "WO-1010")]
         public void RelatedWorkOrdersOfAnAssetOpenTheirReport(string list, string row, string report)
         {
+            server.State.WorkOrders.First(w => w.Name == row).ContactPersons.Add(new MobileContactPerson { Name = "Dorte Krog", Email = "dorte@example.com" });
             Show(() => new AssetReportPage(201, "Pump P-01"));
             WaitFor(() => screen.Execute("show").Contains("ReplyFab"), "The asset report did not load");
             var shown = screen.Execute("tap " + N(screen.Execute("show"), "ReplyFab"));
@@ -59,6 +60,9 @@ namespace FM.Tests
 
             shown = screen.Execute("tap " + N(screen.Execute("show"), row));
             WaitFor(() => screen.Execute("show").Contains(report), "The work order report did not open");
+            // The report opened from the list offers the work order's contact.
+            WaitFor(() => (shown = screen.Execute("show")).Contains("] Contact"), "The report has no Contact button");
+            Assert.Contains("== Contact ==", screen.Execute("tool " + Regex.Match(shown, @"\[(\d+)\] Contact").Groups[1].Value));
         }
 
         // Job A14: an asset change made offline waits in the asset outbox (opened from the Assets tab) until a pull sends it.

@@ -200,6 +200,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
             };
             Cache.MasterID = item.MasterID;
             Cache.ObjectType = CalbedexFmObjectTypeEnum.PMWO;
+            ContactCommand = new ClickCommand(ContactClicked);
 
             UpdateTitle(item.WorkOrderNumber);
 
