@@ -196,6 +196,11 @@ namespace FM.Tests
         [Fact]
         public void SearchAndFilterNarrowTheListUntilCleared()
         {
+            // Due in this week's week number of next year.
+            var calendar = new System.Globalization.CultureInfo("da-DK").Calendar;
+            int Week(DateTime day) => calendar.GetWeekOfYear(day, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            var due = DateTime.Today.AddDays(364);
+            server.State.WorkOrders.First(w => w.MasterID == 1002).EndDate = due.AddDays(7 * (Week(DateTime.Today) - Week(due)));
             Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
             var shown = screen.Execute("type 1 pump");
             Assert.DoesNotContain("Leaking tap", shown);
@@ -212,6 +217,11 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "[Clear filter]"));
             Assert.Contains("Leaking tap", shown);
             Assert.DoesNotContain("[Clear filter]", shown);
+
+            // This week's filter leaves out the same week of next year.
+            screen.Execute("tap " + N(screen.Execute("tool 1"), "Deadline filter"));
+            shown = screen.Execute("tap " + N(screen.Execute("answer This week"), "[Apply]"));
+            Assert.DoesNotContain("Replace light tubes", shown);
         }
 
         // Job W4: a folder with nothing in it says so instead of showing a blank list.

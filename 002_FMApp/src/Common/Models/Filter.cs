@@ -118,9 +118,9 @@ namespace FMApp.Common.Models {
 			if (WorkOrderDueFilter != WorkOrderDueFilterEnum.NoFilter)
 			{
 				hasDateOption = false;
-				// ThisMonth compares the month only, so the same month of any year matches;
-				// ThisWeek compares the week number only, so week 10 of any year matches week 10.
-				if (item.SortDate.Date < DateTime.Today.Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.Overdue) { hasDateOption = true; } else if (item.SortDate.Date == DateTime.Today.Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.DueToday) { hasDateOption = true; } else if (item.SortDate.Date == DateTime.Today.AddDays(1).Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.DueTommorow) { hasDateOption = true; } else if ((item.SortDate.Month - CurrentMonth) == 0 && WorkOrderDueFilter == WorkOrderDueFilterEnum.ThisMonth) { hasDateOption = true; } else if ((MyCal.GetWeekOfYear(item.SortDate.Date, MyCWR, MyFirstDOW) - CurrentWeek) == 0 && WorkOrderDueFilter == WorkOrderDueFilterEnum.ThisWeek) { hasDateOption = true; }
+				// ThisMonth compares the month and the year; ThisWeek compares the week number, and
+				// a date less than 7 days away keeps week 10 of another year from matching week 10.
+				if (item.SortDate.Date < DateTime.Today.Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.Overdue) { hasDateOption = true; } else if (item.SortDate.Date == DateTime.Today.Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.DueToday) { hasDateOption = true; } else if (item.SortDate.Date == DateTime.Today.AddDays(1).Date && WorkOrderDueFilter == WorkOrderDueFilterEnum.DueTommorow) { hasDateOption = true; } else if ((item.SortDate.Month - CurrentMonth) == 0 && item.SortDate.Year == DateTime.Today.Year && WorkOrderDueFilter == WorkOrderDueFilterEnum.ThisMonth) { hasDateOption = true; } else if ((MyCal.GetWeekOfYear(item.SortDate.Date, MyCWR, MyFirstDOW) - CurrentWeek) == 0 && Math.Abs((item.SortDate.Date - DateTime.Today).TotalDays) < 7 && WorkOrderDueFilter == WorkOrderDueFilterEnum.ThisWeek) { hasDateOption = true; }
 			}
 
 			// Unlike the sign position overload, SearchText is passed to ContainsWords here even
@@ -141,9 +141,13 @@ namespace FMApp.Common.Models {
 
 		public IItemFilter<WorkOrderCompactItem> Clone()
 		{
-			// Returns a new filter with default settings; none of this filter's criteria are
-			// copied.
-			return new Filter();
+			// Returns a copy with every criterion; the lists are copied too, so changing the copy
+			// leaves this filter as it is.
+			var clone = (Filter)MemberwiseClone();
+			clone.WorkOrderPriority = WorkOrderPriority.ToList();
+			clone.WorkOrderStatus = WorkOrderStatus.ToList();
+			clone.Disciplines = Disciplines.ToList();
+			return clone;
 		}
 
 		public override string ToString() {
