@@ -313,12 +313,13 @@ namespace FMApp.Common.ViewModels
 
         /// <summary>
         /// SearchText is cleared first, on the old filter, and then replaced, so the new Filter's
-        /// defaults are announced through the Filter setter.
+        /// defaults are announced through the Filter setter; the display strings are emptied with it.
         /// </summary>
         public void Clear()
         {
             SearchText = null;
             Filter = new Filter();
+            FilterStatus = FilterDeadline = FilterPriority = FilterBuildingName = FilterDisciplines = null;
         }
     }
 }

@@ -178,7 +178,7 @@ namespace FMApp.Common.Views
                 {
                     ToolbarItems.Add(ContactButton);
                 }
-                else if (ToolbarItems.Contains(ContactButton))
+                else if (!ViewModel.IsContactIncluded && ToolbarItems.Contains(ContactButton))
                 {
                     ToolbarItems.Remove(ContactButton);
                 }
