@@ -324,6 +324,9 @@ namespace FM.Tests
             Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
             Report("Water and drains", "Ticket HD-1101");
             WaitFor(() => screen.Execute("show").Contains("[2] Contact"), "The report has no Contact button");
+            // Turned, the report is built again and keeps its Contact button.
+            Device.BeginInvokeOnMainThread(() => navigation.CurrentPage.Layout(new Rectangle(0, 0, 640, 360)));
+            Assert.Contains("[2] Contact", screen.Execute("show"));
             var shown = screen.Execute("tool 2");
             Assert.Contains("== Contact ==", shown);
             shown = screen.Execute("tap " + N(shown, "ContactPersonView"));

@@ -75,7 +75,7 @@ namespace FMApp.Common.Views
             ViewModel.PopPopupPageRequested += ViewModel_PopPopupPage;
 
             // Update runs before the toolbar items exist. ResetToolbar is called here, and again
-            // in every rebuild, so the Edit item is added in either order.
+            // in every rebuild, so the Edit and Contact items are added in either order.
             ViewModel.Update(true);
             DownloadButton = new ToolbarItem()
             {
@@ -368,6 +368,10 @@ namespace FMApp.Common.Views
             if (ViewModel.ShowEdit)
             {
                 ToolbarItems.Add(EditButton);
+            }
+            if (ViewModel.IsContactIncluded)
+            {
+                ToolbarItems.Add(ContactButton);
             }
         }
 

@@ -31,7 +31,7 @@ namespace FMApp.PreventiveMaintenance.Views
 			ReportViewModel.ContactLineClicked += ViewModel_ContactLineClicked;
 			ReportViewModel.QrStopClicked += ViewModel_QrStopClicked;
 			ReportViewModel.RefreshToolbar += ViewModel_RefreshToolbar;
-			// The report's rebuild resets the toolbar too, so Contact is put back after it.
+			// The report's rebuild resets the toolbar too.
 			ReportViewModel.ReportReady += (sender, report) => ViewModel_RefreshToolbar(sender, EventArgs.Empty);
 		}
 
@@ -40,8 +40,6 @@ namespace FMApp.PreventiveMaintenance.Views
 			Device.BeginInvokeOnMainThread(() =>
 			{
 				ResetToolbar();
-				if (ViewModel.IsContactIncluded)
-					ToolbarItems.Add(ContactButton);
 			});
 		}
 
