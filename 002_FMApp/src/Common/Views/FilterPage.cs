@@ -241,10 +241,10 @@ namespace FMApp.Common.Views
                 WorkOrderUtilities.DueFilterToString(WorkOrderDueFilterEnum.Thisweek)
             };
 
-            // The empty string is passed as the destructive button so that none is shown. Whatever
+            // No destructive button is passed (null), so none is shown. Whatever
             // comes back, including the cancel text when the sheet is dismissed, is handed to
             // StringToDueFilter, which decides the resulting DeadlineFilter.
-            string selectedFilter = await DisplayActionSheet(L.T("Deadline filter"), L.T("Cancel"), "", dueFilterValues);
+            string selectedFilter = await DisplayActionSheet(L.T("Deadline filter"), L.T("Cancel"), null, dueFilterValues);
             ViewModel.DeadlineFilter = WorkOrderUtilities.StringToDueFilter(selectedFilter);
         }
 

@@ -227,8 +227,8 @@ namespace FMApp.Common.Views
              {
                  Device.BeginInvokeOnMainThread(() =>
                  {
-                     // On failure the count is not decremented here, so the success message
-                     // depends on what the completion callback does.
+                     // A failed upload counts as done too, so a later send can still end in success.
+                     DecrementFileUploadCount();
                      DisplayAlert($"{fileName} failed to upload.", ex.Message, "OK");
                  });
              },
@@ -236,7 +236,7 @@ namespace FMApp.Common.Views
             {
                 // With several files, the success alert appears once, when the last upload
                 // completes.
-                if (DecrementFileUploadCount() == 0)
+                if (DecrementFileUploadCount() == 0 && obj)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
