@@ -196,6 +196,11 @@ namespace FM.Tests
         [Fact]
         public void SearchAndFilterNarrowTheListUntilCleared()
         {
+            // Due in this week's week number of next year.
+            var calendar = new System.Globalization.CultureInfo("da-DK").Calendar;
+            int Week(DateTime day) => calendar.GetWeekOfYear(day, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            var due = DateTime.Today.AddDays(364);
+            server.State.WorkOrders.First(w => w.MasterID == 1002).EndDate = due.AddDays(7 * (Week(DateTime.Today) - Week(due)));
             Folder(538, "All open", CalbedexFmObjectTypeEnum.WorkOrder, "Leaking tap");
             var shown = screen.Execute("type 1 pump");
             Assert.DoesNotContain("Leaking tap", shown);
@@ -212,6 +217,11 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "[Clear filter]"));
             Assert.Contains("Leaking tap", shown);
             Assert.DoesNotContain("[Clear filter]", shown);
+
+            // This week's filter leaves out the same week of next year.
+            screen.Execute("tap " + N(screen.Execute("tool 1"), "Deadline filter"));
+            shown = screen.Execute("tap " + N(screen.Execute("answer This week"), "[Apply]"));
+            Assert.DoesNotContain("Replace light tubes", shown);
         }
 
         // Job W4: a folder with nothing in it says so instead of showing a blank list.
@@ -246,6 +256,13 @@ namespace FM.Tests
 
             Assert.Contains("row Harbour Estate", shown);
             Assert.Contains("row North Estate", shown);
+
+            // An estate gone from the estate cache still groups its work orders.
+            server.State.Estates.RemoveAll(e => e.MasterID == 2);
+            UserCache.Instance.EstateCache.UpdateAsync().Wait();
+            shown = screen.Execute("tap " + N(screen.Execute("tool 1"), "[Apply]"));
+            Assert.DoesNotContain("row North Estate", shown);
+            Assert.Contains("Check ventilation", shown);
         }
 
         // Job W6: sorted by the closest building, each work order stays under its building's header.
@@ -307,6 +324,9 @@ namespace FM.Tests
             Folder(519, "New tickets", CalbedexFmObjectTypeEnum.Ticket, "Water and drains");
             Report("Water and drains", "Ticket HD-1101");
             WaitFor(() => screen.Execute("show").Contains("[2] Contact"), "The report has no Contact button");
+            // Turned, the report is built again and keeps its Contact button.
+            Device.BeginInvokeOnMainThread(() => navigation.CurrentPage.Layout(new Rectangle(0, 0, 640, 360)));
+            Assert.Contains("[2] Contact", screen.Execute("show"));
             var shown = screen.Execute("tool 2");
             Assert.Contains("== Contact ==", shown);
             shown = screen.Execute("tap " + N(shown, "ContactPersonView"));
@@ -465,17 +485,21 @@ namespace FM.Tests
             Assert.Contains("== Log in ==", WaitFor("== Log in =="));
         }
 
-        // Job W8: the tab's add button opens a new work order, which is not saved without its title.
+        // Job W8: the tab's add button opens a new work order, which is not saved without its title; with a cost but
+        // no building it is not asked for a project, which only a building's order needs.
         [Fact]
         public void NewWorkOrderFromTheTabNeedsATitle()
         {
             var shown = WaitFor("ComposeFAB");
             screen.Execute("tap " + N(shown, "ComposeFAB"));
-            WaitFor("== New work order ==");
+            shown = WaitFor("== New work order ==");
+            UserCache.Instance.Settings.UseProjectForBudgetAndInvoice = UserCache.Instance.Settings.UseProjectForAllWorkorders = true;
+            screen.Execute("type " + N(shown, "entry (Expected cost)") + " 500");
 
             shown = screen.Execute("tool 1");
             Assert.Contains("Missing fields", shown);
             Assert.Contains("Work order title", shown);
+            Assert.DoesNotContain("Project", shown.Substring(shown.IndexOf("Missing fields")));
             screen.Execute("answer OK");
         }
     }
