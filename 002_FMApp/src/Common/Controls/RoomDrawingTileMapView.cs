@@ -614,10 +614,9 @@ namespace FMApp.Common.Controls
 
 			lock (rendererView)
 			{
-				if (BitmapOverlay == null)
+				if (SpotBitmapTexture == null)
 				{
-					BitmapOverlay = new BitmapOverlayElement(TileProvider, renderer);
-					AddOverlayElement(BitmapOverlay);
+					SetupBitmapOverlay();
 					SpotBitmapTexture = renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(SPOT_BITMAP), SPOT_BITMAP);
 					CameraBitmapTexture = renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(CAMERA_BITMAP), CAMERA_BITMAP);
 				}
@@ -703,7 +702,7 @@ namespace FMApp.Common.Controls
 
 		void SetStatus(Exception e)
 		{
-			SetStatus(e.Message.GetErrorText());
+			SetStatus(e.Message.GetErrorText(), ready: false);
 		}
 
 		/// <summary>

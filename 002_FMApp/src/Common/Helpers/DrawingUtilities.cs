@@ -32,11 +32,9 @@ namespace FMApp.Common.Helpers {
 				// label instead of just the floor.
 				if ( selection.DrawingHierarchyPath?.Count > 2 ) {
 					// showing name of the deepest specific drawing
-					return GetFormattedBreadCrumbLabel( selection.Building.Name, selection.DrawingHierarchyPath );
+					return GetFormattedBreadCrumbLabel( selection.Building?.Name, selection.DrawingHierarchyPath );
 				} else {
-					// Building and Floor are read without a null check here, unlike the portrait
-					// branches.
-					return GetFormattedBreadCrumbLabel( selection.Building.Name, selection.Floor.Name );
+					return GetFormattedBreadCrumbLabel( selection.Building?.Name, selection.Floor?.Name );
 				}
 
 			}

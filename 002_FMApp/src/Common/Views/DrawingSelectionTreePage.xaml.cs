@@ -42,7 +42,7 @@ namespace FMApp.Common.Views
             int DrawingMasterID, 
             Func<HierarchicalDrawingItem, int> itemToCount = null)
         {
-
+            Mode = mode;
             ViewModel = new DrawingSelectionTreeViewModel(selection, DrawingMasterID, null, itemToCount);
             BindingContext = ViewModel;
 			InitializeComponent();
