@@ -114,6 +114,29 @@ namespace FM.Tests
             Assert.Contains("[1] Edit", WaitFor("== Pump P-01 ==\ntools"));
         }
 
+        // Jobs L15, L20 offline: a drawing whose info cannot be read shows the error with Try again instead of the plan before it;
+        // the drawing tree and the 3D model's download tell their failure instead of staying busy.
+        [Fact]
+        public void FloorPlanOfflineTellsWhatFailed()
+        {
+            Show(() => new BuildingPage(BuildingCache.Instance.GetBuilding(1)));
+            screen.Execute("tap " + N(WaitFor("Ground floor"), "Ground floor"));
+            screen.Execute("tap " + N(WaitFor("ThreeD.png"), "FloatingButton"));
+            screen.Execute("tap " + N(WaitFor("First floor |"), "First floor |"));
+            screen.Execute("offline");
+            var shown = screen.Execute("tap " + N(WaitFor("First floor plan"), "First floor plan"));
+            Assert.Contains("[Try again]", shown);
+            Assert.DoesNotContain("RoomDrawingTileMapView", shown);
+
+            Assert.Contains("** alert: Error **", screen.Execute("tap " + N(shown, "FloatingButton")));
+            shown = screen.Execute("answer OK");
+            Assert.DoesNotContain("drawing hierarchy", shown);
+            screen.Execute("tap " + N(shown, "ThreeD.png"));
+            shown = screen.Execute("answer Download");
+            Assert.Matches(@"""Error""\n\s*\d+\. ""No internet connection""", shown);
+            Assert.DoesNotContain("popup", screen.Execute("tap " + N(shown, "[OK]")));
+        }
+
         static IEnumerable<Element> Descendants(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
 

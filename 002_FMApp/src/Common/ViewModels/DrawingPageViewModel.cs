@@ -887,13 +887,16 @@ namespace FMApp.Common.ViewModels
                 IsBusy = true;
                 try
                 {
-                    // A failed fetch leaves DrawingInfo unchanged. GetMapProperties then receives
-                    // either a null URL and returns early, or the old drawing's URL.
+                    // A failed fetch shows its error, with Try again, instead of a drawing.
                     Selection.DrawingInfo = await WS.S.GetDrawingInfoAsync(DrawingMasterID);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Do nothing
+                    StatusLabel = e.Message.GetErrorText();
+                    IsBusy = false;
+                    ShowStatusLabel = true;
+                    UpdateFloatBarLabelText();
+                    return;
                 }
             }
             GetMapProperties(Selection.DrawingInfo?.URL);
@@ -905,12 +908,12 @@ namespace FMApp.Common.ViewModels
         }
 
         /// <summary>
-        /// Returns false only when there is no selection and the building has no BIM base id. With
-        /// a selection present, the loader is still asked even for a base id of 0 or less.
+        /// Returns false when there is no building or it has no BIM base id; otherwise the loader
+        /// is asked.
         /// </summary>
         public bool FreeViewerDataReady(Action updateAvailable = null)
         {
-            if (Selection == null && SelectedBuilding.BIM_BuildingBaseID <= 0)
+            if (SelectedBuilding == null || SelectedBuilding.BIM_BuildingBaseID <= 0)
             {
                 return false;
             }

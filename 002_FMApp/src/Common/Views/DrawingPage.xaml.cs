@@ -338,11 +338,11 @@ namespace FMApp.Common.Views
             }
             catch (Exception e)
             {
-
+                await Navigation.PopAllPopupAsyncFixed(true);
+                await DisplayAlert("Error".T(), e.Message.GetErrorText(), "OK".T());
+                return;
             }
 
-            // If the hierarchy request failed it stays null, so the tree page opens empty. The
-            // loading popup may still be open in that case.
             var drawingHierarchy = GetDrawingItemsRec(hierarchy);
             var selectionTreePage = new DrawingSelectionTreePage(DrawingSelectionMode.FM, drawingHierarchy,ViewModel.DrawingMasterID, null);
             selectionTreePage.DrawingItemSelected += DrawingSelected;
@@ -1490,8 +1490,7 @@ namespace FMApp.Common.Views
 
                         var clickPosition2DSpace = ViewModel.Selection.Mapping.To2D(CubeView.ClickPosition);
 
-                        // Only mapPos.X is checked, twice. A NaN in mapPos.Y is not caught here.
-                        if (!Double.IsNaN(mapPos.X) && !Double.IsNaN(mapPos.X))
+                        if (!Double.IsNaN(clickPosition2DSpace.X) && !Double.IsNaN(clickPosition2DSpace.Y))
                         {
                             asset.MapX = clickPosition2DSpace.X;
                             asset.MapY = clickPosition2DSpace.Y;
@@ -1549,7 +1548,7 @@ namespace FMApp.Common.Views
 
                         var clickPosition2DSpace = ViewModel.Selection.Mapping.To2D(CubeView.ClickPosition);
 
-                        if (!Double.IsNaN(mapPos.X) && !Double.IsNaN(mapPos.X))
+                        if (!Double.IsNaN(clickPosition2DSpace.X) && !Double.IsNaN(clickPosition2DSpace.Y))
                         {
                             wo.MapX = clickPosition2DSpace.X;
                             wo.MapY = clickPosition2DSpace.Y;
