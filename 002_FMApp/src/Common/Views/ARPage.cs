@@ -98,11 +98,10 @@ namespace FMApp.Common.Views
                     // one; the BIM element is only replaced when a new one arrives.
                     selectedAsset = null;
 
-                    Callout3D.AssetButtonVisible = false;
-
-                    // This check comes after Callout3D has already been dereferenced.
                     if (Callout3D == null)
                         return;
+
+                    Callout3D.AssetButtonVisible = false;
 
                     if (assetMobile != null)
                     {
@@ -194,7 +193,7 @@ namespace FMApp.Common.Views
 
                             // Map coordinates are copied only when the projected point is a real
                             // number.
-                            if (!double.IsNaN(bimMapPos.X) && !double.IsNaN(bimMapPos.X))
+                            if (!double.IsNaN(bimMapPos.X) && !double.IsNaN(bimMapPos.Y))
                             {
                                 newAsset.MapX = bimMapPos.X;
                                 newAsset.MapY = bimMapPos.Y;
@@ -227,7 +226,7 @@ namespace FMApp.Common.Views
                             // projected onto the map.
                             var mapPosition = ViewModel.Selection.Mapping.To2D(pickInfo.Position + ViewModel.FreeModelData.RenderOffset);
 
-                            if (!double.IsNaN(bimMapPos.X) && !double.IsNaN(bimMapPos.X))
+                            if (!double.IsNaN(mapPosition.X) && !double.IsNaN(mapPosition.Y))
                             {
                                 newWorkOrder.MapX = mapPosition.X;
                                 newWorkOrder.MapY = mapPosition.Y;

@@ -379,6 +379,7 @@ namespace FMApp.Common.Views
             // The hint is skipped if alignment stopped or manual alignment began during the 2.5
             // second wait.
             if ( !showGestureHint ) return;
+            gestureHintAnimationCancelled = false;
 
             try
             {
