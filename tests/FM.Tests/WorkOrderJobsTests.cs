@@ -113,6 +113,19 @@ namespace FM.Tests
             Assert.Equal(0, Outbox<WorkOrderAction>.Instance.GetAllActionsCount());
         }
 
+        // Job W25: where time registration is required, an approval without time spent is not sent.
+        [Fact]
+        public void ApprovalWithoutRequiredTimeIsNotSent()
+        {
+            server.State.Users.First(u => u.Email == Email).Rights.Add("TimeRegistrationRequired");
+            UserCache.Instance.UpdateSettingsAsync().Wait();
+            ExternalOrAnnasAction(538, "Repair door lock", 1007, "Approve");
+
+            Assert.Contains("Time spent", screen.Execute("tool 1"));
+            Assert.Contains("== Approve ==", screen.Execute("answer OK"));
+            Assert.Equal(WorkOrderStatusEnum.PhotoAdded, server.State.WorkOrders.First(w => w.MasterID == 1007).Status);
+        }
+
         // Job W23: time registered on a started work order reaches it with its time account.
         [Fact]
         public void TimeConsumptionReachesTheWorkOrder()

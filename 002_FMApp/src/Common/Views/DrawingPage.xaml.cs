@@ -572,11 +572,8 @@ namespace FMApp.Common.Views
                 Navigation.PopModalAsyncFixed(true);
                 filterClicked = false;
                 CloseCallout2D();
+                UpdateRegistrations();
             });
-
-            // Registrations update right away with the old filter, since the new one is assigned
-            // on the main thread later. Only the queued assignment uses the new filter.
-            UpdateRegistrations();
         }
 
         private void TileView_Tapped(object sender, MR.Gestures.TapEventArgs e)

@@ -689,7 +689,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
                 WorkOrder.RelatedLotMasterID = value?.MasterID ?? 0;
                 WorkOrder.PlacementChanged = true;
 
-                OnPropertyChanged(LotName);
+                OnPropertyChanged(nameof(LotName));
             }
         }
 

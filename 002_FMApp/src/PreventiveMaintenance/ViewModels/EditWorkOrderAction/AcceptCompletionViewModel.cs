@@ -205,7 +205,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			if (MinutesRegistered <= 0 && FM.Common.Caching.UserCache.Instance.Settings.TimeRegistrationRequired)
 				missingFields.Add(Language.Translate("Time spent"));
 
-			return true;
+			return missingFields.Count == 0;
 		}
 	}
 }
