@@ -27,6 +27,8 @@ namespace FMServer
         public string CaptureMode { get; private set; } = "interval";
         public int Width { get; private set; } = 5376;
         public int Height { get; private set; } = 2688;
+        /// <summary>False: a camera that takes clientVersion but leaves it out of its getOptions replies.</summary>
+        public bool ReportsClientVersion { get; set; } = true;
         /// <summary>The file names of the pictures taken, in order.</summary>
         public List<string> Pictures { get; } = new List<string>();
 
@@ -146,7 +148,8 @@ namespace FMServer
                 case "camera.getOptions":
                     var options = new JObject();
                     foreach (var option in parameters["optionNames"]?.Values<string>() ?? Enumerable.Empty<string>())
-                        options[option] = GetOption(option);
+                        if (option != "clientVersion" || ReportsClientVersion)
+                            options[option] = GetOption(option);
                     return Done(name, new { options });
                 case "camera.setOptions":
                     foreach (var option in (parameters["options"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())

@@ -159,24 +159,35 @@ namespace FM.Tests
             }
         }
 
-        // Job A17, error path: with the camera out of reach the app offers the phone's Wi-Fi settings.
-        [Fact]
-        public void CameraOutOfReachOffersTheWifiSettings()
+        // Job A17, error path: with the camera out of reach, or with one that does not tell its client version (asked in
+        // a new session and again in the next one), the app offers the phone's Wi-Fi settings.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CameraOutOfReachOffersTheWifiSettings(bool outOfReach)
         {
             var camera = FMServer.OscCamera.Start(0);
-            camera.Stop();
+            camera.ReportsClientVersion = false;
+            if (outOfReach)
+                camera.Stop();
             Environment.SetEnvironmentVariable("FM_CAMERA", new Uri(camera.Url).Authority);
             try
             {
                 var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
-                screen.Execute("tap " + N(shown, "Take 360 photo"));
-                WaitFor(() => screen.Execute("show").Contains("Could not connect"), "No alert");
+                for (var i = 0; i < (outOfReach ? 1 : 2); i++)
+                {
+                    if (i > 0)
+                        screen.Execute("answer Close");
+                    screen.Execute("tap " + N(shown, "Take 360 photo"));
+                    WaitFor(() => screen.Execute("show").Contains("Could not connect"), "No alert");
+                }
                 shown = screen.Execute("answer Go to WiFi-settings");
 
                 Assert.Contains("(opened intent:#Intent;action=android.settings.WIFI_SETTINGS;end)", shown);
             }
             finally
             {
+                camera.Stop();
                 Environment.SetEnvironmentVariable("FM_CAMERA", null);
             }
         }

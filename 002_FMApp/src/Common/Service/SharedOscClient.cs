@@ -25,7 +25,7 @@ namespace FMApp.Common.Service
         /// </summary>
         public static string CameraAddress => Environment.GetEnvironmentVariable("FM_CAMERA") ?? "127.0.0.1:5082";
 
-        public async Task<bool> Init()
+        public async Task<bool> Init(bool retry = true)
         {
             Client = new HttpClient();
             Client.BaseAddress = new Uri(string.Format("http://{0}/", CameraAddress));
@@ -39,14 +39,18 @@ namespace FMApp.Common.Service
             {
                 version = await GetClientVersion();
                 // Reading 0 means the request did not succeed, so a session is opened and client
-                // version 2 is set, then Init runs again to confirm the version took effect.
+                // version 2 is set, then Init runs once more, without a retry of its own, to confirm
+                // the version took effect; if it did not, Init returns false.
                 if (version == 0)
                 {
+                    if (!retry)
+                        return false;
                     SessionId = await StartSession();
                     await SetClientVersion(2);
                     // Each recursive Init builds a new HttpClient and, on success, sets photo mode
                     // itself, so this caller goes on to set photo mode a second time.
-                    await Init();
+                    if (!await Init(false))
+                        return false;
                 }
                 else if (resetOnce)
                 {
@@ -59,12 +63,15 @@ namespace FMApp.Common.Service
             {
                 // Any failure while probing, such as a timeout or a missing clientVersion field,
                 // is treated like version 0 and gets one retry through a new session; if that also
-                // throws, Init returns false.
+                // fails, Init returns false.
+                if (!retry)
+                    return false;
                 try
                 {
                     SessionId = await StartSession();
                     await SetClientVersion(2);
-                    await Init();
+                    if (!await Init(false))
+                        return false;
                 }
                 catch(Exception e2)
                 {
@@ -116,9 +123,8 @@ namespace FMApp.Common.Service
         public async Task<byte[]> ExecuteCommandRaw(string command, object parameters = null)
         {
             var content = new { name = "camera." + command, parameters = parameters };
-            // Blocks on the request with .Result rather than awaiting it, and returns the body
-            // bytes whatever the status code.
-            var result = PerformPostRequest("osc/commands/execute", content).Result;
+            // Returns the body bytes whatever the status code.
+            var result = await PerformPostRequest("osc/commands/execute", content);
 
             var imageResult = await result.Content.ReadAsByteArrayAsync();
             return imageResult;
