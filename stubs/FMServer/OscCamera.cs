@@ -29,6 +29,8 @@ namespace FMServer
         public int Height { get; private set; } = 2688;
         /// <summary>False: a camera that takes clientVersion but leaves it out of its getOptions replies.</summary>
         public bool ReportsClientVersion { get; set; } = true;
+        /// <summary>How many status polls a capture stays in progress before it is done.</summary>
+        public int ProcessingPolls { get; set; } = 1;
         /// <summary>The file names of the pictures taken, in order.</summary>
         public List<string> Pictures { get; } = new List<string>();
 
@@ -159,7 +161,7 @@ namespace FMServer
                     if (CaptureMode != "image")
                         throw new OscError(403, "disabledCommand", "The camera is not in image mode");
                     var id = (Pictures.Count + pendingPolls.Count + 1).ToString();
-                    pendingPolls[id] = 1;
+                    pendingPolls[id] = ProcessingPolls;
                     return new { name, state = "inProgress", id, progress = new { completion = 0 } };
                 default:
                     throw new OscError(400, "unknownCommand", name);
@@ -208,7 +210,7 @@ namespace FMServer
             }
         }
 
-        /// <summary>A capture is processing at the first poll and done (with its file) from the next on.</summary>
+        /// <summary>A capture is processing for ProcessingPolls polls and done (with its file) from the next on.</summary>
         object Status(string id)
         {
             var file = "R00" + id.PadLeft(5, '0') + ".JPG";

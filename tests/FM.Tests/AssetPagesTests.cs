@@ -129,7 +129,8 @@ namespace FM.Tests
             Assert.Equal("Leaking tap", reports.WorkOrderMobile?.Name);
         }
 
-        // Jobs A17, A15: a 360-degree photo taken with the camera fills the image registration, which is sent with it.
+        // Jobs A17, A15: a capture the camera does not finish ends in the camera error; a 360-degree photo taken with the
+        // camera fills the image registration, which is sent with it.
         [Fact]
         public void A360PhotoFromTheCameraIsSentWithTheRegistration()
         {
@@ -140,6 +141,14 @@ namespace FM.Tests
                 var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
                 screen.Execute("tap " + N(shown, "Take 360 photo"));
                 WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open");
+                camera.ProcessingPolls = int.MaxValue;
+                screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
+                WaitFor(() => screen.Execute("show").Contains("Error on the camera"), "The unfinished capture did not fail");
+                screen.Execute("answer OK");
+                camera.ProcessingPolls = 1;
+                WaitFor(() => screen.Execute("show").Contains("Take 360 photo"), "The camera page did not close");
+                screen.Execute("tap " + N(screen.Execute("show"), "Take 360 photo"));
+                WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open again");
                 screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
                 WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");
                 shown = screen.Execute("type " + N(screen.Execute("show"), "entry (Name)") + " Plant room");

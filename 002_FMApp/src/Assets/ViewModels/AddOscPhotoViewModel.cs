@@ -293,15 +293,14 @@ namespace FMApp.Assets.ViewModels
                 string fileUri = null;
 
                 // This polls the command status with the id from the TakePicture response. It
-                // leaves only through a break on state "done", so "inProgress" and any other state
-                // keep it polling.
-                while ((startTime - DateTime.Now).TotalMilliseconds < 500)
+                // leaves through a break on state "done" or on a failed request, or after 500 ms;
+                // until then "inProgress" and any other state keep it polling.
+                while ((DateTime.Now - startTime).TotalMilliseconds < 500)
                 {
                     try
                     {
                         // A failure anywhere in this block, including a missing "id", lands in the
-                        // outer catch. That catch raises PictureTakenHandler with null and then
-                        // polls again.
+                        // outer catch, which ends the polling.
                         var id = (command["id"] as JToken).Value<string>();
 
                         var status = await SharedOsc.GetCommandStatus(id);
@@ -350,12 +349,12 @@ namespace FMApp.Assets.ViewModels
                     }
                     catch
                     {
-                        PictureTakenHandler?.Invoke(this, null);
+                        break;
                     }
                 }
 
                 // Reached when the loop exits without a file URL. The exception faults the inner
-                // task and leaves IsLoading true.
+                // task, which hands subscribers null below.
                 if (fileUri == null)
                     throw new Exception("Take picture timed out");
 
@@ -370,10 +369,10 @@ namespace FMApp.Assets.ViewModels
 
                 bytes = await SharedOsc.DownloadFile(fileUri);
 
-                // This polls the same command id again after the download and stops on "done".
-                // Since the command already reported done above, it normally breaks on the first
-                // pass.
-                while ((startTime - DateTime.Now).TotalMilliseconds < 500)
+                // This polls the same command id again after the download and stops on "done", or
+                // once 500 ms have passed since the capture started. Since the command already
+                // reported done above, it normally breaks on the first pass.
+                while ((DateTime.Now - startTime).TotalMilliseconds < 500)
                 {
 
                     var id = (command["id"] as JToken).Value<string>();
@@ -420,6 +419,14 @@ namespace FMApp.Assets.ViewModels
                 }
 
             }, cancelToken);
+
+            // A failed capture (the camera unreachable or in error, no file URL, no "done" in time)
+            // hands subscribers null, unless a cancellation was requested.
+            currentTask.Unwrap().ContinueWith(t =>
+            {
+                IsLoading = false;
+                PictureTakenHandler?.Invoke(this, null);
+            }, cancelToken, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
         }
 
         /// <summary>

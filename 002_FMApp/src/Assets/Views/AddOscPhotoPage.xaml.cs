@@ -134,7 +134,14 @@ namespace FMApp.Assets.Views
 
 		private void TakePictureHandler(object sender, byte[] picture)
 		{
-			PictureTakenHandler?.Invoke(this, picture);
+			// A failed capture comes as null: its progress popup closes and it ends like a camera error.
+			if (picture == null)
+			{
+				Device.BeginInvokeOnMainThread(() => Navigation.PopPopupAsyncFixed(true));
+				ConnectionFailed(this, null);
+			}
+			else
+				PictureTakenHandler?.Invoke(this, picture);
 		}
 
 		private void RemoveThisPage()
