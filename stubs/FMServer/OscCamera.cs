@@ -90,14 +90,18 @@ namespace FMServer
                 var request = string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
                 if (path == "osc/commands/execute" && (string)request["name"] == "camera.getLivePreview")
                 {
-                    // One preview frame, in the multipart form the camera streams its frames in.
-                    var frame = BlankJpeg(640, 320);
+                    // One preview frame, in the multipart form the camera streams its frames in; blank, it needs the
+                    // size of a 2560x1280 frame to be as long (over 10000 bytes) as a camera's frame with a picture in it.
+                    var frame = BlankJpeg(2560, 1280);
                     var part = "--frame\r\nContent-Type: image/jpeg\r\nContent-Length: " + frame.Length + "\r\n\r\n";
-                    // The preview reader takes the stream two bytes at a time, so the frame starts at an even offset.
-                    var head = Encoding.ASCII.GetBytes(part.Length % 2 == 0 ? part : "\n" + part);
+                    // The frame starts at an odd offset, as a camera's may.
+                    var head = Encoding.ASCII.GetBytes(part.Length % 2 == 1 ? part : "\n" + part);
                     response.ContentType = "multipart/x-mixed-replace; boundary=frame";
                     response.OutputStream.Write(head, 0, head.Length);
                     response.OutputStream.Write(frame, 0, frame.Length);
+                    // The stream stays open, as a camera's does between its frames, until the camera stops.
+                    while (listener.IsListening)
+                        System.Threading.Thread.Sleep(100);
                 }
                 else if (path.StartsWith("files/") && TryGetFile(path.Substring(6), out var file))
                 {

@@ -129,8 +129,8 @@ namespace FM.Tests
             Assert.Equal("Leaking tap", reports.WorkOrderMobile?.Name);
         }
 
-        // Jobs A17, A15: a capture the camera does not finish ends in the camera error; a 360-degree photo taken with the
-        // camera fills the image registration, which is sent with it.
+        // Jobs A17, A15: the camera page shows the camera's preview; a capture the camera does not finish ends in the
+        // camera error; a 360-degree photo taken with the camera fills the image registration, which is sent with it.
         [Fact]
         public void A360PhotoFromTheCameraIsSentWithTheRegistration()
         {
@@ -141,6 +141,8 @@ namespace FM.Tests
                 var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
                 screen.Execute("tap " + N(shown, "Take 360 photo"));
                 WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open");
+                screen.Execute("tap " + N(screen.Execute("show"), "ContentView") + " 100 100");
+                WaitFor(() => !screen.Execute("show").Contains("Loading preview.."), "The preview did not load");
                 camera.ProcessingPolls = int.MaxValue;
                 screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
                 WaitFor(() => screen.Execute("show").Contains("Error on the camera"), "The unfinished capture did not fail");

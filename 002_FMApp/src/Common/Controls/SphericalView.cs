@@ -231,9 +231,10 @@ namespace FMApp.Common.Controls
                 if (newImage)
                 {
                     // Turns the latest decoded frame into a texture on the display callback. Only
-                    // the most recent frame is used, and earlier ones are dropped.
-                    TexLoaded(new MemoryStream(currentImage), new List<string>() { "preview" }, 123456);
+                    // the most recent frame is used, and earlier ones are dropped. The flag is
+                    // cleared first, so a frame that arrives meanwhile is shown on its own refresh.
                     newImage = false;
+                    TexLoaded(new MemoryStream(currentImage), new List<string>() { "preview" }, 123456);
                 }
             }
 
@@ -336,6 +337,7 @@ namespace FMApp.Common.Controls
         {
             var jpgTest = new List<byte>();
             var sequence = false;
+            byte b = 0;
             running = true;
 
             while (running && reader != null)
@@ -345,8 +347,9 @@ namespace FMApp.Common.Controls
                     if (reader == null)
                         break;
 
-                    var a = reader.ReadByte();
-                    var b = reader.ReadByte();
+                    // One byte a pass; a marker is the previous byte and this one, at any offset.
+                    var a = b;
+                    b = reader.ReadByte();
 
                     if (!sequence)
                     {
@@ -359,7 +362,6 @@ namespace FMApp.Common.Controls
                     }
                     else
                     {
-                        jpgTest.Add(a);
                         jpgTest.Add(b);
 
                         // 0xFF 0xD9 closes the JPEG that began with 0xFF 0xD8. The bytes are
@@ -370,10 +372,10 @@ namespace FMApp.Common.Controls
                             currentImage = jpgTest.ToArray();
                             jpgTest.Clear();
                             sequence = false;
-                            RequestRefresh();
                             // Set after currentImage so the display side only sees the flag once
-                            // the frame is stored.
+                            // the frame is stored, and before the refresh that shows it.
                             newImage = true;
+                            RequestRefresh();
                         }
                     }
                 }
