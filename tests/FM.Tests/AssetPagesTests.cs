@@ -275,13 +275,17 @@ namespace FM.Tests
             WaitFor(() => server.State.Assets.All(a => a.MasterID != 203), "The asset was not deleted");
         }
 
-        // Job A16: the camera page's shutter puts a flat photo in the image registration.
+        // Job A16: after a failed capture the camera page's shutter still puts a flat photo in the image registration.
         [Fact]
         public void FlatPhotoFromTheCameraPageFillsTheRegistration()
         {
             var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
             Assert.DoesNotContain("Trash", shown);
-            shown = screen.Execute("tap " + N(shown, "Take photo"));
+            screen.Execute("tap " + N(shown, "Take photo"));
+            // The platform's camera reports a failed capture as no photo.
+            navigation.Navigation.ModalStack.Last().FindByName<global::Common.Controls.CameraPreview>("CameraView").OnPhotoTaken(null);
+            shown = screen.Execute("show");
+            Assert.DoesNotContain("(disabled)", shown);
             screen.Execute("tap " + N(shown, "CameraShutter"));
 
             WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");

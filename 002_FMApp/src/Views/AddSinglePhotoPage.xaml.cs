@@ -52,7 +52,7 @@ namespace FMApp.Views
             // main thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                ViewModel.IsShutterEnabled = false;
+                ViewModel.IsShutterEnabled = true;
             });
 
             // With a null photo, Finished is not raised.
