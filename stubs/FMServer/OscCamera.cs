@@ -27,6 +27,10 @@ namespace FMServer
         public string CaptureMode { get; private set; } = "interval";
         public int Width { get; private set; } = 5376;
         public int Height { get; private set; } = 2688;
+        /// <summary>False: a camera that takes clientVersion but leaves it out of its getOptions replies.</summary>
+        public bool ReportsClientVersion { get; set; } = true;
+        /// <summary>How many status polls a capture stays in progress before it is done.</summary>
+        public int ProcessingPolls { get; set; } = 1;
         /// <summary>The file names of the pictures taken, in order.</summary>
         public List<string> Pictures { get; } = new List<string>();
 
@@ -86,14 +90,18 @@ namespace FMServer
                 var request = string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
                 if (path == "osc/commands/execute" && (string)request["name"] == "camera.getLivePreview")
                 {
-                    // One preview frame, in the multipart form the camera streams its frames in.
-                    var frame = BlankJpeg(640, 320);
+                    // One preview frame, in the multipart form the camera streams its frames in; blank, it needs the
+                    // size of a 2560x1280 frame to be as long (over 10000 bytes) as a camera's frame with a picture in it.
+                    var frame = BlankJpeg(2560, 1280);
                     var part = "--frame\r\nContent-Type: image/jpeg\r\nContent-Length: " + frame.Length + "\r\n\r\n";
-                    // The preview reader takes the stream two bytes at a time, so the frame starts at an even offset.
-                    var head = Encoding.ASCII.GetBytes(part.Length % 2 == 0 ? part : "\n" + part);
+                    // The frame starts at an odd offset, as a camera's may.
+                    var head = Encoding.ASCII.GetBytes(part.Length % 2 == 1 ? part : "\n" + part);
                     response.ContentType = "multipart/x-mixed-replace; boundary=frame";
                     response.OutputStream.Write(head, 0, head.Length);
                     response.OutputStream.Write(frame, 0, frame.Length);
+                    // The stream stays open, as a camera's does between its frames, until the camera stops.
+                    while (listener.IsListening)
+                        System.Threading.Thread.Sleep(100);
                 }
                 else if (path.StartsWith("files/") && TryGetFile(path.Substring(6), out var file))
                 {
@@ -146,7 +154,8 @@ namespace FMServer
                 case "camera.getOptions":
                     var options = new JObject();
                     foreach (var option in parameters["optionNames"]?.Values<string>() ?? Enumerable.Empty<string>())
-                        options[option] = GetOption(option);
+                        if (option != "clientVersion" || ReportsClientVersion)
+                            options[option] = GetOption(option);
                     return Done(name, new { options });
                 case "camera.setOptions":
                     foreach (var option in (parameters["options"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
@@ -156,7 +165,7 @@ namespace FMServer
                     if (CaptureMode != "image")
                         throw new OscError(403, "disabledCommand", "The camera is not in image mode");
                     var id = (Pictures.Count + pendingPolls.Count + 1).ToString();
-                    pendingPolls[id] = 1;
+                    pendingPolls[id] = ProcessingPolls;
                     return new { name, state = "inProgress", id, progress = new { completion = 0 } };
                 default:
                     throw new OscError(400, "unknownCommand", name);
@@ -205,7 +214,7 @@ namespace FMServer
             }
         }
 
-        /// <summary>A capture is processing at the first poll and done (with its file) from the next on.</summary>
+        /// <summary>A capture is processing for ProcessingPolls polls and done (with its file) from the next on.</summary>
         object Status(string id)
         {
             var file = "R00" + id.PadLeft(5, '0') + ".JPG";

@@ -165,7 +165,8 @@ namespace FM.Tests
             Assert.Equal("Leaking tap", reports.WorkOrderMobile?.Name);
         }
 
-        // Jobs A17, A15: a 360-degree photo taken with the camera fills the image registration, which is sent with it.
+        // Jobs A17, A15: the camera page shows the camera's preview; a capture the camera does not finish ends in the
+        // camera error; a 360-degree photo taken with the camera fills the image registration, which is sent with it.
         [Fact]
         public void A360PhotoFromTheCameraIsSentWithTheRegistration()
         {
@@ -176,6 +177,16 @@ namespace FM.Tests
                 var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
                 screen.Execute("tap " + N(shown, "Take 360 photo"));
                 WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open");
+                screen.Execute("tap " + N(screen.Execute("show"), "ContentView") + " 100 100");
+                WaitFor(() => !screen.Execute("show").Contains("Loading preview.."), "The preview did not load");
+                camera.ProcessingPolls = int.MaxValue;
+                screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
+                WaitFor(() => screen.Execute("show").Contains("Error on the camera"), "The unfinished capture did not fail");
+                screen.Execute("answer OK");
+                camera.ProcessingPolls = 1;
+                WaitFor(() => screen.Execute("show").Contains("Take 360 photo"), "The camera page did not close");
+                screen.Execute("tap " + N(screen.Execute("show"), "Take 360 photo"));
+                WaitFor(() => screen.Execute("show").Contains("CameraShutter"), "The camera page did not open again");
                 screen.Execute("tap " + N(screen.Execute("show"), "CameraShutter"));
                 WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");
                 shown = screen.Execute("type " + N(screen.Execute("show"), "entry (Name)") + " Plant room");
@@ -195,24 +206,35 @@ namespace FM.Tests
             }
         }
 
-        // Job A17, error path: with the camera out of reach the app offers the phone's Wi-Fi settings.
-        [Fact]
-        public void CameraOutOfReachOffersTheWifiSettings()
+        // Job A17, error path: with the camera out of reach, or with one that does not tell its client version (asked in
+        // a new session and again in the next one), the app offers the phone's Wi-Fi settings.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void CameraOutOfReachOffersTheWifiSettings(bool outOfReach)
         {
             var camera = FMServer.OscCamera.Start(0);
-            camera.Stop();
+            camera.ReportsClientVersion = false;
+            if (outOfReach)
+                camera.Stop();
             Environment.SetEnvironmentVariable("FM_CAMERA", new Uri(camera.Url).Authority);
             try
             {
                 var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
-                screen.Execute("tap " + N(shown, "Take 360 photo"));
-                WaitFor(() => screen.Execute("show").Contains("Could not connect"), "No alert");
+                for (var i = 0; i < (outOfReach ? 1 : 2); i++)
+                {
+                    if (i > 0)
+                        screen.Execute("answer Close");
+                    screen.Execute("tap " + N(shown, "Take 360 photo"));
+                    WaitFor(() => screen.Execute("show").Contains("Could not connect"), "No alert");
+                }
                 shown = screen.Execute("answer Go to WiFi-settings");
 
                 Assert.Contains("(opened intent:#Intent;action=android.settings.WIFI_SETTINGS;end)", shown);
             }
             finally
             {
+                camera.Stop();
                 Environment.SetEnvironmentVariable("FM_CAMERA", null);
             }
         }
@@ -291,13 +313,17 @@ namespace FM.Tests
             WaitFor(() => server.State.Assets.All(a => a.MasterID != 203), "The asset was not deleted");
         }
 
-        // Job A16: the camera page's shutter puts a flat photo in the image registration.
+        // Job A16: after a failed capture the camera page's shutter still puts a flat photo in the image registration.
         [Fact]
         public void FlatPhotoFromTheCameraPageFillsTheRegistration()
         {
             var shown = Show(() => new AddImageRegistrationPage(new FMApp.Assets.ViewModels.AddImageRegistrationViewModel(11, 1, 21, new Calbedex.Shared.Geometry2D.Double2(300, 300))));
             Assert.DoesNotContain("Trash", shown);
-            shown = screen.Execute("tap " + N(shown, "Take photo"));
+            screen.Execute("tap " + N(shown, "Take photo"));
+            // The platform's camera reports a failed capture as no photo.
+            navigation.Navigation.ModalStack.Last().FindByName<global::Common.Controls.CameraPreview>("CameraView").OnPhotoTaken(null);
+            shown = screen.Execute("show");
+            Assert.DoesNotContain("(disabled)", shown);
             screen.Execute("tap " + N(shown, "CameraShutter"));
 
             WaitFor(() => screen.Execute("show").Contains("Trash"), "The photo did not reach the registration");
