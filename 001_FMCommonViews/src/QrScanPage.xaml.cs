@@ -67,7 +67,7 @@ namespace FM.Common.Views
 
         void ManualClicked(object sender, EventArgs eventArgs)
         {
-            Device.BeginInvokeOnMainThread(async () =>
+            Device.BeginInvokeOnMainThread(() =>
             {
                 ManualRegistrationClicked?.Invoke(this, EventArgs.Empty);
                 Navigation.RemovePage(this);
@@ -95,7 +95,7 @@ namespace FM.Common.Views
             {
                 // Raise QrScanned before RemovePage so the caller gets the code while this page is
                 // still on the stack.
-                Device.BeginInvokeOnMainThread(async () =>
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     QrScanned?.Invoke(this, qrObject);
                     Navigation.RemovePage(this);
