@@ -318,10 +318,7 @@ namespace FMApp.Droid
 
 			base.OnCreate(bundle);
 			CommonUtils.CommonInit(this, bundle);
-			string key = "";
-
-			key = "YOUR_HOCKEYAPP_APP_ID";
-			CrashManager.Register(this, key, new FMCrashManager());
+			CrashManager.Register(this, "YOUR_HOCKEYAPP_APP_ID", new FMCrashManager());
 			global::Xamarin.Forms.Forms.Init(this, bundle);
 
 
