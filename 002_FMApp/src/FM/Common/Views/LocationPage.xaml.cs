@@ -58,11 +58,11 @@ namespace FM.Common.Views {
         private bool ShouldAutoSelectNearestLocation = true;
         List<SignPosition> currentSignPositions = null;
         private SignFilter signFilter = new SignFilter();
-        private CalbedexFmObjectTypeEnum ps;
+        private CalbedexFmObjectTypeEnum objectTypeToDisplay;
         public CalbedexFmObjectTypeEnum ObjectTypeToDisplay {
-            get => ps; set {
-                if (ps != value) {
-                    ps = value;
+            get => objectTypeToDisplay; set {
+                if (objectTypeToDisplay != value) {
+                    objectTypeToDisplay = value;
                     OnPropertyChanged(nameof(ObjectTypeToDisplay));
                 }
             }
