@@ -200,7 +200,7 @@ namespace FM.Common.ViewModels
                 }
                 if (SelectedLot != null)
                 {
-                    return ((LotMobile)SelectedLot).Name ?? "";
+                    return SelectedLot.Name ?? "";
                 }
                 else
                 {
