@@ -191,12 +191,11 @@ namespace FM.Common.Views {
             ViewModel.ObjectTypeToDisplay = signFilter.ObjectType;
             ViewModel.FilterText = signFilter.ToString();
 
-            // Each tuple is label text, map position and packed colour, taken from each
-            // registration sign.
-            List<(string, Double2, uint)> items = new List<(string, Double2, uint)>();
             List<RegistrationSign> regs = await ViewModel.GetRegistrationItems();
 
-            items = regs.Select(x => (x.Text, x.Position, x.Color)).ToList();
+            // Each tuple is label text, map position and packed colour, taken from each
+            // registration sign.
+            List<(string, Double2, uint)> items = regs.Select(x => (x.Text, x.Position, x.Color)).ToList();
             if (!string.IsNullOrEmpty(signFilter.SearchText)) {
                 // Matching ignores case: "pump" keeps a sign labelled "Main Pump". This differs
                 // from the tap callout filter, which matches case-sensitively.
