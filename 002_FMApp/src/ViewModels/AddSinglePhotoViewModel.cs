@@ -8,7 +8,7 @@ namespace FMApp.ViewModels
 {
     public class AddSinglePhotoViewModel : ViewModelBase
     {
-        public PhotoFile _Photo;
+        PhotoFile _Photo;
         string _FinishButtonLabel;
         bool _ShowFinish;
 

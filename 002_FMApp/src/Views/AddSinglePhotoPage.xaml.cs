@@ -60,7 +60,7 @@ namespace FMApp.Views
             {
                 ViewModel.Photo = photo;
                 AnimateShow();
-                Finished?.Invoke(this, ViewModel._Photo);
+                Finished?.Invoke(this, ViewModel.Photo);
             }
         }
 
