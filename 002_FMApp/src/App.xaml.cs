@@ -115,7 +115,7 @@ namespace FMApp
                 message.Add("Version: " + VersionCheck.AppVersion);
                 message.Add("Breadcrumb: " + BreadcrumbUtilities.BreadcrumbsString);
                 message.Add(error);
-                ((MobilePMServiceClient)WS.S).BeginLogClientError(string.Join("\n", message), (e, xml) => { }, (r) => { });
+                WS.S.BeginLogClientError(string.Join("\n", message), (e, xml) => { }, (r) => { });
             }
             catch (Exception)
             { }

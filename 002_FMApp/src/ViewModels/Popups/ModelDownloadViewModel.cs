@@ -70,7 +70,7 @@ namespace FMApp.ViewModels.Popups
             // Selection wins when set; otherwise the ID from the ID-only constructor is used,
             // which stays -1 if that was never assigned.
             var buildingBaseID = Selection?.BuildingBaseID ?? BIMBuildingBaseID;
-            ((MobilePMServiceClient)WS.S).BeginGetSiteID(delegate(Exception e, XElement x)
+            WS.S.BeginGetSiteID(delegate(Exception e, XElement x)
             {
                 IsBusy = false;
                 HeaderLabel = L.T("Error");
