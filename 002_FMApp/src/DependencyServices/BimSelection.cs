@@ -188,7 +188,7 @@ namespace FMApp.DependencyServices
         /// </summary>
         public BimSelection Clone()
         {
-            var res = new BimSelection
+            return new BimSelection
             {
                 BuildingBaseID = BuildingBaseID,
                 DrawingExternalID = DrawingExternalID,
@@ -214,7 +214,6 @@ namespace FMApp.DependencyServices
                 ElementName = ElementName
                 
             };
-            return res;
         }
         
         /// <summary>
