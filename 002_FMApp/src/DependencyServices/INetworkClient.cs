@@ -14,7 +14,7 @@ namespace FMApp.DependencyServices
   /// <summary>
   /// Switches between a Theta camera's Wi-Fi and the regular network.
   /// </summary>
-  public interface NetworkClient
+  public interface INetworkClient
   {
     /// <summary>
     /// Connect to the WIFI provided by the named wireless Theta camera

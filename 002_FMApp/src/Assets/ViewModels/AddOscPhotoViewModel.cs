@@ -191,7 +191,7 @@ namespace FMApp.Assets.ViewModels
             }
         }
 
-        private NetworkClient _network;
+        private INetworkClient _network;
         public SharedOscClient SharedOsc;
 
 

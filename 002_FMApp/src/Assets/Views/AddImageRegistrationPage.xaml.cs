@@ -159,7 +159,7 @@ namespace FMApp.Assets.Views
 				L.T("Go to WiFi-settings"),
 				L.T("Close")))
 			{
-				DependencyService.Get<NetworkClient>().GoToWifiActivity();
+				DependencyService.Get<INetworkClient>().GoToWifiActivity();
 			}
 		}
 

@@ -21,7 +21,7 @@ namespace Common.Droid.Utils
             DependencyService.Register<IAppUtils, AppUtils>();
             DependencyService.Register<ICheckPermissionService, CheckPermissionService>();
             DependencyService.Register<IPhotoUtil, PhotoUtil>();
-            DependencyService.Register<FMApp.DependencyServices.NetworkClient, NetworkClientService>();
+            DependencyService.Register<FMApp.DependencyServices.INetworkClient, NetworkClientService>();
         }
     }
 }
