@@ -13,8 +13,8 @@ namespace FMApp.Views
         AddSinglePhotoViewModel ViewModel;
         ScreenOrientation ScreenOrientation = ScreenOrientation.Portrait;
 
-        public event System.EventHandler Cancelled;
-        public event System.EventHandler<global::Common.Models.PhotoFile> Finished;
+        public event EventHandler Cancelled;
+        public event EventHandler<PhotoFile> Finished;
         public event EventHandler<PhotoFile> EditClicked;
 
         public AddSinglePhotoPage()
@@ -46,7 +46,7 @@ namespace FMApp.Views
             TorchButton.Image = CameraView.IsFlashOn ? "FlashOn.png" : "FlashOff.png";
         }
 
-        public void PhotoSaved(object sender, global::Common.Models.PhotoFile photo)
+        public void PhotoSaved(object sender, PhotoFile photo)
         {
             // PhotoSaved may arrive off the UI thread, so the bound property is changed on the
             // main thread.
