@@ -1,4 +1,3 @@
-
 namespace FMApp.Models
 {
     /// <summary>
