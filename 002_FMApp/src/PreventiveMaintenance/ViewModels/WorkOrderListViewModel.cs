@@ -289,8 +289,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			WorkOrderItemGroup overdue = new WorkOrderItemGroup { Name = T("Overdue") };
 
 
-			WorkOrderItemGroup tod = new WorkOrderItemGroup { Name = T("Today") };
-			WorkOrderItemGroup tomm = new WorkOrderItemGroup { Name = T("Tomorrow") };
+			WorkOrderItemGroup today = new WorkOrderItemGroup { Name = T("Today") };
+			WorkOrderItemGroup tomorrow = new WorkOrderItemGroup { Name = T("Tomorrow") };
 
 			WorkOrderItemGroup thisWeek = new WorkOrderItemGroup { Name = T("This week") };
 			WorkOrderItemGroup nextWeek = new WorkOrderItemGroup { Name = T("Next week") };
@@ -331,13 +331,13 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 				if (item.SortDate.Date == DateTime.Today)
 				{
-					tod.Add(item);
+					today.Add(item);
 					continue;
 				}
 
 				if (item.SortDate.Date == DateTime.Today.AddDays(1))
 				{
-					tomm.Add(item);
+					tomorrow.Add(item);
 					continue;
 				}
 
@@ -378,22 +378,22 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				newItems.Add(overdue);
 			}
 
-			if (tod.Any())
+			if (today.Any())
 			{
 				if (FmFilter.SortDirection == SortDirection.Descending)
 				{
-					tod.Reverse();
+					today.Reverse();
 				}
-				newItems.Add(tod);
+				newItems.Add(today);
 			}
 
-			if (tomm.Any())
+			if (tomorrow.Any())
 			{
 				if (FmFilter.SortDirection == SortDirection.Descending)
 				{
-					tomm.Reverse();
+					tomorrow.Reverse();
 				}
-				newItems.Add(tomm);
+				newItems.Add(tomorrow);
 			}
 
 			if (thisWeek.Any())
