@@ -305,16 +305,16 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			var danishCulture = new CultureInfo("da-dk");
 			var calendar = danishCulture.Calendar;
 			CalendarWeekRule weekRule = danishCulture.DateTimeFormat.CalendarWeekRule;
-			DayOfWeek sunday = danishCulture.DateTimeFormat.FirstDayOfWeek;
+			DayOfWeek firstDayOfWeek = danishCulture.DateTimeFormat.FirstDayOfWeek;
 
-			int tWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, sunday);
+			int tWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, firstDayOfWeek);
 			int tMonthNumber = DateTime.Today.Month;
 
 			// Items are added in ascending date order, so each bucket is already ascending and
 			// only needs reversing for descending.
 			foreach (WorkOrderCompactItem item in Cache.WorkOrders.OrderBy(f => f.SortDate))
 			{
-				int weekNumber = calendar.GetWeekOfYear(item.SortDate.Date, weekRule, sunday);
+				int weekNumber = calendar.GetWeekOfYear(item.SortDate.Date, weekRule, firstDayOfWeek);
 				// The 14-day limit keeps items from a later year with the same week number out of
 				// "This week" and "Next week".
 				bool withinTwoWeeks = item.SortDate.Date < DateTime.Today.AddDays(14);
