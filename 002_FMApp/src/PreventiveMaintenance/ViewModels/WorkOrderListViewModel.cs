@@ -307,8 +307,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			CalendarWeekRule weekRule = danishCulture.DateTimeFormat.CalendarWeekRule;
 			DayOfWeek firstDayOfWeek = danishCulture.DateTimeFormat.FirstDayOfWeek;
 
-			int tWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, firstDayOfWeek);
-			int tMonthNumber = DateTime.Today.Month;
+			int thisWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, firstDayOfWeek);
+			int thisMonthNumber = DateTime.Today.Month;
 
 			// Items are added in ascending date order, so each bucket is already ascending and
 			// only needs reversing for descending.
@@ -320,7 +320,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				bool withinTwoWeeks = item.SortDate.Date < DateTime.Today.AddDays(14);
 				// Counts months across years, e.g. due in January while today is in December gives
 				// (1) * 12 + 1 - 12 = 1, which is "Next month".
-				int monthDifference = (item.SortDate.Year - DateTime.Today.Year) * 12 + item.SortDate.Month - tMonthNumber;
+				int monthDifference = (item.SortDate.Year - DateTime.Today.Year) * 12 + item.SortDate.Month - thisMonthNumber;
 
 
 				if (item.SortDate.Date < DateTime.Today)
@@ -341,13 +341,13 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 					continue;
 				}
 
-				if (weekNumber - tWeekNumber == 0 && withinTwoWeeks)
+				if (weekNumber - thisWeekNumber == 0 && withinTwoWeeks)
 				{
 					thisWeek.Add(item);
 					continue;
 				}
 
-				if (weekNumber - tWeekNumber == 1 && withinTwoWeeks)
+				if (weekNumber - thisWeekNumber == 1 && withinTwoWeeks)
 				{
 					nextWeek.Add(item);
 					continue;
