@@ -530,7 +530,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 		/// Distance values only order these buckets among the building groups; DistanceText gives
 		/// the range shown. Distances are compared in kilometres, e.g. 0.3 goes to "250-500 m".
 		/// </summary>
-		private List<WorkOrderItemGroup> MergeGPS(List<WorkOrderCompactItem> groupedItems)
+		private List<WorkOrderItemGroup> MergeGPS(List<WorkOrderCompactItem> gpsItems)
 		{
 			List<WorkOrderItemGroup> gpsGroup = new List<WorkOrderItemGroup>
 			{
@@ -542,7 +542,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				new WorkOrderItemGroup() { Name = T("Placed on GPS"), DistanceText = ">2 km", Distance = 222.37915392 },
 			};
 
-			foreach (WorkOrderCompactItem item in groupedItems)
+			foreach (WorkOrderCompactItem item in gpsItems)
 			{
 				double distance = global::Common.Models.GeoPosition.Distance(
 					LocationHelper.SavedPosition.Latitude,
