@@ -611,8 +611,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
             if (WorkOrder == null && Ticket == null) {
                 return;
             }
-            var service = (MobilePMServiceClient)WS.S;
-            service.BeginPrintPdfReport(MasterID, base.WorkOrder.ObjectType, isInternal, (exc, res) => {
+            WS.S.BeginPrintPdfReport(MasterID, base.WorkOrder.ObjectType, isInternal, (exc, res) => {
                 // The service's error details are dropped; callers receive only a fixed translated
                 // message.
                 failed("Print failed".T());

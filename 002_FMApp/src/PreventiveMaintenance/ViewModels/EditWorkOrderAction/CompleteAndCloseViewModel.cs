@@ -242,7 +242,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			{
 				// A failed lookup is swallowed, so the picker simply never opens and the time
 				// account stays as it was.
-				var accounts = await ((MobilePMServiceClient)WS.S).GetTimeAccountMobilesAsync();
+				var accounts = await WS.S.GetTimeAccountMobilesAsync();
 				var page = new SelectItemPage(L.T("Select time account"), accounts.Select(t => new ListItem { Data = t, Name = t.Name }).ToList());
 				page.Cancelled += AccountCancelled;
 				page.ItemSelected += AccountSelected;

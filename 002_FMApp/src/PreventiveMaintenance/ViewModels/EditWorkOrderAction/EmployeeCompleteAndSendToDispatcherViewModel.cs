@@ -156,7 +156,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 			try
 			{
 				// A failed lookup is swallowed, so the picker simply never opens.
-				var accounts = await ((MobilePMServiceClient)WS.S).GetTimeAccountMobilesAsync();
+				var accounts = await WS.S.GetTimeAccountMobilesAsync();
 				var page = new SelectItemPage(L.T("Select time account"), accounts.Select(t => new ListItem { Data = t, Name = t.Name }).ToList());
 				page.Cancelled += AccountCancelled;
 				page.ItemSelected += AccountSelected;
