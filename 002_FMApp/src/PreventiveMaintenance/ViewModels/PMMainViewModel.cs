@@ -261,8 +261,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
         {
             get
             {
-                // The cast is made on the sum of both outbox counts.
-                return (int)(workOrderOutbox.GetAllActionsCount() + helpDeskOutbox.GetAllActionsCount());
+                return workOrderOutbox.GetAllActionsCount() + helpDeskOutbox.GetAllActionsCount();
             }
         }
 
@@ -270,7 +269,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
         {
             get
             {
-                return (int)(workOrderOutbox.GetAllActionsCount() + helpDeskOutbox.GetAllActionsCount()) > 0;
+                return workOrderOutbox.GetAllActionsCount() + helpDeskOutbox.GetAllActionsCount() > 0;
             }
         }
 
