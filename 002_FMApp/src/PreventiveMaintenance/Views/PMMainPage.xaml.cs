@@ -59,7 +59,7 @@ namespace FMApp.PreventiveMaintenance.Views
             NavigationPage.SetBackButtonTitle(this, Language.Translate("Back"));
         }
 
-        private async void ViewModel_AddWorkOrderClicked(object sender, EventArgs e)
+        private void ViewModel_AddWorkOrderClicked(object sender, EventArgs e)
         {
             AddWorkOrderClicked();
         }
