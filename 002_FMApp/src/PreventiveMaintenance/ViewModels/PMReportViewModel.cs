@@ -418,7 +418,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                         // request may resume on another thread.
                         Device.BeginInvokeOnMainThread(async () => {                         
                             var qrPage = new QrScanPage("Scan QR code".T());
-                            qrPage.QrScanned += QrPageOnOnScanResult;
+                            qrPage.QrScanned += QrPage_QrScanned;
                             await page.Navigation.PushAsyncFixed(qrPage);
                         });       
                     } else {
@@ -449,7 +449,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
             }
         }
 
-        private void QrPageOnOnScanResult(object sender, QRObject qrObject) {
+        private void QrPage_QrScanned(object sender, QRObject qrObject) {
             // Check-in needs the scanned building to match and this work order to not already be
             // the checked-in one; checking in here replaces any other work order's check-in.
             if (WorkOrder.RelatedBuildingMasterID == qrObject.BuildingMasterId &&
