@@ -404,9 +404,9 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                     await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(WorkOrder, WorkOrderMobileAction.Edit)));
                     break;
                 case WorkOrderMobileAction.StartHelpDesk:
-                    var vm = new EditWorkOrderPage(Ticket);
-                    vm.OnCompleted += StartHelpDeskCompleted;
-                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(vm));
+                    var editWorkOrderPage = new EditWorkOrderPage(Ticket);
+                    editWorkOrderPage.OnCompleted += StartHelpDeskCompleted;
+                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderPage));
                     break;
                 case WorkOrderMobileAction.QrScan:
                 case WorkOrderMobileAction.StopQrScan:
@@ -439,9 +439,9 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                             return;
                         }
                     }
-                    var editWorkOrderActionVm = new EditWorkOrderActionPage(action, WorkOrder, Ticket);
-                    if (editWorkOrderActionVm.PushToNavigation) {
-                        await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderActionVm));
+                    var editWorkOrderActionPage = new EditWorkOrderActionPage(action, WorkOrder, Ticket);
+                    if (editWorkOrderActionPage.PushToNavigation) {
+                        await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderActionPage));
                     } else {
                         await page.DisplayAlert("Action executed".T(), "", "OK");
                     }
