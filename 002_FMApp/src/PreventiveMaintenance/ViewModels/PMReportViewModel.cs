@@ -401,12 +401,12 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                     await page.DisplayAlert("Action executed".T(), "The order has been cancelled.".T(), "OK");
                     break;
                 case WorkOrderMobileAction.Edit:
-                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(WorkOrder, WorkOrderMobileAction.Edit)));
+                    await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(WorkOrder, WorkOrderMobileAction.Edit)));
                     break;
                 case WorkOrderMobileAction.StartHelpDesk:
                     var editWorkOrderPage = new EditWorkOrderPage(Ticket);
                     editWorkOrderPage.OnCompleted += StartHelpDeskCompleted;
-                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderPage));
+                    await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderPage));
                     break;
                 case WorkOrderMobileAction.QrScan:
                 case WorkOrderMobileAction.StopQrScan:
