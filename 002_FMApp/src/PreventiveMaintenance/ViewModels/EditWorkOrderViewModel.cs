@@ -1085,11 +1085,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             var assetMobile = UserCache.Instance.AssetReportCache.Asset;
             if (assetMobile != null)
             {
-                var asset = UserCache.Instance.AssetHierarchyCache.GetClassification(assetMobile.ClassificationMasterID);
+                var classification = UserCache.Instance.AssetHierarchyCache.GetClassification(assetMobile.ClassificationMasterID);
                 Asset = new AssetItem
                 {
                     MasterID = assetMobile.MasterID,
-                    Name = assetMobile.Name + (asset != null ? $" ({asset.Name})" : "")
+                    Name = assetMobile.Name + (classification != null ? $" ({classification.Name})" : "")
                 };
 
             }
