@@ -39,7 +39,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
 
         public override List<FormSection> GetFormItems(EditWorkOrderActionPage page)
         {
-            var formitems = new List<FormSection>
+            return new List<FormSection>
             {
                 new FormSection
                 {
@@ -55,7 +55,6 @@ namespace FMApp.PreventiveMaintenance.ViewModels.EditWorkOrderAction
                     }
                 }
             };
-            return formitems;
         }
 
         protected override void Persist()
