@@ -317,22 +317,22 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             // search text. The fields and the search text are lowercased before the comparison; a
             // company, description or phone number that is not set matches nothing.
             searchString = searchString.ToLower();
-            if ((item.Company?.ToLower().Contains(searchString) == true))
+            if (item.Company?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }
 
-            if ((item.Name.ToLower().Contains(searchString)))
+            if (item.Name.ToLower().Contains(searchString))
             {
                 return true;
             }
 
-            if ((item.Description?.ToLower().Contains(searchString) == true))
+            if (item.Description?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }
 
-            if ((item.PhoneNumber?.ToLower().Contains(searchString) == true))
+            if (item.PhoneNumber?.ToLower().Contains(searchString) == true)
             {
                 return true;
             }

@@ -169,7 +169,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 			ClearFilterCommand = new ClickCommand(() => { ClearFilterClicked?.Invoke(this, null); });
 			FilterCommand = new ClickCommand(() => { FilterClicked?.Invoke(this, null); });
-			SortDirectionCommand = new ClickCommand((() =>
+			SortDirectionCommand = new ClickCommand(() =>
 			{
 				// Flips the filter's direction first so the regrouping below reads the new value;
 				// ToggleSortOrder then flips the persisted reverse flag and the base-class order.
@@ -179,7 +179,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 				Cache_CacheChanged(null, null);
 				ToggleSortOrder();
-			}));
+			});
 
 
 			// Must be set before GetSortDirection, which reads the direction from Cache.Folder.
@@ -718,14 +718,14 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			bool state = true;
 			if (FmFilter.WorkOrderStatus.Any())
 			{
-				state = FmFilter.WorkOrderStatus.Contains((WorkOrderStatusEnum)(item.StatusInt));
+				state = FmFilter.WorkOrderStatus.Contains((WorkOrderStatusEnum)item.StatusInt);
 			}
 
 
 			bool priority = true;
 			if (FmFilter.WorkOrderPriority.Any())
 			{
-				priority = FmFilter.WorkOrderPriority.Contains((WorkOrderPriorityEnum)(item.PriorityInt));
+				priority = FmFilter.WorkOrderPriority.Contains((WorkOrderPriorityEnum)item.PriorityInt);
 			}
 
 			return CalbedexUtil.ContainsWords(searchString, item.Title, item.Status, item.ResponsibleUser,
