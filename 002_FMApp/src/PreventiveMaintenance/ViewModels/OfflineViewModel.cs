@@ -248,16 +248,16 @@ namespace FMApp.PreventiveMaintenance.ViewModels
             // The handler removes itself on the first CacheChanged, so each cache is observed for
             // exactly one update.
             // A step run again before its answer must not listen twice: each answer would count twice.
-            cache.CacheChanged -= WorkOrderFolder_CacheCacheChanged;
-            cache.CacheChanged += WorkOrderFolder_CacheCacheChanged;
+            cache.CacheChanged -= WorkOrderFolderCache_CacheChanged;
+            cache.CacheChanged += WorkOrderFolderCache_CacheChanged;
             cache.Update(false, true);
         }
 
-        void WorkOrderFolder_CacheCacheChanged(object sender, object e)
+        void WorkOrderFolderCache_CacheChanged(object sender, object e)
         {
             workOrderFoldersDownloaded = true;
             var cache = UserCache.Instance.WorkOrderFolderCache;
-            cache.CacheChanged -= WorkOrderFolder_CacheCacheChanged;
+            cache.CacheChanged -= WorkOrderFolderCache_CacheChanged;
             // Only offline-enabled, non-header folders are downloaded; this list fixes the order
             // and count of all later folder steps.
             workOrderFolders = cache.Folders.Where(x => (x.AvailableForOffline == true) && (x.IsHeader == false)).ToList();
@@ -312,16 +312,16 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
             Detail = Language.Translate("Layer fields");
             var cache = LayerFieldCache.Instance;
-            cache.CacheChanged -= LayerFieldCacheCacheChanged;
-            cache.CacheChanged += LayerFieldCacheCacheChanged;
+            cache.CacheChanged -= LayerFieldCache_CacheChanged;
+            cache.CacheChanged += LayerFieldCache_CacheChanged;
             cache.Update(false, true);
         }
 
-        void LayerFieldCacheCacheChanged(object sender, object e)
+        void LayerFieldCache_CacheChanged(object sender, object e)
         {
             layerFieldsDownloaded = true;
             var cache = LayerFieldCache.Instance;
-            cache.CacheChanged -= LayerFieldCacheCacheChanged;
+            cache.CacheChanged -= LayerFieldCache_CacheChanged;
             DownloadNext();
         }
 
@@ -341,19 +341,19 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
                 var cache = UserCache.Instance.WorkOrderListCache;
                 cache.Folder = folder;
-                cache.CacheChanged -= WorkOrderList_CacheCacheChanged;
-                cache.CacheChanged += WorkOrderList_CacheCacheChanged;
+                cache.CacheChanged -= WorkOrderListCache_CacheChanged;
+                cache.CacheChanged += WorkOrderListCache_CacheChanged;
                 cache.Update(false, true);
             }
         }
 
-        private void WorkOrderList_CacheCacheChanged(object sender, object e)
+        private void WorkOrderListCache_CacheChanged(object sender, object e)
         {
             // Moves on to the next folder, whatever the update brought.
             workOrderListsDownloaded++;
 
             var cache = UserCache.Instance.WorkOrderListCache;
-            cache.CacheChanged -= WorkOrderList_CacheCacheChanged;
+            cache.CacheChanged -= WorkOrderListCache_CacheChanged;
 
             DownloadNext();
         }
