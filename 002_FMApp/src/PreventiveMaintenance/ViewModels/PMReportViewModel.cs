@@ -353,9 +353,9 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                 var started = UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
                 // Elapsed time is worked out from the stored UTC start, so it stays right across
                 // app restarts. Example: started 09:00:00 UTC, now 10:05:30 UTC gives "01:05:30".
-                var timePast = DateTime.UtcNow - started;
+                var elapsed = DateTime.UtcNow - started;
                 // The "hh" format shows hours within a day only, so 25 hours shows as "01:00:00".
-                CurrentTimer = timePast.ToString("hh\\:mm\\:ss");
+                CurrentTimer = elapsed.ToString("hh\\:mm\\:ss");
                 // Returning false stops the Device timer; it ends on a forced stop or when the
                 // stored start time is cleared.
                 Device.StartTimer(TimeSpan.FromSeconds(1), () => {
@@ -366,8 +366,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                         return false;
                     }
                     started = UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
-                    timePast = DateTime.UtcNow - started;
-                    CurrentTimer = timePast.ToString("hh\\:mm\\:ss");
+                    elapsed = DateTime.UtcNow - started;
+                    CurrentTimer = elapsed.ToString("hh\\:mm\\:ss");
                     return true;
                 });
             }

@@ -49,10 +49,10 @@ namespace FMApp.PreventiveMaintenance.Views
             {
                 // CurrentWorkOrderStarted must be set here, since Value throws when it is empty.
                 // The stopped view shows one fixed duration and starts no timer.
-                var timePast = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
+                var elapsed = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
                 // "hh" is only the hours part, so whole days are dropped: 1 day 2 h 3 min 4 s
                 // shows "02:03:04".
-                Duration = timePast.ToString(@"hh\:mm\:ss");
+                Duration = elapsed.ToString(@"hh\:mm\:ss");
             }
             else
             {
@@ -63,8 +63,8 @@ namespace FMApp.PreventiveMaintenance.Views
 
         void InitTimer()
         {
-            var timePast = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
-            Duration = timePast.ToString(@"hh\:mm\:ss");
+            var elapsed = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
+            Duration = elapsed.ToString(@"hh\:mm\:ss");
             Device.StartTimer(new TimeSpan(0, 0, 1), () =>
             {
                 // Returning false ends the one-second timer, so it keeps ticking until the start
@@ -73,8 +73,8 @@ namespace FMApp.PreventiveMaintenance.Views
                 {
                     return false;
                 }
-                timePast = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
-                Duration = timePast.ToString(@"hh\:mm\:ss");
+                elapsed = DateTime.UtcNow - UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
+                Duration = elapsed.ToString(@"hh\:mm\:ss");
                 return true;
             });
         }
