@@ -456,7 +456,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			// A work order linked to several buildings shows up under each of those buildings.
 			var buildings = BuildingCache.Instance.GetBuildingDictionary();
 
-			List<WorkOrderCompactItem> ungrouped = new List<WorkOrderCompactItem>();
+			List<WorkOrderCompactItem> gpsItems = new List<WorkOrderCompactItem>();
 
 			List<WorkOrderItemGroup> newItems = new List<WorkOrderItemGroup>();
 
@@ -510,11 +510,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				if (!double.IsNaN(item.Latitude) && item.Latitude != 0 && !double.IsNaN(item.Longitude) &&
 					item.Longitude != 0)
 				{
-					ungrouped.Add(item);
+					gpsItems.Add(item);
 				}
 			}
 
-			newItems = MergeGPS(ungrouped);
+			newItems = MergeGPS(gpsItems);
 			newItems.AddRange(groupedItems.Values);
 
 			var newOrderedItems = FmFilter.SortDirection == SortDirection.Ascending
