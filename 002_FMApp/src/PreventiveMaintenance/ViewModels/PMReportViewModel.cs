@@ -353,9 +353,9 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                 var started = UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
                 // Elapsed time is worked out from the stored UTC start, so it stays right across
                 // app restarts. Example: started 09:00:00 UTC, now 10:05:30 UTC gives "01:05:30".
-                var timePast = DateTime.UtcNow - started;
+                var elapsed = DateTime.UtcNow - started;
                 // The "hh" format shows hours within a day only, so 25 hours shows as "01:00:00".
-                CurrentTimer = timePast.ToString("hh\\:mm\\:ss");
+                CurrentTimer = elapsed.ToString("hh\\:mm\\:ss");
                 // Returning false stops the Device timer; it ends on a forced stop or when the
                 // stored start time is cleared.
                 Device.StartTimer(TimeSpan.FromSeconds(1), () => {
@@ -366,8 +366,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                         return false;
                     }
                     started = UserCache.Instance.Config.CurrentWorkOrderStarted.Value;
-                    timePast = DateTime.UtcNow - started;
-                    CurrentTimer = timePast.ToString("hh\\:mm\\:ss");
+                    elapsed = DateTime.UtcNow - started;
+                    CurrentTimer = elapsed.ToString("hh\\:mm\\:ss");
                     return true;
                 });
             }
@@ -401,12 +401,12 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                     await page.DisplayAlert("Action executed".T(), "The order has been cancelled.".T(), "OK");
                     break;
                 case WorkOrderMobileAction.Edit:
-                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(WorkOrder, WorkOrderMobileAction.Edit)));
+                    await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(new EditWorkOrderPage(WorkOrder, WorkOrderMobileAction.Edit)));
                     break;
                 case WorkOrderMobileAction.StartHelpDesk:
-                    var vm = new EditWorkOrderPage(Ticket);
-                    vm.OnCompleted += StartHelpDeskCompleted;
-                    await (page).Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(vm));
+                    var editWorkOrderPage = new EditWorkOrderPage(Ticket);
+                    editWorkOrderPage.OnCompleted += StartHelpDeskCompleted;
+                    await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderPage));
                     break;
                 case WorkOrderMobileAction.QrScan:
                 case WorkOrderMobileAction.StopQrScan:
@@ -418,7 +418,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                         // request may resume on another thread.
                         Device.BeginInvokeOnMainThread(async () => {                         
                             var qrPage = new QrScanPage("Scan QR code".T());
-                            qrPage.QrScanned += QrPageOnOnScanResult;
+                            qrPage.QrScanned += QrPage_QrScanned;
                             await page.Navigation.PushAsyncFixed(qrPage);
                         });       
                     } else {
@@ -439,9 +439,9 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
                             return;
                         }
                     }
-                    var editWorkOrderActionVm = new EditWorkOrderActionPage(action, WorkOrder, Ticket);
-                    if (editWorkOrderActionVm.PushToNavigation) {
-                        await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderActionVm));
+                    var editWorkOrderActionPage = new EditWorkOrderActionPage(action, WorkOrder, Ticket);
+                    if (editWorkOrderActionPage.PushToNavigation) {
+                        await page.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(editWorkOrderActionPage));
                     } else {
                         await page.DisplayAlert("Action executed".T(), "", "OK");
                     }
@@ -449,7 +449,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
             }
         }
 
-        private void QrPageOnOnScanResult(object sender, QRObject qrObject) {
+        private void QrPage_QrScanned(object sender, QRObject qrObject) {
             // Check-in needs the scanned building to match and this work order to not already be
             // the checked-in one; checking in here replaces any other work order's check-in.
             if (WorkOrder.RelatedBuildingMasterID == qrObject.BuildingMasterId &&
@@ -611,8 +611,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels {
             if (WorkOrder == null && Ticket == null) {
                 return;
             }
-            var service = (MobilePMServiceClient)WS.S;
-            service.BeginPrintPdfReport(MasterID, base.WorkOrder.ObjectType, isInternal, (exc, res) => {
+            WS.S.BeginPrintPdfReport(MasterID, base.WorkOrder.ObjectType, isInternal, (exc, res) => {
                 // The service's error details are dropped; callers receive only a fixed translated
                 // message.
                 failed("Print failed".T());

@@ -169,7 +169,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 			ClearFilterCommand = new ClickCommand(() => { ClearFilterClicked?.Invoke(this, null); });
 			FilterCommand = new ClickCommand(() => { FilterClicked?.Invoke(this, null); });
-			SortDirectionCommand = new ClickCommand((() =>
+			SortDirectionCommand = new ClickCommand(() =>
 			{
 				// Flips the filter's direction first so the regrouping below reads the new value;
 				// ToggleSortOrder then flips the persisted reverse flag and the base-class order.
@@ -179,7 +179,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 				Cache_CacheChanged(null, null);
 				ToggleSortOrder();
-			}));
+			});
 
 
 			// Must be set before GetSortDirection, which reads the direction from Cache.Folder.
@@ -289,8 +289,8 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			WorkOrderItemGroup overdue = new WorkOrderItemGroup { Name = T("Overdue") };
 
 
-			WorkOrderItemGroup tod = new WorkOrderItemGroup { Name = T("Today") };
-			WorkOrderItemGroup tomm = new WorkOrderItemGroup { Name = T("Tomorrow") };
+			WorkOrderItemGroup today = new WorkOrderItemGroup { Name = T("Today") };
+			WorkOrderItemGroup tomorrow = new WorkOrderItemGroup { Name = T("Tomorrow") };
 
 			WorkOrderItemGroup thisWeek = new WorkOrderItemGroup { Name = T("This week") };
 			WorkOrderItemGroup nextWeek = new WorkOrderItemGroup { Name = T("Next week") };
@@ -305,22 +305,22 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			var danishCulture = new CultureInfo("da-dk");
 			var calendar = danishCulture.Calendar;
 			CalendarWeekRule weekRule = danishCulture.DateTimeFormat.CalendarWeekRule;
-			DayOfWeek sunday = danishCulture.DateTimeFormat.FirstDayOfWeek;
+			DayOfWeek firstDayOfWeek = danishCulture.DateTimeFormat.FirstDayOfWeek;
 
-			int tWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, sunday);
-			int tMonthNumber = DateTime.Today.Month;
+			int thisWeekNumber = calendar.GetWeekOfYear(DateTime.Today.Date, weekRule, firstDayOfWeek);
+			int thisMonthNumber = DateTime.Today.Month;
 
 			// Items are added in ascending date order, so each bucket is already ascending and
 			// only needs reversing for descending.
 			foreach (WorkOrderCompactItem item in Cache.WorkOrders.OrderBy(f => f.SortDate))
 			{
-				int weekNumber = calendar.GetWeekOfYear(item.SortDate.Date, weekRule, sunday);
+				int weekNumber = calendar.GetWeekOfYear(item.SortDate.Date, weekRule, firstDayOfWeek);
 				// The 14-day limit keeps items from a later year with the same week number out of
 				// "This week" and "Next week".
 				bool withinTwoWeeks = item.SortDate.Date < DateTime.Today.AddDays(14);
 				// Counts months across years, e.g. due in January while today is in December gives
 				// (1) * 12 + 1 - 12 = 1, which is "Next month".
-				int monthDifference = (item.SortDate.Year - DateTime.Today.Year) * 12 + item.SortDate.Month - tMonthNumber;
+				int monthDifference = (item.SortDate.Year - DateTime.Today.Year) * 12 + item.SortDate.Month - thisMonthNumber;
 
 
 				if (item.SortDate.Date < DateTime.Today)
@@ -331,23 +331,23 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 
 				if (item.SortDate.Date == DateTime.Today)
 				{
-					tod.Add(item);
+					today.Add(item);
 					continue;
 				}
 
 				if (item.SortDate.Date == DateTime.Today.AddDays(1))
 				{
-					tomm.Add(item);
+					tomorrow.Add(item);
 					continue;
 				}
 
-				if (weekNumber - tWeekNumber == 0 && withinTwoWeeks)
+				if (weekNumber - thisWeekNumber == 0 && withinTwoWeeks)
 				{
 					thisWeek.Add(item);
 					continue;
 				}
 
-				if (weekNumber - tWeekNumber == 1 && withinTwoWeeks)
+				if (weekNumber - thisWeekNumber == 1 && withinTwoWeeks)
 				{
 					nextWeek.Add(item);
 					continue;
@@ -378,22 +378,22 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				newItems.Add(overdue);
 			}
 
-			if (tod.Any())
+			if (today.Any())
 			{
 				if (FmFilter.SortDirection == SortDirection.Descending)
 				{
-					tod.Reverse();
+					today.Reverse();
 				}
-				newItems.Add(tod);
+				newItems.Add(today);
 			}
 
-			if (tomm.Any())
+			if (tomorrow.Any())
 			{
 				if (FmFilter.SortDirection == SortDirection.Descending)
 				{
-					tomm.Reverse();
+					tomorrow.Reverse();
 				}
-				newItems.Add(tomm);
+				newItems.Add(tomorrow);
 			}
 
 			if (thisWeek.Any())
@@ -456,7 +456,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			// A work order linked to several buildings shows up under each of those buildings.
 			var buildings = BuildingCache.Instance.GetBuildingDictionary();
 
-			List<WorkOrderCompactItem> ungrouped = new List<WorkOrderCompactItem>();
+			List<WorkOrderCompactItem> gpsItems = new List<WorkOrderCompactItem>();
 
 			List<WorkOrderItemGroup> newItems = new List<WorkOrderItemGroup>();
 
@@ -510,11 +510,11 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				if (!double.IsNaN(item.Latitude) && item.Latitude != 0 && !double.IsNaN(item.Longitude) &&
 					item.Longitude != 0)
 				{
-					ungrouped.Add(item);
+					gpsItems.Add(item);
 				}
 			}
 
-			newItems = MergeGPS(ungrouped);
+			newItems = MergeGPS(gpsItems);
 			newItems.AddRange(groupedItems.Values);
 
 			var newOrderedItems = FmFilter.SortDirection == SortDirection.Ascending
@@ -530,7 +530,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 		/// Distance values only order these buckets among the building groups; DistanceText gives
 		/// the range shown. Distances are compared in kilometres, e.g. 0.3 goes to "250-500 m".
 		/// </summary>
-		private List<WorkOrderItemGroup> MergeGPS(List<WorkOrderCompactItem> groupedItems)
+		private List<WorkOrderItemGroup> MergeGPS(List<WorkOrderCompactItem> gpsItems)
 		{
 			List<WorkOrderItemGroup> gpsGroup = new List<WorkOrderItemGroup>
 			{
@@ -542,7 +542,7 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 				new WorkOrderItemGroup() { Name = T("Placed on GPS"), DistanceText = ">2 km", Distance = 222.37915392 },
 			};
 
-			foreach (WorkOrderCompactItem item in groupedItems)
+			foreach (WorkOrderCompactItem item in gpsItems)
 			{
 				double distance = global::Common.Models.GeoPosition.Distance(
 					LocationHelper.SavedPosition.Latitude,
@@ -718,14 +718,14 @@ namespace FMApp.PreventiveMaintenance.ViewModels
 			bool state = true;
 			if (FmFilter.WorkOrderStatus.Any())
 			{
-				state = FmFilter.WorkOrderStatus.Contains((WorkOrderStatusEnum)(item.StatusInt));
+				state = FmFilter.WorkOrderStatus.Contains((WorkOrderStatusEnum)item.StatusInt);
 			}
 
 
 			bool priority = true;
 			if (FmFilter.WorkOrderPriority.Any())
 			{
-				priority = FmFilter.WorkOrderPriority.Contains((WorkOrderPriorityEnum)(item.PriorityInt));
+				priority = FmFilter.WorkOrderPriority.Contains((WorkOrderPriorityEnum)item.PriorityInt);
 			}
 
 			return CalbedexUtil.ContainsWords(searchString, item.Title, item.Status, item.ResponsibleUser,
