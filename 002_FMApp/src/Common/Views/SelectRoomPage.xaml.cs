@@ -21,16 +21,16 @@ namespace FMApp.Common.Views
     FMApp.Common.Controls.RoomDrawingTileMapView TileView;
     bool ReadyToScrollToList;
     int IndexToScrollTo;
-    ToolbarItem bfg;
+    ToolbarItem clearButton;
 
     public event EventHandler<RoomMobile> RoomSelected;
     public event EventHandler<FMApp.Common.ViewModels.RoomMobileAndMapPos> PositionSelected;
     public event EventHandler<FloorInfo> FloorInfoSelected;
 
-    public ToolbarItem ClearButton { get => bfg;
+    public ToolbarItem ClearButton { get => clearButton;
       set {
-        if (Equals(bfg, value)) return;
-        bfg = value;
+        if (Equals(clearButton, value)) return;
+        clearButton = value;
         OnPropertyChanged();
       }
     }
