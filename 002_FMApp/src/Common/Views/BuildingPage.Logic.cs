@@ -32,7 +32,7 @@ namespace Common.Views
 
         private List<DrawingInfo> drawingInfos = new List<DrawingInfo>();
 
-        private ICommand clickedCommand;
+        private ICommand contactClickedCommand;
         private ICommand onWorkOrderTeamInboxCommand;
         private ICommand onTicketTeamInboxCommand;
         private ICommand onOverdueCommand;
@@ -161,11 +161,11 @@ namespace Common.Views
 
         public ICommand ContactClickedCommand
         {
-            get => clickedCommand;
+            get => contactClickedCommand;
             set
             {
-                if (Equals(clickedCommand, value)) return;
-                clickedCommand = value;
+                if (Equals(contactClickedCommand, value)) return;
+                contactClickedCommand = value;
                 OnPropertyChanged(nameof(ContactClickedCommand));
             }
         }
