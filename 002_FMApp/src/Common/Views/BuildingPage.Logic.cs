@@ -26,8 +26,8 @@ namespace Common.Views
         private string amountOfOverdue = "0";
         private string amountOfAssets = "0";
         private string photoUrl = "";
-        private List<ExtendedMobileContactPerson> supplier;
-        private List<ExtendedMobileContactPerson> contactPerson;
+        private List<ExtendedMobileContactPerson> suppliers;
+        private List<ExtendedMobileContactPerson> contactPersons;
         private bool containsDrawings = false;
 
         private List<DrawingInfo> drawingInfos = new List<DrawingInfo>();
@@ -264,22 +264,22 @@ namespace Common.Views
 
         public List<ExtendedMobileContactPerson> Suppliers
         {
-            get => supplier;
+            get => suppliers;
             set
             {
-                if (Equals(supplier, value)) return;
-                supplier = value;
+                if (Equals(suppliers, value)) return;
+                suppliers = value;
                 OnPropertyChanged(nameof(Suppliers));
             }
         }
 
         public List<ExtendedMobileContactPerson> ContactPersons
         {
-            get => contactPerson;
+            get => contactPersons;
             set
             {
-                if (Equals(contactPerson, value)) return;
-                contactPerson = value;
+                if (Equals(contactPersons, value)) return;
+                contactPersons = value;
                 OnPropertyChanged(nameof(ContactPersons));
             }
         }
