@@ -112,7 +112,7 @@ namespace Common.Views
                     // The server reply gives master ids only; contacts and suppliers are then
                     // resolved from the local contact cache, so ids not cached there are not
                     // shown.
-                    BuildingPageInfo buildingInfo = await ((MobilePMServiceClient)WS.S).GetBuildingPageInfoAsync(SelectedBuilding.MasterID);
+                    BuildingPageInfo buildingInfo = await WS.S.GetBuildingPageInfoAsync(SelectedBuilding.MasterID);
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         ContactPersons = UserCache.Instance.ContactPersonCache.GetContactPersonsForBuilding(buildingInfo.RelatedContactPersonMasterIDs);

@@ -41,7 +41,7 @@ namespace FMApp.Common.Views
 
 			if (global::Common.DependencyServices.DependencyServiceFactory.AppUtils.IsInternetAvailable())
 			{
-				((MobilePMServiceClient)FM.Service.WS.S).BeginGetRoomMobile(
+				FM.Service.WS.S.BeginGetRoomMobile(
 					objectMasterID,
 					null,
 					Callback);
