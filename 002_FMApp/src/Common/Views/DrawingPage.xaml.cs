@@ -1965,7 +1965,7 @@ namespace FMApp.Common.Views
 
             var page = new Filter3DPage(model);
             page.FilterSelected += Filter3D_FilterSelected;
-            page.WhiteModeSelected += Filter3D_WhiteModelSelected;
+            page.WhiteModelSelected += Filter3D_WhiteModelSelected;
             page.Closed += Filter3D_Closed;
 
             Device.BeginInvokeOnMainThread(() =>
@@ -2020,7 +2020,7 @@ namespace FMApp.Common.Views
             // already popped, so pop is false.
             page.Closed -= Filter3D_Closed;
             page.FilterSelected -= Filter3D_FilterSelected;
-            page.WhiteModeSelected -= Filter3D_WhiteModelSelected;
+            page.WhiteModelSelected -= Filter3D_WhiteModelSelected;
 
             if (pop)
             {

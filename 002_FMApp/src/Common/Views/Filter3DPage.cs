@@ -15,7 +15,7 @@ namespace FMApp.Common.Views
 
 		public event EventHandler<ViewElementFilter> FilterSelected;
 
-		public event EventHandler WhiteModeSelected;
+		public event EventHandler WhiteModelSelected;
 
 		public Filter3DPage(Filter3DViewModel viewModel)
 		{
@@ -53,7 +53,7 @@ namespace FMApp.Common.Views
 		/// </summary>
 		private void ViewModel_WhiteModelSelected(object sender, EventArgs eventArgs)
 		{
-			WhiteModeSelected?.Invoke(this, EventArgs.Empty);
+			WhiteModelSelected?.Invoke(this, EventArgs.Empty);
 		}
 
 		private void ViewModel_FilterSelected(object sender, ViewElementFilter viewElementFilter)
