@@ -870,8 +870,8 @@ namespace FMApp.Common.Views
                 {
                     // The gallery shows only attachments of the same file type, with the tapped
                     // file as the starting image.
-                    var galleryImages2 = galleryImages.Where(x => FileUtilities.GetFileType(x.FileURL) == fileType).Select(x => new GalleryItem(x.FileURL, x.Title)).ToList();
-                    var galleryPage = new GalleryPage(att.FileURL, galleryImages2);
+                    var galleryItems = galleryImages.Where(x => FileUtilities.GetFileType(x.FileURL) == fileType).Select(x => new GalleryItem(x.FileURL, x.Title)).ToList();
+                    var galleryPage = new GalleryPage(att.FileURL, galleryItems);
                     galleryPage.Closed += GalleryPage_CloseHandler;
                     await Navigation.PushModalAsyncFixed(galleryPage, true);
                 }
