@@ -218,14 +218,12 @@ namespace FMApp.Common.Views
                     }
                     else if (reportGroup is FMReportLocation2D)
                     {
-                        var placementReportGroup = (reportGroup as FMReportLocation2D);
-                        AddPlacementImages(placementReportGroup);
+                        AddPlacementImages(reportGroup as FMReportLocation2D);
 
                     }
                     else if (reportGroup is FMReportPlacement2D3D)
                     {
-                        var placementReportGroup = (reportGroup as FMReportPlacement2D3D);
-                        AddPlacementImages(placementReportGroup);
+                        AddPlacementImages(reportGroup as FMReportPlacement2D3D);
                     }
                 }
 
