@@ -375,8 +375,7 @@ namespace FMApp.Common.Views
 
                     if (hi.Children != null && hi.Children.Count > 0)
                     {
-                        var children = GetDrawingItemsRec(hi.Children);
-                        item.Children = children;
+                        item.Children = GetDrawingItemsRec(hi.Children);
                     }
                     else
                     {
@@ -1091,7 +1090,7 @@ namespace FMApp.Common.Views
 
         private Image CreateCalloutSpot(double size)
         {
-            var image = new Image
+            return new Image
             {
                 Source = ImageSource.FromFile("SpotTexture.png"),
                 WidthRequest = size,
@@ -1100,8 +1099,6 @@ namespace FMApp.Common.Views
                 HorizontalOptions = LayoutOptions.Start,
                 IsVisible = false
             };
-
-            return image;
         }
 
         private void ViewModel_RegistrationsUpdated(object sender, EventArgs e)
