@@ -274,12 +274,9 @@ namespace FMApp.Common.Views
             await Navigation.PushAsyncFixed(sp, true);
         }
 
-        /// <summary>
-        /// The parameter name comes from the status handler but it carries priorities.
-        /// </summary>
-        private void PrioritiesSelected(object sender, List<WorkOrderPriorityEnum> workOrderStatusEnums)
+        private void PrioritiesSelected(object sender, List<WorkOrderPriorityEnum> workOrderPriorityEnums)
         {
-            ViewModel.PriorityFilter = workOrderStatusEnums;
+            ViewModel.PriorityFilter = workOrderPriorityEnums;
             Navigation.PopAsyncFixed(true);
         }
 
