@@ -99,13 +99,13 @@ namespace FMApp.Common.Views
                         vc.Heading = Math.PI + Math.Atan2( vd.X, vd.Z );
                     }
 
-                    var dic = new Dictionary<String, ViewRoom>();
+                    var rooms = new Dictionary<String, ViewRoom>();
                     var response = await GetBimRooms();
-                    var tr = response.Room2Site;
+                    var room2Site = response.Room2Site;
 
                     foreach ( var r in response.Rooms )
                     {
-                        dic[r.ExternalID] = new ViewRoom()
+                        rooms[r.ExternalID] = new ViewRoom()
                         {
                             DisplayName = r.DisplayName,
                             Name = r.Name,
@@ -121,7 +121,7 @@ namespace FMApp.Common.Views
 
                     // The rooms are passed keyed by ExternalID, so a room whose ExternalID repeats
                     // keeps only the last entry.
-                    arView = AR.Init( vc, dic.Values.ToList(), tr, ( status ) =>
+                    arView = AR.Init( vc, rooms.Values.ToList(), room2Site, ( status ) =>
                     {
                         ViewModel.SetARStatus( status );
                     }, ( arengine, cam ) =>
