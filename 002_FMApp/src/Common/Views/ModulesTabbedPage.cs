@@ -31,7 +31,7 @@ namespace FMApp.Common.Views
         /// Each access builds a new page, so every call to these properties gives a fresh
         /// navigation stack.
         /// </summary>
-        private Page PreventitiveMaintenancePage =>
+        private Page PreventiveMaintenancePage =>
             new ExtendedNavigationPage(new PreventiveMaintenance.Views.PMMainPage())
             {
                 Title = L.T("Work orders"),
@@ -162,7 +162,7 @@ namespace FMApp.Common.Views
             switch (module)
             {
                 case Module.WorkOrders:
-                    return PreventitiveMaintenancePage;
+                    return PreventiveMaintenancePage;
                 case Module.Drawings:
                     // The Drawings module is shown as the Locations tab.
                     return LocationsPage;

@@ -74,7 +74,7 @@ namespace FMApp.Common.Views
                     new NavigateFormEntry
                     {
                         Label = L.T("Fetch PM for offline use"),
-                        Clicked = OpenPreventitiveMaintenanceOffline,
+                        Clicked = OpenPreventiveMaintenanceOffline,
                         CellAccessory = AccessoryType.None
                     },
                     new NavigateFormEntry
@@ -129,7 +129,7 @@ namespace FMApp.Common.Views
             AppUtil.OpenSupport();
         }
 
-        private async void OpenPreventitiveMaintenanceOffline()
+        private async void OpenPreventiveMaintenanceOffline()
         {
             var openOfflinePMScreen = await DisplayAlert(L.T("Prepare project for offline use"), L.T("offline_mode_description") + "\n\n" + L.T("offline_mode_warning"), L.T("Download"), L.T("Cancel"));
 
