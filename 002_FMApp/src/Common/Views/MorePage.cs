@@ -232,11 +232,11 @@ namespace FMApp.Common.Views
                      DisplayAlert($"{fileName} failed to upload.", ex.Message, "OK");
                  });
              },
-            (bool obj) =>
+            (bool backedUp) =>
             {
                 // With several files, the success alert appears once, when the last upload
                 // completes.
-                if (DecrementFileUploadCount() == 0 && obj)
+                if (DecrementFileUploadCount() == 0 && backedUp)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
