@@ -624,9 +624,9 @@ namespace FMApp.Common.Views
                         }
                         else
                         {
-                            var drawingModel = new SelectLocationPage(new SelectLocationPageSettings(SelectLocationType.OnlyMap, LocationContext.BasicLocation), 0, new Double2(placement.MapPositionX, placement.MapPositionY), false, true);
-                            if (drawingModel != null)
-                                Navigation.PushAsyncFixed(drawingModel, true);
+                            var locationPage = new SelectLocationPage(new SelectLocationPageSettings(SelectLocationType.OnlyMap, LocationContext.BasicLocation), 0, new Double2(placement.MapPositionX, placement.MapPositionY), false, true);
+                            if (locationPage != null)
+                                Navigation.PushAsyncFixed(locationPage, true);
                         }
                         
 
