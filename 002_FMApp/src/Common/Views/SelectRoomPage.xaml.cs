@@ -112,9 +112,9 @@ namespace FMApp.Common.Views
 
     void ViewModel_SelectFloorClicked(object sender, EventArgs e)
     {
-      var groupPage = new SelectFloorPage(ViewModel.BuildingMasterID, ViewModel.Floor?.MasterID, ViewModel.ViewMode != RoomListType.Drawing);
-      groupPage.FloorSelected += FloorSelected;
-      Navigation.PushPopupAsyncFixed(groupPage);
+      var floorPage = new SelectFloorPage(ViewModel.BuildingMasterID, ViewModel.Floor?.MasterID, ViewModel.ViewMode != RoomListType.Drawing);
+      floorPage.FloorSelected += FloorSelected;
+      Navigation.PushPopupAsyncFixed(floorPage);
     }
 
     void ViewTypeSegmentedControl_ValueChanged(object sender, EventArgs e)
