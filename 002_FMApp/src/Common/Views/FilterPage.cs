@@ -252,9 +252,9 @@ namespace FMApp.Common.Views
         {
             // The current status filter and folder type are passed in so the selection page opens
             // with the existing choice.
-            SelectWorkOrderStatusPage sp = new SelectWorkOrderStatusPage(ViewModel.StatusFilter, ViewModel.WorkOrderFolderType);
-            sp.ItemsSelected += StatusesSelected;
-            await Navigation.PushAsyncFixed(sp, true);
+            SelectWorkOrderStatusPage statusPage = new SelectWorkOrderStatusPage(ViewModel.StatusFilter, ViewModel.WorkOrderFolderType);
+            statusPage.ItemsSelected += StatusesSelected;
+            await Navigation.PushAsyncFixed(statusPage, true);
         }
 
         /// <summary>
@@ -269,9 +269,9 @@ namespace FMApp.Common.Views
 
         private async void SelectWorkOrderPriority()
         {
-            SelectWorkOrderPriorityPage sp = new SelectWorkOrderPriorityPage(ViewModel.PriorityFilter);
-            sp.ItemsSelected += PrioritiesSelected;
-            await Navigation.PushAsyncFixed(sp, true);
+            SelectWorkOrderPriorityPage priorityPage = new SelectWorkOrderPriorityPage(ViewModel.PriorityFilter);
+            priorityPage.ItemsSelected += PrioritiesSelected;
+            await Navigation.PushAsyncFixed(priorityPage, true);
         }
 
         private void PrioritiesSelected(object sender, List<WorkOrderPriorityEnum> workOrderPriorityEnums)
@@ -282,9 +282,9 @@ namespace FMApp.Common.Views
 
         private async void SelectDisciplines()
         {
-            SelectDisciplinesPage sp = new SelectDisciplinesPage(ViewModel.DisciplineFilter);
-            sp.ItemsSelected += DisciplinesSelected;
-            await Navigation.PushAsyncFixed(sp, true);
+            SelectDisciplinesPage disciplinesPage = new SelectDisciplinesPage(ViewModel.DisciplineFilter);
+            disciplinesPage.ItemsSelected += DisciplinesSelected;
+            await Navigation.PushAsyncFixed(disciplinesPage, true);
         }
 
         private void DisciplinesSelected(object sender, List<int> disciplineMasterIDs)
