@@ -39,11 +39,11 @@ namespace FMApp.Common.Views
         public DrawingSelectionTreePage(
             DrawingSelectionMode mode, 
             List<HierarchicalDrawingItem> selection, 
-            int DrawingMasterID, 
+            int drawingMasterID, 
             Func<HierarchicalDrawingItem, int> itemToCount = null)
         {
             Mode = mode;
-            ViewModel = new DrawingSelectionTreeViewModel(selection, DrawingMasterID, null, itemToCount);
+            ViewModel = new DrawingSelectionTreeViewModel(selection, drawingMasterID, null, itemToCount);
             BindingContext = ViewModel;
 			InitializeComponent();
             if(ViewModel.DrawingDrawingTreeRoot != null)

@@ -723,7 +723,7 @@ namespace FMApp.Common.Views
             }
         }
 
-        private void GetBimSelection(int DrawingMasterID, int BuildingMasterID, int FloorMasterID)
+        private void GetBimSelection(int drawingMasterID, int buildingMasterID, int floorMasterID)
         {
             // This blocks overlapping lookups. A second call made while a request is in flight is
             // dropped, not queued, so its IDs are lost.
@@ -737,12 +737,12 @@ namespace FMApp.Common.Views
                 GetBimSelectionCalled = true;
                 // The flag is cleared in both the error and success callbacks. That way a failed
                 // lookup lets the next tap or rebuild try again.
-                WS.S.BeginGetDrawingInfo(DrawingMasterID, (e, x) => { GetBimSelectionCalled = false; }, (drawingInfo) =>
+                WS.S.BeginGetDrawingInfo(drawingMasterID, (e, x) => { GetBimSelectionCalled = false; }, (drawingInfo) =>
                 {
                     GetBimSelectionCalled = false;
 
-                    var building = BuildingCache.Instance.GetBuilding(BuildingMasterID);
-                    var floor = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloor(FloorMasterID);
+                    var building = BuildingCache.Instance.GetBuilding(buildingMasterID);
+                    var floor = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloor(floorMasterID);
 
                     // A selection is stored only when the drawing is Done. Until then a tap on the
                     // placement images starts another lookup instead of navigating.
