@@ -243,9 +243,9 @@ namespace FMApp.Common.Views
       // listeners, but it is not saved as the last used room.
       if (room != null)
       {
-        var Cache = FM.Common.Caching.UserCache.Instance;
-        Cache.Config.LastUsedRoomMasterID = room.MasterID;
-        Cache.Config.Save();
+        var cache = FM.Common.Caching.UserCache.Instance;
+        cache.Config.LastUsedRoomMasterID = room.MasterID;
+        cache.Config.Save();
       }
       RoomSelected?.Invoke(this, room);
     }
