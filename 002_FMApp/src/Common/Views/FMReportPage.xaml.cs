@@ -218,14 +218,12 @@ namespace FMApp.Common.Views
                     }
                     else if (reportGroup is FMReportLocation2D)
                     {
-                        var placementReportGroup = (reportGroup as FMReportLocation2D);
-                        AddPlacementImages(placementReportGroup);
+                        AddPlacementImages(reportGroup as FMReportLocation2D);
 
                     }
                     else if (reportGroup is FMReportPlacement2D3D)
                     {
-                        var placementReportGroup = (reportGroup as FMReportPlacement2D3D);
-                        AddPlacementImages(placementReportGroup);
+                        AddPlacementImages(reportGroup as FMReportPlacement2D3D);
                     }
                 }
 
@@ -626,9 +624,9 @@ namespace FMApp.Common.Views
                         }
                         else
                         {
-                            var drawingModel = new SelectLocationPage(new SelectLocationPageSettings(SelectLocationType.OnlyMap, LocationContext.BasicLocation), 0, new Double2(placement.MapPositionX, placement.MapPositionY), false, true);
-                            if (drawingModel != null)
-                                Navigation.PushAsyncFixed(drawingModel, true);
+                            var locationPage = new SelectLocationPage(new SelectLocationPageSettings(SelectLocationType.OnlyMap, LocationContext.BasicLocation), 0, new Double2(placement.MapPositionX, placement.MapPositionY), false, true);
+                            if (locationPage != null)
+                                Navigation.PushAsyncFixed(locationPage, true);
                         }
                         
 
@@ -725,7 +723,7 @@ namespace FMApp.Common.Views
             }
         }
 
-        private void GetBimSelection(int DrawingMasterID, int BuildingMasterID, int FloorMasterID)
+        private void GetBimSelection(int drawingMasterID, int buildingMasterID, int floorMasterID)
         {
             // This blocks overlapping lookups. A second call made while a request is in flight is
             // dropped, not queued, so its IDs are lost.
@@ -739,12 +737,12 @@ namespace FMApp.Common.Views
                 GetBimSelectionCalled = true;
                 // The flag is cleared in both the error and success callbacks. That way a failed
                 // lookup lets the next tap or rebuild try again.
-                WS.S.BeginGetDrawingInfo(DrawingMasterID, (e, x) => { GetBimSelectionCalled = false; }, (drawingInfo) =>
+                WS.S.BeginGetDrawingInfo(drawingMasterID, (e, x) => { GetBimSelectionCalled = false; }, (drawingInfo) =>
                 {
                     GetBimSelectionCalled = false;
 
-                    var building = BuildingCache.Instance.GetBuilding(BuildingMasterID);
-                    var floor = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloor(FloorMasterID);
+                    var building = BuildingCache.Instance.GetBuilding(buildingMasterID);
+                    var floor = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloor(floorMasterID);
 
                     // A selection is stored only when the drawing is Done. Until then a tap on the
                     // placement images starts another lookup instead of navigating.
@@ -870,8 +868,8 @@ namespace FMApp.Common.Views
                 {
                     // The gallery shows only attachments of the same file type, with the tapped
                     // file as the starting image.
-                    var galleryImages2 = galleryImages.Where(x => FileUtilities.GetFileType(x.FileURL) == fileType).Select(x => new GalleryItem(x.FileURL, x.Title)).ToList();
-                    var galleryPage = new GalleryPage(att.FileURL, galleryImages2);
+                    var galleryItems = galleryImages.Where(x => FileUtilities.GetFileType(x.FileURL) == fileType).Select(x => new GalleryItem(x.FileURL, x.Title)).ToList();
+                    var galleryPage = new GalleryPage(att.FileURL, galleryItems);
                     galleryPage.Closed += GalleryPage_CloseHandler;
                     await Navigation.PushModalAsyncFixed(galleryPage, true);
                 }

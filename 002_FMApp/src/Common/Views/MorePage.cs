@@ -74,7 +74,7 @@ namespace FMApp.Common.Views
                     new NavigateFormEntry
                     {
                         Label = L.T("Fetch PM for offline use"),
-                        Clicked = OpenPreventitiveMaintenanceOffline,
+                        Clicked = OpenPreventiveMaintenanceOffline,
                         CellAccessory = AccessoryType.None
                     },
                     new NavigateFormEntry
@@ -129,7 +129,7 @@ namespace FMApp.Common.Views
             AppUtil.OpenSupport();
         }
 
-        private async void OpenPreventitiveMaintenanceOffline()
+        private async void OpenPreventiveMaintenanceOffline()
         {
             var openOfflinePMScreen = await DisplayAlert(L.T("Prepare project for offline use"), L.T("offline_mode_description") + "\n\n" + L.T("offline_mode_warning"), L.T("Download"), L.T("Cancel"));
 
@@ -232,11 +232,11 @@ namespace FMApp.Common.Views
                      DisplayAlert($"{fileName} failed to upload.", ex.Message, "OK");
                  });
              },
-            (bool obj) =>
+            (bool backedUp) =>
             {
                 // With several files, the success alert appears once, when the last upload
                 // completes.
-                if (DecrementFileUploadCount() == 0 && obj)
+                if (DecrementFileUploadCount() == 0 && backedUp)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {

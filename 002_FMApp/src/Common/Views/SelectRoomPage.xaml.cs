@@ -21,16 +21,16 @@ namespace FMApp.Common.Views
     FMApp.Common.Controls.RoomDrawingTileMapView TileView;
     bool ReadyToScrollToList;
     int IndexToScrollTo;
-    ToolbarItem bfg;
+    ToolbarItem clearButton;
 
     public event EventHandler<RoomMobile> RoomSelected;
     public event EventHandler<FMApp.Common.ViewModels.RoomMobileAndMapPos> PositionSelected;
     public event EventHandler<FloorInfo> FloorInfoSelected;
 
-    public ToolbarItem ClearButton { get => bfg;
+    public ToolbarItem ClearButton { get => clearButton;
       set {
-        if (Equals(bfg, value)) return;
-        bfg = value;
+        if (Equals(clearButton, value)) return;
+        clearButton = value;
         OnPropertyChanged();
       }
     }
@@ -112,9 +112,9 @@ namespace FMApp.Common.Views
 
     void ViewModel_SelectFloorClicked(object sender, EventArgs e)
     {
-      var groupPage = new SelectFloorPage(ViewModel.BuildingMasterID, ViewModel.Floor?.MasterID, ViewModel.ViewMode != RoomListType.Drawing);
-      groupPage.FloorSelected += FloorSelected;
-      Navigation.PushPopupAsyncFixed(groupPage);
+      var floorPage = new SelectFloorPage(ViewModel.BuildingMasterID, ViewModel.Floor?.MasterID, ViewModel.ViewMode != RoomListType.Drawing);
+      floorPage.FloorSelected += FloorSelected;
+      Navigation.PushPopupAsyncFixed(floorPage);
     }
 
     void ViewTypeSegmentedControl_ValueChanged(object sender, EventArgs e)
@@ -243,9 +243,9 @@ namespace FMApp.Common.Views
       // listeners, but it is not saved as the last used room.
       if (room != null)
       {
-        var Cache = FM.Common.Caching.UserCache.Instance;
-        Cache.Config.LastUsedRoomMasterID = room.MasterID;
-        Cache.Config.Save();
+        var cache = FM.Common.Caching.UserCache.Instance;
+        cache.Config.LastUsedRoomMasterID = room.MasterID;
+        cache.Config.Save();
       }
       RoomSelected?.Invoke(this, room);
     }

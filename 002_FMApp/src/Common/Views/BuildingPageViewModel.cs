@@ -26,13 +26,13 @@ namespace Common.Views
         private string amountOfOverdue = "0";
         private string amountOfAssets = "0";
         private string photoUrl = "";
-        private List<ExtendedMobileContactPerson> supplier;
-        private List<ExtendedMobileContactPerson> contactPerson;
+        private List<ExtendedMobileContactPerson> suppliers;
+        private List<ExtendedMobileContactPerson> contactPersons;
         private bool containsDrawings = false;
 
         private List<DrawingInfo> drawingInfos = new List<DrawingInfo>();
 
-        private ICommand clickedCommand;
+        private ICommand contactClickedCommand;
         private ICommand onWorkOrderTeamInboxCommand;
         private ICommand onTicketTeamInboxCommand;
         private ICommand onOverdueCommand;
@@ -112,7 +112,7 @@ namespace Common.Views
                     // The server reply gives master ids only; contacts and suppliers are then
                     // resolved from the local contact cache, so ids not cached there are not
                     // shown.
-                    BuildingPageInfo buildingInfo = await ((MobilePMServiceClient)WS.S).GetBuildingPageInfoAsync(SelectedBuilding.MasterID);
+                    BuildingPageInfo buildingInfo = await WS.S.GetBuildingPageInfoAsync(SelectedBuilding.MasterID);
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         ContactPersons = UserCache.Instance.ContactPersonCache.GetContactPersonsForBuilding(buildingInfo.RelatedContactPersonMasterIDs);
@@ -161,11 +161,11 @@ namespace Common.Views
 
         public ICommand ContactClickedCommand
         {
-            get => clickedCommand;
+            get => contactClickedCommand;
             set
             {
-                if (Equals(clickedCommand, value)) return;
-                clickedCommand = value;
+                if (Equals(contactClickedCommand, value)) return;
+                contactClickedCommand = value;
                 OnPropertyChanged(nameof(ContactClickedCommand));
             }
         }
@@ -264,22 +264,22 @@ namespace Common.Views
 
         public List<ExtendedMobileContactPerson> Suppliers
         {
-            get => supplier;
+            get => suppliers;
             set
             {
-                if (Equals(supplier, value)) return;
-                supplier = value;
+                if (Equals(suppliers, value)) return;
+                suppliers = value;
                 OnPropertyChanged(nameof(Suppliers));
             }
         }
 
         public List<ExtendedMobileContactPerson> ContactPersons
         {
-            get => contactPerson;
+            get => contactPersons;
             set
             {
-                if (Equals(contactPerson, value)) return;
-                contactPerson = value;
+                if (Equals(contactPersons, value)) return;
+                contactPersons = value;
                 OnPropertyChanged(nameof(ContactPersons));
             }
         }
