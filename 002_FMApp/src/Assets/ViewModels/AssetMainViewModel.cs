@@ -26,8 +26,8 @@ namespace FMApp.Assets.ViewModels
 	public class AssetMainViewModel : ViewModelBase
 	{
 		// Commands
-		ICommand _NewWorkOrderCommand = new Command(() => { });
-		public ICommand NewWorkOrderCommand { get => _NewWorkOrderCommand; private set { if (Equals(_NewWorkOrderCommand, value)) { return; } _NewWorkOrderCommand = value; OnPropertyChanged(); } }
+		ICommand _NewAssetCommand = new Command(() => { });
+		public ICommand NewAssetCommand { get => _NewAssetCommand; private set { if (Equals(_NewAssetCommand, value)) { return; } _NewAssetCommand = value; OnPropertyChanged(); } }
 		ICommand _QrCodeClickedCommand;
 		public ICommand QrCodeClickedCommand { get => _QrCodeClickedCommand; private set { if (Equals(_QrCodeClickedCommand, value)) { return; } _QrCodeClickedCommand = value; OnPropertyChanged(); } }
 
@@ -165,7 +165,7 @@ namespace FMApp.Assets.ViewModels
 			PageTitle = L.T("Assets");
 			PullToRefreshCommand = new Command(PullToRefresh);
 			RefreshCommand = new Command(() => Update());
-			NewWorkOrderCommand = new Command(() => NewAsset?.Invoke(this, EventArgs.Empty));
+			NewAssetCommand = new Command(() => NewAsset?.Invoke(this, EventArgs.Empty));
 			QrCodeClickedCommand = new Command(() => QrCodeClicked?.Invoke(this, EventArgs.Empty));
 
 			Outbox.Changed += OutboxChanged;
