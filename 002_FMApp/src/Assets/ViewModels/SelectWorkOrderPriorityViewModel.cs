@@ -32,14 +32,13 @@ namespace FMApp.Assets.ViewModels
         public event EventHandler SaveClicked;
 
         /// <summary>
-        /// The parameter holds priorities despite its name; an empty list starts with nothing
-        /// selected.
+        /// The priorities are copied in; an empty list starts with nothing selected.
         /// </summary>
-        public SelectWorkOrderPriorityViewModel(List<WorkOrderPriorityEnum> currentSelectedDisciplinesMasterIDs)
+        public SelectWorkOrderPriorityViewModel(List<WorkOrderPriorityEnum> currentSelectedPriorities)
         {
-            if (currentSelectedDisciplinesMasterIDs.Count > 0)
+            if (currentSelectedPriorities.Count > 0)
             {
-                SelectedPriorities.AddRange(currentSelectedDisciplinesMasterIDs);
+                SelectedPriorities.AddRange(currentSelectedPriorities);
             }
 
             PageTitle = T("Select priority to filter");
@@ -51,13 +50,13 @@ namespace FMApp.Assets.ViewModels
         /// Adding twice or removing an absent priority leaves the list unchanged, so it never holds
         /// duplicates.
         /// </summary>
-        public void UpdateSelection(WorkOrderPriorityEnum status, bool include)
+        public void UpdateSelection(WorkOrderPriorityEnum priority, bool include)
         {
-            if (include && !this.SelectedPriorities.Contains(status))
-                this.SelectedPriorities.Add(status);
+            if (include && !this.SelectedPriorities.Contains(priority))
+                this.SelectedPriorities.Add(priority);
 
-            if (!include && this.SelectedPriorities.Contains(status))
-                this.SelectedPriorities.Remove(status);
+            if (!include && this.SelectedPriorities.Contains(priority))
+                this.SelectedPriorities.Remove(priority);
         }
     }
 }
