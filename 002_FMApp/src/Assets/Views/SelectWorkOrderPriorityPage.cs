@@ -13,7 +13,7 @@ namespace FMApp.Assets.Views
 	public partial class SelectWorkOrderPriorityPage : ContentPage
 	{
 		SelectWorkOrderPriorityViewModel ViewModel;
-		List<WorkOrderPriorityEnum> SelectedPriorityes;
+		List<WorkOrderPriorityEnum> SelectedPriorities;
 
 		public event EventHandler<List<WorkOrderPriorityEnum>> ItemsSelected;
 
@@ -21,10 +21,10 @@ namespace FMApp.Assets.Views
 		/// Page that ticks work-order priorities. Save raises ItemsSelected with the view model's
 		/// list.
 		/// </summary>
-		public SelectWorkOrderPriorityPage (List<WorkOrderPriorityEnum> selectedWorkOrderPriorityPriorityes)
+		public SelectWorkOrderPriorityPage (List<WorkOrderPriorityEnum> selectedPriorities)
 		{
-			SelectedPriorityes = selectedWorkOrderPriorityPriorityes;
-			ViewModel = new SelectWorkOrderPriorityViewModel(selectedWorkOrderPriorityPriorityes);
+			SelectedPriorities = selectedPriorities;
+			ViewModel = new SelectWorkOrderPriorityViewModel(selectedPriorities);
 			ViewModel.SaveClicked += ViewModel_SaveClicked;
 			BindingContext = ViewModel;
 			InitializeComponent ();
@@ -55,7 +55,7 @@ namespace FMApp.Assets.Views
 					var entry = new BoolFormEntry
 					{
 						Label = WorkOrderUtilities.PriorityToString(Priority),
-						Value = SelectedPriorityes.Contains(Priority)
+						Value = SelectedPriorities.Contains(Priority)
 					};
 
 					// Each handler captures its own loop priority, so a toggle updates the right
