@@ -20,15 +20,15 @@ namespace FMApp.Assets.Views
 
         public event EventHandler<List<WorkOrderStatusEnum>> ItemsSelected;
 
-        public SelectWorkOrderStatusPage (List<WorkOrderStatusEnum> selectedWorkOrderStatusStatuses, ViewContentTypeEnum workOrderFolderType)
+        public SelectWorkOrderStatusPage (List<WorkOrderStatusEnum> selectedStatuses, ViewContentTypeEnum workOrderFolderType)
 		{
             // This list only sets each entry's initial tick. Later changes go to the view model,
             // not to this list.
-            this.SelectedStatuses = selectedWorkOrderStatusStatuses;
+            this.SelectedStatuses = selectedStatuses;
 
             // The view model must exist and be set as BindingContext before InitializeComponent,
             // so the XAML bindings for PageTitle and SaveCommand resolve when the page loads.
-            this.ViewModel = new SelectWorkOrderStatusViewModel(selectedWorkOrderStatusStatuses, workOrderFolderType);
+            this.ViewModel = new SelectWorkOrderStatusViewModel(selectedStatuses, workOrderFolderType);
             this.ViewModel.SaveClicked += ViewModel_SaveClicked;
             this.BindingContext = this.ViewModel;
 
