@@ -49,15 +49,15 @@ namespace FMApp.Assets.Views
 
         private void SetupUI()
         {
-            var WorkOrderStatus = this.GetValidStatuses();
+            var statuses = this.GetValidStatuses();
 
             // The form section and its entries are built and assigned to EditView on the main
             // thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                var FormSection = new FormSection();
+                var statusSection = new FormSection();
 
-                foreach (var status in WorkOrderStatus)
+                foreach (var status in statuses)
                 {
                     var entry = new BoolFormEntry()
                     {
@@ -69,10 +69,10 @@ namespace FMApp.Assets.Views
                     // own status rather than the last one.
                     entry.ValueChanged += (sender, selected) => Selection_Changed(entry, selected, status);
 
-                    FormSection.Children.Add(entry);
+                    statusSection.Children.Add(entry);
                 }
 
-                this.EditView.Items = new List<FormSection> { FormSection };
+                this.EditView.Items = new List<FormSection> { statusSection };
             });
 
             // On iOS the icon is removed, so the Save toolbar item shows its translated text.
