@@ -44,11 +44,11 @@ namespace FMApp.Assets.Views
 		{
 			// Only these three priorities are offered, in this order. Preselected values outside
 			// them get no row.
-			var WorkOrderPriority = new List<WorkOrderPriorityEnum>{WorkOrderPriorityEnum.NUMBER1, WorkOrderPriorityEnum.NUMBER2, WorkOrderPriorityEnum.NUMBER3};
+			var priorities = new List<WorkOrderPriorityEnum>{WorkOrderPriorityEnum.NUMBER1, WorkOrderPriorityEnum.NUMBER2, WorkOrderPriorityEnum.NUMBER3};
 			Device.BeginInvokeOnMainThread (() => {
 				var PrioritySection = new FormSection ();
 
-				foreach (WorkOrderPriorityEnum Priority in WorkOrderPriority)
+				foreach (WorkOrderPriorityEnum Priority in priorities)
 				{
 					// A row starts ticked when its priority is in the list passed to the
 					// constructor.
