@@ -46,8 +46,8 @@ namespace FMApp.Assets.Views
             // Selection is also set to null on appearing, so null must be skipped here.
             if (AssetView.SelectedItem != null)
             {
-                var surveyListItem = AssetView.SelectedItem as AssetListItem;
-                await Navigation.PushAsyncFixed(new AssetReportPage(surveyListItem.MasterID, surveyListItem.Name));
+                var assetListItem = AssetView.SelectedItem as AssetListItem;
+                await Navigation.PushAsyncFixed(new AssetReportPage(assetListItem.MasterID, assetListItem.Name));
             }
         }
 
