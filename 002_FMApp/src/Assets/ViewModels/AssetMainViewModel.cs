@@ -217,19 +217,19 @@ namespace FMApp.Assets.ViewModels
 				FM.Common.Caching.UserCache.Instance.Config.LastUsedBuildingMasterID = buildingMasterId;
 				UserCache.Instance.Config.Save();
 			}
-			int buildingMasterId2 = buildingMasterId > 0 ? buildingMasterId : FilterBuildingMasterId;
-			int roomMasterId2 = roomMasterId > 0 ? roomMasterId : 0;
+			int newBuildingMasterId = buildingMasterId > 0 ? buildingMasterId : FilterBuildingMasterId;
+			int newRoomMasterId = roomMasterId > 0 ? roomMasterId : 0;
 			// Computed before the setters run, since they update the values it compares against.
-			bool changed = buildingMasterId2 != FilterBuildingMasterId || roomMasterId2 != FilterRoomMasterId;
-			FilterBuildingMasterId = buildingMasterId2;
+			bool changed = newBuildingMasterId != FilterBuildingMasterId || newRoomMasterId != FilterRoomMasterId;
+			FilterBuildingMasterId = newBuildingMasterId;
 			// Setting -1 first forces the room setter past its equality check, so room name and
 			// floor are recomputed even when the id is unchanged.
 			FilterRoomMasterId = -1;
-			FilterRoomMasterId = roomMasterId2;
+			FilterRoomMasterId = newRoomMasterId;
 			if (String.IsNullOrEmpty(FilterBuildingName))
 			{
 				// Uses the resolved id, so a kept current building (argument 0) is looked up as well.
-				var building = BuildingCache.Instance.GetBuilding(buildingMasterId2);
+				var building = BuildingCache.Instance.GetBuilding(newBuildingMasterId);
 				if (building != null)
 				{
 					FilterBuildingName = building.Name;
