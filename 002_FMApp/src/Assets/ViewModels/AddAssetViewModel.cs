@@ -765,7 +765,7 @@ namespace FMApp.Assets.ViewModels
             waitingForRoom = false;
         }
 
-        public AddAssetViewModel(AssetMobile asset, bool isNewWorkOrder)
+        public AddAssetViewModel(AssetMobile asset, bool isNewAsset)
         {
             // Serializing and deserializing gives an independent deep copy. Edits stay off the
             // caller's asset until sent.
@@ -778,14 +778,14 @@ namespace FMApp.Assets.ViewModels
             Photos = new ObservableCollection<PhotoFile>();
             SendCommand = new Command(Send);
             DeleteCommand = new Command(() => { DeleteClicked?.Invoke(this, EventArgs.Empty); });
-            PageTitle = isNewWorkOrder ? L.T("Create asset") : L.T("Edit asset");
+            PageTitle = isNewAsset ? L.T("Create asset") : L.T("Edit asset");
 
             // This runs last so the commands and photos exist before any setter raises change
             // events.
             SetMissingData();
         }
 
-        public AddAssetViewModel(AssetMobile asset, bool isNewWorkOrder, ViewReport report) : this(asset, isNewWorkOrder)
+        public AddAssetViewModel(AssetMobile asset, bool isNewAsset, ViewReport report) : this(asset, isNewAsset)
         {
             this.report = report;
         }
