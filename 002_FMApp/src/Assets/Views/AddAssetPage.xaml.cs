@@ -270,34 +270,34 @@ namespace FMApp.Assets.Views
                 // building takes priority over a map position.
                 if (ViewModel.Building == null)
                 {
-                    var stackLayout = new FormSection
+                    var gpsSection = new FormSection
                     {
                         Title = Language.Translate("Placement"),
                         UID = PlacementUID
                     };
-                    var childs = new List<FormEntry>();
-                    childs.Add(new NavigateFormEntry(ViewModel, "LotName")
+                    var gpsChildren = new List<FormEntry>();
+                    gpsChildren.Add(new NavigateFormEntry(ViewModel, "LotName")
                     {
                         Label = Language.Translate("GPS"),
                         Orientation = NavigateFormEntry.CellOrientation.Left,
                         Clicked = Map_Tapped,
                     });
-                    childs.Add(buildingButton);
-                    stackLayout.Children = childs;
-                    return stackLayout;
+                    gpsChildren.Add(buildingButton);
+                    gpsSection.Children = gpsChildren;
+                    return gpsSection;
                 }
             }
 
-            var outerstackLayout = new FormSection
+            var buildingSection = new FormSection
             {
                 Title = Language.Translate("Placement"),
                 UID = PlacementUID
             };
 
-            var outerchildren = new List<FormEntry>();
+            var buildingChildren = new List<FormEntry>();
 
             //building              
-            outerchildren.Add(new NavigateFormEntry(ViewModel, "BuildingName")
+            buildingChildren.Add(new NavigateFormEntry(ViewModel, "BuildingName")
             {
                 Label = Language.Translate("Building"),
                 Orientation = NavigateFormEntry.CellOrientation.Left,
@@ -305,18 +305,18 @@ namespace FMApp.Assets.Views
             });
 
             //room
-            outerchildren.Add(new NavigateFormEntry(ViewModel, "RoomName", allowEditProperty: "ShowRoom")
+            buildingChildren.Add(new NavigateFormEntry(ViewModel, "RoomName", allowEditProperty: "ShowRoom")
             {
                 Label = Language.Translate("Room"),
                 Orientation = NavigateFormEntry.CellOrientation.Left,
                 Clicked = Room_Tapped,
             });
 
-            outerchildren.Add(mapButton);
+            buildingChildren.Add(mapButton);
 
-            outerstackLayout.Children = outerchildren;
+            buildingSection.Children = buildingChildren;
 
-            return outerstackLayout;
+            return buildingSection;
         }
 
         async void Map_Tapped()
