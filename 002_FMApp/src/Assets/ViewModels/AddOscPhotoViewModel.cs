@@ -226,10 +226,8 @@ namespace FMApp.Assets.ViewModels
             // empty list if it is pressed first.
             Task.Factory.StartNew(async () =>
             {
-                // formats is unused. The field is replaced by the result, not merged into it.
-                var formats = supportedResolutions;
-                var result = await SharedOsc.GetFileFormatSupport();
-                supportedResolutions = result;
+                // The field is replaced by the result, not merged into it.
+                supportedResolutions = await SharedOsc.GetFileFormatSupport();
             });
         }
 

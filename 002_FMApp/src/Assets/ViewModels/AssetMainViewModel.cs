@@ -150,8 +150,7 @@ namespace FMApp.Assets.ViewModels
 			{
 				try
 				{
-					int value = Outbox.GetAllActionsCount();
-					return value.ToString();
+					return Outbox.GetAllActionsCount().ToString();
 				}
 				catch (Exception)
 				{

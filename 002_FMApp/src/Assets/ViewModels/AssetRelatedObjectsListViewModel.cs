@@ -142,8 +142,7 @@ namespace FMApp.Assets.ViewModels
 		/// </summary>
 		void UpdateStatus()
 		{
-			var status = "No work orders";
-			UpdateNoDataWithDefaultBehaviour(Cache, status, "", true);
+			UpdateNoDataWithDefaultBehaviour(Cache, "No work orders", "", true);
 		}
 	}
 }

@@ -390,8 +390,7 @@ namespace FMApp.Assets.ViewModels
         /// </summary>
         private void AssetDeleteCompleted(object sender, EventArgs e)
         {
-            var addAssetPage = sender as AddAssetPage;
-            addAssetPage.DeleteCompleted -= AssetDeleteCompleted;
+            (sender as AddAssetPage).DeleteCompleted -= AssetDeleteCompleted;
 
             // back out of detail page
             AssetDeleted?.Invoke(this, EventArgs.Empty);

@@ -415,12 +415,10 @@ namespace FMApp.Assets.Views
 
         public ProductFilter CreateFilterForFolder(string classificationCode)
         {
-            var filter = new ProductFilter()
+            return new ProductFilter()
             {
                 ClassificationCode = classificationCode,
             };
-
-            return filter;
         }
 
         public FormSection GetWarrantyItems()

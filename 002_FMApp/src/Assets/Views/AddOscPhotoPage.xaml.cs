@@ -229,8 +229,7 @@ namespace FMApp.Assets.Views
 			{
 				// The user confirmed, so the phone's WiFi settings are opened to join the camera's
 				// network.
-				var client = DependencyService.Get<NetworkClient>();
-				client.GoToWifiActivity();
+				DependencyService.Get<NetworkClient>().GoToWifiActivity();
 			}
 		}
 	}

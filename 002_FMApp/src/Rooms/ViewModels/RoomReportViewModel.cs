@@ -101,9 +101,8 @@ namespace FMApp.Rooms.ViewModels
             this.DispatchReportReady(Cache.Report);
         }
 
-        public override void LineTapped(FMReportLine input)
+        public override void LineTapped(FMReportLine line)
         {
-            var line = input;
             switch(line.LineType)
             {
                 case ReportLineTypeEnum.URL_Lookup:
