@@ -95,7 +95,7 @@ namespace FMApp.Assets.Views
 
 		}
 
-		private async void ConnectionFailed(object sender, EventArgs eventArgs)
+		private void ConnectionFailed(object sender, EventArgs eventArgs)
 		{
 			Device.BeginInvokeOnMainThread(async () =>
 			{
