@@ -127,7 +127,7 @@ namespace FMApp.Assets.ViewModels
 			if (String.IsNullOrWhiteSpace(itemTitle))
 			{
 				itemTitle = L.T("<Name missing>");
-			};
+			}
 			// The classification name is appended in parentheses when known, e.g. "Pump
 			// (Ventilation)".
 			var classification = UserCache.Instance.AssetHierarchyCache.GetClassification(asset.ClassificationMasterID);

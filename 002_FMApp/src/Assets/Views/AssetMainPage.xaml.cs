@@ -276,7 +276,7 @@ namespace FMApp.Assets.Views
         {
             AddAssetPage page = new AddAssetPage(this.ViewModel.GetNewAsset(), true);
             page.AddAssetSent += AssetAdded;
-            await this.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(page)); ;
+            await this.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(page));
         }
 
         private void AssetAdded(object sender, EventArgs eventArgs)
