@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace FMApp.Assets.ViewModels
 {
-#pragma warning disable CS0693
     /// <summary>
     /// This view model drives one capture on a networked 360-degree camera: trigger, poll status,
     /// download, hand over the bytes. It also exposes the camera's resolutions.
@@ -334,7 +333,7 @@ namespace FMApp.Assets.ViewModels
                                 var result = status["results"];
 
                                 var url = result["fileUrl"] as JToken;
-                                fileUri = (url).Value<string>();
+                                fileUri = url.Value<string>();
 
                                 break;
                             }
