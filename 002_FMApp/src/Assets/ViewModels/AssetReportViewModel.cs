@@ -71,9 +71,9 @@ namespace FMApp.Assets.ViewModels
                 {
                     // The meter action needs the asset's classification to be found in the
                     // hierarchy and flagged as a meter.
-                    var c = HierarchyCache.Classifications.FirstOrDefault(x => x.MasterID == Asset.ClassificationMasterID);
+                    var classification = HierarchyCache.Classifications.FirstOrDefault(x => x.MasterID == Asset.ClassificationMasterID);
 
-                    if (c != null && c.IsMeter && UserCache.Instance.Settings.AllowAddReading)
+                    if (classification != null && classification.IsMeter && UserCache.Instance.Settings.AllowAddReading)
                     {
                         actionsList.Add(AssetMobileAction.AddEnergyMeasurement);
                     }
