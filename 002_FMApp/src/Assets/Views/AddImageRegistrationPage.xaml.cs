@@ -48,7 +48,7 @@ namespace FMApp.Assets.Views
 			if (Device.OS == TargetPlatform.iOS)
 			{
 				SendButton.Icon = null;
-				ToolbarItem ti = new ToolbarItem
+				ToolbarItem cancelButton = new ToolbarItem
 				{
 					Text = L.T("Cancel"),
 					Order = ToolbarItemOrder.Primary,
@@ -57,8 +57,8 @@ namespace FMApp.Assets.Views
 						Navigation.PopModalAsyncFixed();
 					}),
 				};
-				ti.SetIsLeftBarButton(true);
-				ToolbarItems.Add(ti);
+				cancelButton.SetIsLeftBarButton(true);
+				ToolbarItems.Add(cancelButton);
 			}
 		}
 
