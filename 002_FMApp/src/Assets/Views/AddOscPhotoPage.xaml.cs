@@ -210,11 +210,11 @@ namespace FMApp.Assets.Views
 			}
 
 			// "1920x1080" splits into width 1920 and height 1080.
-			var number = selected.Split('x');
+			var widthAndHeight = selected.Split('x');
 			ViewModel.SetFileFormats(new Resolution
 			{
-				Width = Int32.Parse(number[0]),
-				Height = Int32.Parse(number[1]),
+				Width = Int32.Parse(widthAndHeight[0]),
+				Height = Int32.Parse(widthAndHeight[1]),
 			});
 		}
 
