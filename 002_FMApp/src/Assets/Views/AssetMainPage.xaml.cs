@@ -193,11 +193,11 @@ namespace FMApp.Assets.Views
             this.Navigation.PushAsyncFixed(page);
         }
 
-        private void Room_Selected(object sender, RoomMobile r)
+        private void Room_Selected(object sender, RoomMobile room)
         {
             ((SelectRoomPage) sender).RoomSelected -= Room_Selected;
             // Only the room changes, and the building from the current filter is kept.
-            this.ViewModel.UpdatePlacement(roomMasterId: r.MasterID);
+            this.ViewModel.UpdatePlacement(roomMasterId: room.MasterID);
             Device.BeginInvokeOnMainThread(() => this.Navigation.PopAsyncFixed());
         }
 
