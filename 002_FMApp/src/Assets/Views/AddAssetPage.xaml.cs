@@ -669,8 +669,8 @@ namespace FMApp.Assets.Views
 
         void ViewModel_MissingFieldsHandler(object sender, List<string> missingFields)
         {
-            var message = global::Common.Utilities.Language.Translate("The following fields are required") + ":\n\n" + string.Join(", ", missingFields);
-            DisplayAlert(global::Common.Utilities.Language.Translate("Missing fields"), message, global::Common.Utilities.Language.Translate("OK"));
+            var message = Language.Translate("The following fields are required") + ":\n\n" + string.Join(", ", missingFields);
+            DisplayAlert(Language.Translate("Missing fields"), message, Language.Translate("OK"));
         }
     }
 }
