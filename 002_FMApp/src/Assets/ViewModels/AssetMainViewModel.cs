@@ -213,7 +213,7 @@ namespace FMApp.Assets.ViewModels
 			// Only a real building id is stored as last used and saved.
 			if (buildingMasterId > 0)
 			{
-				FM.Common.Caching.UserCache.Instance.Config.LastUsedBuildingMasterID = buildingMasterId;
+				UserCache.Instance.Config.LastUsedBuildingMasterID = buildingMasterId;
 				UserCache.Instance.Config.Save();
 			}
 			int newBuildingMasterId = buildingMasterId > 0 ? buildingMasterId : FilterBuildingMasterId;
@@ -282,7 +282,7 @@ namespace FMApp.Assets.ViewModels
 			if (IsBusy) { return; }
 			if (!minimal)
 			{
-				FM.Common.Caching.LayerFieldCache.Instance.Update();
+				LayerFieldCache.Instance.Update();
 				UserCache.Instance.AssetHierarchyCache.Update();
 			}
 			Cache.Update(loadFromCache);
