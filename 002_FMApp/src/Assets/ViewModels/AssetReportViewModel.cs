@@ -21,7 +21,6 @@ using Common.ViewModels;
 using FMApp.PreventiveMaintenance.ViewModels;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using OSTC = FM.Service.ObjectSearchTypeConstants;
 using FM.Common.ViewModels;
 
 namespace FMApp.Assets.ViewModels
