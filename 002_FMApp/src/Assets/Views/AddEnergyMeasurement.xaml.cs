@@ -43,7 +43,7 @@ namespace FMApp.Assets.Views
 
             // On iOS a text Cancel item on the left replaces the back affordance, and the Save
             // icon is dropped so that item shows as text.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 SendButton.Icon = null;
                 var cancelButton = new ToolbarItem()

@@ -161,7 +161,7 @@ namespace FMApp.Assets.Views
 		{
 			// Renderer visibility is only toggled on Android; other platforms go straight to the
 			// dispose step when hidden.
-			if (Device.RuntimePlatform == "Android")
+			if (Device.RuntimePlatform == Device.Android)
 			{
 				CameraView?.SetRendererVisibility(visible);
 				Device.BeginInvokeOnMainThread(() =>

@@ -76,7 +76,7 @@ namespace FMApp.Assets.Views
             });
 
             // On iOS the icon is removed, so the Save toolbar item shows its translated text.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 this.SaveButton.Icon = null;
             }
