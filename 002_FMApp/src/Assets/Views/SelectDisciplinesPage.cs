@@ -17,12 +17,12 @@ namespace FMApp.Assets.Views
 
 		public event EventHandler<List<int>> ItemsSelected;
 
-		public SelectDisciplinesPage (List<int> SelectedDisciplinesMasterIDs)
+		public SelectDisciplinesPage (List<int> selectedDisciplineMasterIDs)
 		{
 			// Page that ticks disciplines. Save raises ItemsSelected with the ID list the view
 			// model holds.
-			SelectedMasterIDs = SelectedDisciplinesMasterIDs;
-			ViewModel = new SelectDisciplinesViewModel(SelectedDisciplinesMasterIDs);
+			SelectedMasterIDs = selectedDisciplineMasterIDs;
+			ViewModel = new SelectDisciplinesViewModel(selectedDisciplineMasterIDs);
 			ViewModel.SaveClicked += ViewModel_SaveClicked;
 			BindingContext = ViewModel;
 			InitializeComponent ();
