@@ -48,7 +48,7 @@ namespace FMApp.Assets.ViewModels
 			// Cleared because the list is rebuilt synchronously from the outbox.
 			IsBusy = false;
 			// Replaces the whole collection on every outbox change instead of diffing.
-			Items = new ObservableCollection<OutboxItem>(Outbox.GetAllActions().Select((AssetAction x) => new OutboxItem(x)));
+			Items = new ObservableCollection<OutboxItem>(Outbox.GetAllActions().Select(x => new OutboxItem(x)));
 		}
 		void UpdateStatus() => UpdateNoDataWithDefaultBehaviour(Outbox, "The outbox is empty");
 		#region Refresh
