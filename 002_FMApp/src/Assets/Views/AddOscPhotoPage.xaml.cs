@@ -229,7 +229,8 @@ namespace FMApp.Assets.Views
 			{
 				// The user confirmed, so the phone's WiFi settings are opened to join the camera's
 				// network.
-				DependencyService.Get<NetworkClient>().GoToWifiActivity();
+				var client = DependencyService.Get<NetworkClient>();
+				client.GoToWifiActivity();
 			}
 		}
 	}
