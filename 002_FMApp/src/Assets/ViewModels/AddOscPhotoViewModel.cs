@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace FMApp.Assets.ViewModels
 {
-#pragma warning disable CS0693
     /// <summary>
     /// This view model drives one capture on a networked 360-degree camera: trigger, poll status,
     /// download, hand over the bytes. It also exposes the camera's resolutions.
@@ -226,10 +225,8 @@ namespace FMApp.Assets.ViewModels
             // empty list if it is pressed first.
             Task.Factory.StartNew(async () =>
             {
-                // formats is unused. The field is replaced by the result, not merged into it.
-                var formats = supportedResolutions;
-                var result = await SharedOsc.GetFileFormatSupport();
-                supportedResolutions = result;
+                // The field is replaced by the result, not merged into it.
+                supportedResolutions = await SharedOsc.GetFileFormatSupport();
             });
         }
 
@@ -336,7 +333,7 @@ namespace FMApp.Assets.ViewModels
                                 var result = status["results"];
 
                                 var url = result["fileUrl"] as JToken;
-                                fileUri = (url).Value<string>();
+                                fileUri = url.Value<string>();
 
                                 break;
                             }

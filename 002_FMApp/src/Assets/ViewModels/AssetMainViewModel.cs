@@ -26,8 +26,8 @@ namespace FMApp.Assets.ViewModels
 	public class AssetMainViewModel : ViewModelBase
 	{
 		// Commands
-		ICommand _NewWorkOrderCommand = new Command(() => { });
-		public ICommand NewWorkOrderCommand { get => _NewWorkOrderCommand; private set { if (Equals(_NewWorkOrderCommand, value)) { return; } _NewWorkOrderCommand = value; OnPropertyChanged(); } }
+		ICommand _NewAssetCommand = new Command(() => { });
+		public ICommand NewAssetCommand { get => _NewAssetCommand; private set { if (Equals(_NewAssetCommand, value)) { return; } _NewAssetCommand = value; OnPropertyChanged(); } }
 		ICommand _QrCodeClickedCommand;
 		public ICommand QrCodeClickedCommand { get => _QrCodeClickedCommand; private set { if (Equals(_QrCodeClickedCommand, value)) { return; } _QrCodeClickedCommand = value; OnPropertyChanged(); } }
 
@@ -150,8 +150,7 @@ namespace FMApp.Assets.ViewModels
 			{
 				try
 				{
-					int value = Outbox.GetAllActionsCount();
-					return value.ToString();
+					return Outbox.GetAllActionsCount().ToString();
 				}
 				catch (Exception)
 				{
@@ -165,7 +164,7 @@ namespace FMApp.Assets.ViewModels
 			PageTitle = L.T("Assets");
 			PullToRefreshCommand = new Command(PullToRefresh);
 			RefreshCommand = new Command(() => Update());
-			NewWorkOrderCommand = new Command(() => NewAsset?.Invoke(this, EventArgs.Empty));
+			NewAssetCommand = new Command(() => NewAsset?.Invoke(this, EventArgs.Empty));
 			QrCodeClickedCommand = new Command(() => QrCodeClicked?.Invoke(this, EventArgs.Empty));
 
 			Outbox.Changed += OutboxChanged;
@@ -214,22 +213,22 @@ namespace FMApp.Assets.ViewModels
 			// Only a real building id is stored as last used and saved.
 			if (buildingMasterId > 0)
 			{
-				FM.Common.Caching.UserCache.Instance.Config.LastUsedBuildingMasterID = buildingMasterId;
+				UserCache.Instance.Config.LastUsedBuildingMasterID = buildingMasterId;
 				UserCache.Instance.Config.Save();
 			}
-			int buildingMasterId2 = buildingMasterId > 0 ? buildingMasterId : FilterBuildingMasterId;
-			int roomMasterId2 = roomMasterId > 0 ? roomMasterId : 0;
+			int newBuildingMasterId = buildingMasterId > 0 ? buildingMasterId : FilterBuildingMasterId;
+			int newRoomMasterId = roomMasterId > 0 ? roomMasterId : 0;
 			// Computed before the setters run, since they update the values it compares against.
-			bool changed = buildingMasterId2 != FilterBuildingMasterId || roomMasterId2 != FilterRoomMasterId;
-			FilterBuildingMasterId = buildingMasterId2;
+			bool changed = newBuildingMasterId != FilterBuildingMasterId || newRoomMasterId != FilterRoomMasterId;
+			FilterBuildingMasterId = newBuildingMasterId;
 			// Setting -1 first forces the room setter past its equality check, so room name and
 			// floor are recomputed even when the id is unchanged.
 			FilterRoomMasterId = -1;
-			FilterRoomMasterId = roomMasterId2;
+			FilterRoomMasterId = newRoomMasterId;
 			if (String.IsNullOrEmpty(FilterBuildingName))
 			{
 				// Uses the resolved id, so a kept current building (argument 0) is looked up as well.
-				var building = BuildingCache.Instance.GetBuilding(buildingMasterId2);
+				var building = BuildingCache.Instance.GetBuilding(newBuildingMasterId);
 				if (building != null)
 				{
 					FilterBuildingName = building.Name;
@@ -283,7 +282,7 @@ namespace FMApp.Assets.ViewModels
 			if (IsBusy) { return; }
 			if (!minimal)
 			{
-				FM.Common.Caching.LayerFieldCache.Instance.Update();
+				LayerFieldCache.Instance.Update();
 				UserCache.Instance.AssetHierarchyCache.Update();
 			}
 			Cache.Update(loadFromCache);

@@ -21,7 +21,6 @@ using Common.ViewModels;
 using FMApp.PreventiveMaintenance.ViewModels;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using OSTC = FM.Service.ObjectSearchTypeConstants;
 using FM.Common.ViewModels;
 
 namespace FMApp.Assets.ViewModels
@@ -71,9 +70,9 @@ namespace FMApp.Assets.ViewModels
                 {
                     // The meter action needs the asset's classification to be found in the
                     // hierarchy and flagged as a meter.
-                    var c = HierarchyCache.Classifications.FirstOrDefault(x => x.MasterID == Asset.ClassificationMasterID);
+                    var classification = HierarchyCache.Classifications.FirstOrDefault(x => x.MasterID == Asset.ClassificationMasterID);
 
-                    if (c != null && c.IsMeter && UserCache.Instance.Settings.AllowAddReading)
+                    if (classification != null && classification.IsMeter && UserCache.Instance.Settings.AllowAddReading)
                     {
                         actionsList.Add(AssetMobileAction.AddEnergyMeasurement);
                     }
@@ -390,8 +389,7 @@ namespace FMApp.Assets.ViewModels
         /// </summary>
         private void AssetDeleteCompleted(object sender, EventArgs e)
         {
-            var addAssetPage = sender as AddAssetPage;
-            addAssetPage.DeleteCompleted -= AssetDeleteCompleted;
+            (sender as AddAssetPage).DeleteCompleted -= AssetDeleteCompleted;
 
             // back out of detail page
             AssetDeleted?.Invoke(this, EventArgs.Empty);

@@ -95,7 +95,7 @@ namespace FMApp.Assets.Views
 
 		}
 
-		private async void ConnectionFailed(object sender, EventArgs eventArgs)
+		private void ConnectionFailed(object sender, EventArgs eventArgs)
 		{
 			Device.BeginInvokeOnMainThread(async () =>
 			{
@@ -161,7 +161,7 @@ namespace FMApp.Assets.Views
 		{
 			// Renderer visibility is only toggled on Android; other platforms go straight to the
 			// dispose step when hidden.
-			if (Device.RuntimePlatform == "Android")
+			if (Device.RuntimePlatform == Device.Android)
 			{
 				CameraView?.SetRendererVisibility(visible);
 				Device.BeginInvokeOnMainThread(() =>
@@ -210,11 +210,11 @@ namespace FMApp.Assets.Views
 			}
 
 			// "1920x1080" splits into width 1920 and height 1080.
-			var number = selected.Split('x');
+			var widthAndHeight = selected.Split('x');
 			ViewModel.SetFileFormats(new Resolution
 			{
-				Width = Int32.Parse(number[0]),
-				Height = Int32.Parse(number[1]),
+				Width = Int32.Parse(widthAndHeight[0]),
+				Height = Int32.Parse(widthAndHeight[1]),
 			});
 		}
 

@@ -193,11 +193,11 @@ namespace FMApp.Assets.Views
             this.Navigation.PushAsyncFixed(page);
         }
 
-        private void Room_Selected(object sender, RoomMobile r)
+        private void Room_Selected(object sender, RoomMobile room)
         {
             ((SelectRoomPage) sender).RoomSelected -= Room_Selected;
             // Only the room changes, and the building from the current filter is kept.
-            this.ViewModel.UpdatePlacement(roomMasterId: r.MasterID);
+            this.ViewModel.UpdatePlacement(roomMasterId: room.MasterID);
             Device.BeginInvokeOnMainThread(() => this.Navigation.PopAsyncFixed());
         }
 
@@ -276,7 +276,7 @@ namespace FMApp.Assets.Views
         {
             AddAssetPage page = new AddAssetPage(this.ViewModel.GetNewAsset(), true);
             page.AddAssetSent += AssetAdded;
-            await this.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(page)); ;
+            await this.Navigation.PushModalAsyncFixed(new ExtendedNavigationPage(page));
         }
 
         private void AssetAdded(object sender, EventArgs eventArgs)

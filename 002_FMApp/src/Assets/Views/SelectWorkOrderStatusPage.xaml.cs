@@ -20,15 +20,15 @@ namespace FMApp.Assets.Views
 
         public event EventHandler<List<WorkOrderStatusEnum>> ItemsSelected;
 
-        public SelectWorkOrderStatusPage (List<WorkOrderStatusEnum> selectedWorkOrderStatusStatuses, ViewContentTypeEnum workOrderFolderType)
+        public SelectWorkOrderStatusPage (List<WorkOrderStatusEnum> selectedStatuses, ViewContentTypeEnum workOrderFolderType)
 		{
             // This list only sets each entry's initial tick. Later changes go to the view model,
             // not to this list.
-            this.SelectedStatuses = selectedWorkOrderStatusStatuses;
+            this.SelectedStatuses = selectedStatuses;
 
             // The view model must exist and be set as BindingContext before InitializeComponent,
             // so the XAML bindings for PageTitle and SaveCommand resolve when the page loads.
-            this.ViewModel = new SelectWorkOrderStatusViewModel(selectedWorkOrderStatusStatuses, workOrderFolderType);
+            this.ViewModel = new SelectWorkOrderStatusViewModel(selectedStatuses, workOrderFolderType);
             this.ViewModel.SaveClicked += ViewModel_SaveClicked;
             this.BindingContext = this.ViewModel;
 
@@ -49,15 +49,15 @@ namespace FMApp.Assets.Views
 
         private void SetupUI()
         {
-            var WorkOrderStatus = this.GetValidStatuses();
+            var statuses = this.GetValidStatuses();
 
             // The form section and its entries are built and assigned to EditView on the main
             // thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                var FormSection = new FormSection();
+                var statusSection = new FormSection();
 
-                foreach (var status in WorkOrderStatus)
+                foreach (var status in statuses)
                 {
                     var entry = new BoolFormEntry()
                     {
@@ -69,14 +69,14 @@ namespace FMApp.Assets.Views
                     // own status rather than the last one.
                     entry.ValueChanged += (sender, selected) => Selection_Changed(entry, selected, status);
 
-                    FormSection.Children.Add(entry);
+                    statusSection.Children.Add(entry);
                 }
 
-                this.EditView.Items = new List<FormSection> { FormSection };
+                this.EditView.Items = new List<FormSection> { statusSection };
             });
 
             // On iOS the icon is removed, so the Save toolbar item shows its translated text.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 this.SaveButton.Icon = null;
             }
