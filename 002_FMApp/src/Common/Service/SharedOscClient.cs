@@ -126,8 +126,7 @@ namespace FMApp.Common.Service
             // Returns the body bytes whatever the status code.
             var result = await PerformPostRequest("osc/commands/execute", content);
 
-            var imageResult = await result.Content.ReadAsByteArrayAsync();
-            return imageResult;
+            return await result.Content.ReadAsByteArrayAsync();
         }
 
         public async Task<object> GetCommandProgress(string command)
@@ -171,16 +170,13 @@ namespace FMApp.Common.Service
             dynamic result = await ExecuteCommand("startSession");
             // Throws if the reply is the "error" string or has no results.sessionId, which Init's
             // handler catches.
-            string id = result["results"]["sessionId"];
-
-            return id;
+            return result["results"]["sessionId"];
         }
 
         public async Task<object> SetClientVersion(int version)
         {
 
-            var result = await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { clientVersion = version } });
-            return result;
+            return await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { clientVersion = version } });
         }
 
        
@@ -211,20 +207,19 @@ namespace FMApp.Common.Service
 
         public async Task<object> SetImageResolution(Resolution res)
         {
-            var re = await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { fileFormat = new { type = "jpeg", width = res.Width, height = res.Height } } });
-            return re;
+            return await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { fileFormat = new { type = "jpeg", width = res.Width, height = res.Height } } });
         }
 
         async void DisableShutterSound()
         {
             
-            var result = await ExecuteCommand("setOptions", new { options = new{ _shutterVolume = 0} });
+            await ExecuteCommand("setOptions", new { options = new{ _shutterVolume = 0} });
         }
 
         async void EnableShutterSound()
         {
 
-            var result = await ExecuteCommand("setOptions", new { options = new { _shutterVolume = 100 } });
+            await ExecuteCommand("setOptions", new { options = new { _shutterVolume = 100 } });
         }
 
         public async Task<int> GetClientVersion()
@@ -265,9 +260,7 @@ namespace FMApp.Common.Service
 
         public async Task<byte[]> DownloadFile(string fileUri)
         {
-            var imageResult = await Client.GetByteArrayAsync(fileUri);
-
-            return imageResult;
+            return await Client.GetByteArrayAsync(fileUri);
         }
 
         private bool disableSound = true;
