@@ -102,18 +102,18 @@ namespace FMApp.Common.Service
 
         public async Task<object> ExecuteCommand(string command, object inputParams = null)
         {
-            object s;
+            object body;
             if (inputParams == null)
             {
-                s = new { name = "camera." + command };
+                body = new { name = "camera." + command };
 
             }
             else
             {
-                s = new { name = "camera." + command, parameters = inputParams };
+                body = new { name = "camera." + command, parameters = inputParams };
             }
 
-            var result = await PerformPostRequest("osc/commands/execute", s);
+            var result = await PerformPostRequest("osc/commands/execute", body);
             if (result.IsSuccessStatusCode)
                 return JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync());
             else
@@ -190,10 +190,10 @@ namespace FMApp.Common.Service
         {
             // Reads width and height from each entry of results.options.fileFormatSupport; a reply
             // without that path throws here.
-            dynamic options2 = await ExecuteCommand("getOptions", new { optionNames = new string[] { "fileFormatSupport" } });
+            dynamic options = await ExecuteCommand("getOptions", new { optionNames = new string[] { "fileFormatSupport" } });
             var result = new List<Resolution>();
 
-            foreach (var fileFormat in options2["results"]["options"]["fileFormatSupport"])
+            foreach (var fileFormat in options["results"]["options"]["fileFormatSupport"])
             {
                 result.Add(new Resolution
                 {
