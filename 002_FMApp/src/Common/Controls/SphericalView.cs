@@ -211,7 +211,7 @@ namespace FMApp.Common.Controls
         }
         #endregion
 
-        #region Rendring
+        #region Rendering
         void OnDisplay(Rectangle rect)
         {
             if (Renderer == null || connectionFailed)

@@ -21,7 +21,7 @@ namespace FMApp.Common.Service
         public bool Initialized = false;
 
         /// <summary>
-        /// The camera's host:port on its Wi-Fi, from the FM_CAMERA setting (127.0.0.1:5082, the stand-in camera, when unset).
+        /// The camera's host:port on its Wi-Fi, from the FM_CAMERA setting (127.0.0.1:5082 when unset).
         /// </summary>
         public static string CameraAddress => Environment.GetEnvironmentVariable("FM_CAMERA") ?? "127.0.0.1:5082";
 

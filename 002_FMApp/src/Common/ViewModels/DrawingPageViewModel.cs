@@ -1372,9 +1372,8 @@ namespace FMApp.Common.ViewModels
             if (force || SelectedBuilding.MasterID != _Loaded3DBuilding || FreeModelData == null)
             {
                 // The building id is recorded before the asynchronous load completes. A second
-                // call for the same building during the load therefore takes neither branch while
-                // FreeModelData is still null... it takes the first branch again, because
-                // FreeModelData is still null.
+                // call for the same building during the load therefore takes the first branch
+                // again, because FreeModelData is still null.
                 _Loaded3DBuilding = SelectedBuilding.MasterID;
                 global::Common.BimEngine.Loader.Load(SelectedBuilding.BIM_BuildingBaseID, (lmd) =>
                 {
