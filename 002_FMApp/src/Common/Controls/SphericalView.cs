@@ -189,17 +189,17 @@ namespace FMApp.Common.Controls
             TexLoaded(stream, urls, 123456);
         }
 
-        void TexLoaded(Stream streams, List<string> urls, int hash)
+        void TexLoaded(Stream imageStream, List<string> urls, int hash)
         {
             var oldTexture = texture;
 
             // Null or streams under 10000 bytes are ignored, which keeps the previous texture and
             // leaves IsLoading unchanged.
-            if (streams == null || streams.Length < 10000)
+            if (imageStream == null || imageStream.Length < 10000)
                 return;
 
             // urls must hold at least one entry.
-            texture = Renderer.CreateTexture(streams, urls[0]);
+            texture = Renderer.CreateTexture(imageStream, urls[0]);
             IsLoading = false;
 
             TextureLoadedHandler?.Invoke(this, null);
@@ -335,7 +335,7 @@ namespace FMApp.Common.Controls
         /// </summary>
         void StreamThread(object o)
         {
-            var jpgTest = new List<byte>();
+            var jpegBytes = new List<byte>();
             var sequence = false;
             byte b = 0;
             running = true;
@@ -355,22 +355,22 @@ namespace FMApp.Common.Controls
                     {
                         if (a == 0xff && b == 0xd8)
                         {
-                            jpgTest.Add(a);
-                            jpgTest.Add(b);
+                            jpegBytes.Add(a);
+                            jpegBytes.Add(b);
                             sequence = true;
                         }
                     }
                     else
                     {
-                        jpgTest.Add(b);
+                        jpegBytes.Add(b);
 
                         // 0xFF 0xD9 closes the JPEG that began with 0xFF 0xD8. The bytes are
                         // copied before the list is cleared so currentImage does not change during
                         // the next read.
                         if (a == 0xff && b == 0xd9)
                         {
-                            currentImage = jpgTest.ToArray();
-                            jpgTest.Clear();
+                            currentImage = jpegBytes.ToArray();
+                            jpegBytes.Clear();
                             sequence = false;
                             // Set after currentImage so the display side only sees the flag once
                             // the frame is stored, and before the refresh that shows it.
@@ -383,7 +383,7 @@ namespace FMApp.Common.Controls
                 {
                     // Any read error ends the loop for good. Because streamLoaded stays true,
                     // OnDisplay does not reconnect.
-                    jpgTest.Clear();
+                    jpegBytes.Clear();
                     sequence = false;
                     newImage = false;
                     running = false;
@@ -406,20 +406,20 @@ namespace FMApp.Common.Controls
         protected override SizeRequest OnMeasure(double widthConstraint, double heightConstraint)
         {
             var availSize = Math.Min(widthConstraint, heightConstraint);
-            var requestr = base.OnMeasure(availSize, availSize);
+            var sizeRequest = base.OnMeasure(availSize, availSize);
 
             // In a bounded context the square takes the smaller constraint. Unbounded, the base
             // measurement is kept.
             if (!double.IsInfinity(availSize)) //if we are laying out in a sized context, fill it
             {
-                requestr.Request = new Size(availSize, availSize);
+                sizeRequest.Request = new Size(availSize, availSize);
             }
             else //if we are laying out in a WrapContent context, we provide the default request
             {
-                requestr.Request = new Size(requestr.Request.Width, requestr.Request.Height);
+                sizeRequest.Request = new Size(sizeRequest.Request.Width, sizeRequest.Request.Height);
             }
 
-            return requestr;
+            return sizeRequest;
         }
     }
 
