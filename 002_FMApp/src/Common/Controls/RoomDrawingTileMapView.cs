@@ -462,7 +462,7 @@ namespace FMApp.Common.Controls
 			// picked.
 			if (SelectablePosition)
 				SelectPosition(mapPos);
-            return null;;
+            return null;
 		}
 
 		/// <summary>
@@ -679,8 +679,7 @@ namespace FMApp.Common.Controls
 		{
 			lock (rendererView)
 			{
-				var overlayElement = BitmapOverlay;
-				overlayElement?.RemoveBitmap((int)type);
+				BitmapOverlay?.RemoveBitmap((int)type);
 			}
 		}
 

@@ -324,7 +324,7 @@ namespace FMApp.Common.Controls
             cancellationTokenSource = new CancellationTokenSource();
             // LongRunning gives the blocking read loop its own thread instead of holding a pool
             // thread.
-            var task = Task.Factory.StartNew(StreamThread, TaskCreationOptions.LongRunning, cancellationTokenSource.Token);
+            Task.Factory.StartNew(StreamThread, TaskCreationOptions.LongRunning, cancellationTokenSource.Token);
         }
 
         CancellationTokenSource cancellationTokenSource;
