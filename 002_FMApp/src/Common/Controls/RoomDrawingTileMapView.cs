@@ -780,12 +780,12 @@ namespace FMApp.Common.Controls
 		{
 			// The button is made square from the allocated width, and a corner radius of half the
 			// side draws it as a circle.
-			var diameterInInches = (int)(width > height ? width : Math.Min(height, width));
+			var diameter = (int)(width > height ? width : Math.Min(height, width));
 			
-			WidthRequest = diameterInInches;
-			HeightRequest = diameterInInches;
-			BorderRadius = (int)(diameterInInches/2);
-			base.OnSizeAllocated(diameterInInches, diameterInInches);
+			WidthRequest = diameter;
+			HeightRequest = diameter;
+			BorderRadius = diameter/2;
+			base.OnSizeAllocated(diameter, diameter);
 		}
 	}
 }
