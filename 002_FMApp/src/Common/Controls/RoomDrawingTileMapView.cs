@@ -29,8 +29,8 @@ namespace FMApp.Common.Controls
 		public EventHandler<DrawingInfo> MappingReceived;
 		public event EventHandler<byte[]> ScreenshotTaken;
 
-		Dictionary<OverlayElementBase, FM.Service.RoomPolygonMesh> overlayElementToRoom = new Dictionary<OverlayElementBase, FM.Service.RoomPolygonMesh>();
-		Dictionary<global::Common.Resources.ResourceManager.Type, global::Common.DependencyServices.Texture> textures = new Dictionary<global::Common.Resources.ResourceManager.Type, global::Common.DependencyServices.Texture>();
+		Dictionary<OverlayElementBase, RoomPolygonMesh> overlayElementToRoom = new Dictionary<OverlayElementBase, RoomPolygonMesh>();
+		Dictionary<ResourceManager.Type, Texture> textures = new Dictionary<ResourceManager.Type, Texture>();
 
 		const string SPOT_BITMAP = "Common.Resources.SpotTexture.png";        
 
@@ -641,7 +641,7 @@ namespace FMApp.Common.Controls
 		/// Builds a textured quad from two triangles over the square from -1 to 1. Each corner is
 		/// rotated by CameraAngle minus a quarter turn, scaled by clipsize and moved to position.
 		/// </summary>
-		void GenerateCamera(Float2 position, Float2 clipsize, List<global::Common.DependencyServices.Colored2DMeshBase> meshes)
+		void GenerateCamera(Float2 position, Float2 clipsize, List<Colored2DMeshBase> meshes)
 		{
 			var vertices = new Float2[6];
 			vertices[0] = vertices[3] = new Float2(-1, -1);
@@ -669,7 +669,7 @@ namespace FMApp.Common.Controls
 				TriangleVertices = vertices,
 				Texture = textures[ResourceManager.Type.Camera],
 				TextureCoords = textureCoords,
-				Topology = global::Common.DependencyServices.Colored2DMeshBase.PrimitiveTopology.TriangleList,
+				Topology = Colored2DMeshBase.PrimitiveTopology.TriangleList,
 				Color = 0xFFFFFFFF
 			};
 			meshes.Add(billboard);
