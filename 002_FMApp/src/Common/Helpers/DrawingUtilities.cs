@@ -152,9 +152,7 @@ namespace FMApp.Common.Helpers {
 		public static List<SignPosition> GetNearestRegistrations( List<SignPosition> signPositions, Calbedex.Shared.Geometry2D.Double2 tapPosition, Func<Calbedex.Shared.Geometry2D.Double2, Calbedex.Shared.Geometry2D.Double2> mapToCanvasSpace, double zoomLevel ) {
 			// Threshold is compared with squared canvas distances; at zoom 1 it is 3000 + 1250 =
 			// 4250, about 65 units.
-			var plus = 3000 + zoomLevel * 2 / 8 * 5000;
-
-			var minDistanceSQ = plus; //maximum distance (+1250 EXTRA when zoomfactor is 1)
+			var minDistanceSQ = 3000 + zoomLevel * 2 / 8 * 5000; //maximum distance (+1250 EXTRA when zoomfactor is 1)
 			if ( signPositions == null ) {
 				return new List<SignPosition>();
 			}

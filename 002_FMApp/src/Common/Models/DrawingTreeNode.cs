@@ -104,8 +104,7 @@ namespace FMApp.Common.Models
 						}
 						// Removes identical ranges, such as those from a word that appears twice
 						// in the search text.
-						ranges = ranges.Distinct().ToList();
-						return ranges;
+						return ranges.Distinct().ToList();
 				}
 
 				/// <summary>

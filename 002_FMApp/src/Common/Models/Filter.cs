@@ -72,8 +72,7 @@ namespace FMApp.Common.Models {
 
 		public bool IncludeItem( SignPosition item )
 		{
-			var p = new FilterItem( item );
-			return IncludeItem( p );
+			return IncludeItem( new FilterItem( item ) );
 		}
 
 		private bool IncludeItem( FilterItem item )
