@@ -111,9 +111,8 @@ namespace FMApp.Common.ViewModels
             DispatchReportReady(Cache.Report);
         }
 
-        public override void LineTapped(FMReportLine input)
+        public override void LineTapped(FMReportLine line)
         {
-            var line = input;
             switch (line.LineType)
             {
                 case ReportLineTypeEnum.Link:

@@ -287,8 +287,7 @@ namespace FMApp.Common.ViewModels
                         // matches ".pdf" anywhere in the text.
                         if (line.Value.Contains(".pdf"))
                         {
-                            LoadDrawingViewModel vm2 = new LoadDrawingViewModel();
-                            NavigateToPopup(new ActivityPopupPage(vm2));
+                            NavigateToPopup(new ActivityPopupPage(new LoadDrawingViewModel()));
 
                             // The popup shows progress, and it is closed in both the success and
                             // the failure callback.

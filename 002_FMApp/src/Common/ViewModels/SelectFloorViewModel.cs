@@ -66,10 +66,8 @@ namespace FMApp.Common.ViewModels
         void UpdateList()
         {
             // With no selectedMasterID, HasChecked is false and no tick mark is shown at all.
-            var items = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloorsForBuilding(BuildingMasterId)
-                .Select(x => FloorItem.From(x, selectedMasterID.HasValue, selectedMasterID == x.MasterID));
-
-            var itemList = items.ToList();
+            var itemList = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloorsForBuilding(BuildingMasterId)
+                .Select(x => FloorItem.From(x, selectedMasterID.HasValue, selectedMasterID == x.MasterID)).ToList();
 
             if (showAllFloors)
                 itemList.Add(EmptyItem);

@@ -231,8 +231,7 @@ namespace FMApp.Common.ViewModels
 										OnPropertyChanged(nameof(Floor));
 										// The first drawing becomes the current drawing, and
 										// setting it clears the selected position and room.
-										var drawingMasterId = value.DrawingMasterIds.First();
-										DrawingMasterID = drawingMasterId;
+										DrawingMasterID = value.DrawingMasterIds.First();
 										Cache.UpdatePlacement(BuildingMasterID, value.MasterID);
 										Cache.Update(true);
 										OnPropertyChanged(nameof(FloorName));

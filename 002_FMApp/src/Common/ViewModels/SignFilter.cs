@@ -17,8 +17,7 @@ namespace FMApp.Common.ViewModels
 
         public bool IncludeItem(SignPosition item)
         {
-            var filterItem = new FilterItem(item);
-            return IncludeItem(filterItem);
+            return IncludeItem(new FilterItem(item));
         }
 
         private bool IncludeItem(FilterItem item)
