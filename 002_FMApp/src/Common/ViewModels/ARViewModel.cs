@@ -521,7 +521,7 @@ namespace FMApp.Common.ViewModels
             Selection.ElementName = null;
             Selection.ElementExternalID = null;
 
-            ((FM.Service.MobilePMServiceClient)FM.Service.WS.S).BeginCheckBIMElementID(Selection.Building.BIM_BuildingBaseID, element, (Exception e, XElement x) =>
+            WS.S.BeginCheckBIMElementID(Selection.Building.BIM_BuildingBaseID, element, (Exception e, XElement x) =>
             {
             },
             (BIMCheckResult r) =>

@@ -136,8 +136,8 @@ namespace FMApp.Common.ViewModels
 								PositionSelected?.Invoke(this, new RoomMobileAndMapPos
 								{
 										RoomMobile = SelectedRoom,
-										MapX = (double)SelectedPosition.Value.X,
-										MapY = (double)SelectedPosition.Value.Y,
+										MapX = SelectedPosition.Value.X,
+										MapY = SelectedPosition.Value.Y,
 										DrawingMasterID = DrawingMasterID,
 										FloorMasterID = Floor?.MasterID ?? -1
 								});
