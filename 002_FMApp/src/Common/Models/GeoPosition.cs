@@ -101,7 +101,7 @@ namespace FMApp.Common.Models {
 			return (rad / Math.PI * 180.0);
 		}
 
-		public Plugin.Geolocator.Abstractions.Position ToXamarinPosition() {
+		public Position ToXamarinPosition() {
 			return new Position { Latitude = Latitude, Longitude = Longitude };
 		}
 	}

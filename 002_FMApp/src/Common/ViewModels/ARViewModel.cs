@@ -197,7 +197,7 @@ namespace FMApp.Common.ViewModels
         public string CloseIcon => ShowNoData ? "CloseBlack.png" : "CloseWhite.png";
 
         private ICommand _StopAligningCommand;
-        public System.Windows.Input.ICommand StopAligningCommand
+        public ICommand StopAligningCommand
         {
             get => _StopAligningCommand;
             private set
@@ -212,7 +212,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _RealigningCommand;
-        public System.Windows.Input.ICommand RealigningCommand
+        public ICommand RealigningCommand
         {
             get => _RealigningCommand;
             private set
@@ -227,7 +227,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _IncreaseOffsetCommand;
-        public System.Windows.Input.ICommand IncreaseOffsetCommand
+        public ICommand IncreaseOffsetCommand
         {
             get => _IncreaseOffsetCommand;
             private set
@@ -242,7 +242,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _DecreaseOffsetCommand;
-        public System.Windows.Input.ICommand DecreaseOffsetCommand
+        public ICommand DecreaseOffsetCommand
         {
             get => _DecreaseOffsetCommand;
             private set
@@ -257,7 +257,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _CloseCommand;
-        public System.Windows.Input.ICommand CloseCommand
+        public ICommand CloseCommand
         {
             get => _CloseCommand;
             private set
@@ -515,7 +515,7 @@ namespace FMApp.Common.ViewModels
         /// Resets the selection to the given element and asks the service for its BIM check result;
         /// the name and external ID are filled in only when the success callback runs.
         /// </summary>
-        public void GetElementName(int element, Action<string, FM.Service.AssetMobile, FM.Service.BIMElement> callback)
+        public void GetElementName(int element, Action<string, AssetMobile, BIMElement> callback)
         {
             Selection.ElementID = element;
             Selection.ElementName = null;

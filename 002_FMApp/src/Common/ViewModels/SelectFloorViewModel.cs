@@ -66,7 +66,7 @@ namespace FMApp.Common.ViewModels
         void UpdateList()
         {
             // With no selectedMasterID, HasChecked is false and no tick mark is shown at all.
-            var itemList = FM.Common.Caching.UserCache.Instance.FloorCache.GetFloorsForBuilding(BuildingMasterId)
+            var itemList = UserCache.Instance.FloorCache.GetFloorsForBuilding(BuildingMasterId)
                 .Select(x => FloorItem.From(x, selectedMasterID.HasValue, selectedMasterID == x.MasterID)).ToList();
 
             if (showAllFloors)
