@@ -126,7 +126,7 @@ namespace FMApp.Common.Helpers {
 			var coords = coordContainer.Attribute( "coords" ).Value.Split( ' ' ).Select( f => double.Parse( f, System.Globalization.CultureInfo.InvariantCulture ) ).ToList();
 			// Each index refers to a point pair, i.e. index 3 is the point from coords 6 and 7; an
 			// index past the point count throws.
-			var triangleIndicies = coordContainer.Attribute( "indices" ).Value.Split( ' ' ).Select( int.Parse ).ToList();
+			var triangleIndices = coordContainer.Attribute( "indices" ).Value.Split( ' ' ).Select( int.Parse ).ToList();
 
 			var worldCoords = new List<Calbedex.Shared.Geometry2D.Double2>();
 			// Transform all the points, RoomLocal -> World(Site) -> Screen(Floor view).
@@ -138,8 +138,8 @@ namespace FMApp.Common.Helpers {
 
 			// Use the triange indicies to build a list of points where some and very likely most are shared between triangles
 			var trianglePoints = new List<Calbedex.Shared.Geometry2D.Double2>();
-			for ( int trIndex = 0; trIndex < triangleIndicies.Count; trIndex++ ) {
-				var coordIndex = triangleIndicies[trIndex];
+			for ( int trIndex = 0; trIndex < triangleIndices.Count; trIndex++ ) {
+				var coordIndex = triangleIndices[trIndex];
 				var coord = worldCoords[coordIndex];
 				trianglePoints.Add( coord );
 			}

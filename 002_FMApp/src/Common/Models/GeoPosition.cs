@@ -27,9 +27,9 @@ namespace FMApp.Common.Models {
 		/// Any parse failure, including null input or a missing second part, leaves the position at
 		/// 0,0.
 		/// </summary>
-		public GeoPosition(string semiColorSepratedLatLong) {
+		public GeoPosition(string semiColonSeparatedLatLong) {
 			try {
-				var parts = semiColorSepratedLatLong.Split(new[] { geoPositionSeparator });
+				var parts = semiColonSeparatedLatLong.Split(new[] { geoPositionSeparator });
 
 				Latitude = Convert.ToDouble(parts[0], numberFormatProvider);
 				Longitude = Convert.ToDouble(parts[1], numberFormatProvider);
