@@ -150,35 +150,35 @@ namespace FMApp.Common.Models {
 		}
 
 		public override string ToString() {
-			string id = "";
+			string description = "";
 			// The returned type string is discarded, so the object type never appears in the text.
 			ObjectTypeHelper.GetStringForType(this.ObjectType);
 
 			if (WorkOrderPriority.Any()) {
-				id += " " + string.Join(", ", WorkOrderPriority.Select( WorkOrderUtilities.PriorityToString ).ToList());
+				description += " " + string.Join(", ", WorkOrderPriority.Select( WorkOrderUtilities.PriorityToString ).ToList());
 			}
 			if (WorkOrderStatus.Any()) {
-				id += " " + string.Join(", ", WorkOrderStatus.Select( WorkOrderUtilities.StatusToString ).ToList());
+				description += " " + string.Join(", ", WorkOrderStatus.Select( WorkOrderUtilities.StatusToString ).ToList());
 			}
 			if (!string.IsNullOrEmpty(SearchText)) {
-				id += " " + L.T("containing") + " '" + SearchText + "'";
+				description += " " + L.T("containing") + " '" + SearchText + "'";
 			}
 			if (WorkOrderDueFilter != WorkOrderDueFilterEnum.NoFilter) {
 				switch (WorkOrderDueFilter) {
-					case WorkOrderDueFilterEnum.NoFilter: { id += " " + L.T("All"); break; }
-					case WorkOrderDueFilterEnum.Overdue: { id += " " + L.T("Overdue"); break; }
-					case WorkOrderDueFilterEnum.DueToday: { id += " " + L.T("Today"); break; }
-					case WorkOrderDueFilterEnum.DueTommorow: { id += " " + L.T("Tomorrow"); break; }
-					case WorkOrderDueFilterEnum.ThisWeek: { id += " " + L.T("This week"); break; }
-					case WorkOrderDueFilterEnum.ThisMonth: { id += " " + L.T("This month"); break; }
-					default: { id += " "; break; }
+					case WorkOrderDueFilterEnum.NoFilter: { description += " " + L.T("All"); break; }
+					case WorkOrderDueFilterEnum.Overdue: { description += " " + L.T("Overdue"); break; }
+					case WorkOrderDueFilterEnum.DueToday: { description += " " + L.T("Today"); break; }
+					case WorkOrderDueFilterEnum.DueTommorow: { description += " " + L.T("Tomorrow"); break; }
+					case WorkOrderDueFilterEnum.ThisWeek: { description += " " + L.T("This week"); break; }
+					case WorkOrderDueFilterEnum.ThisMonth: { description += " " + L.T("This month"); break; }
+					default: { description += " "; break; }
 				}
 			}
 			if (Building != null) {
-				id += " " + Building.Name;
+				description += " " + Building.Name;
 			}
 
-			return id;
+			return description;
 		}
 
 	}
