@@ -18,7 +18,7 @@ namespace FMApp.Common.ViewModels
     public class FilterViewModel : ViewModelBase
     {
         private bool _showTypeSwitch;
-        private Filter _signFilter;
+        private Filter _filter;
         private FilterType _filterType;
         private string _filterStatus;
         private string _filterDeadline;
@@ -60,16 +60,16 @@ namespace FMApp.Common.ViewModels
         
         public Filter Filter
         {
-            get => _signFilter;
+            get => _filter;
             // Replacing the filter changes every value read through it, so a change is raised for
             // each of those properties. The display strings are not recomputed here and keep their
             // old text.
             private set
             {
-                if (Equals(_signFilter, value))
+                if (Equals(_filter, value))
                     return;
 
-                _signFilter = value;
+                _filter = value;
                 OnPropertyChanged(nameof(BuildingFilter));
                 OnPropertyChanged(nameof(StatusFilter));
                 OnPropertyChanged(nameof(DeadlineFilter));
@@ -214,9 +214,9 @@ namespace FMApp.Common.ViewModels
                     Filter.Disciplines = value;
                     // IDs with no matching cached discipline are kept in the filter but left out
                     // of the display text.
-                    List<DisciplineMobile> info = UserCache.Instance.AssetHierarchyCache.Disciplines.Where(d => value.Contains(d.MasterID)).ToList();
+                    List<DisciplineMobile> disciplines = UserCache.Instance.AssetHierarchyCache.Disciplines.Where(d => value.Contains(d.MasterID)).ToList();
 
-                    FilterDisciplines = string.Join(", ", info.Select(mobile => mobile.Name).ToList());
+                    FilterDisciplines = string.Join(", ", disciplines.Select(mobile => mobile.Name).ToList());
                     OnPropertyChanged(nameof(DisciplineFilter));
                 }
             }
