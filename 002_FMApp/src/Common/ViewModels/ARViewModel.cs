@@ -360,11 +360,11 @@ namespace FMApp.Common.ViewModels
         /// Maps an AR status to the page state. StatusMessage is cleared first, so a hint left over
         /// from an earlier status never shows with the new one.
         /// </summary>
-        public void SetARStatus(ARStatus message)
+        public void SetARStatus(ARStatus status)
         {
             StatusMessage = null;
 
-            switch (message)
+            switch (status)
             {
                 case ARStatus.Starting:
                     IsAligning = true;

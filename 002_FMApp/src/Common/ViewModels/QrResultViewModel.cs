@@ -16,10 +16,10 @@ namespace FMApp.Common.ViewModels
     /// </summary>
     public class QrResultViewModel : ViewModelBase
     {
-        public QrResultViewModel(HelpdeskObjectInfo obj)
+        public QrResultViewModel(HelpdeskObjectInfo helpdeskObject)
         {
             PageTitle = L.T("QR code info");
-            HelpdeskObject = obj;
+            HelpdeskObject = helpdeskObject;
             FormattedDescription = RpcUtilities.GetFormattedDescription(HelpdeskObject);
         }
 

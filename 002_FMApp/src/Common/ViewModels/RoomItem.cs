@@ -23,19 +23,19 @@ namespace FMApp.Common.ViewModels
 				/// <summary>
 				/// Copies only the listed fields; any other RoomMobile members keep their defaults.
 				/// </summary>
-				public static RoomItem From(RoomMobile b, bool @checked)
+				public static RoomItem From(RoomMobile room, bool @checked)
 				{
 						return new RoomItem
 						{
-								Name = b.Name,
-								RoomName = b.RoomName,
-								RoomNumber = b.RoomNumber,
-								AreaText = b.AreaText,
-								AssetCountText = b.AssetCountText,
-								CategoryText = b.CategoryText,
-								Color = b.Color,
-								FloorText = b.FloorText,
-								MasterID = b.MasterID,
+								Name = room.Name,
+								RoomName = room.RoomName,
+								RoomNumber = room.RoomNumber,
+								AreaText = room.AreaText,
+								AssetCountText = room.AssetCountText,
+								CategoryText = room.CategoryText,
+								Color = room.Color,
+								FloorText = room.FloorText,
+								MasterID = room.MasterID,
 								Checked = @checked,
 						};
 				}

@@ -157,17 +157,17 @@ namespace FMApp.Common.ViewModels
             }
         }
 
-        public static AssetListItem From(AssetItem e, bool @checked)
+        public static AssetListItem From(AssetItem asset, bool @checked)
         {
             return new AssetListItem()
             {
                 Checked = @checked,
-                Detail = e.Detail,
-                MasterID = e.MasterID,
-                Name = e.Name,
-                Placement = e.Placement,
-                Classification = e.Classification,
-                HelpdeskInfo = e.HelpdeskInfo,
+                Detail = asset.Detail,
+                MasterID = asset.MasterID,
+                Name = asset.Name,
+                Placement = asset.Placement,
+                Classification = asset.Classification,
+                HelpdeskInfo = asset.HelpdeskInfo,
             };
         }
     }

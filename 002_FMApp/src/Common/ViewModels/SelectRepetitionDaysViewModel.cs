@@ -19,11 +19,11 @@ namespace FMApp.Common.ViewModels
         /// Copies the given list, so toggles do not change the caller's list; null starts with no
         /// days.
         /// </summary>
-        public SelectRepetitionDaysViewModel(List<int> SelectedDays)
+        public SelectRepetitionDaysViewModel(List<int> selectedDays)
         {
-            if (SelectedDays != null)
+            if (selectedDays != null)
             {
-                this.SelectedDays.AddRange(SelectedDays);
+                this.SelectedDays.AddRange(selectedDays);
             }
 
             PageTitle = L.T("Select days");
