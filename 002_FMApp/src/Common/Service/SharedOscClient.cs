@@ -59,7 +59,7 @@ namespace FMApp.Common.Service
                     await Init();
                 }
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 // Any failure while probing, such as a timeout or a missing clientVersion field,
                 // is treated like version 0 and gets one retry through a new session; if that also
@@ -73,7 +73,7 @@ namespace FMApp.Common.Service
                     if (!await Init(false))
                         return false;
                 }
-                catch(Exception e2)
+                catch(Exception)
                 {
                     return false;
                 }
