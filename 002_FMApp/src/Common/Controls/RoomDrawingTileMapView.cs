@@ -407,7 +407,7 @@ namespace FMApp.Common.Controls
                 
 				positionOverlay = new BitmapOverlayElement(TileProvider, renderer);
 				AddOverlayElement(positionOverlay);
-				CurrentPositionBitmapTexture                  = this.renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(CURRENT_POSITION_BITMAP), CURRENT_POSITION_BITMAP);
+				CurrentPositionBitmapTexture = this.renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(CURRENT_POSITION_BITMAP), CURRENT_POSITION_BITMAP);
                 // A stored position is placed again only when positions can be picked.
                 if (SelectedPosition != null && SelectablePosition)
                 {
@@ -524,9 +524,9 @@ namespace FMApp.Common.Controls
 
 		void SelectRoom(PolygonOverlayElement element)
 		{
-			selectedRoom       = element;
+			selectedRoom = element;
 			selectedRoom.Color = 0x448DC63F;
-			selectedRoom.Visible                         = true;
+			selectedRoom.Visible = true;
 			RequestRefresh();
 		}
 
