@@ -94,11 +94,11 @@ namespace FMApp.Common.Models {
 		}
 
 		private static double Deg2Rad(double deg) {
-			return (deg * Math.PI / 180.0);
+			return deg * Math.PI / 180.0;
 		}
 
 		private static double Rad2Deg(double rad) {
-			return (rad / Math.PI * 180.0);
+			return rad / Math.PI * 180.0;
 		}
 
 		public Position ToXamarinPosition() {
