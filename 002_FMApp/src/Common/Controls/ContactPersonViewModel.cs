@@ -151,7 +151,7 @@ namespace FMApp.Common.Controls
                 ComplexParsePhonenumber(contactPerson.PhoneNumber);
                 if (PhoneNumbers.Count() > 0)
                 {
-                    contactPerson.PhoneNumber = PhoneNumbers.First().ToString();
+                    contactPerson.PhoneNumber = PhoneNumbers.First();
                 }
                 else
                 {
