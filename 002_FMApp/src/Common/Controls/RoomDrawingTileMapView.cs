@@ -29,8 +29,8 @@ namespace FMApp.Common.Controls
 		public EventHandler<DrawingInfo> MappingReceived;
 		public event EventHandler<byte[]> ScreenshotTaken;
 
-		Dictionary<OverlayElementBase, FM.Service.RoomPolygonMesh> overlayElementToRoom = new Dictionary<OverlayElementBase, FM.Service.RoomPolygonMesh>();
-		Dictionary<global::Common.Resources.ResourceManager.Type, global::Common.DependencyServices.Texture> textures = new Dictionary<global::Common.Resources.ResourceManager.Type, global::Common.DependencyServices.Texture>();
+		Dictionary<OverlayElementBase, RoomPolygonMesh> overlayElementToRoom = new Dictionary<OverlayElementBase, RoomPolygonMesh>();
+		Dictionary<ResourceManager.Type, Texture> textures = new Dictionary<ResourceManager.Type, Texture>();
 
 		const string SPOT_BITMAP = "Common.Resources.SpotTexture.png";        
 
@@ -407,7 +407,7 @@ namespace FMApp.Common.Controls
                 
 				positionOverlay = new BitmapOverlayElement(TileProvider, renderer);
 				AddOverlayElement(positionOverlay);
-				CurrentPositionBitmapTexture                  = this.renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(CURRENT_POSITION_BITMAP), CURRENT_POSITION_BITMAP);
+				CurrentPositionBitmapTexture = this.renderer.CreateTexture(BitmapFontLoader.GetEmbeddedResource(CURRENT_POSITION_BITMAP), CURRENT_POSITION_BITMAP);
                 // A stored position is placed again only when positions can be picked.
                 if (SelectedPosition != null && SelectablePosition)
                 {
@@ -462,7 +462,7 @@ namespace FMApp.Common.Controls
 			// picked.
 			if (SelectablePosition)
 				SelectPosition(mapPos);
-            return null;;
+            return null;
 		}
 
 		/// <summary>
@@ -524,9 +524,9 @@ namespace FMApp.Common.Controls
 
 		void SelectRoom(PolygonOverlayElement element)
 		{
-			selectedRoom       = element;
+			selectedRoom = element;
 			selectedRoom.Color = 0x448DC63F;
-			selectedRoom.Visible                         = true;
+			selectedRoom.Visible = true;
 			RequestRefresh();
 		}
 
@@ -641,7 +641,7 @@ namespace FMApp.Common.Controls
 		/// Builds a textured quad from two triangles over the square from -1 to 1. Each corner is
 		/// rotated by CameraAngle minus a quarter turn, scaled by clipsize and moved to position.
 		/// </summary>
-		void GenerateCamera(Float2 position, Float2 clipsize, List<global::Common.DependencyServices.Colored2DMeshBase> meshes)
+		void GenerateCamera(Float2 position, Float2 clipsize, List<Colored2DMeshBase> meshes)
 		{
 			var vertices = new Float2[6];
 			vertices[0] = vertices[3] = new Float2(-1, -1);
@@ -669,7 +669,7 @@ namespace FMApp.Common.Controls
 				TriangleVertices = vertices,
 				Texture = textures[ResourceManager.Type.Camera],
 				TextureCoords = textureCoords,
-				Topology = global::Common.DependencyServices.Colored2DMeshBase.PrimitiveTopology.TriangleList,
+				Topology = Colored2DMeshBase.PrimitiveTopology.TriangleList,
 				Color = 0xFFFFFFFF
 			};
 			meshes.Add(billboard);
@@ -679,8 +679,7 @@ namespace FMApp.Common.Controls
 		{
 			lock (rendererView)
 			{
-				var overlayElement = BitmapOverlay;
-				overlayElement?.RemoveBitmap((int)type);
+				BitmapOverlay?.RemoveBitmap((int)type);
 			}
 		}
 
@@ -781,12 +780,12 @@ namespace FMApp.Common.Controls
 		{
 			// The button is made square from the allocated width, and a corner radius of half the
 			// side draws it as a circle.
-			var diameterInInches = (int)(width > height ? width : Math.Min(height, width));
+			var diameter = (int)(width > height ? width : Math.Min(height, width));
 			
-			WidthRequest = diameterInInches;
-			HeightRequest = diameterInInches;
-			BorderRadius = (int)(diameterInInches/2);
-			base.OnSizeAllocated(diameterInInches, diameterInInches);
+			WidthRequest = diameter;
+			HeightRequest = diameter;
+			BorderRadius = diameter/2;
+			base.OnSizeAllocated(diameter, diameter);
 		}
 	}
 }

@@ -21,7 +21,7 @@ namespace FMApp.Common.Service
         public bool Initialized = false;
 
         /// <summary>
-        /// The camera's host:port on its Wi-Fi, from the FM_CAMERA setting (127.0.0.1:5082, the stand-in camera, when unset).
+        /// The camera's host:port on its Wi-Fi, from the FM_CAMERA setting (127.0.0.1:5082 when unset).
         /// </summary>
         public static string CameraAddress => Environment.GetEnvironmentVariable("FM_CAMERA") ?? "127.0.0.1:5082";
 
@@ -59,7 +59,7 @@ namespace FMApp.Common.Service
                     await Init();
                 }
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 // Any failure while probing, such as a timeout or a missing clientVersion field,
                 // is treated like version 0 and gets one retry through a new session; if that also
@@ -73,7 +73,7 @@ namespace FMApp.Common.Service
                     if (!await Init(false))
                         return false;
                 }
-                catch(Exception e2)
+                catch(Exception)
                 {
                     return false;
                 }
@@ -102,18 +102,18 @@ namespace FMApp.Common.Service
 
         public async Task<object> ExecuteCommand(string command, object inputParams = null)
         {
-            object s;
+            object body;
             if (inputParams == null)
             {
-                s = new { name = "camera." + command };
+                body = new { name = "camera." + command };
 
             }
             else
             {
-                s = new { name = "camera." + command, parameters = inputParams };
+                body = new { name = "camera." + command, parameters = inputParams };
             }
 
-            var result = await PerformPostRequest("osc/commands/execute", s);
+            var result = await PerformPostRequest("osc/commands/execute", body);
             if (result.IsSuccessStatusCode)
                 return JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync());
             else
@@ -126,8 +126,7 @@ namespace FMApp.Common.Service
             // Returns the body bytes whatever the status code.
             var result = await PerformPostRequest("osc/commands/execute", content);
 
-            var imageResult = await result.Content.ReadAsByteArrayAsync();
-            return imageResult;
+            return await result.Content.ReadAsByteArrayAsync();
         }
 
         public async Task<object> GetCommandProgress(string command)
@@ -171,16 +170,13 @@ namespace FMApp.Common.Service
             dynamic result = await ExecuteCommand("startSession");
             // Throws if the reply is the "error" string or has no results.sessionId, which Init's
             // handler catches.
-            string id = result["results"]["sessionId"];
-
-            return id;
+            return result["results"]["sessionId"];
         }
 
         public async Task<object> SetClientVersion(int version)
         {
 
-            var result = await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { clientVersion = version } });
-            return result;
+            return await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { clientVersion = version } });
         }
 
        
@@ -194,10 +190,10 @@ namespace FMApp.Common.Service
         {
             // Reads width and height from each entry of results.options.fileFormatSupport; a reply
             // without that path throws here.
-            dynamic options2 = await ExecuteCommand("getOptions", new { optionNames = new string[] { "fileFormatSupport" } });
+            dynamic options = await ExecuteCommand("getOptions", new { optionNames = new string[] { "fileFormatSupport" } });
             var result = new List<Resolution>();
 
-            foreach (var fileFormat in options2["results"]["options"]["fileFormatSupport"])
+            foreach (var fileFormat in options["results"]["options"]["fileFormatSupport"])
             {
                 result.Add(new Resolution
                 {
@@ -211,20 +207,19 @@ namespace FMApp.Common.Service
 
         public async Task<object> SetImageResolution(Resolution res)
         {
-            var re = await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { fileFormat = new { type = "jpeg", width = res.Width, height = res.Height } } });
-            return re;
+            return await ExecuteCommand("setOptions", new { sessionId = SessionId, options = new { fileFormat = new { type = "jpeg", width = res.Width, height = res.Height } } });
         }
 
         async void DisableShutterSound()
         {
             
-            var result = await ExecuteCommand("setOptions", new { options = new{ _shutterVolume = 0} });
+            await ExecuteCommand("setOptions", new { options = new{ _shutterVolume = 0} });
         }
 
         async void EnableShutterSound()
         {
 
-            var result = await ExecuteCommand("setOptions", new { options = new { _shutterVolume = 100 } });
+            await ExecuteCommand("setOptions", new { options = new { _shutterVolume = 100 } });
         }
 
         public async Task<int> GetClientVersion()
@@ -265,9 +260,7 @@ namespace FMApp.Common.Service
 
         public async Task<byte[]> DownloadFile(string fileUri)
         {
-            var imageResult = await Client.GetByteArrayAsync(fileUri);
-
-            return imageResult;
+            return await Client.GetByteArrayAsync(fileUri);
         }
 
         private bool disableSound = true;

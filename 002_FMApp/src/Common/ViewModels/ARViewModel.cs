@@ -197,7 +197,7 @@ namespace FMApp.Common.ViewModels
         public string CloseIcon => ShowNoData ? "CloseBlack.png" : "CloseWhite.png";
 
         private ICommand _StopAligningCommand;
-        public System.Windows.Input.ICommand StopAligningCommand
+        public ICommand StopAligningCommand
         {
             get => _StopAligningCommand;
             private set
@@ -212,7 +212,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _RealigningCommand;
-        public System.Windows.Input.ICommand RealigningCommand
+        public ICommand RealigningCommand
         {
             get => _RealigningCommand;
             private set
@@ -227,7 +227,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _IncreaseOffsetCommand;
-        public System.Windows.Input.ICommand IncreaseOffsetCommand
+        public ICommand IncreaseOffsetCommand
         {
             get => _IncreaseOffsetCommand;
             private set
@@ -242,7 +242,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _DecreaseOffsetCommand;
-        public System.Windows.Input.ICommand DecreaseOffsetCommand
+        public ICommand DecreaseOffsetCommand
         {
             get => _DecreaseOffsetCommand;
             private set
@@ -257,7 +257,7 @@ namespace FMApp.Common.ViewModels
         }
 
         private ICommand _CloseCommand;
-        public System.Windows.Input.ICommand CloseCommand
+        public ICommand CloseCommand
         {
             get => _CloseCommand;
             private set
@@ -360,11 +360,11 @@ namespace FMApp.Common.ViewModels
         /// Maps an AR status to the page state. StatusMessage is cleared first, so a hint left over
         /// from an earlier status never shows with the new one.
         /// </summary>
-        public void SetARStatus(ARStatus message)
+        public void SetARStatus(ARStatus status)
         {
             StatusMessage = null;
 
-            switch (message)
+            switch (status)
             {
                 case ARStatus.Starting:
                     IsAligning = true;
@@ -515,13 +515,13 @@ namespace FMApp.Common.ViewModels
         /// Resets the selection to the given element and asks the service for its BIM check result;
         /// the name and external ID are filled in only when the success callback runs.
         /// </summary>
-        public void GetElementName(int element, Action<string, FM.Service.AssetMobile, FM.Service.BIMElement> callback)
+        public void GetElementName(int element, Action<string, AssetMobile, BIMElement> callback)
         {
             Selection.ElementID = element;
             Selection.ElementName = null;
             Selection.ElementExternalID = null;
 
-            ((FM.Service.MobilePMServiceClient)FM.Service.WS.S).BeginCheckBIMElementID(Selection.Building.BIM_BuildingBaseID, element, (Exception e, XElement x) =>
+            WS.S.BeginCheckBIMElementID(Selection.Building.BIM_BuildingBaseID, element, (Exception e, XElement x) =>
             {
             },
             (BIMCheckResult r) =>

@@ -136,8 +136,8 @@ namespace FMApp.Common.ViewModels
 								PositionSelected?.Invoke(this, new RoomMobileAndMapPos
 								{
 										RoomMobile = SelectedRoom,
-										MapX = (double)SelectedPosition.Value.X,
-										MapY = (double)SelectedPosition.Value.Y,
+										MapX = SelectedPosition.Value.X,
+										MapY = SelectedPosition.Value.Y,
 										DrawingMasterID = DrawingMasterID,
 										FloorMasterID = Floor?.MasterID ?? -1
 								});
@@ -231,8 +231,7 @@ namespace FMApp.Common.ViewModels
 										OnPropertyChanged(nameof(Floor));
 										// The first drawing becomes the current drawing, and
 										// setting it clears the selected position and room.
-										var drawingMasterId = value.DrawingMasterIds.First();
-										DrawingMasterID = drawingMasterId;
+										DrawingMasterID = value.DrawingMasterIds.First();
 										Cache.UpdatePlacement(BuildingMasterID, value.MasterID);
 										Cache.Update(true);
 										OnPropertyChanged(nameof(FloorName));
