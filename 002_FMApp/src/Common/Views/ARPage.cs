@@ -219,6 +219,8 @@ namespace FMApp.Common.Views
                             }
 
                             var newWorkOrder = RpcUtilities.GetEmptyWorkOrder();
+                            var worldPos = ViewModel.Selection.Mapping.To2D(ViewModel.Selection.WorldPosition.Value);
+
 
                             // The work order is placed at the picked point, not the camera,
                             // projected onto the map.
