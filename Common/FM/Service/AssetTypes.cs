@@ -143,12 +143,4 @@ namespace FM.Service
         CubicMeterWater = M3Water,
         CubicMeterNaturalGas = M3Gas
     }
-
-    /// <summary>The kinds of object a search can be narrowed to, as the service names them.</summary>
-    public static class ObjectSearchTypeConstants
-    {
-        public const string Building = "Building";
-        public const string Room = "Room";
-        public const string Asset = "Asset";
-    }
 }
