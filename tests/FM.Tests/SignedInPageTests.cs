@@ -51,8 +51,10 @@ namespace FM.Tests
             var folder = UserCache.Instance?.Folder;
             UserCache.LogOut();
             server.Stop();
-            if (folder != null && Directory.Exists(folder))
-                Directory.Delete(folder, true);
+            // A cache write still under way can add a file while the folder is deleted: try again.
+            for (var i = 0; folder != null && Directory.Exists(folder); i++)
+                try { Directory.Delete(folder, true); }
+                catch (IOException) when (i < 20) { Thread.Sleep(100); }
         }
 
         /// <summary>The ticket with the description, once it has reached the server.</summary>
