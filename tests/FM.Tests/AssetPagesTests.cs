@@ -269,11 +269,13 @@ namespace FM.Tests
             shown = screen.Execute("tap " + N(shown, "Add reading"));
             WaitFor(() => screen.Execute("show").Contains("entry (Reading value)"), "The reading form did not open");
             screen.Execute("type " + N(screen.Execute("show"), "entry (Reading value)") + " 12500");
-            screen.Execute("pick " + N(screen.Execute("show"), "time ") + " 07:15");
+            // Twelve hours from now: a time the form does not start with, so the pick changes it.
+            var time = new TimeSpan((DateTime.Now.Hour + 12) % 24, 15, 0);
+            screen.Execute("pick " + N(screen.Execute("show"), "time ") + " " + time.ToString(@"hh\:mm"));
             screen.Execute("tool 1");
 
             WaitFor(() => server.State.Measurements.Any(m => m.MeasurementValue == 12500), "The reading was not sent");
-            Assert.Equal(new TimeSpan(7, 15, 0), server.State.Measurements.Single(m => m.MeasurementValue == 12500).MeasurementDate.TimeOfDay);
+            Assert.Equal(time, server.State.Measurements.Single(m => m.MeasurementValue == 12500).MeasurementDate.TimeOfDay);
         }
 
         // Jobs A8, P1: editing an asset, with a product picked from the product list, reaches the server.
